@@ -403,7 +403,7 @@ static class MELRADEXBaseSource
         {
             if (_cMELRADEX is not null)
             {
-                _cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, ex: ex);
+                _cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, Exception: ex);
             }
             Result = "(Unknown)";
         }
@@ -423,7 +423,7 @@ static class MELRADEXBaseSource
         {
             if (_cMELRADEX is not null)
             {
-                _cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, ex: ex);
+                _cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, Exception: ex);
             }
             return "";
         }
@@ -434,7 +434,7 @@ static class MELRADEXBaseSource
     /// </summary>
     internal static MELRADEXException MELRADEX_AssertErrAttach(Exception Exception, string Desc = "", string Suffix = "")
     {
-        cMELRADEX.MELRADEX_ErrAttach(0, Desc, false, -1, ex: Exception, Suffix: Suffix);
+        cMELRADEX.MELRADEX_ErrAttach(0, Desc, false, -1, Exception: Exception, Suffix: Suffix);
         MELRADEXException MELRADEXEx = cMELRADEX.MELRADEX_ThreadException;
         if (MELRADEXEx.EventSeverity >= MELRADEXBase.EventSeverity.Critical)
         {

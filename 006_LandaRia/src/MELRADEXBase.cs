@@ -3514,7 +3514,27 @@ namespace LandaRia
         {
             NoTracing,
             Normal,
-            ForceTracing
+            ForceTracing,
+            // The names other parts use for the normal level.
+            Basic = Normal,
+            BusMajor = Normal,
+            DebugWARN = Normal,
+            EetDEBUG = Normal,
+            Full = Normal,
+            Gross = Normal,
+            Important = Normal,
+            Info = Normal,
+            Information = Normal,
+            L1 = Normal,
+            Leaves = Normal,
+            Low = Normal,
+            MELRADEXEnterExitTraceMethodNameCalls = Normal,
+            Medium = Normal,
+            Method = Normal,
+            Relevant = Normal,
+            Small = Normal,
+            TraceAllOps = Normal,
+            UI = Normal
         }
 
         public enum EventCategory : short
@@ -3640,7 +3660,25 @@ namespace LandaRia
             Completion = 148,
             CommFailure = 149,
             AlreadyDeleted = 150,
-            DoesNotExist = 151
+            DoesNotExist = 151,
+            // The names other parts use for the categories above, and the categories of the
+            // program's own code.
+            Undefined = None,
+            Cancelled = CanceledByUser,
+            Busy = ActionBusy,
+            Database = DBError,
+            Data = DBError,
+            CatError = Exception,
+            Success = Completion,
+            DetailedDebugging = Trace,
+            AppMisc = 200,
+            General = 201,
+            GeneralApp = General,
+            Code = 202,
+            ProgramControl = 203,
+            MELRADEXLib = 204,
+            Setup = 205,
+            UserEvent = 206
         }
 
         /// <summary>
@@ -3656,7 +3694,18 @@ namespace LandaRia
             Event_Exception = 30,
             Event_Warning = 50,
             Event_JobFail = 70,
-            Event_AppFail = 90
+            Event_AppFail = 90,
+            // The names other parts use for the severities above.
+            None = Event_None,
+            Undefined = Event_None,
+            Info = Event_Detail,
+            Informational = Event_Detail,
+            esrInformation = Event_Detail,
+            Warning = Event_Warning,
+            Error = Event_JobFail,
+            Severe = Event_AppFail,
+            Critical = Event_AppFail,
+            UnexpectedGeneralFailure = Event_AppFail
         }
 
         private enum LocaleDefaultType
@@ -3841,7 +3890,37 @@ namespace LandaRia
             MFTOptUDP = 64,
             MFTOptArchive = 65,
             MFTServer3 = 66,
-            MFTClient3 = 67
+            MFTClient3 = 67,
+            Undefined = None,
+            Motif = ICM,
+            DTSyncSvcFT = 100,
+            LogEventSvc = 101,
+            DTMMCFT = 102,
+            LogManagerFT = 103,
+            DTSyncSvcMFT = 104,
+            DTSyncSvcDFT = 105,
+            DTOEMAgent = 106,
+            DTAgent = 107,
+            DTAgentSecure = 108,
+            DTSni = 109,
+            LogManager = 110,
+            SelfUpdate = 111,
+            DTSyncSvc = 112,
+            DTMMC = 113,
+            MFT = 114,
+            MFT3 = 115,
+            MFTMgmtService = 116,
+            MFTMgmtServiceSetup = 117,
+            MFTSecurityManager = 118,
+            MFTSecurityManager3 = 119,
+            S9 = 120,
+            S9MgmtService = 121,
+            S9MgmtServiceSetup = 122,
+            S9SecurityManager = 123,
+            S10 = 124,
+            S10MgmtService = 125,
+            S10MgmtServiceSetup = 126,
+            S10SecurityManager = 127
         }
 
         public enum MELRADEXAppOption
@@ -6398,6 +6477,14 @@ namespace LandaRia
                 return;
             }
             throw new ApplicationException("OS Platform was not recognized. ");
+        }
+
+        /// <summary>
+        /// The operating system's description and version, for trace headers.
+        /// </summary>
+        public static string OSVersionString()
+        {
+            return RuntimeInformation.OSDescription + " (" + Environment.OSVersion.VersionString + ", " + RuntimeInformation.OSArchitecture + ")";
         }
     }
 }

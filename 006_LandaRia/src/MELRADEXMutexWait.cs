@@ -1,4 +1,4 @@
-using MELRADEXBaseSource;
+using static MELRADEXBaseSource;
 using System;
 
 using System.Threading;

@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using MELRADEXBaseSource;
+using static MELRADEXBaseSource;
 
 namespace LandaRia
 {
