@@ -66,7 +66,7 @@ namespace LandaRia
                 {
                     if (Line == null)
                         m_Writer.Flush();
-                    else if (Line.StartsWith("\0"))
+                    else if (Line.Length > 0 && Line[0] == '\0')
                     {
                         m_Writer.Dispose();
                         m_Writer = OpenFile(Line.Substring(1));

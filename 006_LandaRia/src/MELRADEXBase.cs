@@ -5736,7 +5736,7 @@ namespace LandaRia
                 {
                     StringBuilder NameBuffer = new StringBuilder(1024);
                     int NameSize = NameBuffer.Capacity;
-                    if (GetComputerNameEx(COMPUTER_NAME_FORMAT.ComputerNameDnsHostname, NameBuffer, ref NameSize))
+                    if (IsWindows && GetComputerNameEx(COMPUTER_NAME_FORMAT.ComputerNameDnsHostname, NameBuffer, ref NameSize))
                     {
                         _LocalMachineClusterName = NameBuffer.ToString();
                         if (_LocalMachineClusterName.ToUpperInvariant() == LocalMachineName.ToUpperInvariant())
@@ -5765,7 +5765,7 @@ namespace LandaRia
                 {
                     StringBuilder NameBuffer = new StringBuilder(1024);
                     int NameSize = NameBuffer.Capacity;
-                    if (!GetComputerNameEx(COMPUTER_NAME_FORMAT.ComputerNamePhysicalDnsHostname, NameBuffer, ref NameSize))
+                    if (!IsWindows || !GetComputerNameEx(COMPUTER_NAME_FORMAT.ComputerNamePhysicalDnsHostname, NameBuffer, ref NameSize))
                     {
                         NameBuffer.Append("(unknown)");
                     }
