@@ -363,7 +363,7 @@ namespace VPEnumsLib
         public static string FormatExceptionForUser(Exception ex)
         {
             return "An unexpected error occurred. Please copy/paste this error message and e-mail it to support@vendor.example with a description of what you were doing at the time of the failure. "
-                + Environment.NewLine + DateTime.Now.ToString() + " " + VPEnums.ValidatePlainText(SPIException.SPI_ExceptionMessage(ex));
+                + Environment.NewLine + DateTime.Now.ToString() + " " + VPEnums.ValidatePlainText(MELRADEXException.MELRADEX_ExceptionMessage(ex));
         }
 
         /// <summary>
@@ -373,7 +373,7 @@ namespace VPEnumsLib
         /// </summary>
         public static DateTime OrgLocalTime(DateTime UTCDate, TimeZoneInfo OrgTimeZone)
         {
-            if (UTCDate == SPIBase.DBDateZero)
+            if (UTCDate == MELRADEXBase.DBDateZero)
             {
                 return DateTime.SpecifyKind(UTCDate, DateTimeKind.Unspecified);
             }
@@ -390,7 +390,7 @@ namespace VPEnumsLib
         public static DateTime OrgUTCDateFromLocal(DateTime LocalDate, TimeZoneInfo OrgTimeZone)
         {
             DateTime RetDate = new DateTime();
-            if (LocalDate == SPIBase.DBDateZero)
+            if (LocalDate == MELRADEXBase.DBDateZero)
             {
                 return DateTime.SpecifyKind(LocalDate, DateTimeKind.Unspecified);
             }
@@ -420,7 +420,7 @@ namespace VPEnumsLib
         {
             string RetVal = "";
             string StdName = "";
-            if (UTCDate != SPIBase.DBDateZero)
+            if (UTCDate != MELRADEXBase.DBDateZero)
             {
                 if (string.IsNullOrEmpty(Format))
                 {

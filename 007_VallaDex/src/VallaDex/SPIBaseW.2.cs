@@ -433,7 +433,7 @@ namespace VallaDex
             /// <summary>
             /// SPI_MemoryReport compares this by reference to pick the entries it lists.
             /// </summary>
-            public SPILog cSPILog;
+            public MELRADEXLog cSPILog;
             public string Creator;
         }
 
@@ -442,11 +442,11 @@ namespace VallaDex
 
         #region CONSTRUCTOR
 
-        public SPIBaseW(SPIBase clsSPI)
+        public SPIBaseW(MELRADEXBase clsSPI)
         {
-            // Members reach tracing, logging and the DebugMode test through SPIBaseSource.cSPI,
+            // Members reach tracing, logging and the DebugMode test through MELRADEXBaseSource.cMELRADEX,
             // which is assigned here.
-            SPIBaseSource.cSPI = clsSPI;
+            MELRADEXBaseSource.cMELRADEX = clsSPI;
         }
         #endregion
 
@@ -467,7 +467,7 @@ namespace VallaDex
 
                 if (string.IsNullOrWhiteSpace(SPI_LogEventAppName))
                 {
-                    SPI_LogEventAppName = SPIBaseSource.cSPI.SPI_ProgramName;
+                    SPI_LogEventAppName = MELRADEXBaseSource.cMELRADEX.MELRADEX_ProgramName;
                 }
 
                 // Entries go to the Application log, and the EventLog is disposed after each
@@ -482,10 +482,10 @@ namespace VallaDex
                     MyLog.Source = SPI_LogEventAppName;
                     // The machine name comes from SPI_GetComputerName, so the entry goes to that
                     // machine's log.
-                    MyLog.MachineName = SPIBaseSource.cSPI.SPI_GetComputerName();
+                    MyLog.MachineName = MELRADEXBaseSource.cMELRADEX.MELRADEX_GetComputerName();
                     // Every entry is prefixed with "ProgramName (version): " and a line break. The
                     // trace copy below includes this prefix.
-                    LogMessage = SPIBaseSource.cSPI.SPI_ProgramName + " (" + SPIBaseSource.cSPI.AssemblyVersion + "): " + Environment.NewLine + LogMessage;
+                    LogMessage = MELRADEXBaseSource.cMELRADEX.MELRADEX_ProgramName + " (" + MELRADEXBaseSource.cMELRADEX.AssemblyVersion + "): " + Environment.NewLine + LogMessage;
 
                     if (EventID != 0)
                     {
@@ -494,7 +494,7 @@ namespace VallaDex
 
                         if (AllowTrace)
                         {
-                            SPIBaseSource.cSPI.cSPILog.InsertMsg("SPI_LogEvent: EventType=" + EventType.ToString()
+                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("SPI_LogEvent: EventType=" + EventType.ToString()
                             + ", EventId=" + EventID.ToString() + ", Message=" + LogMessage, true, true);
                         }
 
@@ -506,7 +506,7 @@ namespace VallaDex
 
                         if (AllowTrace)
                         {
-                            SPIBaseSource.cSPI.cSPILog.InsertMsg("SPI_LogEvent: EventType=" + EventType.ToString()
+                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("SPI_LogEvent: EventType=" + EventType.ToString()
                                 + ", Message=" + LogMessage
                             , true, true);
                         }

@@ -165,7 +165,7 @@ namespace VallaDex
             {
                 // The SPIEnter result is handed to SPIExit in the finally block. ttot stays 0 if
                 // SPIEnter itself throws.
-                ttot = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".SPI_UNCPath", SPIBase.EnterExitTraceLevels.Gross);
+                ttot = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".SPI_UNCPath", MELRADEXBase.EnterExitTraceLevels.Gross);
 
                 // Leading and trailing spaces are trimmed only from the result. The tests below
                 // examine Path as given. A null Path throws here, and the exception is logged and
@@ -173,7 +173,7 @@ namespace VallaDex
                 ret = Path.Trim(' ');
 
                 // A path that already starts with \\ is returned trimmed, without any lookup.
-                if (SPIBase.Left(Path, 2) == @"\\")
+                if (MELRADEXBase.Left(Path, 2) == @"\\")
                 {
                     // Already a UNC path ...
                 }
@@ -196,8 +196,8 @@ namespace VallaDex
             }
             catch (Exception Exc)
             {
-                SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, SPIBase.EventSeverity.Informational,
-                SPIBase.EventCategory.Success, Exc, "");
+                MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, MELRADEXBase.EventSeverity.Informational,
+                MELRADEXBase.EventCategory.Success, Exc, "");
                 throw;
             }
             finally
@@ -208,7 +208,7 @@ namespace VallaDex
                 {
                     SPI_MemoryFree(ref bptr);
                 }
-                SPIBaseSource.cSPI.SPIExit(ttot);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ttot);
             }
 
             return ret;
@@ -247,7 +247,7 @@ namespace VallaDex
             PathPrts = new SPIPathParts();
             try
             {
-                ttot = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".SPI_SplitPath", SPIBase.EnterExitTraceLevels.Gross);
+                ttot = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".SPI_SplitPath", MELRADEXBase.EnterExitTraceLevels.Gross);
 
                 PathParts = PathPrts;
 
@@ -302,7 +302,7 @@ namespace VallaDex
                 }
 
                 // Store the whole path in case the input length changes ...
-                PathParts.Path = SPIBaseSource.cSPI.SPI_NoBackslashAtEnd(PathParts.Path, @"\");
+                PathParts.Path = MELRADEXBaseSource.cMELRADEX.MELRADEX_NoBackslashAtEnd(PathParts.Path, @"\");
 
                 int curStrLength = PathParts.Path.Length;
                 // Anything shorter than two characters after the trailing backslash is removed
@@ -464,7 +464,7 @@ namespace VallaDex
                 {
                     // Next up, drives ... (remember that UNC paths are also drives)
                     // Format is d:\  (d is the drive letter)
-                    PathParts.ServerName = SPIBaseSource.cSPI.SPI_GetComputerName();
+                    PathParts.ServerName = MELRADEXBaseSource.cMELRADEX.MELRADEX_GetComputerName();
                     // The length is at least 2 here, so the ':' test above cannot run past the
                     // end. ofs 3 points just past "X:", so "C:\dir\f.txt" continues with
                     // "\dir\f.txt".
@@ -526,7 +526,7 @@ namespace VallaDex
                 if (ofs <= 1)
                 {
                     // If no directories, the directory is the root of the drive.
-                    PathParts.Directory = SPIBaseSource.cSPI.SPI_BackslashAtEnd(Path3, dchSplit);
+                    PathParts.Directory = MELRADEXBaseSource.cMELRADEX.MELRADEX_BackslashAtEnd(Path3, dchSplit);
                     ofs = 0;
                 }
                 else
@@ -603,13 +603,13 @@ namespace VallaDex
             catch (Exception exc)
             {
                 // Any failure, including one from SPI_UNCPath, reaches the caller as an
-                // SPIException.
-                throw new SPIException(SPIBaseSource.cSPI, exc, 0, "", SPIBase.EventSeverity.UnexpectedGeneralFailure,
-                    SPIBase.EventCategory.DetailedDebugging, "");
+                // MELRADEXException.
+                throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, exc, 0, "", MELRADEXBase.EventSeverity.UnexpectedGeneralFailure,
+                    MELRADEXBase.EventCategory.DetailedDebugging, "");
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(ttot);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ttot);
             }
         }
 
@@ -655,7 +655,7 @@ namespace VallaDex
             // Without debug mode or memory statistics, the block comes straight from AllocHGlobal.
             // It gets no markers and no trace entry, and its contents are not zeroed.
             // SPI_MemoryFree releases such a block directly.
-            if ((!SPIBaseSource.cSPI.DebugMode) && !SPIBaseSource.cSPI.cSPILog.MemoryStatsActive)
+            if ((!MELRADEXBaseSource.cMELRADEX.DebugMode) && !MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.MemoryStatsActive)
             {
                 SPI_MemoryAllocateRet = Marshal.AllocHGlobal(BytesNeeded);
                 return SPI_MemoryAllocateRet;
@@ -688,12 +688,12 @@ namespace VallaDex
             // Record the trace before we zero out the memory ...
             MemoryTraceEntry tracerecord;
             tracerecord = new();
-            tracerecord.Creator = SPIBase.StackFrame(true, 2);
+            tracerecord.Creator = MELRADEXBase.StackFrame(true, 2);
             // The base pointer is kept for FreeHGlobal. Only the user pointer is handed out.
             tracerecord.ptrRelease = ptrBlock;
             tracerecord.ptrUserMemory = ptrUserMemory;
             tracerecord.ManagedThreadId = Thread.CurrentThread.ManagedThreadId;
-            tracerecord.cSPILog = SPIBaseSource.cSPI.cSPILog;
+            tracerecord.cSPILog = MELRADEXBaseSource.cMELRADEX.cMELRADEXLog;
             tracerecord.TimeAllocated = DateTime.UtcNow;
             tracerecord.UserBuffSize = BytesNeeded;
             // The entry is keyed by the user address. Dictionary.Add throws if that address is
@@ -713,7 +713,7 @@ namespace VallaDex
             // alters it.
             Marshal.StructureToPtr(memmarkr, ptrBlock, false);
 
-            SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("SPI_MemoryAllocate Allocated Bytes={0} 0x{1:x}", BytesNeeded, ptrUserMemory.ToInt64()), true, true);
+            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("SPI_MemoryAllocate Allocated Bytes={0} 0x{1:x}", BytesNeeded, ptrUserMemory.ToInt64()), true, true);
 
             SPI_MemoryAllocateRet = ptrUserMemory;
 
@@ -740,13 +740,13 @@ namespace VallaDex
 
             // In this mode a null InputString gives IntPtr.Zero, as StringToHGlobalUni does for
             // null.
-            if (!SPIBaseSource.cSPI.DebugMode && !SPIBaseSource.cSPI.cSPILog.MemoryStatsActive)
+            if (!MELRADEXBaseSource.cMELRADEX.DebugMode && !MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.MemoryStatsActive)
             {
                 return Marshal.StringToHGlobalUni(InputString);
             }
 
             // In the traced path InputString must not be null, because its Length is read below.
-            ttot = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".SPI_MemoryAllocateString: " + InputString, SPIBase.EnterExitTraceLevels.Gross);
+            ttot = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".SPI_MemoryAllocateString: " + InputString, MELRADEXBase.EnterExitTraceLevels.Gross);
 
             memmarkr = new();
             markersize = Marshal.SizeOf(memmarkr);
@@ -772,11 +772,11 @@ namespace VallaDex
             // Record the trace 
             MemoryTraceEntry tracerecord;
             tracerecord = new();
-            tracerecord.Creator = SPIBase.StackFrame(true, 2);
+            tracerecord.Creator = MELRADEXBase.StackFrame(true, 2);
             tracerecord.ptrRelease = ptrBlock;
             tracerecord.ptrUserMemory = ptrUserMemory;
             tracerecord.ManagedThreadId = Thread.CurrentThread.ManagedThreadId;
-            tracerecord.cSPILog = SPIBaseSource.cSPI.cSPILog;
+            tracerecord.cSPILog = MELRADEXBaseSource.cMELRADEX.cMELRADEXLog;
             tracerecord.TimeAllocated = DateTime.UtcNow;
             tracerecord.UserBuffSize = memmarkr.UserBuffSize;
             lock (m_MemoryTrace)
@@ -792,10 +792,10 @@ namespace VallaDex
             ptrBlock = IntPtr.Add(ptrUserMemory, memmarkr.UserBuffSize);
             Marshal.StructureToPtr(memmarkr, ptrBlock, false);
 
-            SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("SPI_MemoryAllocateString Allocated Bytes={0} 0x{1:x}",
+            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("SPI_MemoryAllocateString Allocated Bytes={0} 0x{1:x}",
                 memmarkr.UserBuffSize, ptrUserMemory.ToInt64()), true, true);
 
-            SPIBaseSource.cSPI.SPIExit(ttot);
+            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ttot);
 
             SPI_MemoryAllocateStringRet = ptrUserMemory;
 
@@ -838,10 +838,10 @@ namespace VallaDex
             // joins to "ab!c", giving 8 + 4 = 12 bytes, written as "ab\0" (6), "c\0" (4) and the
             // final 2. No element may be null, since GetByteCount is called on each one.
             IntPtr ptr1;
-            if ((SPIBaseSource.cSPI.DebugMode) || SPIBaseSource.cSPI.cSPILog.MemoryStatsActive)
+            if ((MELRADEXBaseSource.cMELRADEX.DebugMode) || MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.MemoryStatsActive)
             {
-                int ttot = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".SPI_MemoryAllocateStringArray",
-                    SPIBase.EnterExitTraceLevels.Gross);
+                int ttot = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".SPI_MemoryAllocateStringArray",
+                    MELRADEXBase.EnterExitTraceLevels.Gross);
 
                 MemoryMarker memmarkr = new();
                 int markersize = Marshal.SizeOf(memmarkr);
@@ -864,11 +864,11 @@ namespace VallaDex
                 // Record the trace 
                 MemoryTraceEntry tracerecord;
                 tracerecord = new();
-                tracerecord.Creator = SPIBase.StackFrame(true, 2);
+                tracerecord.Creator = MELRADEXBase.StackFrame(true, 2);
                 tracerecord.ptrRelease = ptr2;
                 tracerecord.ptrUserMemory = ptr1;
                 tracerecord.ManagedThreadId = Thread.CurrentThread.ManagedThreadId;
-                tracerecord.cSPILog = SPIBaseSource.cSPI.cSPILog;
+                tracerecord.cSPILog = MELRADEXBaseSource.cMELRADEX.cMELRADEXLog;
                 tracerecord.TimeAllocated = DateTime.UtcNow;
                 tracerecord.UserBuffSize = memmarkr.UserBuffSize;
                 lock (m_MemoryTrace)
@@ -896,10 +896,10 @@ namespace VallaDex
                 ptr2 = IntPtr.Add(ptr1, memmarkr.UserBuffSize);
                 Marshal.StructureToPtr(memmarkr, ptr2, false);
 
-                SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("SPI_MemoryAllocateStringArray Allocated Bytes={0} 0x{1:x}",
+                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("SPI_MemoryAllocateStringArray Allocated Bytes={0} 0x{1:x}",
                     memmarkr.UserBuffSize, ptr1.ToInt64()), true, true);
 
-                SPIBaseSource.cSPI.SPIExit(ttot);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ttot);
             }
             else
             {
@@ -929,12 +929,12 @@ namespace VallaDex
         public void SPI_MemoryVerify(IntPtr ptrBuffer)
         {
             // This does nothing unless debug mode or memory statistics are active.
-            if ((!SPIBaseSource.cSPI.DebugMode) && !SPIBaseSource.cSPI.cSPILog.MemoryStatsActive) { return; }
+            if ((!MELRADEXBaseSource.cMELRADEX.DebugMode) && !MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.MemoryStatsActive) { return; }
 
-            var ttot = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".SPI_MemoryVerify", SPIBase.EnterExitTraceLevels.Gross);
+            var ttot = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".SPI_MemoryVerify", MELRADEXBase.EnterExitTraceLevels.Gross);
             // The size is discarded. Only the exception on a corrupted marker matters here.
             _ = MemoryVerify(ptrBuffer, out _);
-            SPIBaseSource.cSPI.SPIExit(ttot);
+            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ttot);
         }
 
 
@@ -955,7 +955,7 @@ namespace VallaDex
 
             if (ptrBuffer == IntPtr.Zero)
             {
-                SPIBaseSource.cSPI.cSPILog.InsertMsg("MemoryVerify ignored due to null pointer.", true, true);
+                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("MemoryVerify ignored due to null pointer.", true, true);
                 return MemoryVerifyRet;
             }
 
@@ -974,7 +974,7 @@ namespace VallaDex
             // excessively throw exception spew for unmatched pointers...
             if (CacheRecord.ptrRelease == IntPtr.Zero)
             {
-                SPIBaseSource.cSPI.cSPILog.InsertMsg("MemoryVerify ignored because memory pointer is not found in our trace table. Perhaps the memory was allocated before tracing was started. "
+                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("MemoryVerify ignored because memory pointer is not found in our trace table. Perhaps the memory was allocated before tracing was started. "
                     + string.Format("Pointer=0x{0:x}", ptrBuffer.ToInt64()), true, true);
 
                 return MemoryVerifyRet;
@@ -1001,8 +1001,8 @@ namespace VallaDex
             {
                 // This is reached when the memory below the pointer is not a header naming this
                 // pointer. Only the header is dumped.
-                string errstr = Environment.NewLine + SPIBaseSource.cSPI.SPI_DumpMemory(ptr, markersize);
-                SPIBaseSource.cSPI.cSPILog.InsertMsg("Memory prefix is corrupted. " + errstr, true, true);
+                string errstr = Environment.NewLine + MELRADEXBaseSource.cMELRADEX.MELRADEX_DumpMemory(ptr, markersize);
+                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Memory prefix is corrupted. " + errstr, true, true);
                 throw new ApplicationException(string.Format("Memory prefix is corrupted at 0x{0:x}", ptrUserMemory.ToInt64()));
             }
 
@@ -1015,8 +1015,8 @@ namespace VallaDex
                 || (suffixmarkr.MarkerString != memmarkr.MarkerString) || (suffixmarkr.MarkerInt != memmarkr.MarkerInt)
                 || (suffixmarkr.UserBuffSize != memmarkr.UserBuffSize))
             {
-                string errstr = Environment.NewLine + SPIBaseSource.cSPI.SPI_DumpMemory(ptr, markersize + memmarkr.UserBuffSize + markersize);
-                SPIBaseSource.cSPI.cSPILog.InsertMsg("Memory suffix is corrupted. " + errstr, true, true);
+                string errstr = Environment.NewLine + MELRADEXBaseSource.cMELRADEX.MELRADEX_DumpMemory(ptr, markersize + memmarkr.UserBuffSize + markersize);
+                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Memory suffix is corrupted. " + errstr, true, true);
                 throw new ApplicationException(string.Format("Memory suffix is corrupted at 0x{0:x}", ptrUserMemory.ToInt64()));
             }
 
@@ -1070,7 +1070,7 @@ namespace VallaDex
                     m_MemoryTrace.Remove(ptrBuffer.ToInt64());
                 }
 
-                SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("SPI_MemoryFree Bytes={0} 0x{1:x}", buffersize, ptrBuffer.ToInt64()), true, true);
+                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("SPI_MemoryFree Bytes={0} 0x{1:x}", buffersize, ptrBuffer.ToInt64()), true, true);
                 // Clearing the caller's variable makes a repeated free a no-op.
                 ptrBuffer = IntPtr.Zero;
             }
@@ -1095,7 +1095,7 @@ namespace VallaDex
 
             try
             {
-                ttot = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".SPI_MemoryReport", SPIBase.EnterExitTraceLevels.Gross);
+                ttot = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".SPI_MemoryReport", MELRADEXBase.EnterExitTraceLevels.Gross);
 
                 sSPIMemoryReport.Append("Unmanaged memory allocations:");
                 sSPIMemoryReport.Append(Environment.NewLine);
@@ -1109,7 +1109,7 @@ namespace VallaDex
                     {
                         // Only blocks whose trace entry refers to the current cSPILog instance are
                         // listed.
-                        if (CacheRecord.cSPILog == SPIBaseSource.cSPI.cSPILog)
+                        if (CacheRecord.cSPILog == MELRADEXBaseSource.cMELRADEX.cMELRADEXLog)
                         {
                             sSPIMemoryReport.Append("Active memory allocated by ");
                             sSPIMemoryReport.Append(CacheRecord.Creator);
@@ -1126,7 +1126,7 @@ namespace VallaDex
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc, "", "");
                 throw;
             }
             finally
@@ -1134,7 +1134,7 @@ namespace VallaDex
                 // The text is built in finally, but the catch rethrows, so it reaches a caller
                 // only on success.
                 functionReturnValue = sSPIMemoryReport.ToString();
-                SPIBaseSource.cSPI.SPIExit(ttot);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ttot);
             }
 
             return functionReturnValue;
@@ -1167,13 +1167,13 @@ namespace VallaDex
                 ptrBytes = SPI_MemoryAllocate(NumBytes);
                 Marshal.Copy(Bytes, StartIndex, ptrBytes, NumBytes);
 
-                ret += SPIBase.DisplayMemory(ptrBytes, NumBytes, true);
+                ret += MELRADEXBase.DisplayMemory(ptrBytes, NumBytes, true);
             }
             catch (Exception Exc)
             {
                 // Errors are logged and swallowed, and the caller still gets the header line.
-                SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, SPIBase.EventSeverity.Informational,
-                SPIBase.EventCategory.Success, Exc, "");
+                MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, MELRADEXBase.EventSeverity.Informational,
+                MELRADEXBase.EventCategory.Success, Exc, "");
             }
             finally
             {
@@ -1209,13 +1209,13 @@ namespace VallaDex
                 // With true, nothing is done.
                 if (!FromFinalize)
                 {
-                    ttot = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".Dispose", SPIBase.EnterExitTraceLevels.Gross);
-                    SPIBaseSource.cSPI.SPIExit(ttot);
+                    ttot = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".Dispose", MELRADEXBase.EnterExitTraceLevels.Gross);
+                    MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ttot);
                     // Blocks still in the trace table at this point are logged as outstanding
                     // allocations.
-                    if (SPIBaseSource.cSPI.DebugMode || SPIBaseSource.cSPI.cSPILog.MemoryStatsActive)
+                    if (MELRADEXBaseSource.cMELRADEX.DebugMode || MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.MemoryStatsActive)
                     {
-                        SPIBaseSource.cSPI.cSPILog.InsertMsg(SPI_MemoryReport(), true, true);
+                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(SPI_MemoryReport(), true, true);
                     }
                 }
             }
@@ -1311,9 +1311,9 @@ namespace VallaDex
                     // Set a high sleeper interval ...
                     SleepHighRes_TimeCaps.PeriodMin = 15;
                 }
-                if (SPIBaseSource.IsSPICommonInitialized && SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                if (MELRADEXBaseSource.IsMELRADEXCommonInitialized && MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("SleepHighRes RetCode={0}, TimeCaps.PeriodMin={1:n2}, TimeCaps.PeriodMax={2:n2}",
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("SleepHighRes RetCode={0}, TimeCaps.PeriodMin={1:n2}, TimeCaps.PeriodMax={2:n2}",
                          retval, SleepHighRes_TimeCaps.PeriodMin, SleepHighRes_TimeCaps.PeriodMax), true, true);
                 }
             }
@@ -1400,13 +1400,13 @@ namespace VallaDex
         {
             // This sleeps once for the value from GetRandomNumber, without the high-resolution
             // loop. The result of SleepEx is ignored.
-            SleepEx(SPIBaseSource.cSPI.GetRandomNumber(MinDuration, MaxDuration), ReturnOnAnyEvent);
+            SleepEx(MELRADEXBaseSource.cMELRADEX.GetRandomNumber(MinDuration, MaxDuration), ReturnOnAnyEvent);
         }
 
 
         public static string DecodeAPIError(int APIErrorCode)
         {
-            return SPIBase.DecodeAPIError(APIErrorCode);
+            return MELRADEXBase.DecodeAPIError(APIErrorCode);
         }
 
         // Called to get the percentage of total memory in use.
