@@ -15,7 +15,7 @@ using static LandaRia.MELRADEXBase;
 
 namespace IxlaLia
 {
-    public partial class MELRADEXAdoNet : IDisposable
+    public partial class SPIAdoNet : IDisposable
     {
         public int OpenDatabase(string ConnectionString, ref bool DBOpened, bool RaiseError)
         {
@@ -149,8 +149,8 @@ namespace IxlaLia
                                     if (ex.Class >= 20)
                                     {
                                         strMsg = string.Format(MELRADEXBaseSource.MELRADEX_Msg((int)SPIDBMsgs.ERR_DB_DOWN), DatabasePath) + Environment.NewLine + strMsg;
-                                        using (var melradexBase = new VallaDex.MELRADEXBaseW(MELRADEXBaseSource.cMELRADEX))
-                                            melradexBase.MELRADEX_LogEvent(strMsg, EventLogEntryType.Error);
+                                        using (var melradexBase = new VallaDex.SPIBaseW(MELRADEXBaseSource.cMELRADEX))
+                                            melradexBase.SPI_LogEvent(strMsg, EventLogEntryType.Error);
                                         if (SevereDBErrorCallback is not null)
                                             SevereDBErrorCallback(strMsg);
                                     }
@@ -247,8 +247,8 @@ namespace IxlaLia
                                         else
                                         {
                                             strMsg = string.Format(MELRADEXBaseSource.MELRADEX_Msg((int)SPIDBMsgs.ERR_DB_DOWN), DatabasePath) + Environment.NewLine + strMsg;
-                                            using (var melradexBase = new VallaDex.MELRADEXBaseW(MELRADEXBaseSource.cMELRADEX))
-                                                melradexBase.MELRADEX_LogEvent(strMsg, EventLogEntryType.Error);
+                                            using (var melradexBase = new VallaDex.SPIBaseW(MELRADEXBaseSource.cMELRADEX))
+                                                melradexBase.SPI_LogEvent(strMsg, EventLogEntryType.Error);
                                             if (SevereDBErrorCallback is not null)
                                                 SevereDBErrorCallback(strMsg);
                                             throw;
@@ -323,8 +323,8 @@ namespace IxlaLia
                     functionReturnValue = ex.ErrNumber;
                 }
 
-                using (var melradexBase = new VallaDex.MELRADEXBaseW(MELRADEXBaseSource.cMELRADEX))
-                    melradexBase.MELRADEX_LogEvent(ex.Message, EventLogEntryType.Warning);
+                using (var melradexBase = new VallaDex.SPIBaseW(MELRADEXBaseSource.cMELRADEX))
+                    melradexBase.SPI_LogEvent(ex.Message, EventLogEntryType.Warning);
                 if (RaiseError)
                 {
                     throw;
@@ -358,8 +358,8 @@ namespace IxlaLia
                     functionReturnValue = MELRADEXBaseSource.cMELRADEX.MELRADEXErr_Number;
                 }
 
-                using (var melradexBase = new VallaDex.MELRADEXBaseW(MELRADEXBaseSource.cMELRADEX))
-                    melradexBase.MELRADEX_LogEvent(MELRADEXBaseSource.MELRADEX_Msg((int)SPIDBMsgs.ERR_ADONET_OPEN_FAILED) + strErr, EventLogEntryType.Warning);
+                using (var melradexBase = new VallaDex.SPIBaseW(MELRADEXBaseSource.cMELRADEX))
+                    melradexBase.SPI_LogEvent(MELRADEXBaseSource.MELRADEX_Msg((int)SPIDBMsgs.ERR_ADONET_OPEN_FAILED) + strErr, EventLogEntryType.Warning);
                 if (RaiseError)
                 {
                     throw;
@@ -394,8 +394,8 @@ namespace IxlaLia
                     functionReturnValue = MELRADEXBaseSource.cMELRADEX.MELRADEXErr_Number;
                 }
 
-                using (var melradexBase = new VallaDex.MELRADEXBaseW(MELRADEXBaseSource.cMELRADEX))
-                    melradexBase.MELRADEX_LogEvent(MELRADEXBaseSource.MELRADEX_Msg((int)SPIDBMsgs.ERR_ADONET_OPEN_FAILED) + strErr, EventLogEntryType.Warning);
+                using (var melradexBase = new VallaDex.SPIBaseW(MELRADEXBaseSource.cMELRADEX))
+                    melradexBase.SPI_LogEvent(MELRADEXBaseSource.MELRADEX_Msg((int)SPIDBMsgs.ERR_ADONET_OPEN_FAILED) + strErr, EventLogEntryType.Warning);
                 if (RaiseError)
                 {
                     throw;

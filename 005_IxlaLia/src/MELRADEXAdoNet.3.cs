@@ -15,7 +15,7 @@ namespace IxlaLia;
 // -----------------------------------------------------------------------
 //                  ADO.Net Class Object for Database Access
 // -----------------------------------------------------------------------
-public partial class MELRADEXAdoNet : IDisposable
+public partial class SPIAdoNet : IDisposable
 {
     /// <summary>
     /// Start a new Transaction object, this starts a new TransactionScope object for SQL Server 2005.

@@ -16,7 +16,7 @@ namespace IxlaLia
     /// <summary>
     /// Provides wrappers for ADO.NET data access methods using Access (JET) or SQL Server interchangeably under the same interface.
     /// </summary>
-    public partial class MELRADEXAdoNet : IDisposable
+    public partial class SPIAdoNet : IDisposable
     {
         /// <summary>
         /// Receives the severe-error text built in HandleDataException: the formatted 7038 message
@@ -205,6 +205,79 @@ namespace IxlaLia
                 // still held.
                 LockAdoNet.ReleaseMutex();
             }
+        }
+
+        // The adapters SetConnection last readied, shown by DisplayDataAdapter.
+        private SqlDataAdapter m_DataAdapterSQL;
+        private OleDbDataAdapter m_DataAdapterOle;
+
+        /// <summary>
+        /// Opens the database for DataAdapterUpdate and readies the adapter of the connection in
+        /// use: one selecting all of Tbl is made when none is given, its insert, update and delete
+        /// commands are built, and its commands are put on the current connection.
+        /// Returns true when this call opened the database, so the caller closes it again.
+        /// </summary>
+        private bool SetConnection(DataTable Tbl, ref SqlDataAdapter daSQL, ref OleDbDataAdapter daOle)
+        {
+            bool Opened = false;
+            OpenDatabase("", ref Opened);
+            if (IsSqlServer)
+            {
+                if (daSQL == null)
+                    daSQL = new SqlDataAdapter(new SqlCommand("SELECT * FROM [" + Tbl.TableName + "]"));
+                daSQL.SelectCommand.Connection = SQLDBConnection;
+                daSQL.SelectCommand.Transaction = SQLTransaction;
+                SaveGeneratedCommands(daSQL, null, Tbl);
+                foreach (SqlCommand Cmd in new[] { daSQL.InsertCommand, daSQL.UpdateCommand, daSQL.DeleteCommand })
+                    Cmd.Connection = SQLDBConnection;
+                m_DataAdapterSQL = daSQL;
+            }
+            else
+            {
+                if (daOle == null)
+                    daOle = new OleDbDataAdapter(new OleDbCommand("SELECT * FROM [" + Tbl.TableName + "]"));
+                daOle.SelectCommand.Connection = OleDBConnection;
+                daOle.SelectCommand.Transaction = OLETransaction;
+                SaveGeneratedCommands(null, daOle, Tbl);
+                foreach (OleDbCommand Cmd in new[] { daOle.InsertCommand, daOle.UpdateCommand, daOle.DeleteCommand })
+                    Cmd.Connection = OleDBConnection;
+                m_DataAdapterOle = daOle;
+            }
+            return Opened;
+        }
+
+        /// <summary>A copy of the command, with its text, connection, transaction and parameters.</summary>
+        private static SqlCommand CloneSQLCommand(SqlCommand Command)
+        {
+            return Command.Clone();
+        }
+
+        /// <summary>A copy of the command, with its text, connection, transaction and parameters.</summary>
+        private static OleDbCommand CloneOleCommand(OleDbCommand Command)
+        {
+            return Command.Clone();
+        }
+
+        /// <summary>
+        /// Writes the commands of the adapter last readied by SetConnection, with their parameters,
+        /// to the log.
+        /// </summary>
+        private void DisplayDataAdapter()
+        {
+            var Msg = new System.Text.StringBuilder(512);
+            DbDataAdapter Adapter = IsSqlServer ? m_DataAdapterSQL : m_DataAdapterOle;
+            if (Adapter != null)
+            {
+                foreach (var (Name, Cmd) in new (string, DbCommand)[] { ("Select", Adapter.SelectCommand), ("Insert", Adapter.InsertCommand), ("Update", Adapter.UpdateCommand), ("Delete", Adapter.DeleteCommand) })
+                {
+                    if (Cmd == null)
+                        continue;
+                    Msg.Append(Name).Append("Command=").Append(Cmd.CommandText).Append(Environment.NewLine);
+                    foreach (DbParameter Prm in Cmd.Parameters)
+                        Msg.Append("  ").Append(Prm.ParameterName).Append(" SourceColumn=").Append(Prm.SourceColumn).Append(" SourceVersion=").Append(Prm.SourceVersion).Append(Environment.NewLine);
+                }
+            }
+            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("DataAdapter:" + Environment.NewLine + Msg, true, false);
         }
 
         /// <summary>
@@ -689,8 +762,8 @@ namespace IxlaLia
                 // 7038 is formatted with DatabasePath, and the exception text follows on a new
                 // line.
                 strMsg = string.Format(MELRADEXBaseSource.MELRADEX_Msg(7038), DatabasePath) + Environment.NewLine + strMsg;
-                using (MELRADEXBaseW cSPIW = new MELRADEXBaseW(MELRADEXBaseSource.cMELRADEX))
-                    cSPIW.MELRADEX_LogEvent(strMsg, EventLogEntryType.Error);
+                using (SPIBaseW cSPIW = new SPIBaseW(MELRADEXBaseSource.cMELRADEX))
+                    cSPIW.SPI_LogEvent(strMsg, EventLogEntryType.Error);
                 // The event-log entry is written first, so it exists even if the callback throws.
                 if (SevereDBErrorCallback != null)
                 {

@@ -6,13 +6,13 @@ using System.Threading;
 using Microsoft.Data.SqlClient;
 using LandaRia;
 using VallaDex;
-using MELRADEXCryptoLib;
+using SPICryptoLib;
 using System.Data;
 namespace IxlaLia;
 
 using static MELRADEXBaseSource;
 
-public partial class MELRADEXAdoNet : IDisposable
+public partial class SPIAdoNet : IDisposable
 {
     /// <summary>
     /// Fills a DataTable from a query against SQL Server or OLE DB, depending on m_SQLServer. A

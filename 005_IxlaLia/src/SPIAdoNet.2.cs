@@ -4,7 +4,7 @@ using System.Data;
 using System.Data.OleDb;
 using System.Runtime.CompilerServices;
 using System.Transactions;
-using static SPIBaseSource;
+using static MELRADEXBaseSource;
 
 namespace IxlaLia
 {
@@ -40,10 +40,10 @@ namespace IxlaLia
                 // LockAdoNet serialises this object's database work inside the process. It is
                 // released in the finally block on every exit path, including the early return.
                 LockAdoNet.WaitOne();
-                enter = cSPI.SPIEnter("SPIAdoNet.ControlValueSet", LandaRia.SPIBase.EnterExitTraceLevels.Method);
+                enter = cMELRADEX.MELRADEXEnter("SPIAdoNet.ControlValueSet", LandaRia.MELRADEXBase.EnterExitTraceLevels.Method);
                 if (string.IsNullOrEmpty(NetUserId))
                 {
-                    NetUserId = cSPI.SPI_GetLogonId();
+                    NetUserId = cMELRADEX.MELRADEX_GetLogonId();
                 }
 
                 do
@@ -55,7 +55,7 @@ namespace IxlaLia
                     // exists with an empty value. Only the first case inserts.
                     if (value == null)
                     {
-                        cmdResult = ExecuteCmd(m_SQLInsertCtl, CommandType.Text, 60, new object[] { NewValue, LandaRia.SPIBase.DBDateZero, 0d, 0, "", ItemName, System.DateTime.UtcNow, cSPI.SPI_GetLogonId(), "" }, new string[] { "@CurrencyValue", "@DateValue", "@FloatValue", "@IntegerValue", "@ItemDescription", "@ItemName", "@LastAltered", "@LastUser", "@StringValue" });
+                        cmdResult = ExecuteCmd(m_SQLInsertCtl, CommandType.Text, 60, new object[] { NewValue, LandaRia.MELRADEXBase.DBDateZero, 0d, 0, "", ItemName, System.DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), "" }, new string[] { "@CurrencyValue", "@DateValue", "@FloatValue", "@IntegerValue", "@ItemDescription", "@ItemName", "@LastAltered", "@LastUser", "@StringValue" });
                         // The insert is counted as done whatever row count ExecuteCmd returned, so
                         // the loop never repeats after an insert.
                         cmdResult = 1;
@@ -81,7 +81,7 @@ namespace IxlaLia
                         // LastUser keep their old values.
                         if (Convert.ToDecimal(value) == NewValue)
                         {
-                            cSPI.cSPILog.InsertMsg("No change in value. NewValue=" + NewValue.ToString(), true, true);
+                            cMELRADEX.cMELRADEXLog.InsertMsg("No change in value. NewValue=" + NewValue.ToString(), true, true);
                             cmdResult = 1;
                         }
                         else
@@ -90,7 +90,7 @@ namespace IxlaLia
                             // value just read. If another user changed it in between, no row is
                             // affected, cmdResult stays other than 1 and the loop reads and tries
                             // again.
-                            cmdResult = ExecutePreparedCmd(m_SQLIncrDecCtl, ref m_CmdSQLIncrDecCtl, ref m_CmdOleIncrDecCtl, 60, new object[] { NewValue, System.DateTime.UtcNow, cSPI.SPI_GetLogonId(), ItemName, Convert.ToDecimal(value) }, new string[] { "@CurrencyValue", "@LastAltered", "@LastUser", "@ItemName", "@Original_CurrencyValue" });
+                            cmdResult = ExecutePreparedCmd(m_SQLIncrDecCtl, ref m_CmdSQLIncrDecCtl, ref m_CmdOleIncrDecCtl, 60, new object[] { NewValue, System.DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), ItemName, Convert.ToDecimal(value) }, new string[] { "@CurrencyValue", "@LastAltered", "@LastUser", "@ItemName", "@Original_CurrencyValue" });
                         }
                     }
                 } //'Repeat until record available or added
@@ -99,12 +99,12 @@ namespace IxlaLia
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "", "");
                 throw;
             }
             finally
             {
-                cSPI.SPIExit(enter);
+                cMELRADEX.MELRADEXExit(enter);
                 LockAdoNet.ReleaseMutex();
             }
             return rv;
@@ -128,7 +128,7 @@ namespace IxlaLia
         }
 
         /// <summary>
-        /// Stores a long across two columns. The two int halves from SPI_LongToIntegers go to
+        /// Stores a long across two columns. The two int halves from MELRADEX_LongToIntegers go to
         /// IntegerValue (HighInt) and CurrencyValue (LowInt), so both columns must be read and
         /// written together.
         /// </summary>
@@ -144,14 +144,14 @@ namespace IxlaLia
             try
             {
                 LockAdoNet.WaitOne();
-                enter = cSPI.SPIEnter("SPIAdoNet.ControlValueSet", LandaRia.SPIBase.EnterExitTraceLevels.Method);
+                enter = cMELRADEX.MELRADEXEnter("SPIAdoNet.ControlValueSet", LandaRia.MELRADEXBase.EnterExitTraceLevels.Method);
                 if (string.IsNullOrEmpty(NetUserId))
                 {
-                    NetUserId = cSPI.SPI_GetLogonId();
+                    NetUserId = cMELRADEX.MELRADEX_GetLogonId();
                 }
                 // The split is done once before the loop because NewValue does not change between
                 // retries.
-                LandaRia.SPIBase.SPI_LongToIntegers(ref HighInt, ref LowInt, NewValue);
+                LandaRia.MELRADEXBase.MELRADEX_LongToIntegers(ref HighInt, ref LowInt, NewValue);
                 while (cmdResult < 1) //'Repeat until record available or added
                 {
                     SQL = "SELECT * FROM SPI_Control WHERE ItemName = @ItemName";
@@ -162,7 +162,7 @@ namespace IxlaLia
                     
                     if (dt.Rows.Count == 0)
                     {
-                        cmdResult = ExecuteCmd(m_SQLInsertCtl, CommandType.Text, 60, new object[] { LowInt, LandaRia.SPIBase.DBDateZero, 0d, HighInt, "", ItemName, System.DateTime.UtcNow, cSPI.SPI_GetLogonId(), "" }, new string[] { "@CurrencyValue", "@DateValue", "@FloatValue", "@IntegerValue", "@ItemDescription", "@ItemName", "@LastAltered", "@LastUser", "@StringValue" });
+                        cmdResult = ExecuteCmd(m_SQLInsertCtl, CommandType.Text, 60, new object[] { LowInt, LandaRia.MELRADEXBase.DBDateZero, 0d, HighInt, "", ItemName, System.DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), "" }, new string[] { "@CurrencyValue", "@DateValue", "@FloatValue", "@IntegerValue", "@ItemDescription", "@ItemName", "@LastAltered", "@LastUser", "@StringValue" });
                         cmdResult = 1;
                     }
                     else
@@ -170,7 +170,7 @@ namespace IxlaLia
                         // The long is rebuilt from the same two columns in the order they were
                         // written: IntegerValue as the high part and CurrencyValue as the low
                         // part.
-                        long OriginalFromDB = LandaRia.SPIBase.SPI_IntegersToLong(Convert.ToInt32(dt.Rows[0]["IntegerValue"]), Convert.ToInt32(dt.Rows[0]["CurrencyValue"]));
+                        long OriginalFromDB = LandaRia.MELRADEXBase.MELRADEX_IntegersToLong(Convert.ToInt32(dt.Rows[0]["IntegerValue"]), Convert.ToInt32(dt.Rows[0]["CurrencyValue"]));
                         // Same guard as the decimal form, with long.MinValue meaning "set
                         // unconditionally".
                         if (OriginalValue != long.MinValue & OriginalValue != OriginalFromDB)
@@ -180,14 +180,14 @@ namespace IxlaLia
                         }
                         if (OriginalFromDB == NewValue)
                         {
-                            cSPI.cSPILog.InsertMsg("No change in value. NewValue=" + NewValue.ToString(), true, true);
+                            cMELRADEX.cMELRADEXLog.InsertMsg("No change in value. NewValue=" + NewValue.ToString(), true, true);
                             cmdResult = 1;
                         }
                         else
                         {
                             // Both original columns are in the WHERE clause, so a change by anyone
                             // to either half makes the update hit zero rows and the loop retry.
-                            cmdResult = ExecuteCmd("UPDATE SPI_Control SET IntegerValue = @IntegerValue, CurrencyValue = @CurrencyValue, LastAltered = @LastAltered, LastUser = @LastUser WHERE ItemName = @ItemName and IntegerValue = @Original_IntegerValue and CurrencyValue = @Original_CurrencyValue", CommandType.Text, 60, new object[] { HighInt, (decimal)LowInt, System.DateTime.UtcNow, cSPI.SPI_GetLogonId(), ItemName, Convert.ToInt32(dt.Rows[0]["IntegerValue"]), Convert.ToDecimal(dt.Rows[0]["CurrencyValue"]) }, new string[] { "@IntegerValue", "@CurrencyValue", "@LastAltered", "@LastUser", "@ItemName", "@Original_IntegerValue", "@Original_CurrencyValue" });
+                            cmdResult = ExecuteCmd("UPDATE SPI_Control SET IntegerValue = @IntegerValue, CurrencyValue = @CurrencyValue, LastAltered = @LastAltered, LastUser = @LastUser WHERE ItemName = @ItemName and IntegerValue = @Original_IntegerValue and CurrencyValue = @Original_CurrencyValue", CommandType.Text, 60, new object[] { HighInt, (decimal)LowInt, System.DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), ItemName, Convert.ToInt32(dt.Rows[0]["IntegerValue"]), Convert.ToDecimal(dt.Rows[0]["CurrencyValue"]) }, new string[] { "@IntegerValue", "@CurrencyValue", "@LastAltered", "@LastUser", "@ItemName", "@Original_IntegerValue", "@Original_CurrencyValue" });
                         }
                     }
                 }
@@ -196,7 +196,7 @@ namespace IxlaLia
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "", "");
                 throw;
             }
             finally
@@ -207,7 +207,7 @@ namespace IxlaLia
                     dt.Dispose();
                     dt = null;
                 }
-                cSPI.SPIExit(enter);
+                cMELRADEX.MELRADEXExit(enter);
                 LockAdoNet.ReleaseMutex();
             }
             return rv;
@@ -258,7 +258,7 @@ namespace IxlaLia
             try
             {
                 LockAdoNet.WaitOne();
-                enter = cSPI.SPIEnter("SPIAdoNet.ControlNumIncrement", LandaRia.SPIBase.EnterExitTraceLevels.Method);
+                enter = cMELRADEX.MELRADEXEnter("SPIAdoNet.ControlNumIncrement", LandaRia.MELRADEXBase.EnterExitTraceLevels.Method);
                 // Block reuse applies only when both NextNum and EndOfRange are non-zero. Example:
                 // NextNum 105 and EndOfRange 110 returns 106 with no database access. The check is
                 // strictly less than, so reaching 110 goes back to the table for a new block.
@@ -299,7 +299,7 @@ namespace IxlaLia
                         // clamped to rv and a single number is reserved.
                         EndOfRange = checked(rv + Increment - 1);
                         if (EndOfRange < rv) EndOfRange = rv;
-                        cmdResult = ExecuteCmd(m_SQLInsertCtl, CommandType.Text, 60, new object[] { decimal.Zero, LandaRia.SPIBase.DBDateZero, 0d, EndOfRange, "", ItemName, System.DateTime.UtcNow, cSPI.SPI_GetLogonId(), "" }, new string[] { "@CurrencyValue", "@DateValue", "@FloatValue", "@IntegerValue", "@ItemDescription", "@ItemName", "@LastAltered", "@LastUser", "@StringValue" });
+                        cmdResult = ExecuteCmd(m_SQLInsertCtl, CommandType.Text, 60, new object[] { decimal.Zero, LandaRia.MELRADEXBase.DBDateZero, 0d, EndOfRange, "", ItemName, System.DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), "" }, new string[] { "@CurrencyValue", "@DateValue", "@FloatValue", "@IntegerValue", "@ItemDescription", "@ItemName", "@LastAltered", "@LastUser", "@StringValue" });
                         cmdResult = 1;
                     }
                     else
@@ -331,14 +331,14 @@ namespace IxlaLia
                         // retry. When the sequence restarts, Original_IntegerValue is 1 rather
                         // than the stored value, so the update matches no row and the loop
                         // repeats.
-                        cmdResult = ExecutePreparedCmd(m_SQLIncrCtl, ref m_CmdSQLIncrCtl, ref m_CmdOleIncrCtl, 60, new object[] { EndOfRange, System.DateTime.UtcNow, cSPI.SPI_GetLogonId(), ItemName, Convert.ToInt32(value) }, new string[] { "@IntegerValue", "@LastAltered", "@LastUser", "@ItemName", "@Original_IntegerValue" });
+                        cmdResult = ExecutePreparedCmd(m_SQLIncrCtl, ref m_CmdSQLIncrCtl, ref m_CmdOleIncrCtl, 60, new object[] { EndOfRange, System.DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), ItemName, Convert.ToInt32(value) }, new string[] { "@IntegerValue", "@LastAltered", "@LastUser", "@ItemName", "@Original_IntegerValue" });
                     }
                 } while (cmdResult != 1); // Loop Until cmdResult = 1
                 return rv;
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "", "");
                 throw;
             }
             finally
@@ -346,13 +346,40 @@ namespace IxlaLia
                 // Runs on every exit, including an exception, so NextNum always reflects rv as it
                 // stood at that moment.
                 NextNum = rv;
-                if (cSPI.cSPILog.LogIsActive)
+                if (cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
-                    cSPI.cSPILog.InsertMsg("Returning NextNum=" + NextNum.ToString() + ", EndOfRange=" + EndOfRange.ToString(), true, true);
+                    cMELRADEX.cMELRADEXLog.InsertMsg("Returning NextNum=" + NextNum.ToString() + ", EndOfRange=" + EndOfRange.ToString(), true, true);
                 }
-                cSPI.SPIExit(enter);
+                cMELRADEX.MELRADEXExit(enter);
                 LockAdoNet.ReleaseMutex();
             }
+        }
+
+        /// <summary>
+        /// The next number after the one given that carries a valid mod-11 check digit: the last
+        /// digit is dropped and each following base is tried. Digits of the base are weighted 2 to 9
+        /// from the right, repeating after 9, and the check digit is 11 minus the sum modulo 11; a
+        /// base whose check digit would be 10 or 11 is skipped. For example, 1230 gives 1244.
+        /// </summary>
+        private int CheckDigitMod11Next(ref int WithCheckDigit)
+        {
+            int WithoutCheckDigit = WithCheckDigit / 10;
+            int CheckDigit;
+            do
+            {
+                WithoutCheckDigit = checked(WithoutCheckDigit + 1);
+                int ModSum = 0;
+                int Multiplier = 2;
+                for (int Remainder = WithoutCheckDigit; Remainder != 0; Remainder /= 10)
+                {
+                    ModSum += Remainder % 10 * Multiplier;
+                    Multiplier = Multiplier == 9 ? 2 : Multiplier + 1;
+                }
+                CheckDigit = 11 - ModSum % 11;
+            }
+            while (CheckDigit > 9);
+
+            return checked(WithoutCheckDigit * 10 + CheckDigit);
         }
 
         #endregion
@@ -377,7 +404,7 @@ namespace IxlaLia
             try
             {
                 LockAdoNet.WaitOne();
-                enter = cSPI.SPIEnter("SPIAdoNet.ControlNumIncrementDec", LandaRia.SPIBase.EnterExitTraceLevels.Method);
+                enter = cMELRADEX.MELRADEXEnter("SPIAdoNet.ControlNumIncrementDec", LandaRia.MELRADEXBase.EnterExitTraceLevels.Method);
                 int cmdResult = 0;
                 do
                 {
@@ -387,7 +414,7 @@ namespace IxlaLia
                     {
                         rv= decimal.One;
                         // A new row stores Increment, the end of the first block starting at 1.
-                        cmdResult = ExecuteCmd(m_SQLInsertCtl, CommandType.Text, 60, new object[] { Convert.ToDecimal(rv + Increment - decimal.One), LandaRia.SPIBase.DBDateZero, 0d, 0, "", ItemName, System.DateTime.UtcNow, cSPI.SPI_GetLogonId(), "" }, new string[] { "@CurrencyValue", "@DateValue", "@FloatValue", "@IntegerValue", "@ItemDescription", "@ItemName", "@LastAltered", "@LastUser", "@StringValue" });
+                        cmdResult = ExecuteCmd(m_SQLInsertCtl, CommandType.Text, 60, new object[] { Convert.ToDecimal(rv + Increment - decimal.One), LandaRia.MELRADEXBase.DBDateZero, 0d, 0, "", ItemName, System.DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), "" }, new string[] { "@CurrencyValue", "@DateValue", "@FloatValue", "@IntegerValue", "@ItemDescription", "@ItemName", "@LastAltered", "@LastUser", "@StringValue" });
                         cmdResult = 1;
                     }
                     else
@@ -407,23 +434,23 @@ namespace IxlaLia
                         // Optimistic update on the value read. Zero rows affected means another
                         // user took numbers first, and the loop rereads.
                         cmdResult = ExecutePreparedCmd(m_SQLIncrDecCtl, ref m_CmdSQLIncrDecCtl, ref m_CmdOleIncrDecCtl, 60, 
-                            new object[] { Convert.ToDecimal(rv + Increment - decimal.One), System.DateTime.UtcNow, cSPI.SPI_GetLogonId(), ItemName, Convert.ToDecimal(value) }, 
+                            new object[] { Convert.ToDecimal(rv + Increment - decimal.One), System.DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), ItemName, Convert.ToDecimal(value) }, 
                             new string[] { "@CurrencyValue", "@LastAltered", "@LastUser", "@ItemName", "@Original_CurrencyValue" });
                     }
                 } while (cmdResult != 1); // Loop Until cmdResult = 1
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "", "");
                 throw;
             }
             finally
             {
-                if (cSPI.cSPILog.LogIsActive)
+                if (cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
-                    cSPI.cSPILog.InsertMsg("Returning value=" + rv.ToString(), true, true);
+                    cMELRADEX.cMELRADEXLog.InsertMsg("Returning value=" + rv.ToString(), true, true);
                 }
-                cSPI.SPIExit(enter);
+                cMELRADEX.MELRADEXExit(enter);
                 LockAdoNet.ReleaseMutex();
             }
             return rv;

@@ -10,7 +10,7 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Transactions;
-using static SPIBaseSource;
+using static MELRADEXBaseSource;
 
 namespace IxlaLia;
 
@@ -25,26 +25,32 @@ public partial class SPIAdoNet : IDisposable
     private Stack<TransactionScope> m_TransactionScope = new Stack<TransactionScope>();
     private int m_TransNestIndex = -1;
     private bool m_AllowTruncate = true;
-    public SPIMutexTraced LockAdoNet = new SPIMutexTraced("LockAdoNet", false);
+    public MELRADEXMutexTraced LockAdoNet = new MELRADEXMutexTraced("LockAdoNet", false);
     private StringBuilder m_StmtCache = new StringBuilder();
     private string m_DBInfoFileName = "SPIAdoNet.xml";
 
     private DateTime CloseDB_NextJetFullClose = DateTime.UtcNow.AddMinutes(15);
     private string _SQLFailoverPartner = "";
 
-    public SPIAdoNet(SPIBase clsSPI)
+    /// <summary>The SqlTransaction that commands join, or null when none is open.</summary>
+    public SqlTransaction SQLTransaction => m_SQLTransaction.Count > 0 ? m_SQLTransaction[m_SQLTransaction.Count - 1] : null;
+
+    /// <summary>The innermost open OleDbTransaction, or null when none is open.</summary>
+    public OleDbTransaction OLETransaction => m_OLETransaction.Count > 0 ? m_OLETransaction.Peek() : null;
+
+    public SPIAdoNet(MELRADEXBase clsSPI)
     {
-        cSPI = clsSPI;
+        cMELRADEX = clsSPI;
         int SPILogIndent = 0;
         try
         {
-            SPILogIndent = cSPI.SPIEnter("SPIAdoNet." + MethodBase.GetCurrentMethod().Name, SPIBase.EnterExitTraceLevels.DebugWARN);
-            cSPI.TraceDLLVersion();
-            g_cCrypto = new SPICrypto(cSPI);
-            SPI_MsgToken(13894946418987524481ul, true);
+            SPILogIndent = cMELRADEX.MELRADEXEnter("SPIAdoNet." + MethodBase.GetCurrentMethod().Name, MELRADEXBase.EnterExitTraceLevels.DebugWARN);
+            cMELRADEX.TraceDLLVersion();
+            g_cCrypto = new SPICrypto(cMELRADEX);
+            MELRADEX_MsgToken(13894946418987524481ul, true);
         }
-        catch (Exception e) { SPI_AssertErrAttach(e); throw; }
-        finally { cSPI.SPIExit(SPILogIndent); }
+        catch (Exception e) { MELRADEX_AssertErrAttach(e); throw; }
+        finally { cMELRADEX.MELRADEXExit(SPILogIndent); }
     }
 
     // SPI-* PUBLIC METHODS
@@ -57,31 +63,31 @@ public partial class SPIAdoNet : IDisposable
         try
         {
             LockAdoNet.WaitOne();
-            SPILogIndent = cSPI.SPIEnter("SPIAdoNet.CloseDB", SPIBase.EnterExitTraceLevels.DebugWARN);
+            SPILogIndent = cMELRADEX.MELRADEXEnter("SPIAdoNet.CloseDB", MELRADEXBase.EnterExitTraceLevels.DebugWARN);
             // A transaction counter of 0 or more means a transaction is still open on this
             // connection, so closing now would abort it; the request is dropped instead of
             // failing.
-            if (m_TransNestIndex >= 0) { cSPI.cSPILog.InsertMsg("Close request ignored because a transaction is active. ", true, true); return; }
+            if (m_TransNestIndex >= 0) { cMELRADEX.cMELRADEXLog.InsertMsg("Close request ignored because a transaction is active. ", true, true); return; }
             // TransactionScope use is only honoured on SQL Server 2005 or later (version 9 and
             // up); on anything else the flag is forced off before it is tested below.
             if (!IsSqlServer2005) { m_UseTransactionScope = false; }
             // Closing the connection while an ambient TransactionScope is active would end the
             // enlisted work, so the close is skipped while Transaction.Current is set.
-            if (m_UseTransactionScope && Transaction.Current != null) { cSPI.cSPILog.InsertMsg("Close request ignored because a TransactionScope is active. ", true, true); return; }
+            if (m_UseTransactionScope && Transaction.Current != null) { cMELRADEX.cMELRADEXLog.InsertMsg("Close request ignored because a TransactionScope is active. ", true, true); return; }
             if (m_SQLServer)
             {
                 if (SQLDBConnection != null)
                 {
-                    if (cSPI.cSPILog.LogIsActive && SQLDBConnection.State != ConnectionState.Open) { cSPI.cSPILog.InsertMsg("Before attempting close, SQLDBConnection.State=" + SQLDBConnection.State, true, true); }
+                    if (cMELRADEX.cMELRADEXLog.LogIsActive && SQLDBConnection.State != ConnectionState.Open) { cMELRADEX.cMELRADEXLog.InsertMsg("Before attempting close, SQLDBConnection.State=" + SQLDBConnection.State, true, true); }
                     // Close on an already closed connection does not throw, so this is reached
                     // whatever the State logged above.
                     SQLDBConnection.Close();
-                    cSPI.cSPILog.InsertMsg("Connection closed successfully. ", true, true);
+                    cMELRADEX.cMELRADEXLog.InsertMsg("Connection closed successfully. ", true, true);
                     if (ReleaseConnection)
                     {
                         ClearPreparedCmds();
                         SQLDBConnection.Dispose(); SQLDBConnection = null;
-                        cSPI.cSPILog.InsertMsg("Connection disposed. ", true, true);
+                        cMELRADEX.cMELRADEXLog.InsertMsg("Connection disposed. ", true, true);
                     }
                 }
             }
@@ -89,9 +95,9 @@ public partial class SPIAdoNet : IDisposable
             {
                 if (OleDBConnection != null)
                 {
-                    if (cSPI.cSPILog.LogIsActive && OleDBConnection.State != ConnectionState.Open) { cSPI.cSPILog.InsertMsg("Before attempting close, OleDBConnection.State=" + OleDBConnection.State, true, true); }
+                    if (cMELRADEX.cMELRADEXLog.LogIsActive && OleDBConnection.State != ConnectionState.Open) { cMELRADEX.cMELRADEXLog.InsertMsg("Before attempting close, OleDBConnection.State=" + OleDBConnection.State, true, true); }
                     OleDBConnection.Close();
-                    cSPI.cSPILog.InsertMsg("Connection closed successfully. ", true, true);
+                    cMELRADEX.cMELRADEXLog.InsertMsg("Connection closed successfully. ", true, true);
                     // The Jet path disposes the connection either on request or at most every 15
                     // minutes, even when the caller asked only for a plain close, so pooled Jet
                     // resources get released periodically.
@@ -104,13 +110,13 @@ public partial class SPIAdoNet : IDisposable
                         // they are cleared first and not reused against a null connection.
                         ClearPreparedCmds();
                         OleDBConnection.Dispose(); OleDBConnection = null;
-                        cSPI.cSPILog.InsertMsg("Connection disposed. ", true, true);
+                        cMELRADEX.cMELRADEXLog.InsertMsg("Connection disposed. ", true, true);
                         // ReleaseObjectPool only frees pooled OLE DB resources that are no longer
                         // referenced, which is why the connection is disposed and nulled before
                         // this call and a collection is forced after it.
                         OleDbConnection.ReleaseObjectPool();
                         GC.Collect();
-                        cSPI.cSPILog.InsertMsg("Connection pool released. ", true, true);
+                        cMELRADEX.cMELRADEXLog.InsertMsg("Connection pool released. ", true, true);
                     }
                 }
             }
@@ -119,8 +125,8 @@ public partial class SPIAdoNet : IDisposable
             m_ConnectionThreadId = 0;
             m_ConnectionThreadName = "";
         }
-        catch (Exception e) { SPI_AssertErrAttach(e); }
-        finally { cSPI.SPIExit(SPILogIndent); LockAdoNet.ReleaseMutex(); }
+        catch (Exception e) { MELRADEX_AssertErrAttach(e); }
+        finally { cMELRADEX.MELRADEXExit(SPILogIndent); LockAdoNet.ReleaseMutex(); }
     }
 
     private void BuildConnectionString()
@@ -132,7 +138,7 @@ public partial class SPIAdoNet : IDisposable
             // string.
             ClearPreparedCmds();
             // An empty server name falls back to this computer's name.
-            if (string.IsNullOrEmpty(m_SQLServerName)) { m_SQLServerName = cSPI.SPI_GetComputerName(); }
+            if (string.IsNullOrEmpty(m_SQLServerName)) { m_SQLServerName = cMELRADEX.MELRADEX_GetComputerName(); }
 
             // Split into at most two parts so that a named instance keeps everything after the
             // first backslash; for example "(local)\SQLEXPRESS" becomes this computer's name plus
@@ -142,8 +148,8 @@ public partial class SPIAdoNet : IDisposable
             // the same however "local" was written.
             if (ServerParts[0] == "." || ServerParts[0] == "local" || ServerParts[0] == "(local)" || ServerParts[0] == "localhost" || ServerParts[0] == "(localhost)")
             {
-                if (ServerParts.Length == 1) { m_SQLServerName = cSPI.SPI_GetComputerName(); }
-                else { m_SQLServerName = cSPI.SPI_GetComputerName() + "\\" + ServerParts[1]; }
+                if (ServerParts.Length == 1) { m_SQLServerName = cMELRADEX.MELRADEX_GetComputerName(); }
+                else { m_SQLServerName = cMELRADEX.MELRADEX_GetComputerName() + "\\" + ServerParts[1]; }
             }
 
             if (!string.IsNullOrEmpty(SQLFailoverPartner))
@@ -154,8 +160,8 @@ public partial class SPIAdoNet : IDisposable
                 ServerParts = SQLFailoverPartner.ToLower().Split(new char[] { '\\' }, 2);
                 if (ServerParts[0] == "." || ServerParts[0] == "local" || ServerParts[0] == "(local)" || ServerParts[0] == "localhost" || ServerParts[0] == "(localhost)")
                 {
-                    if (ServerParts.Length == 1) { _SQLFailoverPartner = cSPI.SPI_GetComputerName(); }
-                    else { _SQLFailoverPartner = cSPI.SPI_GetComputerName() + "\\" + ServerParts[1]; }
+                    if (ServerParts.Length == 1) { _SQLFailoverPartner = cMELRADEX.MELRADEX_GetComputerName(); }
+                    else { _SQLFailoverPartner = cMELRADEX.MELRADEX_GetComputerName() + "\\" + ServerParts[1]; }
                 }
             }
 
@@ -210,6 +216,11 @@ public partial class SPIAdoNet : IDisposable
             }
         }
         finally { LockAdoNet.ReleaseMutex(); }
+    }
+
+    private void LoadSQLParameters(SqlCommand SQLCommand, object[] Params, string[] ParamNames)
+    {
+        LoadSQLParameters(SQLCommand, Params, ParamNames, null);
     }
 
     private void LoadSQLParameters(SqlCommand SQLCommand, object[] Params, string[] ParamNames, string[] ParamSrcColumn)
@@ -368,22 +379,22 @@ public partial class SPIAdoNet : IDisposable
                 }
             }
 
-            if (SQLCommand.Parameters.Count > 0 && cSPI.cSPILog.LogIsActive)
+            if (SQLCommand.Parameters.Count > 0 && cMELRADEX.cMELRADEXLog.LogIsActive)
             {
                 StringBuilder LogParms = new StringBuilder(512);
                 foreach (SqlParameter LogParm in SQLCommand.Parameters)
                 {
                     prm = LogParm;
-                    LogParms.AppendFormat("{0}=\"{1}\", ", LogParm.ParameterName, cSPI.SPI_StringFromObj(LogParm.Value));
+                    LogParms.AppendFormat("{0}=\"{1}\", ", LogParm.ParameterName, cMELRADEX.MELRADEX_StringFromObj(LogParm.Value));
                 }
 
                 // Drops the trailing ", " left by the last entry; this is reached only when at
                 // least one parameter exists.
                 LogParms.Remove(LogParms.Length - 2, 2);
-                cSPI.cSPILog.InsertMsg(LogParms.ToString(), false, true);
+                cMELRADEX.cMELRADEXLog.InsertMsg(LogParms.ToString(), false, true);
             }
         }
-        catch (Exception e) { SPI_AssertErrAttach(e); throw; }
+        catch (Exception e) { MELRADEX_AssertErrAttach(e); throw; }
     }
 
     /// <summary>
@@ -403,24 +414,24 @@ public partial class SPIAdoNet : IDisposable
                 }
             }
 
-            if (SQLCommand.Parameters.Count > 0 && cSPI.cSPILog.LogIsActive)
+            if (SQLCommand.Parameters.Count > 0 && cMELRADEX.cMELRADEXLog.LogIsActive)
             {
                 StringBuilder LogParms = new StringBuilder(512);
                 LogParms.Append("Parameters=(");
                 foreach (SqlParameter parm in SQLCommand.Parameters)
                 {
                     LogParms.Append("\"");
-                    LogParms.Append(cSPI.SPI_StringFromObj(parm.Value));
+                    LogParms.Append(cMELRADEX.MELRADEX_StringFromObj(parm.Value));
                     LogParms.Append("\",");
                 }
 
                 // Removes the trailing comma before the closing parenthesis.
                 LogParms.Remove(LogParms.Length - 1, 1);
                 LogParms.Append(")");
-                cSPI.cSPILog.InsertMsg(LogParms.ToString(), false, true);
+                cMELRADEX.cMELRADEXLog.InsertMsg(LogParms.ToString(), false, true);
             }
         }
-        catch (Exception e) { SPI_AssertErrAttach(e); throw; }
+        catch (Exception e) { MELRADEX_AssertErrAttach(e); throw; }
     }
 
     private void SetOleParameterValues(OleDbCommand OleCommand, object[] Params)
@@ -436,29 +447,34 @@ public partial class SPIAdoNet : IDisposable
                 }
             }
 
-            if (OleCommand.Parameters.Count > 0 && cSPI.cSPILog.LogIsActive)
+            if (OleCommand.Parameters.Count > 0 && cMELRADEX.cMELRADEXLog.LogIsActive)
             {
                 StringBuilder LogParms = new StringBuilder(512);
                 LogParms.Append("Parameters=(");
                 foreach (OleDbParameter parm in OleCommand.Parameters)
                 {
                     LogParms.Append("\"");
-                    LogParms.Append(cSPI.SPI_StringFromObj(parm.Value));
+                    LogParms.Append(cMELRADEX.MELRADEX_StringFromObj(parm.Value));
                     LogParms.Append("\",");
                 }
 
                 LogParms.Remove(LogParms.Length - 1, 1);
                 LogParms.Append(")");
-                cSPI.cSPILog.InsertMsg(LogParms.ToString(), false, true);
+                cMELRADEX.cMELRADEXLog.InsertMsg(LogParms.ToString(), false, true);
             }
         }
-        catch (Exception e) { SPI_AssertErrAttach(e); throw; }
+        catch (Exception e) { MELRADEX_AssertErrAttach(e); throw; }
     }
 
     /// <summary>
     /// Unlike the SQL variant, an empty name entry here still yields the bare "@" prefix, and with
     /// no name array the parameters stay unnamed; OLE DB binds them by position anyway.
     /// </summary>
+    private void LoadOleParameters(OleDbCommand OleCommand, object[] Params, string[] ParamNames)
+    {
+        LoadOleParameters(OleCommand, Params, ParamNames, null);
+    }
+
     private void LoadOleParameters(OleDbCommand OleCommand, object[] Params, string[] ParamNames, string[] ParamSrcColumn)
     {
         try
@@ -605,20 +621,20 @@ public partial class SPIAdoNet : IDisposable
                 }
             }
 
-            if (OleCommand.Parameters.Count > 0 && cSPI.cSPILog.LogIsActive)
+            if (OleCommand.Parameters.Count > 0 && cMELRADEX.cMELRADEXLog.LogIsActive)
             {
                 StringBuilder LogParms = new StringBuilder(512);
                 foreach (OleDbParameter LogParm in OleCommand.Parameters)
                 {
                     prm = LogParm;
-                    LogParms.AppendFormat("{0}=\"{1}\", ", LogParm.ParameterName, cSPI.SPI_StringFromObj(LogParm.Value));
+                    LogParms.AppendFormat("{0}=\"{1}\", ", LogParm.ParameterName, cMELRADEX.MELRADEX_StringFromObj(LogParm.Value));
                 }
 
                 LogParms.Remove(LogParms.Length - 2, 2);
-                cSPI.cSPILog.InsertMsg(LogParms.ToString(), false, true);
+                cMELRADEX.cMELRADEXLog.InsertMsg(LogParms.ToString(), false, true);
             }
         }
-        catch (Exception e) { SPI_AssertErrAttach(e); throw; }
+        catch (Exception e) { MELRADEX_AssertErrAttach(e); throw; }
     }
 
     // ' BACKWARDS COMPATIBLE PROPERTIES
@@ -638,9 +654,9 @@ public partial class SPIAdoNet : IDisposable
             value ??= "";
             if (!value.Equals(m_JetPath))
             {
-                if (cSPI.cSPILog.LogIsActive)
+                if (cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
-                    cSPI.cSPILog.InsertMsg(string.Format("SPIAdoNet Set JetPath={0}", value), true, true);
+                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("SPIAdoNet Set JetPath={0}", value), true, true);
                 }
 
                 m_JetPath = value;
@@ -664,9 +680,9 @@ public partial class SPIAdoNet : IDisposable
             value ??= "";
             if (!value.Equals(m_SQLDBName))
             {
-                if (cSPI.cSPILog.LogIsActive)
+                if (cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
-                    cSPI.cSPILog.InsertMsg(string.Format("SPIAdoNet Set SQLDBName={0}", value), true, true);
+                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("SPIAdoNet Set SQLDBName={0}", value), true, true);
                 }
 
                 m_SQLDBName = value;
@@ -688,9 +704,9 @@ public partial class SPIAdoNet : IDisposable
             value ??= "";
             if (!value.Equals(m_SQLServerName))
             {
-                if (cSPI.cSPILog.LogIsActive)
+                if (cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
-                    cSPI.cSPILog.InsertMsg(string.Format("SPIAdoNet Set SQLServerName={0}", value), true, true);
+                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("SPIAdoNet Set SQLServerName={0}", value), true, true);
                 }
 
                 m_SQLServerName = value;
@@ -792,14 +808,14 @@ public partial class SPIAdoNet : IDisposable
             // the string length.
             if (j == 0) { j = (FullString2 ?? "").Length + 1; }
 
-            ExtractOperandRet = SPIBase.Mid(FullString2, i, j - i);
+            ExtractOperandRet = MELRADEXBase.Mid(FullString2, i, j - i);
             if (RemoveOperand)
             {
                 // Steps back to the leading ";" of the pair, so the pair and its separator are cut
                 // out together, and the added leading ";" is dropped again when stored.
                 i = i - (Keyword ?? "").Length - 1;
                 FullString2 = FullString2.Substring(0, i) + FullString2.Substring(j);
-                FullString = SPIBase.Mid(FullString2, 2);
+                FullString = MELRADEXBase.Mid(FullString2, 2);
             }
         }
 
@@ -817,10 +833,10 @@ public partial class SPIAdoNet : IDisposable
             }
             else
             {
-                var DatabaseNameRetTemp = cSPI.SPI_GetFileFromPath(m_JetPath);
+                var DatabaseNameRetTemp = cMELRADEX.MELRADEX_GetFileFromPath(m_JetPath);
                 // The last four characters are cut off as the extension, for example "Sales.mdb"
                 // becomes "Sales"; this assumes a three-letter extension.
-                DatabaseNameRet = SPIBase.Left(DatabaseNameRetTemp, (DatabaseNameRetTemp ?? "").Length - 4);
+                DatabaseNameRet = MELRADEXBase.Left(DatabaseNameRetTemp, (DatabaseNameRetTemp ?? "").Length - 4);
             }
 
             return DatabaseNameRet;
@@ -834,7 +850,7 @@ public partial class SPIAdoNet : IDisposable
             string DatabasePathRet = default;
             if (m_SQLServer)
             {
-                DatabasePathRet = string.Format(SPI_Msg(2046), m_SQLDBName, m_SQLServerName);
+                DatabasePathRet = string.Format(MELRADEX_Msg(2046), m_SQLDBName, m_SQLServerName);
             }
             else
             {
@@ -855,20 +871,20 @@ public partial class SPIAdoNet : IDisposable
                 LockPathRet = DBInfoFolder;
                 // A "LockFolder" control value overrides the info folder, and the result always
                 // ends with a backslash.
-                LockPathRet = cSPI.SPI_BackslashAtEnd(ControlValueGet("LockFolder", LockPathRet), @"\");
+                LockPathRet = cMELRADEX.MELRADEX_BackslashAtEnd(ControlValueGet("LockFolder", LockPathRet), @"\");
                 if (!Directory.Exists(LockPathRet))
                 {
                     try
                     {
                         Directory.CreateDirectory(LockPathRet);
                     }
-                    catch (Exception e) { SPI_AssertErrAttach(e); }
+                    catch (Exception e) { MELRADEX_AssertErrAttach(e); }
                 }
             }
             else
             {
-                using (SPIBaseW cSPIW = new SPIBaseW(cSPI))
-                    LockPathRet = cSPI.SPI_GetDirFromPath(cSPIW.SPI_UNCPath(m_JetPath), true);
+                using (SPIBaseW cSPIW = new SPIBaseW(cMELRADEX))
+                    LockPathRet = cMELRADEX.MELRADEX_GetDirFromPath(cSPIW.SPI_UNCPath(m_JetPath), true);
             }
 
             return LockPathRet;

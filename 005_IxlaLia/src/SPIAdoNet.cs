@@ -6,15 +6,11 @@ using System.Runtime.InteropServices;
 using Microsoft.Data.SqlClient;
 
 using LandaRia;
-using static LandaRia.SPIBase;
-using static SPIBaseSource;
-using static SPIBaseSource.cSPIGlobal;
-using static SPIBaseSource.cMessageFile;
-using static SPIBaseSource.cSPIGlobalVB6;
-using static SPIBaseSource.cSPILog;
-using static LandaRia.SPIBase.EnterExitTraceLevels;
-using static LandaRia.SPIBase.EventCategory;
-using static LandaRia.SPIBase.EventSeverity;
+using static LandaRia.MELRADEXBase;
+using static MELRADEXBaseSource;
+using static LandaRia.MELRADEXBase.EnterExitTraceLevels;
+using static LandaRia.MELRADEXBase.EventCategory;
+using static LandaRia.MELRADEXBase.EventSeverity;
 namespace IxlaLia
 {
    /// <summary>For executing SQL statements from within a .NET Core application.</summary>
@@ -26,6 +22,24 @@ namespace IxlaLia
       /// Upper bound on retries when the database reports locks or timeouts.
       /// </summary>
       private const int    RetryLimit              = 300;        // Number of retries upon locks and timeouts.
+
+      /// <summary>Ids of the messages this class looks up in the text table.</summary>
+      /// <remarks>ERR_DB_DOWN is the severe-error message HandleDataException formats with the
+      /// database path (7038). The text table is not in this tree, so the other ids are numbers of
+      /// this class's own.</remarks>
+      internal enum SPIDBMsgs
+      {
+         ERR_DB_DOWN = 7038,
+         ERR_ADONET_OPEN_FAILED = 7100,
+         ERR_NULL_CONNECTNG_STRING = 7101,
+         uERR_GENERAL_LOGIN_ERROR = 7102
+      }
+
+      /// <summary>Error numbers this class attaches and returns.</summary>
+      internal enum MiscConstants
+      {
+         ERR_ADONET_OPEN_FAILED = SPIDBMsgs.ERR_ADONET_OPEN_FAILED
+      }
 
       /// <summary>
       /// Returns milliseconds since system start as an int. The count wraps about every 49.7 days,
@@ -53,7 +67,7 @@ namespace IxlaLia
 
       private              bool                  m_NoConnPooling   = false;
       private              bool                  m_UseTransactionScope = false;
-      private              DateTime              m_TransStartTime = SPIBase.DBDateZero;
+      private              DateTime              m_TransStartTime = MELRADEXBase.DBDateZero;
       private              int                   m_ConnectionThreadId   = 0;
       private              string                m_ConnectionThreadName = "";
       private              int                   m_TransactionThreadId  = 0;
@@ -99,9 +113,9 @@ namespace IxlaLia
             // the same partner again has no effect.
             if (value != _SQLFailoverPartner)
             {
-               if (cSPI.cSPILog.LogIsActive)
+               if (cMELRADEX.cMELRADEXLog.LogIsActive)
                {
-                  cSPI.cSPILog.InsertMsg($"SPIAdoNet Set SQLFailoverPartner={value}", true, true);
+                  cMELRADEX.cMELRADEXLog.InsertMsg($"SPIAdoNet Set SQLFailoverPartner={value}", true, true);
                }
                _SQLFailoverPartner = value;
                BuildConnectionString();
@@ -117,12 +131,12 @@ namespace IxlaLia
             // and that value is then kept.
             if ((m_DBInfoFolder??"").Length == 0)
             {
-               m_DBInfoFolder = cSPI.SharedDataFolderForProductVersion;
+               m_DBInfoFolder = cMELRADEX.SharedDataFolderForProductVersion;
             }
             return m_DBInfoFolder;
          }
          // A trailing backslash is added so a file name can be appended directly.
-         set { m_DBInfoFolder = cSPI.SPI_BackslashAtEnd(value); }
+         set { m_DBInfoFolder = cMELRADEX.MELRADEX_BackslashAtEnd(value); }
       }
       /// <summary>Contains the name of the file to find connection information, defaults to SPIAdoNet.xml.</summary>
       public       string               DBInfoFileName         
@@ -173,7 +187,7 @@ namespace IxlaLia
             // typed ControlValueGet calls inside the setters are not used for this reason, because
             // they would wait on the same lock.
             LockAdoNet.WaitOne();
-            Lvl = cSPI.SPIEnter(function, Full);
+            Lvl = cMELRADEX.MELRADEXEnter(function, Full);
 
             object   Result = null;
             ExecutePreparedCmd(m_SQLGetString, ref m_CmdSQLGetString, ref m_CmdOleGetString, 60, [ItemName], ["@ItemName"], ref Result);
@@ -186,21 +200,21 @@ namespace IxlaLia
             }
             else
             {
-               RetVal = cSPI.SPI_StringFromObj(Result);
+               RetVal = cMELRADEX.MELRADEX_StringFromObj(Result);
             }
-            if (cSPI.cSPILog.LogIsActive)
+            if (cMELRADEX.cMELRADEXLog.LogIsActive)
             {
-               cSPI.cSPILog.InsertMsg($"Returning value={RetVal}");
+               cMELRADEX.cMELRADEXLog.InsertMsg($"Returning value={RetVal}");
             }
          }
          catch (Exception ex)
          {
-            SPI_AssertErrAttach(ex);
+            MELRADEX_AssertErrAttach(ex);
             throw;
          }
          finally
          {
-            cSPI.SPIExit(Lvl);
+            cMELRADEX.MELRADEXExit(Lvl);
             LockAdoNet.ReleaseMutex();
          }
          return RetVal;
@@ -220,7 +234,7 @@ namespace IxlaLia
          try
          {
             LockAdoNet.WaitOne();
-            Lvl = cSPI.SPIEnter(function, Full);
+            Lvl = cMELRADEX.MELRADEXEnter(function, Full);
             object               Result = null;
             ExecutePreparedCmd(m_SQLGetInt, ref m_CmdSQLGetInt, ref m_CmdOleGetInt, 60, [ItemName], ["@ItemName"], ref Result);
 
@@ -232,19 +246,19 @@ namespace IxlaLia
             {
                RetVal = Convert.ToInt32(Result);
             }
-            if (cSPI.cSPILog.LogIsActive)
+            if (cMELRADEX.cMELRADEXLog.LogIsActive)
             {
-               cSPI.cSPILog.InsertMsg("Returning value=" + RetVal.ToString());
+               cMELRADEX.cMELRADEXLog.InsertMsg("Returning value=" + RetVal.ToString());
             }
          }
          catch (Exception ex)
          {
-            SPI_AssertErrAttach(ex);
+            MELRADEX_AssertErrAttach(ex);
             throw;
          }
          finally
          {
-            cSPI.SPIExit(Lvl);
+            cMELRADEX.MELRADEXExit(Lvl);
             LockAdoNet.ReleaseMutex();
          }
          return RetVal;
@@ -265,7 +279,7 @@ namespace IxlaLia
          try
          {
             LockAdoNet.WaitOne();
-            Lvl = cSPI.SPIEnter(function, Full);
+            Lvl = cMELRADEX.MELRADEXEnter(function, Full);
 
             object   Result = null;
             // Boolean settings share IntegerValue with int settings: 0 reads as false and any
@@ -280,19 +294,19 @@ namespace IxlaLia
             {
                RetVal = Convert.ToBoolean(Result);
             }
-            if (cSPI.cSPILog.LogIsActive)
+            if (cMELRADEX.cMELRADEXLog.LogIsActive)
             {
-               cSPI.cSPILog.InsertMsg("Returning value=" + RetVal.ToString());
+               cMELRADEX.cMELRADEXLog.InsertMsg("Returning value=" + RetVal.ToString());
             }
          }
          catch (Exception ex)
          {
-            SPI_AssertErrAttach(ex);
+            MELRADEX_AssertErrAttach(ex);
             throw;
          }
          finally
          {
-            cSPI.SPIExit(Lvl);
+            cMELRADEX.MELRADEXExit(Lvl);
             LockAdoNet.ReleaseMutex();
          }
          return RetVal;
@@ -313,7 +327,7 @@ namespace IxlaLia
          try
          {
             LockAdoNet.WaitOne();
-            Lvl = cSPI.SPIEnter(function, Full);
+            Lvl = cMELRADEX.MELRADEXEnter(function, Full);
 
             object   Result = null;
             ExecutePreparedCmd(m_SQLGetDate, ref m_CmdSQLGetDate, ref m_CmdOleGetDate, 60, [ItemName], ["@ItemName"], ref Result);
@@ -326,19 +340,19 @@ namespace IxlaLia
             {
                RetVal = Convert.ToDateTime(Result);
             }
-            if (cSPI.cSPILog.LogIsActive)
+            if (cMELRADEX.cMELRADEXLog.LogIsActive)
             {
-               cSPI.cSPILog.InsertMsg("Returning value=" + RetVal.ToString());
+               cMELRADEX.cMELRADEXLog.InsertMsg("Returning value=" + RetVal.ToString());
             }
          }
          catch (Exception ex)
          {
-            SPI_AssertErrAttach(ex);
+            MELRADEX_AssertErrAttach(ex);
             throw;
          }
          finally
          {
-            cSPI.SPIExit(Lvl);
+            cMELRADEX.MELRADEXExit(Lvl);
             LockAdoNet.ReleaseMutex();
          }
          return RetVal;
@@ -358,7 +372,7 @@ namespace IxlaLia
          try
          {
             LockAdoNet.WaitOne();
-            Lvl = cSPI.SPIEnter(function, Full);
+            Lvl = cMELRADEX.MELRADEXEnter(function, Full);
             object   Result = null;
             ExecuteCmd(m_SQLGetFloat, CommandType.Text, 60, [ItemName], ["@ItemName"], ref Result);
 
@@ -370,19 +384,19 @@ namespace IxlaLia
             {
                RetVal = Convert.ToDouble(Result);
             }
-            if (cSPI.cSPILog.LogIsActive)
+            if (cMELRADEX.cMELRADEXLog.LogIsActive)
             {
-               cSPI.cSPILog.InsertMsg("Returning value=" + RetVal.ToString());
+               cMELRADEX.cMELRADEXLog.InsertMsg("Returning value=" + RetVal.ToString());
             }
          }
          catch (Exception ex)
          {
-            SPI_AssertErrAttach(ex);
+            MELRADEX_AssertErrAttach(ex);
             throw;
          }
          finally
          {
-            cSPI.SPIExit(Lvl);
+            cMELRADEX.MELRADEXExit(Lvl);
             LockAdoNet.ReleaseMutex();
          }
          return RetVal;
@@ -403,7 +417,7 @@ namespace IxlaLia
          {
             LockAdoNet.WaitOne();
 
-            Lvl = cSPI.SPIEnter(function, Full);
+            Lvl = cMELRADEX.MELRADEXEnter(function, Full);
             object   Result = null;
             ExecutePreparedCmd(m_SQLGetDec, ref m_CmdSQLGetDec, ref m_CmdOleGetDec, 60, [ItemName], ["@ItemName"], ref Result);
 
@@ -415,19 +429,19 @@ namespace IxlaLia
             {
                RetVal = Convert.ToDecimal(Result);
             }
-            if (cSPI.cSPILog.LogIsActive)
+            if (cMELRADEX.cMELRADEXLog.LogIsActive)
             {
-               cSPI.cSPILog.InsertMsg("Returning value=" + RetVal.ToString());
+               cMELRADEX.cMELRADEXLog.InsertMsg("Returning value=" + RetVal.ToString());
             }
          }
          catch (Exception ex)
          {
-            SPI_AssertErrAttach(ex);
+            MELRADEX_AssertErrAttach(ex);
             throw;
          }
          finally
          {
-            cSPI.SPIExit(Lvl);
+            cMELRADEX.MELRADEXExit(Lvl);
             LockAdoNet.ReleaseMutex();
          }
          return RetVal;
@@ -452,7 +466,7 @@ namespace IxlaLia
       // Gets a long integer value from the database. If the ItemName is not found,
       // returns the DefaultValue.
       // LastAltered is an optional out parameter that should be near the same time
-      // the control value was last updated (if never: SPIBase.DBDateZero is returned).
+      // the control value was last updated (if never: MELRADEXBase.DBDateZero is returned).
       // The long integer value is stored in the database as two integers.
       //*********************************************************************************
       public long ControlValueGet(string ItemName, long DefaultValue, ref DateTime? LastAltered)
@@ -466,39 +480,39 @@ namespace IxlaLia
 
          // A null LastAltered is filled in at once, so callers see DBDateZero even if the query
          // throws.
-         LastAltered = LastAltered ?? SPIBase.DBDateZero;
+         LastAltered = LastAltered ?? MELRADEXBase.DBDateZero;
 
          try
          {
             LockAdoNet.WaitOne();
 
-            Lvl = cSPI.SPIEnter(function, Full);
+            Lvl = cMELRADEX.MELRADEXEnter(function, Full);
             DataTable Init = null;
             // A 64-bit value is split over two columns, IntegerValue and CurrencyValue, which
-            // SPI_IntegersToLong joins. Both are read with Convert.ToInt32, so a NULL in either
+            // MELRADEX_IntegersToLong joins. Both are read with Convert.ToInt32, so a NULL in either
             // column throws instead of giving the default.
             FillDataTable("SELECT CurrencyValue, IntegerValue, LastAltered FROM SPI_Control WHERE ItemName=@ItemName", ref Init, CommandType.Text, 60, [ItemName], ["@ItemName"], false, Tbl);
 
             if (Tbl.Rows.Count > 0)      // If a row found, grab the value from the fields.
             {
-               LongValue = SPI_IntegersToLong(Convert.ToInt32(Tbl.Rows[0]["IntegerValue"]), Convert.ToInt32(Tbl.Rows[0]["CurrencyValue"]));
+               LongValue = MELRADEX_IntegersToLong(Convert.ToInt32(Tbl.Rows[0]["IntegerValue"]), Convert.ToInt32(Tbl.Rows[0]["CurrencyValue"]));
                // The first row is used if several rows share an ItemName.
                LastAltered = Convert.ToDateTime(Tbl.Rows[0]["LastAltered"]);
             }
             else                             // No data found.  Stuff the default to what we've passed in.
             {
                LongValue = DefaultValue;
-               LastAltered = SPIBase.DBDateZero;
+               LastAltered = MELRADEXBase.DBDateZero;
             }
-            if (cSPI.cSPILog.LogIsActive)
+            if (cMELRADEX.cMELRADEXLog.LogIsActive)
             {
-               cSPI.cSPILog.InsertMsg("Returning value=" + LongValue.ToString());
+               cMELRADEX.cMELRADEXLog.InsertMsg("Returning value=" + LongValue.ToString());
             }
          }
          catch (Exception ex)
          {
             // SQLCommand is never assigned, so this log entry always shows an empty SQL string.
-            cSPI.SPI_ErrAttach(0, "SQL=" + SQLCommand, false, -1, false, Informational, SQLError, ex);
+            cMELRADEX.MELRADEX_ErrAttach(0, "SQL=" + SQLCommand, false, -1, false, Informational, DBError, ex);
             throw;
          }
          finally
@@ -506,7 +520,7 @@ namespace IxlaLia
             Tbl?.Dispose();
             Tbl = null;
 
-            cSPI.SPIExit(Lvl);
+            cMELRADEX.MELRADEXExit(Lvl);
             LockAdoNet.ReleaseMutex();
          }
          return LongValue;
@@ -538,13 +552,13 @@ namespace IxlaLia
          try
          {
             LockAdoNet.WaitOne();
-            Lvl = cSPI.SPIEnter(function, Full);
+            Lvl = cMELRADEX.MELRADEXEnter(function, Full);
 
             // NetUserId is defaulted here but never used afterwards; LastUser is always written
-            // from SPI_GetLogonId.
+            // from MELRADEX_GetLogonId.
             if ((NetUserId??"").Length == 0)
             {
-               NetUserId = cSPI.SPI_GetLogonId();
+               NetUserId = cMELRADEX.MELRADEX_GetLogonId();
             }
 
             if (NewValue == null)
@@ -555,8 +569,8 @@ namespace IxlaLia
             // and the message is logged.
             if ((NewValue??"").Length > 255)
             {
-               cSPI.cSPILog.InsertMsg($"String is too long ({(NewValue??"").Length} bytes) and is being truncated to {255} bytes. ", true, true);
-               NewValue = SPIBase.Left(NewValue, 255);
+               cMELRADEX.cMELRADEXLog.InsertMsg($"String is too long ({(NewValue??"").Length} bytes) and is being truncated to {255} bytes. ", true, true);
+               NewValue = MELRADEXBase.Left(NewValue, 255);
             }
 
             // Each pass re-reads the row and tries an insert or a conditional update. The loop has
@@ -569,7 +583,7 @@ namespace IxlaLia
                if (Result == null)
                {
                   Rc = ExecuteCmd(m_SQLInsertCtl, CommandType.Text, 60,
-                     [0M, DBDateZero, 0.0, 0, "", ItemName, DateTime.UtcNow, cSPI.SPI_GetLogonId(), NewValue],
+                     [0M, DBDateZero, 0.0, 0, "", ItemName, DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), NewValue],
                      ["@CurrencyValue", "@DateValue", "@FloatValue", "@IntegerValue", "@ItemDescription", "@ItemName", "@LastAltered", "@LastUser", "@StringValue"]);
                   // Rc is forced to 1 after the insert so the loop ends on this pass whatever row
                   // count ExecuteCmd reported.
@@ -587,9 +601,9 @@ namespace IxlaLia
                   // change. When it is non-empty and differs from the stored value, the current
                   // value is handed back through OriginalValue and the method returns false
                   // without writing.
-                  if ((OriginalValue??"").Length > 0 && cSPI.SPI_StringFromObj(Result) != OriginalValue)
+                  if ((OriginalValue??"").Length > 0 && cMELRADEX.MELRADEX_StringFromObj(Result) != OriginalValue)
                   {
-                     OriginalValue = cSPI.SPI_StringFromObj(Result);
+                     OriginalValue = cMELRADEX.MELRADEX_StringFromObj(Result);
                      break;
                   }
 
@@ -599,7 +613,7 @@ namespace IxlaLia
                   Rc = ExecuteCmd(
                      "UPDATE SPI_Control SET StringValue = @StringValue, LastAltered = @LastAltered, LastUser = @LastUser WHERE ItemName = @ItemName and StringValue = @Original_StringValue", 
                      CommandType.Text, 60,
-                     [NewValue, DateTime.UtcNow, cSPI.SPI_GetLogonId(), ItemName, cSPI.SPI_StringFromObj(Result)],
+                     [NewValue, DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), ItemName, cMELRADEX.MELRADEX_StringFromObj(Result)],
                      ["@StringValue", "@LastAltered", "@LastUser", "@ItemName", "@Original_StringValue"]);
                }
 
@@ -612,12 +626,12 @@ namespace IxlaLia
          }
          catch (Exception ex)
          {
-            SPI_AssertErrAttach(ex);
+            MELRADEX_AssertErrAttach(ex);
             throw;
          }
          finally
          {
-            cSPI.SPIExit(Lvl);
+            cMELRADEX.MELRADEXExit(Lvl);
             LockAdoNet.ReleaseMutex();
          }
          return RetVal;
@@ -651,11 +665,11 @@ namespace IxlaLia
          try
          {
             LockAdoNet.WaitOne();
-            Lvl = cSPI.SPIEnter(function, Full);
+            Lvl = cMELRADEX.MELRADEXEnter(function, Full);
 
             if ((NetUserId??"").Length == 0)
             {
-               NetUserId = cSPI.SPI_GetLogonId();
+               NetUserId = cMELRADEX.MELRADEX_GetLogonId();
             }
 
             while (Rc != 1)
@@ -666,7 +680,7 @@ namespace IxlaLia
                if (Result == null) // no existing row
                {
                   Rc = ExecuteCmd(m_SQLInsertCtl, CommandType.Text, 60,
-                     [0M, DBDateZero, 0.0, NewValue, "", ItemName, DateTime.UtcNow, cSPI.SPI_GetLogonId(), ""],
+                     [0M, DBDateZero, 0.0, NewValue, "", ItemName, DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), ""],
                      ["@CurrencyValue", "@DateValue", "@FloatValue", "@IntegerValue", "@ItemDescription", "@ItemName", "@LastAltered", "@LastUser", "@StringValue"]);
                   // The insert's row count is ignored; reaching this point always ends the loop as
                   // a success.
@@ -693,7 +707,7 @@ namespace IxlaLia
                   // counts as a success.
                   if (Convert.ToInt32(Result) == NewValue)
                   {
-                     cSPI.cSPILog.InsertMsg("No change in value. NewValue=" + NewValue.ToString());
+                     cMELRADEX.cMELRADEXLog.InsertMsg("No change in value. NewValue=" + NewValue.ToString());
                      Rc = 1;
                   }
                   else
@@ -702,7 +716,7 @@ namespace IxlaLia
                      // read. Zero rows affected means a concurrent change, so the loop re-reads
                      // and tries again.
                      Rc = ExecutePreparedCmd(m_SQLIncrCtl, ref m_CmdSQLIncrCtl, ref m_CmdOleIncrCtl, 60,
-                        [NewValue, DateTime.UtcNow, cSPI.SPI_GetLogonId(), ItemName, Convert.ToInt32(Result)],
+                        [NewValue, DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), ItemName, Convert.ToInt32(Result)],
                         ["@IntegerValue", "@LastAltered", "@LastUser", "@ItemName", "@Original_IntegerValue"]);
                   }
                }
@@ -716,12 +730,12 @@ namespace IxlaLia
          }
          catch (Exception ex)
          {
-            SPI_AssertErrAttach(ex);
+            MELRADEX_AssertErrAttach(ex);
             throw;
          }
          finally
          {
-            cSPI.SPIExit(Lvl);
+            cMELRADEX.MELRADEXExit(Lvl);
             LockAdoNet.ReleaseMutex();
          }
          return UpdateOk;
@@ -759,9 +773,9 @@ namespace IxlaLia
          try
          {
             LockAdoNet.WaitOne();
-            Lvl = cSPI.SPIEnter(function, Full);
+            Lvl = cMELRADEX.MELRADEXEnter(function, Full);
             if (NetUserId == null || NetUserId.Length == 0)
-               NetUserId = cSPI.SPI_GetLogonId();
+               NetUserId = cMELRADEX.MELRADEX_GetLogonId();
 
             while (Rc != 1)
             {
@@ -771,7 +785,7 @@ namespace IxlaLia
                if (Result == null) // no existing row
                {
                   Rc = ExecuteCmd(m_SQLInsertCtl, CommandType.Text, 60,
-                     [0M, DBDateZero, 0.0, Math.Abs(NewValue?-1:0), "", ItemName, DateTime.UtcNow, cSPI.SPI_GetLogonId(), ""],
+                     [0M, DBDateZero, 0.0, Math.Abs(NewValue?-1:0), "", ItemName, DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), ""],
                      ["@CurrencyValue", "@DateValue", "@FloatValue", "@IntegerValue", "@ItemDescription", "@ItemName", "@LastAltered", "@LastUser", "@StringValue"]);
                   Rc = 1;
                }
@@ -793,13 +807,13 @@ namespace IxlaLia
                   // as equal to true and is not rewritten.
                   if (Convert.ToBoolean(Result) == NewValue)
                   {
-                     cSPI.cSPILog.InsertMsg("No change in value. NewValue=" + NewValue.ToString());
+                     cMELRADEX.cMELRADEXLog.InsertMsg("No change in value. NewValue=" + NewValue.ToString());
                      Rc = 1;
                   }
                   else
                   {
                      Rc = ExecutePreparedCmd(m_SQLIncrCtl, ref m_CmdSQLIncrCtl, ref m_CmdOleIncrCtl, 60,
-                        [Math.Abs(NewValue?-1:0), DateTime.UtcNow, cSPI.SPI_GetLogonId(), ItemName, Convert.ToInt32(Result)],
+                        [Math.Abs(NewValue?-1:0), DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), ItemName, Convert.ToInt32(Result)],
                         ["@IntegerValue", "@LastAltered", "@LastUser", "@ItemName", "@Original_IntegerValue"]);
                   }
                }
@@ -813,12 +827,12 @@ namespace IxlaLia
          }
          catch (Exception ex)
          {
-            SPI_AssertErrAttach(ex);
+            MELRADEX_AssertErrAttach(ex);
             throw;
          }
          finally
          {
-            cSPI.SPIExit(Lvl);
+            cMELRADEX.MELRADEXExit(Lvl);
             LockAdoNet.ReleaseMutex();
          }
          return UpdateOk;
@@ -850,9 +864,9 @@ namespace IxlaLia
          try
          {
             LockAdoNet.WaitOne();
-            Lvl = cSPI.SPIEnter(function, Full);
+            Lvl = cMELRADEX.MELRADEXEnter(function, Full);
             if (NetUserId == null || NetUserId.Length == 0)
-               NetUserId = cSPI.SPI_GetLogonId();
+               NetUserId = cMELRADEX.MELRADEX_GetLogonId();
 
             while (Rc != 1)
             {
@@ -862,7 +876,7 @@ namespace IxlaLia
                if (Result == null) // no existing row
                {
                   Rc = ExecuteCmd(m_SQLInsertCtl, CommandType.Text, 60,
-                     [0M, NewValue, 0.0, 0, "", ItemName, DateTime.UtcNow, cSPI.SPI_GetLogonId(), ""],
+                     [0M, NewValue, 0.0, 0, "", ItemName, DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), ""],
                      ["@CurrencyValue", "@DateValue", "@FloatValue", "@IntegerValue", "@ItemDescription", "@ItemName", "@LastAltered", "@LastUser", "@StringValue"]);
                   Rc = 1;
                }
@@ -883,7 +897,7 @@ namespace IxlaLia
 
                   if (Convert.ToDateTime(Result) == NewValue)
                   {
-                     cSPI.cSPILog.InsertMsg("No change in value. NewValue=" + NewValue.ToString());
+                     cMELRADEX.cMELRADEXLog.InsertMsg("No change in value. NewValue=" + NewValue.ToString());
                      Rc = 1;
                   }
                   else
@@ -891,7 +905,7 @@ namespace IxlaLia
                      Rc = ExecuteCmd(
                         "UPDATE SPI_Control SET DateValue = @DateValue, LastAltered = @LastAltered, LastUser = @LastUser WHERE ItemName = @ItemName and DateValue = @Original_DateValue", 
                         CommandType.Text, 60,
-                        [NewValue, DateTime.UtcNow, cSPI.SPI_GetLogonId(), ItemName, Convert.ToDateTime(Result)],
+                        [NewValue, DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), ItemName, Convert.ToDateTime(Result)],
                         ["@DateValue", "@LastAltered", "@LastUser", "@ItemName", "@Original_DateValue"]);
                   }
                }
@@ -905,12 +919,12 @@ namespace IxlaLia
          }
          catch (Exception ex)
          {
-            SPI_AssertErrAttach(ex);
+            MELRADEX_AssertErrAttach(ex);
             throw;
          }
          finally
          {
-            cSPI.SPIExit(Lvl);
+            cMELRADEX.MELRADEXExit(Lvl);
             LockAdoNet.ReleaseMutex();
          }
          return UpdateOk;
@@ -940,9 +954,9 @@ namespace IxlaLia
          try
          {
             LockAdoNet.WaitOne();
-            Lvl = cSPI.SPIEnter(function, Full);
+            Lvl = cMELRADEX.MELRADEXEnter(function, Full);
             if (NetUserId == null || NetUserId.Length == 0)
-               NetUserId = cSPI.SPI_GetLogonId();
+               NetUserId = cMELRADEX.MELRADEX_GetLogonId();
 
             while (Rc != 1)
             {
@@ -954,7 +968,7 @@ namespace IxlaLia
                if (Result == null)  //no existing row
                {
                   Rc = ExecuteCmd(m_SQLInsertCtl, CommandType.Text, 60,
-                     [0M, DBDateZero, NewValue, 0, "", ItemName, DateTime.UtcNow, cSPI.SPI_GetLogonId(), ""],
+                     [0M, DBDateZero, NewValue, 0, "", ItemName, DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), ""],
                      ["@CurrencyValue", "@DateValue", "@FloatValue", "@IntegerValue", "@ItemDescription", "@ItemName", "@LastAltered", "@LastUser", "@StringValue"]);
                   Rc = 1;
                }
@@ -971,7 +985,7 @@ namespace IxlaLia
 
                   if (Convert.ToDouble(Result) == NewValue)
                   {
-                     cSPI.cSPILog.InsertMsg("No change in value. NewValue=" + NewValue.ToString());
+                     cMELRADEX.cMELRADEXLog.InsertMsg("No change in value. NewValue=" + NewValue.ToString());
                      Rc = 1;
                   }
                   else
@@ -982,7 +996,7 @@ namespace IxlaLia
                      Rc = ExecuteCmd(
                         "UPDATE SPI_Control SET FloatValue = @FloatValue, LastAltered = @LastAltered, LastUser = @LastUser WHERE ItemName = @ItemName and FloatValue = @Original_FloatValue",
                         CommandType.Text, 60,
-                        [NewValue, DateTime.UtcNow, cSPI.SPI_GetLogonId(), ItemName, Convert.ToDouble(Result)],
+                        [NewValue, DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), ItemName, Convert.ToDouble(Result)],
                         ["@FloatValue", "@LastAltered", "@LastUser", "@ItemName", "@Original_FloatValue"]);
                   }
                }
@@ -996,15 +1010,15 @@ namespace IxlaLia
          }
          catch (Exception ex)
          {
-            SPI_AssertErrAttach(ex);
+            MELRADEX_AssertErrAttach(ex);
             throw;
          }
          finally
          {
-            // Here the mutex is released before SPIExit, which is the reverse of the order used in
+            // Here the mutex is released before MELRADEXExit, which is the reverse of the order used in
             // the other methods.
             LockAdoNet.ReleaseMutex();
-            cSPI.SPIExit(Lvl);
+            cMELRADEX.MELRADEXExit(Lvl);
          }
          return UpdateOk;
       }
