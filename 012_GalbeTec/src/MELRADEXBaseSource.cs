@@ -5,6 +5,9 @@ using System.Resources;
 using LandaRia;
 
 
+// This copy of the base source stays out of the build: one copy is built, LandaRia's (004_part),
+// and GalbeTec's calls to MELRADEXBaseSource reach that one (LandaRia grants InternalsVisibleTo).
+#if GALBETEC_OWN_BASESOURCE
 internal static class MELRADEXBaseSource
 {
     #region MELRADEX Common Methods
@@ -562,6 +565,7 @@ internal static class MELRADEXBaseSource
     }
     #endregion
 }
+#endif
 
 #region GalbeTec
 namespace GalbeTec

@@ -125,7 +125,7 @@ namespace GalbeTec
                 rect.X = m_Screen.Bounds.X * PrimaryScreenXScale();
                 rect.Y = m_Screen.Bounds.Y * PrimaryScreenYScale();
                 rect.Width = m_Screen.Bounds.Width * PrimaryScreenXScale();
-                rect.Height = m_Screen.Bounds.Height * PrimaryScreenXScale();
+                rect.Height = m_Screen.Bounds.Height * PrimaryScreenYScale();
                 return rect;
             }
         }
@@ -172,7 +172,7 @@ namespace GalbeTec
                 rect.X = m_Screen.WorkingArea.X * PrimaryScreenXScale();
                 rect.Y = m_Screen.WorkingArea.Y * PrimaryScreenYScale();
                 rect.Width = m_Screen.WorkingArea.Width * PrimaryScreenXScale();
-                rect.Height = m_Screen.WorkingArea.Height * PrimaryScreenXScale();
+                rect.Height = m_Screen.WorkingArea.Height * PrimaryScreenYScale();
                 return rect;
             }
         }

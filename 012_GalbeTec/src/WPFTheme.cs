@@ -53,8 +53,8 @@ namespace GalbeTec
                 if ((_DefaultTheme ?? "").Length == 0)
                 {
                     _DefaultTheme = "Office_Blue";
-                    if (SPIBaseSource.IsSPICommonInitialized)
-                        if (SPIBaseSource.cSPI.IsWin8())
+                    if (MELRADEXBaseSource.IsMELRADEXCommonInitialized)
+                        if (MELRADEXBaseSource.cMELRADEX.IsWin8())
                             _DefaultTheme = "Windows8";
                 }
 
@@ -79,27 +79,27 @@ namespace GalbeTec
         #endregion
         #region "Constructor"
 
-        public WPFTheme(SPIBase clsSPI, Application app, string ThemeName = "")
+        public WPFTheme(MELRADEXBase clsSPI, Application app, string ThemeName = "")
         {
-            SPIBaseSource.cSPI = clsSPI;
+            MELRADEXBaseSource.cMELRADEX = clsSPI;
             int ModuleEntryExitCount = 0;
             try
             {
-                ModuleEntryExitCount = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
-                SPIBaseSource.cSPI.TraceDLLVersion();
+                ModuleEntryExitCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
+                MELRADEXBaseSource.cMELRADEX.TraceDLLVersion();
 
                 // Set before any theme is applied, so Windows8 controls pick up black strong
                 // colours.
                 Telerik.Windows.Controls.Windows8Palette.Palette.StrongColor = Colors.Black;
 
                 m_Themes.Clear();
-                m_Themes.Add("", SPIBaseSource.SPI_Msg(4840));
-                m_Themes.Add("expression_dark", SPIBaseSource.SPI_Msg(4842));
-                m_Themes.Add("office_black", SPIBaseSource.SPI_Msg(4844));
-                m_Themes.Add("office_blue", SPIBaseSource.SPI_Msg(4846));
-                m_Themes.Add("office_silver", SPIBaseSource.SPI_Msg(4848));
-                m_Themes.Add("summer", SPIBaseSource.SPI_Msg(5685));
-                m_Themes.Add("transparent", SPIBaseSource.SPI_Msg(5686));
+                m_Themes.Add("", MELRADEXBaseSource.MELRADEX_Msg(4840));
+                m_Themes.Add("expression_dark", MELRADEXBaseSource.MELRADEX_Msg(4842));
+                m_Themes.Add("office_black", MELRADEXBaseSource.MELRADEX_Msg(4844));
+                m_Themes.Add("office_blue", MELRADEXBaseSource.MELRADEX_Msg(4846));
+                m_Themes.Add("office_silver", MELRADEXBaseSource.MELRADEX_Msg(4848));
+                m_Themes.Add("summer", MELRADEXBaseSource.MELRADEX_Msg(5685));
+                m_Themes.Add("transparent", MELRADEXBaseSource.MELRADEX_Msg(5686));
                 m_Themes.Add("vista", "Vista");
                 m_Themes.Add("windows7", "Windows 7");
                 m_Themes.Add("windows8", "Windows 8");
@@ -109,12 +109,12 @@ namespace GalbeTec
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(ModuleEntryExitCount);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ModuleEntryExitCount);
             }
         }
 
@@ -228,7 +228,7 @@ namespace GalbeTec
             int ModuleEntryExitCount = 0;
             try
             {
-                ModuleEntryExitCount = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + "InitializeResourceDictionary");
+                ModuleEntryExitCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + "InitializeResourceDictionary");
 
                 Brush SPIBusyBackgroundBrush;
                 if (!string.IsNullOrEmpty(ThemeName))
@@ -240,7 +240,7 @@ namespace GalbeTec
                     // With no explicit theme, the saved choice is read from the per-user Options
                     // key. If the key is missing, the name stays unset and the default theme
                     // applies.
-                    RegistryKey key = Registry.CurrentUser.OpenSubKey(SPIBaseSource.cSPI.ProductRegBaseKeyWithVer + @"\Options", false);
+                    RegistryKey key = Registry.CurrentUser.OpenSubKey(MELRADEXBaseSource.cMELRADEX.ProductRegBaseKeyWithVer + @"\Options", false);
                     if (key != null)
                     {
                         _ThemeName = (key.GetValue("Theme", "") == null ? null : Convert.ToString(key.GetValue("Theme", "")));
@@ -253,8 +253,8 @@ namespace GalbeTec
                 // brush properties return null.
                 if (app == null)
                 {
-                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                        SPIBaseSource.cSPI.cSPILog.InsertMsg("Ignoring setting brushes since we cannot access resource dictionaries because App=Nothing. ", true, true);
+                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Ignoring setting brushes since we cannot access resource dictionaries because App=Nothing. ", true, true);
                     return;
                 }
 
@@ -289,7 +289,7 @@ namespace GalbeTec
                 }
                 catch (Exception e)
                 {
-                    SPIBaseSource.SPI_AssertErrAttach(e);
+                    MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
 
                     // These are the same as we have defined in the Static Brushes collection. 
                     m_SPIBackgroundBrush = new SolidColorBrush(Color.FromArgb(255, 214, 223, 227));
@@ -324,8 +324,7 @@ namespace GalbeTec
                 // Now that everything is configured properly, get the references to our dynamic brushes
                 m_DynRsrcDictionary.Add("SPIBackgroundBrush", m_SPIBackgroundBrush);
                 SPIBusyBackgroundBrush = m_SPIBackgroundBrush.Clone();
-                // Brush opacity is a value from 0 to 1, so 56 is above the top of that range.
-                SPIBusyBackgroundBrush.Opacity = 56;
+                SPIBusyBackgroundBrush.Opacity = 0.56;
                 m_DynRsrcDictionary.Add("SPIBusyBackgroundBrush", SPIBusyBackgroundBrush);
                 m_DynRsrcDictionary.Add("SPIForegroundBrush", m_SPIForegroundBrush);
                 m_DynRsrcDictionary.Add("SPIHorizontalDottedLineBrush", m_SPIHorizontalDottedLineBrush);
@@ -340,11 +339,11 @@ namespace GalbeTec
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(ModuleEntryExitCount);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ModuleEntryExitCount);
             }
         }
 
@@ -415,7 +414,7 @@ namespace GalbeTec
             int ModuleEntryExitCount = 0;
             try
             {
-                ModuleEntryExitCount = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + "SetRadGridviewTheme");
+                ModuleEntryExitCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + "SetRadGridviewTheme");
 
                 switch (WPFTheme.ThemeName.ToLower())
                 {
@@ -426,12 +425,12 @@ namespace GalbeTec
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(ModuleEntryExitCount);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ModuleEntryExitCount);
             }
         }
 
@@ -445,7 +444,7 @@ namespace GalbeTec
             int ModuleEntryExitCount = 0;
             try
             {
-                ModuleEntryExitCount = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + "SetNonRadControlToTheme");
+                ModuleEntryExitCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + "SetNonRadControlToTheme");
 
                 switch (WPFTheme.ThemeName.ToLower())
                 {
@@ -504,12 +503,12 @@ namespace GalbeTec
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(ModuleEntryExitCount);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ModuleEntryExitCount);
             }
         }
 
@@ -525,7 +524,7 @@ namespace GalbeTec
             int ModuleEntryExitCount = 0;
             try
             {
-                ModuleEntryExitCount = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + "SetControlToTheme");
+                ModuleEntryExitCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + "SetControlToTheme");
 
                 // Each passed brush replaces the shared value and its dynamic resource key, so it
                 // affects every element bound to that key, not just this control.
@@ -588,11 +587,11 @@ namespace GalbeTec
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(ModuleEntryExitCount);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ModuleEntryExitCount);
             }
         }
 
@@ -601,7 +600,7 @@ namespace GalbeTec
             int ModuleEntryExitCount = 0;
             try
             {
-                ModuleEntryExitCount = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + "SetPanelToTheme");
+                ModuleEntryExitCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + "SetPanelToTheme");
 
                 // If a brush was not passed, use the current versions
                 if (ForegroundBrush == null)
@@ -638,11 +637,11 @@ namespace GalbeTec
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(ModuleEntryExitCount);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ModuleEntryExitCount);
             }
         }
         #endregion
@@ -652,7 +651,7 @@ namespace GalbeTec
             int ModuleEntryExitCount = 0;
             try
             {
-                ModuleEntryExitCount = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + "SaveThemeChange");
+                ModuleEntryExitCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + "SaveThemeChange");
 
                 // An empty name returns to the default theme. The stored value becomes empty, so
                 // the next start resolves the default again.
@@ -675,15 +674,15 @@ namespace GalbeTec
                     _ThemeName = NewThemeName;
                 }
 
-                RegistryKey key = Registry.CurrentUser.OpenSubKey(SPIBaseSource.cSPI.ProductRegBaseKeyWithVer + @"\Options", true); // Open for write
+                RegistryKey key = Registry.CurrentUser.OpenSubKey(MELRADEXBaseSource.cMELRADEX.ProductRegBaseKeyWithVer + @"\Options", true); // Open for write
                 if (key == null)
                 {
-                    key = Registry.CurrentUser.CreateSubKey(SPIBaseSource.cSPI.ProductRegBaseKeyWithVer + @"\Options");
+                    key = Registry.CurrentUser.CreateSubKey(MELRADEXBaseSource.cMELRADEX.ProductRegBaseKeyWithVer + @"\Options");
                     // ErrRaise is expected to throw here, because the key is used just below.
                     if (key == null)
                     {
-                        SPIBaseSource.cSPI.SPI_ErrAttach(1010, SPIBaseSource.SPI_Msg(2872) + SPIBaseSource.cSPI.ProductRegBaseKeyWithVer + @"\Options", false);
-                        SPIBaseSource.cSPI.SPI_ErrRaise();
+                        MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(1010, MELRADEXBaseSource.MELRADEX_Msg(2872) + MELRADEXBaseSource.cMELRADEX.ProductRegBaseKeyWithVer + @"\Options", false);
+                        MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrRaise();
                     }
                 }
 
@@ -698,12 +697,12 @@ namespace GalbeTec
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(ModuleEntryExitCount);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ModuleEntryExitCount);
             }
         }
         private string[] UpdateStatusBar_StatusItems;
@@ -727,7 +726,7 @@ namespace GalbeTec
             int n = 0;
             try
             {
-                ModuleEntryExitCount = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + "UpdateStatusBar");
+                ModuleEntryExitCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + "UpdateStatusBar");
 
                 // The arrays are built only on first use, before any control is attached. Slot 0
                 // holds the idle message and has no cursor.
@@ -738,7 +737,7 @@ namespace GalbeTec
                         UpdateStatusBar_StatusItems = new string[6];
                         UpdateStatusBar_StatusMouse = new Cursor[6];
                         UpdateStatusBar_StatusEnabled = new bool[6];
-                        UpdateStatusBar_StatusItems[0] = SPIBaseSource.SPI_Msg(356);
+                        UpdateStatusBar_StatusItems[0] = MELRADEXBaseSource.MELRADEX_Msg(356);
                         UpdateStatusBar_StatusMouse[0] = null;
                         UpdateStatusBar_StatusEnabled[0] = true;
                     }
@@ -752,12 +751,12 @@ namespace GalbeTec
                     UpdateStatusBar_m_ParentWindow = ParentWindow;
                 }
 
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Action={0}, IgnoreIfOthers={1}, StatusIndex={2}, StatusMsg={3}", Action.ToString(), IgnoreIfOthers.ToString(), StatusIndex, StatusMsg), true, true);
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Action={0}, IgnoreIfOthers={1}, StatusIndex={2}, StatusMsg={3}", Action.ToString(), IgnoreIfOthers.ToString(), StatusIndex, StatusMsg), true, true);
                     if (MousePointer != null)
                     {
-                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("MousePointer={0}", MousePointer.ToString()), true, true);
+                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("MousePointer={0}", MousePointer.ToString()), true, true);
                     }
                 }
 
@@ -905,16 +904,16 @@ namespace GalbeTec
                 }
 
                 functionReturnValue = UpdateStatusBar_NumStatusItems;
-                SPIBaseSource.cSPI.cSPILog.InsertMsg("New NumStatusItems=" + UpdateStatusBar_NumStatusItems.ToString() + " (index value returned)", true, true);
+                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("New NumStatusItems=" + UpdateStatusBar_NumStatusItems.ToString() + " (index value returned)", true, true);
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(ModuleEntryExitCount);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ModuleEntryExitCount);
             }
 
             return functionReturnValue;
@@ -942,12 +941,12 @@ namespace GalbeTec
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
 
                 // Last resort notification
                 try
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg("DisplayAlert via MsgBox: " + Message, true, true);
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("DisplayAlert via MsgBox: " + Message, true, true);
                     MessageBox.Show(Message);
                 }
                 catch (Exception)
@@ -961,13 +960,13 @@ namespace GalbeTec
             int ModuleEntryExitCount = 0;
             try
             {
-                ModuleEntryExitCount = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + "DisplayAlert", SPIBase.EnterExitTraceLevels.Important);
+                ModuleEntryExitCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + "DisplayAlert", MELRADEXBase.EnterExitTraceLevels.Important);
 
-                SPIBaseSource.cSPI.cSPILog.InsertMsg("DisplayAlert: " + Message, true, true);
+                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("DisplayAlert: " + Message, true, true);
 
                 // Title=Header
                 if ((Header ?? "").Length == 0)
-                    Header = SPIBaseSource.cSPI.ProductName;
+                    Header = MELRADEXBaseSource.cMELRADEX.ProductName;
 
 
                 Owner = FindOwnerWindow(Owner);
@@ -1029,11 +1028,11 @@ namespace GalbeTec
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(ModuleEntryExitCount);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ModuleEntryExitCount);
             }
         }
 
@@ -1060,12 +1059,12 @@ namespace GalbeTec
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
 
                 // Last resort notification
                 try
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg("DisplayConfirm via MsgBox: " + Message, true, true);
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("DisplayConfirm via MsgBox: " + Message, true, true);
                     functionReturnValue = (MessageBox.Show(Message, "", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes);
                 }
                 catch (Exception)
@@ -1084,9 +1083,9 @@ namespace GalbeTec
             functionReturnValue = false;
             try
             {
-                ModuleEntryExitCount = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + "DisplayConfirm", SPIBase.EnterExitTraceLevels.Important);
+                ModuleEntryExitCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + "DisplayConfirm", MELRADEXBase.EnterExitTraceLevels.Important);
 
-                SPIBaseSource.cSPI.cSPILog.InsertMsg("DisplayConfirm: " + Message, true, true);
+                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("DisplayConfirm: " + Message, true, true);
 
                 Owner = FindOwnerWindow(Owner);
 
@@ -1131,8 +1130,8 @@ namespace GalbeTec
 
                 if (UseYesNo)
                 {
-                    Data.CancelButtonContent = SPIBaseSource.SPI_Msg(4854);
-                    Data.OkButtonContent = SPIBaseSource.SPI_Msg(4851);
+                    Data.CancelButtonContent = MELRADEXBaseSource.MELRADEX_Msg(4854);
+                    Data.OkButtonContent = MELRADEXBaseSource.MELRADEX_Msg(4851);
                 }
 
                 if (Width == 400)
@@ -1158,12 +1157,12 @@ namespace GalbeTec
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
 
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(ModuleEntryExitCount);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ModuleEntryExitCount);
             }
             return functionReturnValue;
         }
@@ -1191,7 +1190,7 @@ namespace GalbeTec
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
                 return functionReturnValue;
             }
             return functionOutput;
@@ -1204,11 +1203,11 @@ namespace GalbeTec
             functionReturnValue = "";
             try
             {
-                ModuleEntryExitCount = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + "DisplayPrompt", SPIBase.EnterExitTraceLevels.Important);
+                ModuleEntryExitCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + "DisplayPrompt", MELRADEXBase.EnterExitTraceLevels.Important);
 
                 // Title=Header
                 if ((Header ?? "").Length == 0)
-                    Header = SPIBaseSource.cSPI.ProductName;
+                    Header = MELRADEXBaseSource.cMELRADEX.ProductName;
 
                 Owner = FindOwnerWindow(Owner);
 
@@ -1277,13 +1276,13 @@ namespace GalbeTec
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
 
             }
             finally
             {
-                SPIBaseSource.cSPI.cSPILog.InsertMsg("DisplayPrompt: " + Message + "\r\nReply: " + functionReturnValue, true, true);
-                SPIBaseSource.cSPI.SPIExit(ModuleEntryExitCount);
+                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("DisplayPrompt: " + Message + "\r\nReply: " + functionReturnValue, true, true);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ModuleEntryExitCount);
             }
             return functionReturnValue;
         }
@@ -1298,15 +1297,15 @@ namespace GalbeTec
                 m_DialogResult = false;
             m_DialogReply = e.PromptResult;
 
-            SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("OnPromptClosed: DialogResult={0}, DialogReply={1}", m_DialogResult, m_DialogReply), true, true);
+            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("OnPromptClosed: DialogResult={0}, DialogReply={1}", m_DialogResult, m_DialogReply), true, true);
         }
 
         public void DebugNotify(Exception Exception, ContentControl Owner = null, string Desc = "", string Suffix = "")
         {
-            SPIException appException;
-            if (Exception is SPIException)
+            MELRADEXException appException;
+            if (Exception is MELRADEXException)
             {
-                appException = (SPIException)Exception;
+                appException = (MELRADEXException)Exception;
                 if ((Desc ?? "").Length > 0)
                 {
                     appException.AddMessagePrefix(Desc);
@@ -1316,12 +1315,12 @@ namespace GalbeTec
                     appException.AddMessage(Suffix);
                 }
 
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(appException.ToString(), true, true);
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(appException.ToString(), true, true);
             }
             else
             {
-                appException = new SPIException(SPIBaseSource.cSPI, Exception, 0, Desc, SPIBase.EventSeverity.Warning, SPIBase.EventCategory.ProgramControl, Suffix);
+                appException = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, Exception, 0, Desc, MELRADEXBase.EventSeverity.Warning, MELRADEXBase.EventCategory.ProgramControl, Suffix);
                 if ((Desc ?? "").Length == 0)
                     appException.AddMessagePrefix("An unexpected error has occurred. " + (char)13 + (char)10);
             }
@@ -1332,35 +1331,35 @@ namespace GalbeTec
             if ((int)appException.EventSeverity > 50)
             {
                 eventType = EventLogEntryType.Error;
-                if (++SPIBaseSource.cSPI.SPI_ErrorCountCritical >= SPIBaseSource.cSPI.SPI_ErrorCountMaxCritical)
-                    SPIBaseSource.cSPI.SPI_TerminateProgram = true;
+                if (++MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrorCountCritical >= MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrorCountMaxCritical)
+                    MELRADEXBaseSource.cMELRADEX.MELRADEX_TerminateProgram = true;
             }
-            else if (appException.EventSeverity == SPIBase.EventSeverity.Warning)
+            else if (appException.EventSeverity == MELRADEXBase.EventSeverity.Warning)
             {
                 eventType = EventLogEntryType.Warning;
-                if (++SPIBaseSource.cSPI.SPI_ErrorCountWarnings >= SPIBaseSource.cSPI.SPI_ErrorCountMaxWarnings)
-                    SPIBaseSource.cSPI.SPI_TerminateProgram = true;
+                if (++MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrorCountWarnings >= MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrorCountMaxWarnings)
+                    MELRADEXBaseSource.cMELRADEX.MELRADEX_TerminateProgram = true;
             }
 
-            using (SPIBaseW LogEvent = new SPIBaseW(SPIBaseSource.cSPI))
+            using (SPIBaseW LogEvent = new SPIBaseW(MELRADEXBaseSource.cMELRADEX))
             {
                 LogEvent.SPI_LogEvent(appException.ToString(), eventType);
             }
 
             // The event is logged before the UI check, so it is recorded even without a user
             // interface.
-            if (SPIBaseSource.cSPI.NoUserInterface)
+            if (MELRADEXBaseSource.cMELRADEX.NoUserInterface)
                 return;
 
             string Msg = appException.Message;
 
-            string Header = "Application Error: " + SPIBaseSource.cSPI.SPI_ProgramName + " " + SPIBaseSource.cSPI.ProductVersion;
+            string Header = "Application Error: " + MELRADEXBaseSource.cMELRADEX.MELRADEX_ProgramName + " " + MELRADEXBaseSource.cMELRADEX.ProductVersion;
 
             DisplayAlert(Msg, Owner, null, WindowStartupLocation.CenterOwner, Header, 600);
 
-            SPIBaseSource.cSPI.cSPILog.FlushBufferedLinesAllThreads();
-            if (!SPIBaseSource.cSPI.cSPILog.LogIsOpen())
-                SPIBaseSource.cSPI.cSPILog.DumpWrapTrace(false);
+            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.FlushBufferedLinesAllThreads();
+            if (!MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsOpen())
+                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DumpWrapTrace(false);
         }
 
         public void SetRadTabTheme(RadTabControl RadTabControl)
@@ -1368,7 +1367,7 @@ namespace GalbeTec
             int ModuleEntryExitCount = 0;
             try
             {
-                ModuleEntryExitCount = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + "SetRadTabTheme");
+                ModuleEntryExitCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + "SetRadTabTheme");
 
                 // Remove the theme gray stuff largely
                 RadTabControl.BackgroundVisibility = Visibility.Hidden;
@@ -1382,12 +1381,12 @@ namespace GalbeTec
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(ModuleEntryExitCount);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ModuleEntryExitCount);
             }
         }
 
@@ -1459,12 +1458,12 @@ namespace GalbeTec
 
             try
             {
-                ModuleEntryExitCount = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + "MessageBoxShow");
+                ModuleEntryExitCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + "MessageBoxShow");
 
                 if ((caption ?? "").Length == 0)
-                    caption = SPIBaseSource.cSPI.ProductName + " " + SPIBaseSource.cSPI.ProductVersion + " - " + SPIBaseSource.cSPI.SPI_ProgramName;
+                    caption = MELRADEXBaseSource.cMELRADEX.ProductName + " " + MELRADEXBaseSource.cMELRADEX.ProductVersion + " - " + MELRADEXBaseSource.cMELRADEX.MELRADEX_ProgramName;
 
-                if (SPIBaseSource.cSPI.NoUserInterface || SPIBaseSource.cSPI.SPI_TerminateProgram)
+                if (MELRADEXBaseSource.cMELRADEX.NoUserInterface || MELRADEXBaseSource.cMELRADEX.MELRADEX_TerminateProgram)
                 {
                     functionReturnValue = defaultResult;
                 }
@@ -1481,42 +1480,42 @@ namespace GalbeTec
                 if (icon == MessageBoxImage.Error)
                 {
                     eventType = EventLogEntryType.Error;
-                    if (!SPIBaseSource.SPI_MsgEnabled)
+                    if (!MELRADEXBaseSource.MELRADEX_MsgEnabled)
                     {
                         // The stack trace is added only once and only to the logged text, after
                         // the message has been shown.
                         if ((messageBoxText ?? "").IndexOf("Error StackTrace: ") + 1 <= 0)
-                            messageBoxText = messageBoxText + Environment.NewLine + Environment.NewLine + "Error StackTrace: " + SPIBase.StackTrace(SPIBaseSource.cSPI.DebugMode);
+                            messageBoxText = messageBoxText + Environment.NewLine + Environment.NewLine + "Error StackTrace: " + MELRADEXBase.StackTrace(MELRADEXBaseSource.cMELRADEX.DebugMode);
                     }
                     else
                     {
-                        if ((messageBoxText ?? "").IndexOf(SPIBaseSource.SPI_Msg(3873)) + 1 <= 0)
-                            messageBoxText = messageBoxText + Environment.NewLine + Environment.NewLine + SPIBaseSource.SPI_Msg(3873) + SPIBase.StackTrace(SPIBaseSource.cSPI.DebugMode);
+                        if ((messageBoxText ?? "").IndexOf(MELRADEXBaseSource.MELRADEX_Msg(3873)) + 1 <= 0)
+                            messageBoxText = messageBoxText + Environment.NewLine + Environment.NewLine + MELRADEXBaseSource.MELRADEX_Msg(3873) + MELRADEXBase.StackTrace(MELRADEXBaseSource.cMELRADEX.DebugMode);
                     }
                 }
                 else if (icon == MessageBoxImage.Warning)
                 {
                     eventType = EventLogEntryType.Warning;
-                    if (!SPIBaseSource.SPI_MsgEnabled)
+                    if (!MELRADEXBaseSource.MELRADEX_MsgEnabled)
                     {
                         if ((messageBoxText ?? "").IndexOf("Error StackTrace: ") + 1 <= 0)
-                            messageBoxText = messageBoxText + Environment.NewLine + Environment.NewLine + "Error StackTrace: " + SPIBase.StackTrace(SPIBaseSource.cSPI.DebugMode);
+                            messageBoxText = messageBoxText + Environment.NewLine + Environment.NewLine + "Error StackTrace: " + MELRADEXBase.StackTrace(MELRADEXBaseSource.cMELRADEX.DebugMode);
                     }
                     else
                     {
-                        if ((messageBoxText ?? "").IndexOf(SPIBaseSource.SPI_Msg(3873)) + 1 <= 0)
-                            messageBoxText = messageBoxText + Environment.NewLine + Environment.NewLine + SPIBaseSource.SPI_Msg(3873) + SPIBase.StackTrace(SPIBaseSource.cSPI.DebugMode);
+                        if ((messageBoxText ?? "").IndexOf(MELRADEXBaseSource.MELRADEX_Msg(3873)) + 1 <= 0)
+                            messageBoxText = messageBoxText + Environment.NewLine + Environment.NewLine + MELRADEXBaseSource.MELRADEX_Msg(3873) + MELRADEXBase.StackTrace(MELRADEXBaseSource.cMELRADEX.DebugMode);
                     }
                 }
                 else
                     eventType = EventLogEntryType.Information;
 
-                SPIBaseSource.cSPI.cSPILog.InsertMsg("MessageBoxShow: " + messageBoxText + Environment.NewLine + "Reply: " + functionReturnValue.ToString(), true, true);
+                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("MessageBoxShow: " + messageBoxText + Environment.NewLine + "Reply: " + functionReturnValue.ToString(), true, true);
 
                 // Information messages reach the event log only when there is no user interface.
-                if (SPIBaseSource.cSPI.NoUserInterface || eventType != EventLogEntryType.Information)
+                if (MELRADEXBaseSource.cMELRADEX.NoUserInterface || eventType != EventLogEntryType.Information)
                 {
-                    using (SPIBaseW LogEvent = new SPIBaseW(SPIBaseSource.cSPI))
+                    using (SPIBaseW LogEvent = new SPIBaseW(MELRADEXBaseSource.cMELRADEX))
                     {
                         LogEvent.SPI_LogEvent(messageBoxText, eventType);
                     }
@@ -1524,12 +1523,12 @@ namespace GalbeTec
             }
             catch (Exception e)
             {
-                SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, SPIBase.EventSeverity.Info, SPIBase.EventCategory.None, e);
+                MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, MELRADEXBase.EventSeverity.Info, MELRADEXBase.EventCategory.None, e);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(ModuleEntryExitCount);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ModuleEntryExitCount);
             }
 
             return functionReturnValue;
