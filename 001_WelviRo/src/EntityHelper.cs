@@ -213,9 +213,9 @@ namespace WelviRo
           //	Event 26 Forced Termination Due to Error Processing Exception: Entity Framework voluntarily aborts the current process
           //		when it encounters severe errors that may result in inconsistent data.
           //MELRADEX provides write to the event log..
-          using (VallaDex.MELRADEXBaseW SPIW = new VallaDex.MELRADEXBaseW(MELRADEXBaseSource.cMELRADEX))
+          using (VallaDex.SPIBaseW SPIW = new VallaDex.SPIBaseW(MELRADEXBaseSource.cMELRADEX))
           {
-            SPIW.MELRADEX_LogEvent(sbDetail.ToString(), EventLogEntryType.Error, 0);
+            SPIW.SPI_LogEvent(sbDetail.ToString(), EventLogEntryType.Error, 0);
           }
         }
         SevereDBErrorCallback?.Invoke(sbDetail.ToString());

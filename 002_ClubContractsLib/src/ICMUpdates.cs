@@ -443,7 +443,7 @@ namespace ClubContractsLib
                 {
                     SB.Append(Environment.NewLine);
                     // Each update record supplies its own text through its ToString.
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (ClubDeletes != null)
@@ -460,7 +460,7 @@ namespace ClubContractsLib
                 foreach (var item in ClubsInRegionUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (ClubsInRegionDeletes != null)
@@ -470,7 +470,7 @@ namespace ClubContractsLib
                     SB.Append(Environment.NewLine);
                     // The whole CompoundKey6 is printed through its default ToString, not as its
                     // ClubId and UserId fields.
-                    SB.AppendFormat($"ClubsInRegion Delete ClubId={item}");
+                    SB.AppendFormat($"ClubsInRegion Delete ClubId={item.IntKey2}");
                 }
             }
 
@@ -479,7 +479,7 @@ namespace ClubContractsLib
                 foreach (var item in CompClubUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (CompClubDeletes != null)
@@ -498,7 +498,7 @@ namespace ClubContractsLib
                 foreach (var item in AwardUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (AwardDeletes != null)
@@ -515,7 +515,7 @@ namespace ClubContractsLib
                 foreach (var item in AwardSetUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (AwardSetDeletes != null)
@@ -532,7 +532,7 @@ namespace ClubContractsLib
                 foreach (var item in AwardGrantedUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (AwardGrantedDeletes != null)
@@ -549,7 +549,7 @@ namespace ClubContractsLib
                 foreach (var item in CompAwardSetUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (CompAwardSetDeletes != null)
@@ -566,7 +566,7 @@ namespace ClubContractsLib
                 foreach (var item in CompetitionGroupUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (CompetitionGroupDeletes != null)
@@ -583,7 +583,7 @@ namespace ClubContractsLib
                 foreach (var item in CompetitionJudgeUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (CompetitionJudgeDeletes != null)
@@ -600,7 +600,7 @@ namespace ClubContractsLib
                 foreach (var item in CompetitionLevelUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (CompetitionLevelDeletes != null)
@@ -617,7 +617,7 @@ namespace ClubContractsLib
                 foreach (var item in CompetitionUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (CompetitionDeletes != null)
@@ -634,7 +634,7 @@ namespace ClubContractsLib
                 foreach (var item in CompetitionTypeUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (CompetitionTypeDeletes != null)
@@ -651,7 +651,7 @@ namespace ClubContractsLib
                 foreach (var item in CompTypeAwardSetUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (CompTypeAwardSetDeletes != null)
@@ -668,7 +668,7 @@ namespace ClubContractsLib
                 foreach (var item in ExportDefnUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (ExportDefnDeletes != null)
@@ -685,7 +685,7 @@ namespace ClubContractsLib
                 foreach (var item in ImageFileUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (ImageFileDeletes != null)
@@ -702,7 +702,7 @@ namespace ClubContractsLib
                 foreach (var item in ImageJudgingUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (ImageJudgingDeletes != null)
@@ -719,7 +719,7 @@ namespace ClubContractsLib
                 foreach (var item in ImageReviewUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (ImageReviewDeletes != null)
@@ -736,7 +736,7 @@ namespace ClubContractsLib
                 foreach (var item in ImageUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (ImageDeletes != null)
@@ -753,7 +753,7 @@ namespace ClubContractsLib
                 foreach (var item in ImageSeqUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (ImageSeqDeletes != null)
@@ -770,7 +770,7 @@ namespace ClubContractsLib
                 foreach (var item in ImageInCompetitionUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (ImageInCompetitionDeletes != null)
@@ -789,7 +789,7 @@ namespace ClubContractsLib
                 foreach (var item in ShowStyleUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (ShowStyleDeletes != null)
@@ -806,7 +806,7 @@ namespace ClubContractsLib
                 foreach (var item in UserCompetitionLevelUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (UserCompetitionLevelDeletes != null)
@@ -825,7 +825,7 @@ namespace ClubContractsLib
                 foreach (var item in UserUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (UserDeletes != null)
@@ -842,7 +842,7 @@ namespace ClubContractsLib
                 foreach (var item in UserInClubUpdates)
                 {
                     SB.Append(Environment.NewLine);
-                    SB.AppendFormat($"{item.ToString()}");
+                    SB.Append(item.ToString());
                 }
             }
             if (UserInClubDeletes != null)
@@ -897,11 +897,11 @@ namespace ClubContractsLib
             return Keys2.ToString();
         }
         ///=====================================================================
-        public void TraceCounts(string MsgPrefix, SPIBase clsSPI)
+        public void TraceCounts(string MsgPrefix, MELRADEXBase clsSPI)
         {
             // When logging is off, the method returns before any text is built, so tracing costs
             // almost nothing.
-            if (!clsSPI.cSPILog.LogIsActive)
+            if (!clsSPI.cMELRADEXLog.LogIsActive)
                 return;
 
             StringBuilder SB = new StringBuilder(4096);
@@ -963,12 +963,12 @@ namespace ClubContractsLib
                 // it appended. Lists flushed earlier have already been written and cleared, so
                 // only the remainder since the last flush is logged here.
                 SB.Length -= 2;     // remove trailing ', '
-                clsSPI.cSPILog.InsertMsg(SB.ToString(), true, true);
+                clsSPI.cMELRADEXLog.InsertMsg(SB.ToString(), true, true);
             }
         }
 
         ///=====================================================================
-        void TraceCountLine<T>(StringBuilder Msg, SPIBase clsSPI, string ListName, List<T>? ListToCount)
+        void TraceCountLine<T>(StringBuilder Msg, MELRADEXBase clsSPI, string ListName, List<T>? ListToCount)
         {
             // Lists that are null or empty add no text, so the log names only the kinds that carry
             // changes.
@@ -985,7 +985,7 @@ namespace ClubContractsLib
             if (Msg.Length > 120)
             {
                 Msg.Length -= 2;        // remove trailing ', '
-                clsSPI.cSPILog.InsertMsg(Msg.ToString(), true, true);
+                clsSPI.cMELRADEXLog.InsertMsg(Msg.ToString(), true, true);
                 Msg.Clear();
             }
         }

@@ -5,13 +5,10 @@ using Microsoft.Win32;
 using System.ServiceModel.Description;
 using ProtoBuf.ServiceModel;
 using LorsaVik;
-using LorsaVik.Syncs;
 using LandaRia;
 using VallaDex;
 using VPEnumsLib;
 using Models = LorsaVik.Models;
-using LorsaVik.Sources;
-using LorsaVik.ServerMethods;
 
 namespace ClubContractsLib
 {

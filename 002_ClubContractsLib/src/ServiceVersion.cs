@@ -10,10 +10,9 @@ using LandaRia;
 using VallaDex;
 using VPEnumsLib;
 using LorsaVik.Models;
-using LorsaVik.Syncs;
 using Microsoft.EntityFrameworkCore;
 
-using static LandaRia.SPIBase;
+using static LandaRia.MELRADEXBase;
 
 
 namespace ClubContractsLib
@@ -54,7 +53,7 @@ namespace ClubContractsLib
 		public ServiceVersion() {
 			// Only the UTC time starts at the DB zero date; ServerLocalTime stays
 			// default(DateTime) until set.
-			ServerUTCTime = SPIBase.DBDateZero;
+			ServerUTCTime = MELRADEXBase.DBDateZero;
 		}
 	}
 }

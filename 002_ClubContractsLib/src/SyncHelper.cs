@@ -1,7 +1,6 @@
 using System;
 using VallaDex;
 using System.ServiceModel;
-using System.ServiceModel.Configuration;
 using System.ServiceModel.Description;
 using System.Timers;
 using System.Security.Cryptography.X509Certificates;

@@ -14,8 +14,8 @@ namespace ClubContractsLib
 		[DataMember(Order = 1)] public int ErrNumber { get; set; }
 		[DataMember(Order = 2)] public string Message { get; set; }
 		[DataMember(Order = 3)] public string StackTrace { get; set; }
-		[DataMember(Order = 4)] public SPIBase.EventSeverity EventSeverity { get; set; }
-		[DataMember(Order = 5)] public SPIBase.EventCategory EventCategory { get; set; }
+		[DataMember(Order = 4)] public MELRADEXBase.EventSeverity EventSeverity { get; set; }
+		[DataMember(Order = 5)] public MELRADEXBase.EventCategory EventCategory { get; set; }
 		[DataMember(Order = 6)] public string InnerExceptionText { get; set; }
 		[DataMember(Order = 7)] public short AppValue1 { get; set; }
 		[DataMember(Order = 8)] public short AppValue2 { get; set; }
@@ -52,7 +52,7 @@ namespace ClubContractsLib
 																	 indentString + "Message=" + Message;
 
 			// The stack trace is appended only for severities above 20.
-			if (EventSeverity > (SPIBase.EventSeverity)20) {
+			if (EventSeverity > (MELRADEXBase.EventSeverity)20) {
 				ExceptionMessage += Environment.NewLine + indentString + string.Format("StackTrace={0}", StackTrace);
 			}
 
@@ -88,7 +88,7 @@ namespace ClubContractsLib
 
 
 		public VPExceptionData() { }
-		public VPExceptionData(SPIException SPIEx) {
+		public VPExceptionData(MELRADEXException SPIEx) {
 			ErrNumber = SPIEx.ErrNumber;
 			Message = SPIEx.Message;
 			StackTrace = SPIEx.StackTrace;
@@ -97,13 +97,13 @@ namespace ClubContractsLib
 			AppValue1 = SPIEx.AppValue1;
 			AppValue2 = SPIEx.AppValue2;
 			if (SPIEx.InnerException != null) {
-				InnerExceptionText = SPIException.SPI_ExceptionMessage(SPIEx.InnerException);
+				InnerExceptionText = MELRADEXException.MELRADEX_ExceptionMessage(SPIEx.InnerException);
 			}
 		}
 		public VPExceptionData(Exception ex) {
 			// Any exception is wrapped as Critical and AppMisc with error number 0 before its
 			// fields are copied.
-			SPIException SPIEx = new SPIException(null, ex, 0, "", SPIBase.EventSeverity.Critical, SPIBase.EventCategory.AppMisc, "");
+			MELRADEXException SPIEx = new MELRADEXException(null, ex, 0, "", MELRADEXBase.EventSeverity.Critical, MELRADEXBase.EventCategory.AppMisc, "");
 			ErrNumber = SPIEx.ErrNumber;
 			Message = SPIEx.Message;
 			StackTrace = SPIEx.StackTrace;
@@ -112,11 +112,11 @@ namespace ClubContractsLib
 			AppValue1 = SPIEx.AppValue1;
 			AppValue2 = SPIEx.AppValue2;
 			if (SPIEx.InnerException != null) {
-				InnerExceptionText = SPIException.SPI_ExceptionMessage(SPIEx.InnerException);
+				InnerExceptionText = MELRADEXException.MELRADEX_ExceptionMessage(SPIEx.InnerException);
 			}
 		}
-		public VPExceptionData(SPIBase cSPI, Exception ex) {
-			SPIException SPIEx = new SPIException(cSPI, ex, 0, "", SPIBase.EventSeverity.Critical, SPIBase.EventCategory.AppMisc, "");
+		public VPExceptionData(MELRADEXBase cSPI, Exception ex) {
+			MELRADEXException SPIEx = new MELRADEXException(cSPI, ex, 0, "", MELRADEXBase.EventSeverity.Critical, MELRADEXBase.EventCategory.AppMisc, "");
 			ErrNumber = SPIEx.ErrNumber;
 			Message = SPIEx.Message;
 			StackTrace = SPIEx.StackTrace;
@@ -125,31 +125,31 @@ namespace ClubContractsLib
 			AppValue1 = SPIEx.AppValue1;
 			AppValue2 = SPIEx.AppValue2;
 			if (SPIEx.InnerException != null) {
-				InnerExceptionText = SPIException.SPI_ExceptionMessage(SPIEx.InnerException);
+				InnerExceptionText = MELRADEXException.MELRADEX_ExceptionMessage(SPIEx.InnerException);
 			}
 		}
 
 		/// <summary>
-		/// Create custom VPExceptionData from EventSeverity, EventCategory, Message and ErrNumber. Use SPIBase.EventCategory.AppMisc if not known.
+		/// Create custom VPExceptionData from EventSeverity, EventCategory, Message and ErrNumber. Use MELRADEXBase.EventCategory.AppMisc if not known.
 		/// </summary>
-		public VPExceptionData(int ErrNumber, string Message, SPIBase.EventSeverity EventSeverity, SPIBase.EventCategory EventCategory) {
+		public VPExceptionData(int ErrNumber, string Message, MELRADEXBase.EventSeverity EventSeverity, MELRADEXBase.EventCategory EventCategory) {
 			// AppValue1, AppValue2 and InnerExceptionText stay unset here; the stack trace is
 			// taken where this object is built.
 			this.ErrNumber = ErrNumber;
 			this.Message = Message;
 			this.EventSeverity = EventSeverity;
 			this.EventCategory = EventCategory;
-			this.StackTrace = SPIBase.StackTrace(false, 1);
+			this.StackTrace = MELRADEXBase.StackTrace(false, 1);
 		}
 
-		public SPIException CreateSPIException(SPIBase cSPI) {
+		public MELRADEXException CreateSPIException(MELRADEXBase cSPI) {
 			string ExceptionMessage = Message;
 			// The inner text is folded into the message, since the rebuilt exception gets no
 			// separate inner exception.
 			if (!String.IsNullOrEmpty(InnerExceptionText)) {
 				ExceptionMessage += Environment.NewLine + InnerExceptionText;
 			}
-			return new SPIException(cSPI, EventSeverity, EventCategory, ExceptionMessage, ErrNumber, this.StackTrace, false, null) {
+			return new MELRADEXException(cSPI, EventSeverity, EventCategory, ExceptionMessage, ErrNumber, this.StackTrace, false, null) {
 				AppValue1 = this.AppValue1, AppValue2 = this.AppValue2
 			};
 		}

@@ -29,10 +29,10 @@ namespace ICM
 
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".BlobSupport", LandaRia.SPIBase.EnterExitTraceLevels.Low);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".BlobSupport", LandaRia.MELRADEXBase.EnterExitTraceLevels.Low);
 
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg($"Region={Region}");
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Region={Region}");
 
                 // An unlisted region yields an empty string, which the BlobServiceClient
                 // constructor rejects; the catch below logs that and rethrows.
@@ -41,34 +41,40 @@ namespace ICM
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
         /// <summary>
-        /// Returns a connection string made of the region's blob endpoint and shared access
-        /// signature, or an empty string when the region has no entry.
+        /// Returns the blob connection set in the local options, else a connection string made of
+        /// the region's blob endpoint and shared access signature, or an empty string when the
+        /// region has no entry.
         /// </summary>
         public string AzureConnectionString(HostingRegions Region)
         {
             string BlobEndpoint = "";
             string SharedAccessSignature = "";
 
-            if (Region == HostingRegions.Central)
+            // A blob connection set in the local options (e.g. the Azurite emulator) is used for
+            // every region.
+            if (!string.IsNullOrEmpty(ICMGlobals.g_LocalOptions.BlobConnectionString))
+                return ICMGlobals.g_LocalOptions.BlobConnectionString;
+
+            if (Region == HostingRegions.SPI)
             {
                 BlobEndpoint = "https://storage-central.example";
                 SharedAccessSignature = "<shared-access-signature-central>";
             }
-            else if (Region == HostingRegions.AU)
+            else if (Region == HostingRegions.Australia)
             {
                 BlobEndpoint = "https://storage-au.example";
                 SharedAccessSignature = "<shared-access-signature-au>";
             }
-            else if (Region == HostingRegions.US)
+            else if (Region == HostingRegions.NorthAmerica)
             {
                 BlobEndpoint = "https://storage-west.example";
                 SharedAccessSignature = "<shared-access-signature-west>";
@@ -88,7 +94,7 @@ namespace ICM
 
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".DownloadBlobAsync", LandaRia.SPIBase.EnterExitTraceLevels.Low);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".DownloadBlobAsync", LandaRia.MELRADEXBase.EnterExitTraceLevels.Low);
 
                 string BlobName = HostedBlobImageFileName(ImageId, FileId);
                 BlobClient blobClient = m_BlobServiceClient.GetBlobContainerClient("vpimages").GetBlobClient(BlobName);
@@ -97,12 +103,12 @@ namespace ICM
                 // tell "not hosted" apart from a storage failure, which still throws.
                 if (!blobClient.Exists())
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg("File not found: " + BlobName);
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("File not found: " + BlobName);
                     return false;
                 }
 
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg($"Downloading {BlobName} from Azure Blob Storage.");
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Downloading {BlobName} from Azure Blob Storage.");
 
                 // DownloadToAsync writes to the destination path, so an existing local file there
                 // is replaced by the blob content.
@@ -112,12 +118,12 @@ namespace ICM
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -127,13 +133,13 @@ namespace ICM
 
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".UploadBlobAsync", LandaRia.SPIBase.EnterExitTraceLevels.Low);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".UploadBlobAsync", LandaRia.MELRADEXBase.EnterExitTraceLevels.Low);
 
                 string BlobName = HostedBlobImageFileName(ImageId, FileId);
                 BlobClient blobClient = m_BlobServiceClient.GetBlobContainerClient("vpimages").GetBlobClient(BlobName);
 
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg($"Uploading {BlobName} to Azure Blob Storage.");
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Uploading {BlobName} to Azure Blob Storage.");
                 // overwrite: true replaces any blob already stored under the same image and file
                 // id, so a re-upload never fails on a name clash.
                 await blobClient.UploadAsync(SourcePath, overwrite: true);
@@ -142,12 +148,12 @@ namespace ICM
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -157,13 +163,13 @@ namespace ICM
 
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".DeleteBlobAsync", LandaRia.SPIBase.EnterExitTraceLevels.Low);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".DeleteBlobAsync", LandaRia.MELRADEXBase.EnterExitTraceLevels.Low);
 
                 string BlobName = HostedBlobImageFileName(ImageId, FileId);
                 BlobClient blobClient = m_BlobServiceClient.GetBlobContainerClient("vpimages").GetBlobClient(BlobName);
 
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg($"Deleting {BlobName} from Azure Blob Storage.");
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Deleting {BlobName} from Azure Blob Storage.");
 
                 // Deleting a blob that is not there is not an error, so this returns true whether
                 // or not anything was removed.
@@ -173,12 +179,12 @@ namespace ICM
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
     }

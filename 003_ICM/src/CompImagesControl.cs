@@ -65,16 +65,16 @@ public partial class CompImagesControl : UserControl
 
     try
     {
-      hMELRADEXTrace = cIBase.cMELRADEX.MELRADEXEnter(ModuleName + ".InitializeControl");
+      hMELRADEXTrace = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".InitializeControl");
     }
     catch (Exception ex)
     {
-      MELRADEX.MELRADEX_AssertErrAttach(ex);
+      MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
       throw;
     }
     finally
     {
-      cIBase.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
+      MELRADEXBaseSource.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
     }
   }
 
@@ -89,10 +89,10 @@ public partial class CompImagesControl : UserControl
     int hMELRADEXTrace = 0;
     try
     {
-      hMELRADEXTrace = cIBase.cMELRADEX.MELRADEXEnter(ModuleName + ".CompImagesControl_Loaded");
+      hMELRADEXTrace = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".CompImagesControl_Loaded");
 
-      ICMGlobals.g_WPFThemes.SetControlToTheme(this);
-      ICMGlobals.g_WPFThemes.SetPanelToTheme(panelPage, bPanelControls: true);
+      ICMGlobals.g_WPFThemes.SetControlToTheme(this, null, null, null);
+      ICMGlobals.g_WPFThemes.SetPanelToTheme(panelPage, DoPanel: true);
       ICMGlobals.g_WPFThemes.SetRadGridviewTheme(gridSelectedComps);
 
       // Set data-binding to this class and then to this class's selected comps
@@ -105,7 +105,7 @@ public partial class CompImagesControl : UserControl
     }
     finally
     {
-      cIBase.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
+      MELRADEXBaseSource.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
     }
   }
 
@@ -143,7 +143,7 @@ public partial class CompImagesControl : UserControl
     int hMELRADEXTrace = 0;
     try
     {
-      hMELRADEXTrace = cIBase.cMELRADEX.MELRADEXEnter(ModuleName + ".gridImages_Loaded");
+      hMELRADEXTrace = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".gridImages_Loaded");
 
       ICMGlobals.g_MainWindow.BusyTaskMessage = "Loading...";
       ICMGlobals.g_MainWindow.BusyProgressMessage = "";
@@ -160,7 +160,7 @@ public partial class CompImagesControl : UserControl
       // Image loading runs as a tracked task rather than inside the Loaded handler. The busy
       // fields set just above give the main window its "Loading..." state until
       // SetImageGridDataSource clears the message.
-      cIBase.cMELRADEX.TrackNewTask(() => LoadImageList(Grid, CompInfo), "LoadImageList");
+      MELRADEXBaseSource.cMELRADEX.TrackNewTask(() => LoadImageList(Grid, CompInfo), "LoadImageList");
 
     }
     catch (Exception ex)
@@ -169,7 +169,87 @@ public partial class CompImagesControl : UserControl
     }
     finally
     {
-      cIBase.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
+      MELRADEXBaseSource.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
+    }
+  }
+
+  /* ---------------------------------------------------- 
+   * METHOD:  LoadImageList()
+   * PURPOSE: Builds the image rows of one competition. Runs as a tracked task, so the rows are
+   *          handed to SetImageGridDataSource on the grid's own thread.
+   * RETURNS: None
+   * NOTES:  Sorted by level, then random sequence, then position within an image sequence.
+   * ---------------------------------------------------- */
+  void LoadImageList(RadGridView Grid, CompetitionInfo CompInfo)
+  {
+    int hMELRADEXTrace = 0;
+    List<CompImageItem> ImageList = new List<CompImageItem>();
+
+    try
+    {
+      hMELRADEXTrace = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".LoadImageList");
+
+      using (ICMContextWrapper cw = new ICMContextWrapper(ICMGlobals.g_cICMDb))
+      {
+        ICMContext EntitiesContext = cw.ICMContext;
+        Guid CompId = CompInfo.DBData.CompetitionId;
+        var Entries = (from iic in EntitiesContext.ImagesInCompetitions
+                       join i in EntitiesContext.Images on iic.ImageId equals i.ImageId
+                       where iic.CompetitionId == CompId
+                       orderby iic.CompLevelSequence, iic.Sequence, iic.SeqImageNum
+                       select new { iic, i }).ToList();
+        var Levels = EntitiesContext.CompetitionLevels.Where(cl => cl.CompTypeId == CompInfo.DBData.CompTypeId).ToDictionary(cl => cl.CompLevelId, cl => cl.LevelName);
+        var Clubs = EntitiesContext.Clubs.ToDictionary(c => c.ClubId, c => c.ShortName);
+        var Awards = EntitiesContext.AwardsGranteds.Where(ag => ag.CompetitionId == CompId).OrderBy(ag => ag.AwardNumeric).ToList();
+        // A LocalImages row with an empty FileId marks a thumbnail on this computer.
+        var Thumbs = new HashSet<int>(EntitiesContext.LocalImages.Where(li => li.FileId == Guid.Empty).Select(li => li.ImageId));
+        var AuthorIds = Entries.Select(e => e.i.AuthorId).Distinct().ToList();
+        var Authors = EntitiesContext.Users.Where(u => AuthorIds.Contains(u.UserId)).ToDictionary(u => u.UserId, u => u.InformalName);
+        // A sequence holds its awards on its first image.
+        var FirstOfSeq = Entries.Where(e => e.iic.SeqId != 0 && e.iic.SeqImageNum <= 1).GroupBy(e => e.iic.SeqId).ToDictionary(g => g.Key, g => g.First().iic.ImageId);
+
+        foreach (var Entry in Entries)
+        {
+          int IdForAwards = (Entry.iic.SeqId != 0 && FirstOfSeq.TryGetValue(Entry.iic.SeqId, out int FirstImageId)) ? FirstImageId : Entry.iic.ImageId;
+          ImageList.Add(new CompImageItem()
+          {
+            AuthorId = Entry.i.AuthorId,
+            AuthorImageId = Entry.i.AuthorImageId,
+            AuthorName = Authors.GetValueOrDefault(Entry.i.AuthorId) ?? "",
+            AwardText = string.Join("\r\n", Awards.Where(ag => ag.ImageId == IdForAwards).Select(ag => ag.AwardShortName)),
+            ClubShortName = Clubs.GetValueOrDefault(Entry.iic.OrigClubId),
+            CompInfo = CompInfo,
+            CompLevelId = Entry.iic.CompLevelId,
+            FileId = Entry.iic.FileId,
+            ImageId = Entry.iic.ImageId,
+            IsWildlife = Entry.i.Wildlife,
+            LevelName = Levels.GetValueOrDefault(Entry.iic.CompLevelId) ?? "",
+            LevelSequence = Entry.iic.CompLevelSequence,
+            OrigClubId = Entry.iic.OrigClubId,
+            Place = Entry.iic.Place,
+            RealScore = Entry.iic.RealScore,
+            SeqId = Entry.iic.SeqId,
+            SeqImageNum = Entry.iic.SeqImageNum,
+            Sequence = Entry.iic.Sequence,
+            SourceImagePath = ICMGlobals.LocalImagePath(Entry.iic.ImageId, Entry.iic.FileId),
+            ThumbExists = Thumbs.Contains(Entry.iic.ImageId),
+            Title = Entry.i.Title,
+            TitleOverride = Entry.iic.TitleOverride ?? "",
+            VoteCount = Entry.iic.VoteCount,
+            VoteValue = Entry.iic.VoteValue
+          });
+        }
+      }
+    }
+    catch (Exception ex)
+    {
+      MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+    }
+    finally
+    {
+      MELRADEXBaseSource.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
+      // Handed over even after an error, so the busy message is cleared.
+      Grid.Dispatcher.BeginInvoke(new SetImageGridDataSourceDelegate(SetImageGridDataSource), Grid, ImageList);
     }
   }
 
@@ -191,7 +271,7 @@ public partial class CompImagesControl : UserControl
 
     try
     {
-      hMELRADEXTrace = cIBase.cMELRADEX.MELRADEXEnter(ModuleName + ".SetImageGridDataSource");
+      hMELRADEXTrace = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".SetImageGridDataSource");
 
       ObservableCollection<CompImageItem> ObsImageList = new ObservableCollection<CompImageItem>(ImageList);
       Grid.ItemsSource = ObsImageList;
@@ -203,7 +283,7 @@ public partial class CompImagesControl : UserControl
     }
     finally
     {
-      cIBase.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
+      MELRADEXBaseSource.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
     }
 
   }
@@ -218,7 +298,7 @@ public partial class CompImagesControl : UserControl
 
     try
     {
-      hMELRADEXTrace = cIBase.cMELRADEX.MELRADEXEnter(ModuleName + ".m_SelectedComps_CollectionChanged");
+      hMELRADEXTrace = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".m_SelectedComps_CollectionChanged");
 
       if (e.OldItems != null)
       {
@@ -234,7 +314,7 @@ public partial class CompImagesControl : UserControl
     }
     finally
     {
-      cIBase.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
+      MELRADEXBaseSource.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
     }
   }
 
@@ -244,7 +324,7 @@ public partial class CompImagesControl : UserControl
 
     try
     {
-      hMELRADEXTrace = cIBase.cMELRADEX.MELRADEXEnter(ModuleName + ".btnImageEdit_Click");
+      hMELRADEXTrace = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".btnImageEdit_Click");
       GridViewCell Cell = (GridViewCell)((RadButton)e.OriginalSource).Parent;
       CompImageItem CompImage = (CompImageItem)Cell.DataContext;
 
@@ -275,7 +355,7 @@ public partial class CompImagesControl : UserControl
     }
     finally
     {
-      cIBase.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
+      MELRADEXBaseSource.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
     }
   }
 
@@ -285,7 +365,7 @@ public partial class CompImagesControl : UserControl
 
     try
     {
-      hMELRADEXTrace = cIBase.cMELRADEX.MELRADEXEnter(ModuleName + ".btnImageDelete_Click");
+      hMELRADEXTrace = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".btnImageDelete_Click");
       GridViewCell Cell = (GridViewCell)((RadButton)e.OriginalSource).Parent;
       CompImageItem CompImageItem = (CompImageItem)Cell.DataContext;
       // Query to see if image is used in another competition
@@ -347,13 +427,13 @@ public partial class CompImagesControl : UserControl
           string TempInputPath = ICMGlobals.LocalImagePath(CompImageItem.ImageId, CompImageItem.FileId, "");
           if (System.IO.File.Exists(TempInputPath) == true)
           {
-            _ = MELRADEXBase.DeleteFileIfExists(TempInputPath);
+            MELRADEXBase.DeleteFileIfExists(TempInputPath);
           }
           // Remove converted images
           TempInputPath = ICMGlobals.LocalImagePath(CompImageItem.ImageId, Guid.Empty, "");
           if (System.IO.File.Exists(TempInputPath) == true)
           {
-            _ = MELRADEXBase.DeleteFileIfExists(TempInputPath);
+            MELRADEXBase.DeleteFileIfExists(TempInputPath);
           }
         }
         else
@@ -368,9 +448,9 @@ public partial class CompImagesControl : UserControl
                     CompImageItem.CompInfo.DBData.CompetitionId, CompImageItem.ImageId);
 
         int NumChanges = ICMGlobals.g_cICMDb.SaveChanges(EntitiesContext);
-        if (NumChanges > 0 && cIBase.cMELRADEX.cMELRADEXLog.LogIsActive)
+        if (NumChanges > 0 && MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
         {
-          _ = cIBase.cMELRADEX.cMELRADEXLog.InsertMsg($"{NumChanges:n0} updates saved. ");
+          MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"{NumChanges:n0} updates saved. ");
         }
 
         // Remove from image grid list
@@ -401,7 +481,7 @@ public partial class CompImagesControl : UserControl
     }
     finally
     {
-      cIBase.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
+      MELRADEXBaseSource.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
     }
   }
 
@@ -417,7 +497,7 @@ public partial class CompImagesControl : UserControl
 
     try
     {
-      hMELRADEXTrace = cIBase.cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
+      hMELRADEXTrace = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
       // In ImageSeqs, ImageId holds the sequence id and SubImageId holds the member image.
       _ = ICMGlobals.g_cICMDb.ExecuteSqlCommand(EntitiesContext, "delete from ImageSeqs where ImageId={0} and SubImageId={1}", SeqId, ImageId);
 
@@ -480,12 +560,12 @@ public partial class CompImagesControl : UserControl
 
     catch (Exception ex)
     {
-      MELRADEX.MELRADEX_AssertErrAttach(ex);
+      MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
       throw;
     }
     finally
     {
-      cIBase.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
+      MELRADEXBaseSource.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
     }
   }
 

@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using static LorsaVik.Models.ICMWork;
 using VPEnumsLib;
 using LorsaVik;
 using LorsaVik.Models;
@@ -49,7 +48,7 @@ namespace ICM
 
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".DisplayOptions");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".DisplayOptions");
 
                 m_TreeInfo = TreeInfo;
 
@@ -57,12 +56,12 @@ namespace ICM
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -72,7 +71,7 @@ namespace ICM
 
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".CompLocalOptions_Loaded");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".CompLocalOptions_Loaded");
 
                 lblCompDescription.Text = string.Format("Competition: {0}, Competition Date: {1:d}", m_TreeInfo.CompetitionInfo.DBData.CompetitionTitle, m_TreeInfo.CompetitionInfo.DBData.CompDate);
 
@@ -122,7 +121,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -132,7 +131,7 @@ namespace ICM
 
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".btnCancel_Click");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".btnCancel_Click");
 
                 this.Close();
             }
@@ -142,7 +141,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -152,7 +151,7 @@ namespace ICM
 
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".btnSave_Click");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".btnSave_Click");
 
                 // Moving focus to Save first makes any text box still being edited commit its text
                 // before it is read.
@@ -246,7 +245,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
     }

@@ -44,10 +44,10 @@ public partial class CompSelectControl : UserControl
     int hMELRADEXTrace = 0;
     try
     {
-      hMELRADEXTrace = cIBase.cMELRADEX.MELRADEXEnter(ModuleName + ".CompSelectControl_Loaded");
+      hMELRADEXTrace = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".CompSelectControl_Loaded");
 
-      ICMGlobals.g_WPFThemes.SetControlToTheme(this);
-      ICMGlobals.g_WPFThemes.SetPanelToTheme(panelPage, bPanelControls: true);
+      ICMGlobals.g_WPFThemes.SetControlToTheme(this, null, null, null);
+      ICMGlobals.g_WPFThemes.SetPanelToTheme(panelPage, DoPanel: true);
 
       // Set data-binding to this class
       DataContext = this;
@@ -61,7 +61,7 @@ public partial class CompSelectControl : UserControl
     }
     finally
     {
-      cIBase.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
+      MELRADEXBaseSource.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
     }
   }
 
@@ -90,7 +90,7 @@ public partial class CompSelectControl : UserControl
     int hMELRADEXTrace = 0;
     try
     {
-      hMELRADEXTrace = cIBase.cMELRADEX.MELRADEXEnter(ModuleName + ".ChangeSelectedNodes");
+      hMELRADEXTrace = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ChangeSelectedNodes");
 
       // The selection is copied first, because changing ItemSelected could alter SelectedItems
       // while it is being enumerated.
@@ -109,7 +109,7 @@ public partial class CompSelectControl : UserControl
     }
     finally
     {
-      cIBase.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
+      MELRADEXBaseSource.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
     }
   }
 
@@ -119,7 +119,7 @@ public partial class CompSelectControl : UserControl
 
     try
     {
-      hMELRADEXTrace = cIBase.cMELRADEX.MELRADEXEnter(ModuleName + ".btnCompOptions_Click");
+      hMELRADEXTrace = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".btnCompOptions_Click");
       RadButton? button = sender as RadButton;
       // CommandParameter is bound to the row's own item, so it is the CompTreeItem whose options
       // were requested.
@@ -136,7 +136,7 @@ public partial class CompSelectControl : UserControl
     }
     finally
     {
-      cIBase.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
+      MELRADEXBaseSource.cMELRADEX.MELRADEXExit(hMELRADEXTrace);
     }
   }
 

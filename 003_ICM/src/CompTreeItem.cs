@@ -317,7 +317,7 @@ namespace ICM
             {
                 DateTime result = new DateTime();
                 // Group nodes have no date and return the base library's zero date.
-                if (this.CompetitionInfo == null) return SPIBase.DBDateZero;
+                if (this.CompetitionInfo == null) return MELRADEXBase.DBDateZero;
                 return (DateTime)this.CompetitionInfo.DBData.CompDate;
 
             }

@@ -45,9 +45,9 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
             if (_CompEntitiesContext == null)
             {
                 _CompEntitiesContext = ICMGlobals.g_cICMDb.CreateICMContext();
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("Created new CompEntitiesContext"), true, true);
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("Created new CompEntitiesContext"), true, true);
                 }
             }
             return _CompEntitiesContext;
@@ -62,7 +62,7 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
         Int32 SPIProcID = 0;
         try
         {
-            SPIProcID = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ResetCompEntitiesContext");
+            SPIProcID = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ResetCompEntitiesContext");
             if (_CompEntitiesContext != null)
             {
                 // Runs while the old context is still open, before it is disposed.
@@ -81,7 +81,7 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
         }
         finally
         {
-            SPIBaseSource.cSPI.SPIExit(SPIProcID);
+            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProcID);
         } //end try finally
     }
 
@@ -253,7 +253,7 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
         Int32 SPIProcID = 0;
         try
         {
-            SPIProcID = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".LoadSelectedCompLevels");
+            SPIProcID = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".LoadSelectedCompLevels");
             // Cleared first so a reload does not add duplicate ids.
             SelectedCompLevelIds.Clear();
             foreach (CompLevelItem cli in CompLevels)
@@ -264,12 +264,12 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
         }
         catch (Exception ex)
         {
-            SPIBaseSource.SPI_AssertErrAttach(ex);
+            MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
             throw;
         }
         finally
         {
-            SPIBaseSource.cSPI.SPIExit(SPIProcID);
+            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProcID);
         } //end try finally
     }
 
@@ -486,7 +486,7 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
         Int32 SPIProcID = 0;
         try
         {
-            SPIProcID = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodInfo.GetCurrentMethod().Name);
+            SPIProcID = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodInfo.GetCurrentMethod().Name);
             // Reading CompetitionType here creates CompEntitiesContext on first use. _Competition
             // must already be set, as the query reads its CompTypeId.
             var unused = CompetitionType; //Force the data to be loaded from SQLite
@@ -511,7 +511,7 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
                         Competition.Judges = "Website Judges: ";
                         foreach (var JudgeInfo in JudgeInfos)
                         {
-                            string FormalName = SPIBaseSource.cSPI.SPI_FormalName(JudgeInfo.FirstName, JudgeInfo.LastName, JudgeInfo.MiddleName, JudgeInfo.NameSuffix, JudgeInfo.Honors);
+                            string FormalName = MELRADEXBaseSource.cMELRADEX.MELRADEX_FormalName(JudgeInfo.FirstName, JudgeInfo.LastName, JudgeInfo.MiddleName, JudgeInfo.NameSuffix, JudgeInfo.Honors);
                             // Judges is capped near 250 characters, and the test counts the ", "
                             // each name gets. If the text is 240 long and the next name is 12,
                             // then 240 + 12 + 2 = 254, which is over 250, so "..., " is added
@@ -546,11 +546,11 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
         {
             // Errors are reported but not rethrown, so the object is still built when the judge
             // lookup or save fails.
-            SPIBaseSource.SPI_AssertErrAttach(ex);
+            MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
         }
         finally
         {
-            SPIBaseSource.cSPI.SPIExit(SPIProcID);
+            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProcID);
         } //end try finally
     }
 
@@ -569,6 +569,43 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
     }
 
     private ObservableCollection<ImageInfo> _ImagesInComp; //Every image in the competition
+    /// <summary>
+    /// One entry per image of the competition, in level and then random-sequence order, read
+    /// through CompEntitiesContext on first use and kept until RefreshProperties,
+    /// ResetCompEntitiesContext or ReleaseSubItems drops it. The entries belong to no subgroup. A
+    /// LocalImages row with the entry's file id marks a local image file, one with an empty file id
+    /// a local thumbnail.
+    /// </summary>
+    public ObservableCollection<ImageInfo> ImagesInComp
+    {
+        get
+        {
+            if (_ImagesInComp == null)
+            {
+                Guid CompId = DBData.CompetitionId;
+                var Entries = CompEntitiesContext.ImagesInCompetitions
+                    .Where(iic => iic.CompetitionId == CompId)
+                    .Join(CompEntitiesContext.Images, iic => iic.ImageId, img => img.ImageId, (iic, img) => new { iic, img })
+                    .OrderBy(x => x.iic.CompLevelSequence).ThenBy(x => x.iic.Sequence).ThenBy(x => x.iic.SeqImageNum)
+                    .ToList();
+                List<int> ImageIds = Entries.Select(x => x.img.ImageId).ToList();
+                var LocalFiles = CompEntitiesContext.LocalImages
+                    .Where(li => ImageIds.Contains(li.ImageId))
+                    .Select(li => new { li.ImageId, li.FileId })
+                    .ToList()
+                    .Select(li => (li.ImageId, li.FileId))
+                    .ToHashSet();
+                _ImagesInComp = new ObservableCollection<ImageInfo>();
+                foreach (var x in Entries)
+                {
+                    Guid FileId = x.iic.FileId != Guid.Empty ? x.iic.FileId : x.img.PrimaryFileId;
+                    _ImagesInComp.Add(new ImageInfo(this, null, x.iic, x.img, LocalFiles.Contains((x.img.ImageId, FileId)), LocalFiles.Contains((x.img.ImageId, Guid.Empty)),
+                        CompEntitiesContext, ImageInfo.ImageInfoTypes.Image, TotalImages));
+                }
+            }
+            return _ImagesInComp;
+        }
+    }
 
     private Int32? _TotalImages;
     public Int32 TotalImages
@@ -840,16 +877,16 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
         Int32 SPIProcID = 0;
         try
         {
-            SPIProcID = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ChangeImageSubgroup");
+            SPIProcID = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ChangeImageSubgroup");
             Int32 NewIdx = m_IdxSubgroup + IdxChange;
 
             while (!Success)
             {
                 if (NewIdx < 0 || NewIdx >= m_ImageSubGroups.Count)
                 {
-                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                     {
-                        SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("ChangeImageSubgroup IdxChange={0}, now out of range. m_ImageSubGroups.Count={1}",
+                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("ChangeImageSubgroup IdxChange={0}, now out of range. m_ImageSubGroups.Count={1}",
                             IdxChange, m_ImageSubGroups.Count), true, true);
                     }
                     return false;
@@ -857,9 +894,9 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
 
                 m_IdxSubgroup = NewIdx;
                 CurImageSubgroup = m_ImageSubGroups[m_IdxSubgroup];
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("ChangeImageSubgroup IdxChange={0}, m_IdxSubgroup={1}, CompLevelId={2}, CompLevelTitle={3}, NumImages={4:n0}",
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("ChangeImageSubgroup IdxChange={0}, m_IdxSubgroup={1}, CompLevelId={2}, CompLevelTitle={3}, NumImages={4:n0}",
                         IdxChange, m_IdxSubgroup, CurImageSubgroup.CompLevelId, CurImageSubgroup.CompLevelTitle, CurImageSubgroup.NumImages), true, true);
                 }
 
@@ -892,12 +929,12 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
         }
         catch (Exception ex)
         {
-            SPIBaseSource.SPI_AssertErrAttach(ex);
+            MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
             throw;
         }
         finally
         {
-            SPIBaseSource.cSPI.SPIExit(SPIProcID);
+            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProcID);
         } //end try finally
     }
     /// <summary>
@@ -912,16 +949,16 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
         Int32 NewIdx = 0;
         try
         {
-            SPIProcID = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ChangeToLastSubgroup");
+            SPIProcID = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ChangeToLastSubgroup");
             NewIdx = m_ImageSubGroups.Count - 1;
 
             while (!Success)
             {
                 if (NewIdx < 0 || NewIdx >= m_ImageSubGroups.Count)
                 {
-                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                     {
-                        SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("ChangeToLastSubgroup NewIdx={0}, now out of range. m_ImageSubGroups.Count={1}",
+                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("ChangeToLastSubgroup NewIdx={0}, now out of range. m_ImageSubGroups.Count={1}",
                             NewIdx, m_ImageSubGroups.Count), true, true);
                     }
                     return false;
@@ -929,9 +966,9 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
 
                 m_IdxSubgroup = NewIdx;
                 CurImageSubgroup = m_ImageSubGroups[m_IdxSubgroup];
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("ChangeToLastSubgroup NewIdx={0}, m_IdxSubgroup={1}",
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("ChangeToLastSubgroup NewIdx={0}, m_IdxSubgroup={1}",
                         NewIdx, m_IdxSubgroup), true, true);
                 }
                 if (CurImageSubgroup.MoveToLastImage())
@@ -948,12 +985,12 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
         }
         catch (Exception ex)
         {
-            SPIBaseSource.SPI_AssertErrAttach(ex);
+            MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
             throw;
         }
         finally
         {
-            SPIBaseSource.cSPI.SPIExit(SPIProcID);
+            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProcID);
         } //end try finally
     }
 
@@ -971,7 +1008,7 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
         Int32 SPIProcID = 0;
         try
         {
-            SPIProcID = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".LoadSubgroupsToProcess");
+            SPIProcID = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".LoadSubgroupsToProcess");
             //Only run this module from the ImageController.LoadSubgroupsForShow module, which holds the UISync
             m_ImageSubGroups = new List<ImageSubgroup>();
             ShowStyleItem ActiveShowStyle = ImageController.ShowStyleItem;
@@ -989,9 +1026,9 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
             }
             if (CombineLevels)
             {
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg("CombineLevels=True", true, true);
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("CombineLevels=True", true, true);
                 }
             } //end if
 
@@ -1096,12 +1133,12 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
         }
         catch (Exception ex)
         {
-            SPIBaseSource.SPI_AssertErrAttach(ex);
+            MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
             throw;
         }
         finally
         {
-            SPIBaseSource.cSPI.SPIExit(SPIProcID);
+            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProcID);
         } //end try finally
     }
 
@@ -1146,7 +1183,7 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
                 Int32 SPIProcID = 0;
                 try
                 {
-                    SPIProcID = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".Dispose");
+                    SPIProcID = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".Dispose");
                     if (_CompEntitiesContext != null)
                     {
                         _CompEntitiesContext.Dispose();
@@ -1163,7 +1200,7 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
                 }
                 finally
                 {
-                    SPIBaseSource.cSPI.SPIExit(SPIProcID);
+                    MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProcID);
                 } //end try finally
             } //End If
 
@@ -1187,7 +1224,7 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
         Int32 SPIProcID = 0;
         try
         {
-            SPIProcID = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ReleaseSubItems");
+            SPIProcID = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ReleaseSubItems");
             if (_CompLevels != null)
             {
                 foreach (CompLevelItem cli in _CompLevels)
@@ -1224,12 +1261,12 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
         }
         catch (Exception ex)
         {
-            SPIBaseSource.SPI_AssertErrAttach(ex);
+            MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
             throw;
         }
         finally
         {
-            SPIBaseSource.cSPI.SPIExit(SPIProcID);
+            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProcID);
         } //end try finally
     }
 }

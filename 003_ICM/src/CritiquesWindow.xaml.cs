@@ -33,6 +33,7 @@ namespace ICM
                 // Tracing wraps the whole dialog lifetime, since ShowDialog below blocks until
                 // close.
                 MELRADEXTrans = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter($"{ModuleName}." + MethodBase.GetCurrentMethod().Name, MELRADEXBase.EnterExitTraceLevels.MELRADEXEnterExitTraceMethodNameCalls);
+                DataContext = ImageInfo;
                 listCritiques.ItemsSource = ImageInfo.ImageCritiques;
                 // With no critiques, the empty list is hidden and the note panel shown; Hidden
                 // keeps the list's space in the layout.

@@ -40,7 +40,7 @@ namespace ICM
             int LogID = 0;
             try
             {
-                LogID = SPIBaseSource.cSPI.SPIEnter("DBBusyWindow.DatabaseCanBeOpened");
+                LogID = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("DBBusyWindow.DatabaseCanBeOpened");
 
                 // A fresh context is created per check and disposed right after it.
                 using (ICMContextWrapper l_ICMContext = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
@@ -52,12 +52,12 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(LogID);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(LogID);
             }
         }
         #region Form events
@@ -81,7 +81,7 @@ namespace ICM
 
             try
             {
-                LogID = SPIBaseSource.cSPI.SPIEnter("DBBusyWindow.DBBusyWindow_Loaded");
+                LogID = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("DBBusyWindow.DBBusyWindow_Loaded");
 
                 ICMGlobals.g_WPFThemes.SetWindowToTheme(this);
 
@@ -94,7 +94,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(LogID);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(LogID);
             }
         }
 
@@ -107,7 +107,7 @@ namespace ICM
         {
             // The check runs as a separate task, so the Elapsed handler returns without waiting
             // for it.
-            SPIBaseSource.cSPI.RunAsTask(() =>
+            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
             {
                 ProcessTimer_Elapsed(sender, e);
                 return true;
@@ -121,7 +121,7 @@ namespace ICM
 
             try
             {
-                LogID = SPIBaseSource.cSPI.SPIEnter("DBBusyWindow.ProcessTimer_Elapsed");
+                LogID = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("DBBusyWindow.ProcessTimer_Elapsed");
 
                 // Stop before checking so a slow connection attempt cannot overlap the next tick;
                 // the timer is restarted only when the check fails, so polling ends after success.
@@ -152,7 +152,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(LogID);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(LogID);
             }
         }
 

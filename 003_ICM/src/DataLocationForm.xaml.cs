@@ -61,7 +61,7 @@ namespace ICM
                     // e.g. DEV12 or DEV0042. The parsed value itself is unused.
                     if ((VallaDex.MachineName.LocalMachine.DomainNameUpper == "TESTAD") || ((VallaDex.MachineName.LocalMachine.ComputerNameUpper.StartsWith("DEV")) && ((VallaDex.MachineName.LocalMachine.ComputerNameUpper.Length == 5) || (VallaDex.MachineName.LocalMachine.ComputerNameUpper.Length == 7)) && int.TryParse(VallaDex.MachineName.LocalMachine.ComputerNameUpper.Substring(3), out ComputerNameLastDigits)))
                     {
-                        _HostingRegionList.Add(new HostingRegionItem { DisplayName = "Internal LAN", HostingRegion = VPEnums.HostingRegions.SPILAN });
+                        _HostingRegionList.Add(new HostingRegionItem { DisplayName = "Internal LAN", HostingRegion = VPEnums.HostingRegions.SPI });
                     }
                 }
                 return _HostingRegionList;
@@ -73,7 +73,7 @@ namespace ICM
             int SPIEnterDepth = 0;
             try
             {
-                SPIEnterDepth = SPIBaseSource.cSPI.SPIEnter("DataLocationForm.DataLocationForm_Loaded", LandaRia.SPIBase.EnterExitTraceLevels.Full);
+                SPIEnterDepth = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("DataLocationForm.DataLocationForm_Loaded", LandaRia.MELRADEXBase.EnterExitTraceLevels.Full);
 
                 ICMGlobals.g_WPFThemes.SetWindowToTheme(this);
                 ICMGlobals.g_WPFThemes.SetPanelToTheme(this.panelPage);
@@ -119,7 +119,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(SPIEnterDepth);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIEnterDepth);
             }
         }
 
@@ -128,7 +128,7 @@ namespace ICM
             int SPIEnterDepth = 0;
             try
             {
-                SPIEnterDepth = SPIBaseSource.cSPI.SPIEnter("DataLocationForm.btnCancel_Click", LandaRia.SPIBase.EnterExitTraceLevels.Full);
+                SPIEnterDepth = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("DataLocationForm.btnCancel_Click", LandaRia.MELRADEXBase.EnterExitTraceLevels.Full);
 
                 Close();
 
@@ -140,7 +140,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(SPIEnterDepth);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIEnterDepth);
             }
         }
 
@@ -150,7 +150,7 @@ namespace ICM
             int SPIEnterDepth = 0;
             try
             {
-                SPIEnterDepth = SPIBaseSource.cSPI.SPIEnter("DataLocationForm.btnSave_Click", LandaRia.SPIBase.EnterExitTraceLevels.Full);
+                SPIEnterDepth = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("DataLocationForm.btnSave_Click", LandaRia.MELRADEXBase.EnterExitTraceLevels.Full);
 
                 // Moving focus to Save makes other controls commit their pending edits before the
                 // checks below read their values.
@@ -158,26 +158,26 @@ namespace ICM
                 txtPath.Text = txtPath.Text.Trim(' ');
                 if (string.IsNullOrWhiteSpace(txtPath.Text))
                 {
-                    ICMGlobals.g_WPFThemes.DisplayAlert("You must specify a folder location to hold your data and images. ", this, ModuleName: null, startuplocation: WindowStartupLocation.CenterOwner);
+                    ICMGlobals.g_WPFThemes.DisplayAlert("You must specify a folder location to hold your data and images. ", this, DialogStartupLocation: WindowStartupLocation.CenterOwner);
                     txtPath.Focus();
                     return;
                 }
                 // The trailing backslash is relied on below: "Images" and "ICMData.mdf" are
                 // appended directly to this text, and the length test treats "c:\" (3 characters)
                 // as a bare drive.
-                txtPath.Text = SPIBaseSource.cSPI.SPI_BackslashAtEnd(txtPath.Text);
+                txtPath.Text = MELRADEXBaseSource.cMELRADEX.MELRADEX_BackslashAtEnd(txtPath.Text);
                 // After the backslash is added, a bare drive is always 3 characters or fewer, e.g.
                 // "c:" becomes "c:\" (3). "c:\a\" is 5 and passes.
                 if (txtPath.Text.Length <= 3)
                 {
-                    ICMGlobals.g_WPFThemes.DisplayAlert("You must specify a folder location. You cannot use just a drive letter. ", this, ModuleName: null, startuplocation: WindowStartupLocation.CenterOwner);
+                    ICMGlobals.g_WPFThemes.DisplayAlert("You must specify a folder location. You cannot use just a drive letter. ", this, DialogStartupLocation: WindowStartupLocation.CenterOwner);
                     txtPath.Focus();
                     return;
                 }
 
                 if (!System.IO.Path.IsPathRooted(txtPath.Text))
                 {
-                    ICMGlobals.g_WPFThemes.DisplayAlert("The syntax of your path is not valid. ", this, ModuleName: null, startuplocation: WindowStartupLocation.CenterOwner);
+                    ICMGlobals.g_WPFThemes.DisplayAlert("The syntax of your path is not valid. ", this, DialogStartupLocation: WindowStartupLocation.CenterOwner);
                     txtPath.Focus();
                     return;
                 }
@@ -188,7 +188,7 @@ namespace ICM
                 // "\folder\".
                 if (txtPath.Text.Substring(0, 2) == @"\\" || txtPath.Text.Substring(1, 2) != @":\")
                 {
-                    ICMGlobals.g_WPFThemes.DisplayAlert(@"You cannot specify a UNC path (using a share name) for your folder. Your folder path must specify a native drive letter and folder. ", this, ModuleName: null, startuplocation: WindowStartupLocation.CenterOwner);
+                    ICMGlobals.g_WPFThemes.DisplayAlert(@"You cannot specify a UNC path (using a share name) for your folder. Your folder path must specify a native drive letter and folder. ", this, DialogStartupLocation: WindowStartupLocation.CenterOwner);
                     txtPath.Focus();
                     return;
                 }
@@ -198,7 +198,7 @@ namespace ICM
                 // "documents" in lowercase passes.
                 if (txtPath.Text.Contains(@"Documents"))  //technically users can put their files anywhere they want, but we are trying to protect people by warning before it saves their data.
                 {
-                    ICMGlobals.g_WPFThemes.DisplayAlert("Please do not place your ICM folder inside a 'My Documents' folder. We recommend using c:\\ICMData for your data folder. ", this, ModuleName: null, startuplocation: WindowStartupLocation.CenterOwner);
+                    ICMGlobals.g_WPFThemes.DisplayAlert("Please do not place your ICM folder inside a 'My Documents' folder. We recommend using c:\\ICMData for your data folder. ", this, DialogStartupLocation: WindowStartupLocation.CenterOwner);
                     txtPath.Focus();
                     return;
                 }
@@ -210,7 +210,7 @@ namespace ICM
                 {
                     if (comboHostingRegions.SelectedIndex == -1)
                     {
-                        ICMGlobals.g_WPFThemes.DisplayAlert("You must select the hosting regions for your website data. ", this, ModuleName: null, startuplocation: WindowStartupLocation.CenterOwner);
+                        ICMGlobals.g_WPFThemes.DisplayAlert("You must select the hosting regions for your website data. ", this, DialogStartupLocation: WindowStartupLocation.CenterOwner);
                         comboHostingRegions.Focus();
                         return;
                     }
@@ -283,7 +283,7 @@ namespace ICM
                     else
                     {
                         //create changing to a new folder path
-                        if (!ICMGlobals.g_WPFThemes.DisplayConfirm(@"The path you specified does not exist. Do you want to create an empty folder at this location and initialize as if you have never used this program before? ", this, acceptdefault: true))
+                        if (!ICMGlobals.g_WPFThemes.DisplayConfirm(@"The path you specified does not exist. Do you want to create an empty folder at this location and initialize as if you have never used this program before? ", this))
                         {
                             return;
                         }
@@ -291,9 +291,9 @@ namespace ICM
                         LorsaVik.ICMdb.DataRootFolder = txtPath.Text;
                     }
                 }
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg($@"ICMdb.DataRootFolder={LorsaVik.ICMdb.DataRootFolder}", true, true);
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($@"ICMdb.DataRootFolder={LorsaVik.ICMdb.DataRootFolder}", true, true);
                 }
                 Close();
             }
@@ -301,14 +301,14 @@ namespace ICM
             {
                 // Any exception from the path checks or from CreateDirectory, such as an invalid
                 // character or access denied, ends up here and the dialog stays open.
-                ICMGlobals.g_WPFThemes.DisplayAlert("The path you entered was not valid and could not be processed. \r\n" + LandaRia.SPIException.SPI_ExceptionMessage(ex), this);
+                ICMGlobals.g_WPFThemes.DisplayAlert("The path you entered was not valid and could not be processed. \r\n" + LandaRia.MELRADEXException.MELRADEX_ExceptionMessage(ex), this);
             }
             finally
             {
                 // The form is re-enabled on every exit path, including early returns and
                 // exceptions.
                 this.IsEnabled = true;
-                SPIBaseSource.cSPI.SPIExit(SPIEnterDepth);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIEnterDepth);
             }
         }
 
@@ -317,7 +317,7 @@ namespace ICM
             int SPIEnterDepth = 0;
             try
             {
-                SPIEnterDepth = SPIBaseSource.cSPI.SPIEnter("DataLocationForm.btnBrowse_Click", LandaRia.SPIBase.EnterExitTraceLevels.Full);
+                SPIEnterDepth = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("DataLocationForm.btnBrowse_Click", LandaRia.MELRADEXBase.EnterExitTraceLevels.Full);
 
                 FolderBrowserDialog fb = new FolderBrowserDialog();
                 // Starting at MyComputer lets the user browse every drive. The current text, when
@@ -342,7 +342,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(SPIEnterDepth);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIEnterDepth);
             }
         }
 

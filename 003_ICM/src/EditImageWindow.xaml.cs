@@ -2,10 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls.Primitives;
 using LorsaVik;
-using SPIBaseSource = GalbeTec.SPIBaseSourceWPF;
-using SPIBase = LandaRia.SPIBase;
-using IScreenShift = GalbeTec.IScreenShift;
-using IWPFWindow = GalbeTec.IWPFWindow;
+using MELRADEXBase = LandaRia.MELRADEXBase;
 
 namespace ICM
 {
@@ -15,7 +12,7 @@ namespace ICM
 	public partial class EditImageWindow : Window
 	{
 		/// <summary>
-		/// Prefix for the trace names passed to SPIEnter, so each entry reads as this window plus
+		/// Prefix for the trace names passed to MELRADEXEnter, so each entry reads as this window plus
 		/// the member name.
 		/// </summary>
 		private const string ModuleName = "EditImageWindow";
@@ -37,7 +34,7 @@ namespace ICM
 
 			try
 			{
-				nLevel = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".EditImageWindow_Closing", SPIBase.EnterExitTraceLevels.UI);
+				nLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".EditImageWindow_Closing", MELRADEXBase.EnterExitTraceLevels.UI);
 
 				// Dispose of the Image Context
 				if (this._ImageContext != null)
@@ -65,9 +62,9 @@ namespace ICM
 			}
 			finally
 			{
-				// SPIExit takes the level returned by SPIEnter; nLevel stays 0 if SPIEnter itself
+				// MELRADEXExit takes the level returned by MELRADEXEnter; nLevel stays 0 if MELRADEXEnter itself
 				// threw.
-				SPIBaseSource.cSPI.SPIExit(nLevel);
+				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(nLevel);
 			}
 		}
 
@@ -77,7 +74,7 @@ namespace ICM
 
 			try
 			{
-				nLevel = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".EditImageWindow_Loaded", SPIBase.EnterExitTraceLevels.UI);
+				nLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".EditImageWindow_Loaded", MELRADEXBase.EnterExitTraceLevels.UI);
 
 				// Set the theme
 				ICMGlobals.g_WPFThemes.SetWindowToTheme(this);
@@ -89,7 +86,7 @@ namespace ICM
 			}
 			finally
 			{
-				SPIBaseSource.cSPI.SPIExit(nLevel);
+				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(nLevel);
 			}
 		}
 
@@ -103,7 +100,7 @@ namespace ICM
 
 			try
 			{
-				nLevel = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".New", SPIBase.EnterExitTraceLevels.UI);
+				nLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".New", MELRADEXBase.EnterExitTraceLevels.UI);
 
 				// Main initialization first
 				InitializeComponent();
@@ -128,7 +125,7 @@ namespace ICM
 			}
 			finally
 			{
-				SPIBaseSource.cSPI.SPIExit(nLevel);
+				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(nLevel);
 			}
 
 			// Subscribe to the events
@@ -146,7 +143,7 @@ namespace ICM
 			{
 				// Setting DialogResult also closes a window shown with ShowDialog, so Close
 				// afterwards only finishes that close.
-				nLevel = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ctlImageEdit_NextImage IsCancel=" + IsCancel.ToString(), SPIBase.EnterExitTraceLevels.UI);
+				nLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ctlImageEdit_NextImage IsCancel=" + IsCancel.ToString(), MELRADEXBase.EnterExitTraceLevels.UI);
 
 				// Set the dialog result
 				this.DialogResult = !IsCancel;
@@ -161,7 +158,7 @@ namespace ICM
 			}
 			finally
 			{
-				SPIBaseSource.cSPI.SPIExit(nLevel);
+				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(nLevel);
 			}
 		}
 

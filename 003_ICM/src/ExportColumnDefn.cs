@@ -110,7 +110,7 @@ namespace ICM
             int TraceID = 0;
             try
             {
-                TraceID = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".LoadSelectedColumns");
+                TraceID = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".LoadSelectedColumns");
 
                 // Both lists are cleared first because they are shared static collections; without
                 // this, columns from the previous setup would remain.
@@ -154,7 +154,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(TraceID);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceID);
             }
         }
 
@@ -163,7 +163,7 @@ namespace ICM
             int TraceID = 0;
             try
             {
-                TraceID = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".SaveSelectedColumns");
+                TraceID = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".SaveSelectedColumns");
 
                 StringBuilder sb = new StringBuilder(4096);
 
@@ -193,7 +193,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(TraceID);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceID);
             }
         }
 
@@ -202,7 +202,7 @@ namespace ICM
             int TraceID = 0;
             try
             {
-                TraceID = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".SelectAllColumns");
+                TraceID = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".SelectAllColumns");
 
                 _SelectedColumns.Clear();
                 _UnselectedColumns.Clear();
@@ -222,7 +222,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(TraceID);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceID);
             }
         }
 

@@ -3,10 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls.Primitives;
 using LorsaVik;
-using SPIBaseSource = GalbeTec.SPIBaseSourceWPF;
-using SPIBase = LandaRia.SPIBase;
-using IScreenShift = GalbeTec.IScreenShift;
-using IWPFWindow = GalbeTec.IWPFWindow;
+using MELRADEXBase = LandaRia.MELRADEXBase;
 
 namespace ICM
 {
@@ -16,7 +13,7 @@ namespace ICM
 	public partial class ExportColumnsWindow : Window
 	{
 		/// <summary>
-		/// Prefix for the trace names passed to SPIEnter in this window.
+		/// Prefix for the trace names passed to MELRADEXEnter in this window.
 		/// </summary>
 		private const string ModuleName = "ExportColumnsWindow";
 		private ExportDefnItem m_ExportDefnItem;
@@ -32,7 +29,7 @@ namespace ICM
 
 			try
 			{
-				nLevel = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".DisplayColumnsWindow", SPIBase.EnterExitTraceLevels.UI);
+				nLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".DisplayColumnsWindow", MELRADEXBase.EnterExitTraceLevels.UI);
 
 				// Load the Passed Export Defn item
 				this.m_ExportDefnItem = ExportDefnItem;
@@ -51,7 +48,7 @@ namespace ICM
 			}
 			finally
 			{
-				SPIBaseSource.cSPI.SPIExit(nLevel);
+				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(nLevel);
 			}
 		}
 
@@ -65,7 +62,7 @@ namespace ICM
 
 			try
 			{
-				nLevel = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".btnAllColumns_Click", SPIBase.EnterExitTraceLevels.UI);
+				nLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".btnAllColumns_Click", MELRADEXBase.EnterExitTraceLevels.UI);
 
 				// Select all columns
 				ExportColumnDefn.SelectAllColumns(this.m_ExportDefnItem);
@@ -79,7 +76,7 @@ namespace ICM
 			}
 			finally
 			{
-				SPIBaseSource.cSPI.SPIExit(nLevel);
+				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(nLevel);
 			}
 		}
 
@@ -92,7 +89,7 @@ namespace ICM
 
 			try
 			{
-				nLevel = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".btnCancel_Click", SPIBase.EnterExitTraceLevels.UI);
+				nLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".btnCancel_Click", MELRADEXBase.EnterExitTraceLevels.UI);
 
 				// Close the window
 				this.Close();
@@ -103,7 +100,7 @@ namespace ICM
 			}
 			finally
 			{
-				SPIBaseSource.cSPI.SPIExit(nLevel);
+				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(nLevel);
 			}
 		}
 
@@ -117,7 +114,7 @@ namespace ICM
 
 			try
 			{
-				nLevel = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".btnSave_Click", SPIBase.EnterExitTraceLevels.UI);
+				nLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".btnSave_Click", MELRADEXBase.EnterExitTraceLevels.UI);
 
 				// because of the complexity of the code that allows the listboxes to track in real time
 				// you can save without moving an item which results in nothing being saved, even though
@@ -137,7 +134,7 @@ namespace ICM
 			}
 			finally
 			{
-				SPIBaseSource.cSPI.SPIExit(nLevel);
+				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(nLevel);
 			}
 		}
 		#endregion
@@ -148,7 +145,7 @@ namespace ICM
 
 			try
 			{
-				nLevel = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ExportColumnsWindow_Loaded", SPIBase.EnterExitTraceLevels.UI);
+				nLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ExportColumnsWindow_Loaded", MELRADEXBase.EnterExitTraceLevels.UI);
 
 				// Set the theme
 				ICMGlobals.g_WPFThemes.SetWindowToTheme(this);
@@ -165,7 +162,7 @@ namespace ICM
 			}
 			finally
 			{
-				SPIBaseSource.cSPI.SPIExit(nLevel);
+				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(nLevel);
 			}
 		}
 

@@ -2,7 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using Telerik.Windows.Controls;
-using SPIBaseSource;
+using LandaRia;
+using static MELRADEXBaseSource;
 using System.Collections.ObjectModel;
 using WelviRo;
 using System.Windows;
@@ -67,7 +68,7 @@ namespace ICM
 
             try
             {
-                EnterCode = cSPI.SPIEnter(ModuleName + "." + nameof(LoadExportDefns), SPIBase.EnterExitTraceLevels.Leaves);
+                EnterCode = cMELRADEX.MELRADEXEnter(ModuleName + "." + nameof(LoadExportDefns), MELRADEXBase.EnterExitTraceLevels.Leaves);
 
                 // Keep the selection so it can be restored after the reload. It is restored only
                 // if that same object is in the new list; otherwise the first entry is selected.
@@ -128,8 +129,8 @@ namespace ICM
             }
             finally
             {
-                // Always pairs with the SPIEnter call, even after an exception.
-                cSPI.SPIExit(EnterCode);
+                // Always pairs with the MELRADEXEnter call, even after an exception.
+                cMELRADEX.MELRADEXExit(EnterCode);
             }
         }
 
@@ -311,7 +312,7 @@ namespace ICM
             set
             {
                 // Spaces are trimmed and a trailing backslash is ensured before comparing.
-                value = cSPI.SPI_BackslashAtEnd(value.Trim(' '));
+                value = cMELRADEX.MELRADEX_BackslashAtEnd(value.Trim(' '));
                 if (value != ExportDefn.ExportFolder)
                 {
                     // Choosing DefaultFolder stores an empty string. The definition then follows

@@ -7,11 +7,13 @@ using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media.Imaging;
 using Telerik.Windows.Controls;
 using LorsaVik;
 using LorsaVik.Models;
 using VPEnumsLib;
 using LandaRia;
+using static MELRADEXBaseSource;
 
 namespace ICM
 {
@@ -447,6 +449,172 @@ namespace ICM
                 cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         } // end of btnExport_Click
+
+        /// <summary>
+        /// Runs on a background task. Writes one tab-separated line per image of the selected
+        /// competitions, with the selected columns in their order under a header line, to
+        /// ExportPath. Only images whose lowest award numeric is at most the chosen maximum award
+        /// and whose score reaches the minimum score are written. With image files chosen, each
+        /// image's local file is copied into the export folder under the file name format, where
+        /// %Column Name% stands for that column's value, shrunk to the competition's maximum size
+        /// when resizing is chosen.
+        /// </summary>
+        private void PerformExport(String ExportPath)
+        {
+            int RoutineIdx = 0;
+            try
+            {
+                RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + "." + nameof(PerformExport));
+
+                ExportDefnItem Defn = SelectedExportDefnItem;
+                String ExportFolder = ExportPath.Substring(0, ExportPath.LastIndexOf('\\') + 1);
+                Boolean ExportFiles = Defn.ExportImages;
+                int MaxAward = Defn.ExportDefn.MaxAwardNumeric;
+                float MinScore = Defn.ExportDefn.MinScore;
+                int NumImages = 0, NumFiles = 0, NumMissing = 0;
+                HashSet<String> UsedNames = new HashSet<String>(StringComparer.OrdinalIgnoreCase);
+                SPIImagingLib.SPIImaging ImageLib = new SPIImagingLib.SPIImaging(cMELRADEX);
+
+                using (ICMContextWrapper cw = new ICMContextWrapper(ICMGlobals.g_cICMDb))
+                using (StreamWriter Writer = new StreamWriter(ExportPath, false, System.Text.Encoding.UTF8))
+                {
+                    ICMContext Ctx = cw.ICMContext;
+                    Writer.WriteLine(String.Join("\t", ExportColumnDefn.SelectedColumns.Select(c => c.ColumnName)));
+
+                    foreach (CompetitionInfo Comp in CompTreeItem.SelectedCompetitions.ToList())
+                    {
+                        Competition C = Comp.DBData;
+                        CompetitionType CType = Ctx.CompetitionTypes.Where(ct => ct.CompTypeId == C.CompTypeId).FirstOrDefault();
+                        var Entries = (from iic in Ctx.ImagesInCompetitions
+                                       join i in Ctx.Images on iic.ImageId equals i.ImageId
+                                       where iic.CompetitionId == C.CompetitionId && iic.Place <= MaxAward && iic.RealScore >= MinScore
+                                       orderby iic.CompLevelSequence, iic.Sequence, iic.SeqImageNum
+                                       select new { iic, i }).ToList();
+                        var Levels = Ctx.CompetitionLevels.Where(cl => cl.CompTypeId == C.CompTypeId).ToDictionary(cl => cl.CompLevelId);
+                        var Awards = Ctx.AwardsGranteds.Where(ag => ag.CompetitionId == C.CompetitionId).OrderBy(ag => ag.AwardNumeric).ToList();
+                        var AuthorIds = Entries.Select(e => e.i.AuthorId).Distinct().ToList();
+                        var Users = Ctx.Users.Where(u => AuthorIds.Contains(u.UserId)).ToDictionary(u => u.UserId);
+                        var Members = Ctx.UsersInClubs.Where(uic => AuthorIds.Contains(uic.UserId)).ToList();
+                        var ClubIds = Entries.Select(e => e.iic.OrigClubId).Distinct().ToList();
+                        var Clubs = Ctx.Clubs.Where(cl => ClubIds.Contains(cl.ClubId)).ToDictionary(cl => cl.ClubId);
+                        String ScoreFormat = "F" + (CType == null ? 0 : CType.ScoreDecimals).ToString();
+                        // A sequence holds its awards on its first image.
+                        var FirstOfSeq = Entries.Where(e => e.iic.SeqId != 0 && e.iic.SeqImageNum <= 1).GroupBy(e => e.iic.SeqId).ToDictionary(g => g.Key, g => g.First().iic.ImageId);
+
+                        foreach (var Entry in Entries)
+                        {
+                            NumImages++;
+                            BusyProgressMessage = $"Exporting image {NumImages:n0} of {Entries.Count:n0}, {C.CompetitionTitle}";
+                            ImagesInCompetition iic = Entry.iic;
+                            LorsaVik.Models.Image Img = Entry.i;
+                            User Author = Users.GetValueOrDefault(Img.AuthorId);
+                            Club OrigClub = Clubs.GetValueOrDefault(iic.OrigClubId);
+                            CompetitionLevel Level = Levels.GetValueOrDefault(iic.CompLevelId);
+                            int IdForAwards = (iic.SeqId != 0 && FirstOfSeq.TryGetValue(iic.SeqId, out int FirstImageId)) ? FirstImageId : iic.ImageId;
+                            var ImageAwards = Awards.Where(ag => ag.ImageId == IdForAwards).ToList();
+
+                            Dictionary<String, String> Values = new Dictionary<String, String>
+                            {
+                                ["Author's Last Name"] = Author?.LastName,
+                                ["Author's First Name"] = Author?.FirstName,
+                                ["Author's Formal Name"] = Author?.FormalName,
+                                ["Author's Informal Name"] = Author?.InformalName,
+                                ["User Id"] = Img.AuthorId.ToString(),
+                                ["Member Id"] = Members.Where(m => m.UserId == Img.AuthorId && m.ClubId == iic.OrigClubId).Select(m => m.ClubMemberId).FirstOrDefault(),
+                                ["Submitting Organization Id"] = iic.OrigClubId.ToString(),
+                                ["Submitting Organization Name"] = OrigClub?.ClubName,
+                                ["Submitting Organization Short Name"] = OrigClub?.ShortName,
+                                ["Competition Date"] = C.CompDate.ToString("yyyy-MM-dd"),
+                                ["Competition Type"] = C.CompTypeName,
+                                ["Competition Type Code"] = CType?.TypeCode,
+                                ["Competition Title"] = C.CompetitionTitle,
+                                ["Competition Level Sequence"] = iic.CompLevelSequence.ToString(),
+                                ["Competition Level Code"] = Level?.CompLevelCode,
+                                ["Competition Level Name"] = Level?.LevelName,
+                                ["Judges"] = C.Judges,
+                                ["Image Id"] = iic.ImageId.ToString(),
+                                ["Author's Image Id"] = Img.AuthorImageId,
+                                ["Title"] = String.IsNullOrEmpty(iic.TitleOverride) ? Img.Title : iic.TitleOverride,
+                                ["Lowest Award Numeric"] = iic.Place.ToString(),
+                                ["Score"] = iic.RealScore.ToString(ScoreFormat),
+                                ["Rank"] = iic.Rank.ToString(),
+                                ["Image Sequence within Competition"] = iic.Sequence.ToString(),
+                                ["Id of Image Sequence"] = iic.SeqId.ToString(),
+                                ["User Sequence Number"] = iic.SeqImageNum.ToString(),
+                                ["Number of Images in Image Sequence"] = iic.SeqNumImages.ToString(),
+                                ["Vote Count"] = iic.VoteCount.ToString(),
+                                ["Vote Value"] = iic.VoteValue.ToString(),
+                                ["Wildlife"] = Img.Wildlife ? "Y" : "N",
+                                ["Exported File Name"] = "",
+                                ["Award Name"] = String.Join(", ", ImageAwards.Select(ag => ag.AwardName)),
+                                ["Award Short Name"] = String.Join(", ", ImageAwards.Select(ag => ag.AwardShortName)),
+                                ["Award Numeric"] = String.Join(", ", ImageAwards.Select(ag => ag.AwardNumeric))
+                            };
+
+                            if (ExportFiles)
+                            {
+                                String SourcePath = ICMGlobals.LocalImagePath(iic.ImageId, iic.FileId != Guid.Empty ? iic.FileId : Img.PrimaryFileId);
+                                if (!File.Exists(SourcePath))
+                                    NumMissing++;
+                                else
+                                {
+                                    String FileName = Defn.FileNameFormat;
+                                    foreach (var Value in Values)
+                                        FileName = FileName.Replace("%" + Value.Key + "%", Value.Value ?? "", StringComparison.OrdinalIgnoreCase);
+                                    FileName = cMELRADEX.ForceValidFileName(FileName);
+                                    // Two images with the same name get " (2)", " (3)", ... added.
+                                    String UniqueName = FileName;
+                                    for (int n = 2; !UsedNames.Add(UniqueName); n++)
+                                        UniqueName = $"{FileName} ({n})";
+                                    Values["Exported File Name"] = UniqueName + ".jpg";
+
+                                    String TargetPath = ExportFolder + UniqueName + ".jpg";
+                                    BitmapFrame Source = null;
+                                    if (Defn.ResizeToComp)
+                                    {
+                                        using (FileStream FromStream = new FileStream(SourcePath, FileMode.Open, FileAccess.Read))
+                                        {
+                                            BitmapDecoder Decoder = null;
+                                            Source = ImageLib.GetBitmapFrame(FromStream, BitmapCacheOption.OnLoad, BitmapCreateOptions.PreservePixelFormat | BitmapCreateOptions.IgnoreColorProfile, ref Decoder);
+                                        }
+                                    }
+                                    if (Source != null && (Source.PixelWidth > Comp.MaxWidth || Source.PixelHeight > Comp.MaxHeight))
+                                    {
+                                        using (FileStream ToStream = new FileStream(TargetPath, FileMode.Create))
+                                            ImageLib.SaveBitmapFrame(ImageLib.ResizeImage(Source, Comp.MaxWidth, Comp.MaxHeight, true), ToStream);
+                                    }
+                                    else
+                                        File.Copy(SourcePath, TargetPath, true);
+                                    NumFiles++;
+                                }
+                            }
+
+                            // Tabs and line breaks inside a value would break the line into extra
+                            // columns or rows.
+                            Writer.WriteLine(String.Join("\t", ExportColumnDefn.SelectedColumns.Select(c =>
+                                (Values.GetValueOrDefault(c.ColumnName) ?? "").Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' '))));
+                        }
+                    }
+                }
+
+                m_ExportCompleteMsg = $"{NumImages:n0} images were exported to {ExportPath}. ";
+                if (ExportFiles)
+                    m_ExportCompleteMsg += $"{NumFiles:n0} image files were written to {ExportFolder}. ";
+                if (NumMissing > 0)
+                    m_ExportCompleteMsg += $"{NumMissing:n0} image files are not on this computer and were not exported. ";
+            }
+            catch (Exception Ex)
+            {
+                MELRADEX_AssertErrAttach(Ex);
+                m_ExportCompleteMsg = "Your export did not complete. " + MELRADEXException.MELRADEX_ExceptionMessage(Ex);
+            }
+            finally
+            {
+                cMELRADEX.MELRADEXExit(RoutineIdx);
+                // ExportComplete touches the window, so it runs on the UI thread.
+                Dispatcher.Invoke(() => ExportComplete());
+            }
+        } // end of PerformExport
 
         /// <summary>
         /// Must run on the UI thread, because clearing BusyTaskMessage sets BusyIndicator.IsBusy

@@ -24,11 +24,11 @@ public partial class HelpJudgingKeysWindow : System.Windows.Window
 
     private void btnJudging_Click(object sender, System.Windows.RoutedEventArgs e)
     {
-        // Starts at 0 so the finally block still has a value for SPIExit if SPIEnter throws.
+        // Starts at 0 so the finally block still has a value for MELRADEXExit if MELRADEXEnter throws.
         int lReturn = 0;
         try
         {
-            lReturn = SPIBaseSource.cSPI.SPIEnter($"{ModuleName}.{System.Reflection.MethodBase.GetCurrentMethod()?.Name}", LandaRia.SPIBase.EnterExitTraceLevels.EetDEBUG);
+            lReturn = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter($"{ModuleName}.{System.Reflection.MethodBase.GetCurrentMethod()?.Name}", LandaRia.MELRADEXBase.EnterExitTraceLevels.EetDEBUG);
             // Closes this page first and hands its own owner to the judging page, so the new
             // window is not owned by the one being closed.
             this.Close();
@@ -48,7 +48,7 @@ public partial class HelpJudgingKeysWindow : System.Windows.Window
         }
         finally
         {
-            SPIBaseSource.cSPI.SPIExit(lReturn);
+            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(lReturn);
         }
     } // btnJudging_Click
 

@@ -21,11 +21,11 @@ public partial class HelpJudgingWindow : System.Windows.Window
 
     private void btnShortcuts_Click(object sender, System.Windows.RoutedEventArgs e)
     {
-        // Stays 0 if SPIEnter throws, so SPIExit in finally still receives a value.
+        // Stays 0 if MELRADEXEnter throws, so MELRADEXExit in finally still receives a value.
         int lReturn = 0;
         try
         {
-            lReturn = SPIBaseSource.cSPI.SPIEnter($"{ModuleName}.{System.Reflection.MethodBase.GetCurrentMethod()?.Name}", LandaRia.SPIBase.EnterExitTraceLevels.EetDEBUG);
+            lReturn = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter($"{ModuleName}.{System.Reflection.MethodBase.GetCurrentMethod()?.Name}", LandaRia.MELRADEXBase.EnterExitTraceLevels.EetDEBUG);
             // Closes this page before showing the keys page and passes on this window's owner, so
             // the pair swap in place and neither owns the other.
             this.Close();
@@ -43,7 +43,7 @@ public partial class HelpJudgingWindow : System.Windows.Window
         }
         finally
         {
-            SPIBaseSource.cSPI.SPIExit(lReturn);
+            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(lReturn);
         }
     } // btnShortcuts_Click
 

@@ -17,25 +17,25 @@ public partial class HelpWindow : System.Windows.Window
     
     private void lnkHyperlink_Click(object sender, System.Windows.RoutedEventArgs e)
     {
-        // Stays 0 if SPIEnter throws, so the finally block can still call SPIExit.
+        // Stays 0 if MELRADEXEnter throws, so the finally block can still call MELRADEXExit.
         int lReturn = 0;
 
         try
         {
-            lReturn = SPIBaseSource.cSPI.SPIEnter($"{ModuleName}.{System.Reflection.MethodBase.GetCurrentMethod()?.Name}", LandaRia.SPIBase.EnterExitTraceLevels.EetDEBUG);
+            lReturn = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter($"{ModuleName}.{System.Reflection.MethodBase.GetCurrentMethod()?.Name}", LandaRia.MELRADEXBase.EnterExitTraceLevels.EetDEBUG);
 
             // The cast holds because only Hyperlink elements are subscribed to this handler.
             Hyperlink hyperlink = (Hyperlink) sender;
 
-            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                SPIBaseSource.cSPI.cSPILog.InsertMsg($"Link Name={hyperlink.Name}");
+            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Link Name={hyperlink.Name}");
 
             // Dispatches on the XAML element name, so each case must match an x:Name; a renamed
             // link falls through to the default alert.
             switch (hyperlink.Name)
             {
                 case "lnkVideos":
-                    SPIBaseSource.cSPI.StartProcessForUrl("https://support.vendor.example/product-videos");
+                    MELRADEXBaseSource.cMELRADEX.StartProcessForUrl("https://support.vendor.example/product-videos");
                     break;
 
                 case "lnkImportFormats":
@@ -96,7 +96,7 @@ public partial class HelpWindow : System.Windows.Window
         }
         finally
         {
-            SPIBaseSource.cSPI.SPIExit(lReturn);
+            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(lReturn);
         }
     } // end lnkHyperlink_Click
 

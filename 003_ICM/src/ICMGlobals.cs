@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using SPINetBase;
 using SPICryptoLib;
 using GalbeTec;
 using LorsaVik;
@@ -115,25 +114,25 @@ namespace ICM {
 
     public static void AppInit()
     {
-      if (!SPIBaseSource.IsSPICommonInitialized)
+      if (!MELRADEXBaseSource.IsMELRADEXCommonInitialized)
       {
         string strAppName = "Image Competition Manager";
-        LandaRia.SPIBase.ProductIds nProductId = LandaRia.SPIBase.ProductIds.Motif;
+        LandaRia.MELRADEXBase.ProductIds nProductId = LandaRia.MELRADEXBase.ProductIds.Motif;
         // g_MainWindow must already be set before the first call, or this dereference fails.
         string strVersion = g_MainWindow.AppVersion;
-        string strFileVersion = SPIBaseSource.SPI_AssemblyFileVersion();
-        SPIBaseSource.cSPI = new LandaRia.SPIBase(strAppName, nProductId, strVersion, strFileVersion);
+        string strFileVersion = MELRADEXBaseSource.MELRADEX_AssemblyFileVersion();
+        MELRADEXBaseSource.cMELRADEX = new LandaRia.MELRADEXBase(strAppName, nProductId, strVersion, strFileVersion);
       }
       if (g_WPFThemes == null)
       {
-        g_WPFThemes = new WPFTheme(SPIBaseSource.cSPI, System.Windows.Application.Current);
+        g_WPFThemes = new WPFTheme(MELRADEXBaseSource.cMELRADEX, System.Windows.Application.Current);
       }
       // Replaced on every call, unlike the theme and database objects, which are created only
       // once.
-      g_cCrypto = new SPICrypto(SPIBaseSource.cSPI);
+      g_cCrypto = new SPICrypto(MELRADEXBaseSource.cMELRADEX);
       if (g_cICMDb == null)
       {
-        _cICMDb = new ICMdb(SPIBaseSource.cSPI);
+        _cICMDb = new ICMdb(MELRADEXBaseSource.cMELRADEX);
       }
     }
 
@@ -178,9 +177,9 @@ namespace ICM {
           // e.g. 80 MB left after a collection sets the trigger to 130 MB.
           GarbageCollect_GarbageTrigger = lngMemoryKB_Post + (50 * 1024 * 1024);
 
-          if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+          if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
           {
-            SPIBaseSource.cSPI.cSPILog.InsertMsg($"---- Garbage collected {(lngMemoryKB_Post - lngMemoryKB) / 1024:n0}K, Total Managed Memory= {lngMemoryKB_Post / 1024:n0}K", true);
+            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"---- Garbage collected {(lngMemoryKB_Post - lngMemoryKB) / 1024:n0}K, Total Managed Memory= {lngMemoryKB_Post / 1024:n0}K", true);
           }
         }
         // Memory is sampled at most every 30 seconds, whether or not a collection ran.
@@ -194,7 +193,7 @@ namespace ICM {
       int nRtn = 0;
       try
       {
-        nRtn = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".SaveDBCopy");
+        nRtn = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".SaveDBCopy");
 
         // Remove obsolete backups, i.e. older than 90 days
         DateTime dtNowMinus90Days = DateTime.UtcNow.AddDays(-90);
@@ -205,11 +204,11 @@ namespace ICM {
         {
           if (file.LastWriteTimeUtc < dtNowMinus90Days)
           {
-            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
             {
-              SPIBaseSource.cSPI.cSPILog.InsertMsg($"Deleting the obsolete backup dated {file.LastWriteTime}, FileName={file.Name}", true);
+              MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Deleting the obsolete backup dated {file.LastWriteTime}, FileName={file.Name}", true);
             }
-            LandaRia.SPIBase.DeleteFileIfExists(file.FullName);
+            LandaRia.MELRADEXBase.DeleteFileIfExists(file.FullName);
           }
         }
 
@@ -236,7 +235,7 @@ namespace ICM {
       }
       finally
       {
-        SPIBaseSource.cSPI.SPIExit(nRtn);
+        MELRADEXBaseSource.cMELRADEX.MELRADEXExit(nRtn);
       }
 
       return;
@@ -264,7 +263,7 @@ namespace ICM {
 
               // FIrst, Select Base Dictionary (ClubId == 0, Locale == "")
               var tbl = from c in ICMContext.ReviewStdCmts2s
-                        where ((c.ClubId == 0) && (c.Locale == "") && (c.CommentType <= (int)VPEnumsLib.VPEnums.ReviewStdCmts_Type.ImproveHeadline))
+                        where ((c.ClubId == 0) && (c.Locale == "") && (c.CommentType <= (int)VPEnumsLib.VPEnums.ReviewStdCmts_Type.MaxStdCommentType))
                         select new { c.StdCmtId, c.Comment };
 
               // The returned dictionary is the live cache object, and callers that enumerate it
@@ -273,7 +272,7 @@ namespace ICM {
 
               // Then select specific Dictionary for the current club
               var tbl2 = from c in ICMContext.ReviewStdCmts2s
-                         where ((c.ClubId == g_ClubId) && (c.CommentType <= (int)VPEnumsLib.VPEnums.ReviewStdCmts_Type.ImproveHeadline))
+                         where ((c.ClubId == g_ClubId) && (c.CommentType <= (int)VPEnumsLib.VPEnums.ReviewStdCmts_Type.MaxStdCommentType))
                          select new { c.StdCmtId, c.Comment };
 
               // Club rows are applied over the base rows, so the club text wins for any shared
@@ -333,8 +332,8 @@ namespace ICM {
               // Note stdCommentText (0,1) = Basic Fix and basic Improve
               var tbl = from c in ICMContext.ReviewStdCmts2s
                         where ((c.ClubId == 0) && (c.Locale == "") &&
-                                ((c.CommentType >= (int)VPEnumsLib.VPEnums.ReviewStdCmts_Type.FixNearWhitePoint) &&
-                                 (c.CommentType <= (int)VPEnumsLib.VPEnums.ReviewStdCmts_Type.FixFlashSparles)))
+                                ((c.CommentType >= (int)VPEnumsLib.VPEnums.ReviewStdCmts_Type.Slider1) &&
+                                 (c.CommentType <= (int)VPEnumsLib.VPEnums.ReviewStdCmts_Type.Slider6)))
                         select new { c.CommentType, c.Comment };
 
               // ToDictionary throws if the base set holds two rows with the same CommentType.
@@ -343,8 +342,8 @@ namespace ICM {
               // Then select specific Dictionary for the current club
               var tbl2 = from c in ICMContext.ReviewStdCmts2s
                          where ((c.ClubId == g_ClubId) && 
-                                ((c.CommentType >= (int)VPEnumsLib.VPEnums.ReviewStdCmts_Type.FixNearWhitePoint) &&
-                                 (c.CommentType <= (int)VPEnumsLib.VPEnums.ReviewStdCmts_Type.FixFlashSparles)))
+                                ((c.CommentType >= (int)VPEnumsLib.VPEnums.ReviewStdCmts_Type.Slider1) &&
+                                 (c.CommentType <= (int)VPEnumsLib.VPEnums.ReviewStdCmts_Type.Slider6)))
                          select new { c.CommentType, c.Comment };
 
               // Unlike StdCommentText, club rows only override or remove slider types already

@@ -17,11 +17,10 @@ using Telerik.Windows.Data;
 using VPEnumsLib;
 using LorsaVik;
 using LorsaVik.Models;
-using static ICM.ClsFitUtils;
 using static ICM.ICMGlobals;
 using static ICM.ScreenHandler;
-using static ICM.SPIBaseSource;
-using static LandaRia.SPIBase;
+using static MELRADEXBaseSource;
+using static LandaRia.MELRADEXBase;
 using static VPEnumsLib.VPEnums;
 
 namespace ICM
@@ -81,8 +80,8 @@ namespace ICM
                 if(value != _ImageCaptionState)
                 {
                     _ImageCaptionState = value;
-                    if(cSPI.cSPILog.LogIsActive)
-                        cSPI.cSPILog.InsertMsg(
+                    if(cMELRADEX.cMELRADEXLog.LogIsActive)
+                        cMELRADEX.cMELRADEXLog.InsertMsg(
                             $"{nameof(ImageCaptionState)}={_ImageCaptionState}",
                             true,
                             true
@@ -184,8 +183,8 @@ namespace ICM
                 {
                     // The value is read once from the stored control values, with 150 as the
                     // default, and then cached.
-                    _ThumbDisplaySize = cSPI.ExecuteAsyncFunction(() =>
-                        g_cICMDb.ControlValueGetAsync("ThumbDisplaySize", Convert.ToDouble(FitImageSizes.Size150)),
+                    _ThumbDisplaySize = cMELRADEX.ExecuteAsyncFunction(() =>
+                        g_cICMDb.ControlValueGetAsync("ThumbDisplaySize", Convert.ToDouble(FitImageSizes.ThumbWidth)),
                         "ControlValueGetAsync"
                     );
                 }
@@ -200,7 +199,7 @@ namespace ICM
                     && value != Convert.ToDouble(_ThumbDisplaySize))
                 {
                     _ThumbDisplaySize = value;
-                    cSPI.ExecuteAsyncFunction(() =>
+                    cMELRADEX.ExecuteAsyncFunction(() =>
                         g_cICMDb.ControlValueSetAsync("ThumbDisplaySize", Convert.ToDouble(_ThumbDisplaySize))
                     );
                     OnPropertyChanged("ThumbDisplaySize");
@@ -223,7 +222,7 @@ namespace ICM
             private set
             {
                 _PauseTimer = value;
-                cSPI.cSPILog.InsertMsg(
+                cMELRADEX.cMELRADEXLog.InsertMsg(
                     $"{nameof(PauseTimer)}={_PauseTimer}",
                     true,
                     true
@@ -341,8 +340,8 @@ namespace ICM
                 TimeSpan tsEnd = CaptionOpacityDuration.TimeSpan.Add(TimeSpan.FromSeconds(CaptionOpacityFadeInDuration));
                 KeyTime Retval = KeyTime.FromTimeSpan(tsEnd);
                 
-                if(cSPI.cSPILog.LogIsActive)
-                    cSPI.cSPILog.InsertMsg(
+                if(cMELRADEX.cMELRADEXLog.LogIsActive)
+                    cMELRADEX.cMELRADEXLog.InsertMsg(
                         $"CaptionOpacity Start={CaptionOpacityStartTime}, Duration={CaptionOpacityDuration.TimeSpan}, End={tsEnd}",
                         true,
                         true
@@ -391,8 +390,8 @@ namespace ICM
                 if(value != _CaptionAreaVisibility)
                 {
                     _CaptionAreaVisibility = value;
-                    if(cSPI.cSPILog.LogIsActive)
-                        cSPI.cSPILog.InsertMsg(
+                    if(cMELRADEX.cMELRADEXLog.LogIsActive)
+                        cMELRADEX.cMELRADEXLog.InsertMsg(
                             $"{nameof(CaptionAreaVisibility)}={CaptionAreaVisibility}",
                             true,
                             true
@@ -607,7 +606,7 @@ namespace ICM
 
             try
             {
-                ProcIdx = cSPI.SPIEnter($"{ModuleName}.DisplayForShow", EnterExitTraceLevels.Low);
+                ProcIdx = cMELRADEX.MELRADEXEnter($"{ModuleName}.DisplayForShow", EnterExitTraceLevels.Low);
 
                 g_IsJudging = ForJudging;
                 m_Timer = new System.Timers.Timer();
@@ -688,7 +687,7 @@ namespace ICM
                     m_Timer = null;
                 }
 
-                cSPI.SPIExit(ProcIdx);
+                cMELRADEX.MELRADEXExit(ProcIdx);
             }
         }
 
@@ -699,7 +698,7 @@ namespace ICM
 
             try
             {
-                ProcIdx = cSPI.SPIEnter($"{ModuleName}.ChangeCompetition", EnterExitTraceLevels.Low);
+                ProcIdx = cMELRADEX.MELRADEXEnter($"{ModuleName}.ChangeCompetition", EnterExitTraceLevels.Low);
 
                 ChangeSuccessful = false;
                 int NewIdxCompInfo = m_IdxCompInfo + IdxChange;
@@ -712,8 +711,8 @@ namespace ICM
                     // the last competition actually loaded.
                     if(NewIdxCompInfo < 0 || NewIdxCompInfo >= CompTreeItem.SortedSelectedCompetitions.Count)
                     {
-                        if(cSPI.cSPILog.LogIsActive)
-                            cSPI.cSPILog.InsertMsg(
+                        if(cMELRADEX.cMELRADEXLog.LogIsActive)
+                            cMELRADEX.cMELRADEXLog.InsertMsg(
                                 $"ChangeCompetition IdxChange={IdxChange}, now out of range. SortedSelectedCompetitions.Count={CompTreeItem.SortedSelectedCompetitions.Count}",
                                 true,
                                 true
@@ -732,8 +731,8 @@ namespace ICM
                     }
 
                     CurCompetitionInfo = CompTreeItem.SortedSelectedCompetitions[m_IdxCompInfo];
-                    if (cSPI.cSPILog.LogIsActive)
-                        cSPI.cSPILog.InsertMsg(
+                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        cMELRADEX.cMELRADEXLog.InsertMsg(
                             $"ChangeCompetition IdxChange={IdxChange}, m_IdxCompInfo={m_IdxCompInfo}" + "\r\n" +
                             $"CompetitionTitle={CurCompetitionInfo.DBData.CompetitionTitle}",
                             true,
@@ -770,14 +769,14 @@ namespace ICM
             }
             finally
             {
-                cSPI.SPIExit(ProcIdx);
+                cMELRADEX.MELRADEXExit(ProcIdx);
             }
         }
 
         private void m_Timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             // The work is moved off the timer's callback onto a separate task.
-            cSPI.RunAsTask(() =>
+            cMELRADEX.RunAsTask(() =>
             {
                 ProcessTimer_Elapsed(sender, e);
                 return true;
@@ -791,7 +790,7 @@ namespace ICM
 
             try
             {
-                if (cSPI.SPI_TerminateProgram)
+                if (cMELRADEX.MELRADEX_TerminateProgram)
                     return;
                 if (m_ImageTimeLeft != TimeSpan.MaxValue)
                 {
@@ -842,7 +841,7 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                cSPI.SPI_ErrAttach(0, "", false, -1, false, EventSeverity.Error, EventCategory.GeneralApp, ex);
+                cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, EventSeverity.Error, EventCategory.GeneralApp, ex);
             }
         }
 
@@ -855,8 +854,8 @@ namespace ICM
             if (e.Handled)
                 return QuitWindow;
 
-            if (cSPI.cSPILog.LogIsActive)
-                cSPI.cSPILog.InsertMsg(
+            if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                cMELRADEX.cMELRADEXLog.InsertMsg(
                     $"{nameof(Window_KeyDown)} sender={sender.GetType().ToString()}, {nameof(e.Key)}={e.Key.ToString()}",
                     true,
                     true
@@ -1356,7 +1355,7 @@ namespace ICM
 
             try
             {
-                ProcIdx = cSPI.SPIEnter($"{nameof(ImageController)}.{nameof(ProcessAwardsButton)}", EnterExitTraceLevels.Low);
+                ProcIdx = cMELRADEX.MELRADEXEnter($"{nameof(ImageController)}.{nameof(ProcessAwardsButton)}", EnterExitTraceLevels.Low);
 
                 var compTypeFlags = ImageInfo.CompetitionInfo.DBData.CompTypeId;
                 var CompIdList = new List<Guid>();
@@ -1405,7 +1404,7 @@ namespace ICM
                 foreach (var AwardsList in UndoGranted)
                 {
                     var AwardInList = AwardsList.aw;
-                    var MaxToGrant = AwardInList.MaxToGrant;
+                    int MaxToGrant = AwardInList.MaxToGrant;
                     if (AwardInList.PctToGrant > 0)
                     {
                         // A percentage overrides the fixed cap: MinToGrant plus the rounded share
@@ -1479,7 +1478,7 @@ namespace ICM
                                 }
                             ).FirstOrDefault();
                         var ImageOwnerName = "";
-                        ImageOwnerName = cSPI.SPI_FormalName(UserInfo.FirstName, UserInfo.LastName, UserInfo.MiddleName, UserInfo.NameSuffix, UserInfo.Honors, "");
+                        ImageOwnerName = cMELRADEX.MELRADEX_FormalName(UserInfo.FirstName, UserInfo.LastName, UserInfo.MiddleName, UserInfo.NameSuffix, UserInfo.Honors, "");
 
                         var NewAwardGranted = new AwardsGranted
                         {
@@ -1506,26 +1505,26 @@ namespace ICM
                         };
                         if (AwardToGrant.MultiComp)
                         {
-                            NewAwardGranted.Flags |= (int)ClsDAL.AwardsGrantedFlags.MultiComp;
+                            NewAwardGranted.Flags |= (int)VPEnums.AwardGranted_Flags.MultiCompAward;
                         }
-                        else if (!AwardToGrant.ByLevels && (awardTitle.CompTypeFlags & (int)ClsDAL.CompTypeFlags.Combine) == 0)
+                        else if (!AwardToGrant.ByLevels && (awardTitle.CompTypeFlags & (int)VPEnums.CompetitionTypes_Flags.NoMemberLevels) == 0)
                         {
                             // Level not associated with award and competition type does not combine levels
                             // yet award was granted to a competition level, so mark as derived
-                            NewAwardGranted.Flags |= (int)ClsDAL.AwardsGrantedFlags.AtCompLevel;
+                            NewAwardGranted.Flags |= (int)VPEnums.AwardGranted_Flags.MultiLevelAward;
                         }
 
                         CurCompetitionInfo.CompEntitiesContext.AwardsGranteds.Add(NewAwardGranted);
 
-                        if (cSPI.cSPILog.LogIsActive)
-                            cSPI.cSPILog.InsertMsg($"Granted award: {NewAwardGranted.ToString()}", true, true);
+                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                            cMELRADEX.cMELRADEXLog.InsertMsg($"Granted award: {NewAwardGranted.ToString()}", true, true);
                     }
                     else
                     {
                         CurCompetitionInfo.CompEntitiesContext.AwardsGranteds.Remove(AwardsGrantedToRemove);
 
-                        if (cSPI.cSPILog.LogIsActive)
-                            cSPI.cSPILog.InsertMsg($"Removed award: {AwardsGrantedToRemove.ToString()}", true, true);
+                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                            cMELRADEX.cMELRADEXLog.InsertMsg($"Removed award: {AwardsGrantedToRemove.ToString()}", true, true);
                     }
 
                     // adjust place in comp if needed
@@ -1580,7 +1579,7 @@ namespace ICM
                 }
                 catch (Exception e)
                 {
-                    SPIBaseSource.SPI_AssertErrAttach(e);
+                    MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
                     // A failure while granting or removing falls back to the award form, so the
                     // judge can finish the change by hand.
                     DisplayAwardFormNeeded = true;
@@ -1589,12 +1588,12 @@ namespace ICM
 
             catch (Exception e)
             {
-                cSPI.SPI_ErrAttach(0, "", false, -1, false, EventSeverity.Error, EventCategory.GeneralApp, e, "");
+                cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, EventSeverity.Error, EventCategory.GeneralApp, e, "");
             }
 
             finally
             {
-                cSPI.SPIExit(ProcIdx);
+                cMELRADEX.MELRADEXExit(ProcIdx);
                 if (DisplayAwardFormNeeded)
                     DisplayAwardForm(ImageInfo);
             }
@@ -1684,7 +1683,7 @@ namespace ICM
 
             try
             {
-                ProcIdx = cSPI.SPIEnter($"{ModuleName}.{nameof(AdvanceImage)}", EnterExitTraceLevels.Low);
+                ProcIdx = cMELRADEX.MELRADEXEnter($"{ModuleName}.{nameof(AdvanceImage)}", EnterExitTraceLevels.Low);
 
                 // Pending edits are saved before leaving the image, so they belong to the
                 // competition context that made them.
@@ -1732,12 +1731,12 @@ namespace ICM
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
                 throw;
             }
             finally
             {
-                cSPI.SPIExit(ProcIdx);
+                cMELRADEX.MELRADEXExit(ProcIdx);
             }
         }
 
@@ -1750,7 +1749,7 @@ namespace ICM
 
             try
             {
-                ProcIdx = cSPI.SPIEnter($"{ModuleName}.{nameof(AdvanceSubgroup)}", EnterExitTraceLevels.Low);
+                ProcIdx = cMELRADEX.MELRADEXEnter($"{ModuleName}.{nameof(AdvanceSubgroup)}", EnterExitTraceLevels.Low);
                 if(_CurCompetitionInfo != null && CurCompetitionInfo.CompEntitiesContext != null)
                     SaveChanges();
 
@@ -1769,12 +1768,12 @@ namespace ICM
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
                 throw;
             }
             finally
             {
-                cSPI.SPIExit(ProcIdx);
+                cMELRADEX.MELRADEXExit(ProcIdx);
             }
 
             return QuitWindow;
@@ -1792,7 +1791,7 @@ namespace ICM
             ImageCaptionState = Visibility.Hidden;
             CaptionAreaVisibility = Visibility.Visible;
         }
-        internal void InitForNewImageEnd(bool AllowTimerStart)
+        internal void InitForNewImageEnd(bool AllowTimerStart = true)
         {
             if(AllowTimerStart)
                 SetNextTimerInterval();
@@ -1852,7 +1851,7 @@ namespace ICM
             // MaxValue means no countdown. ImageTimeLeft then shows nothing and the elapsed
             // handler ignores the tick.
             m_ImageTimeLeft = TimeSpan.MaxValue;
-            cSPI.cSPILog.InsertMsg("SetNextTimerInterval Timer disabled", true, true);
+            cMELRADEX.cMELRADEXLog.InsertMsg("SetNextTimerInterval Timer disabled", true, true);
 
         }
 
@@ -1907,8 +1906,8 @@ namespace ICM
         {
             _ShowStyleItem = ShowStyleItem;
 
-            if (cSPI.cSPILog.LogIsActive)
-                cSPI.cSPILog.InsertMsg(
+            if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                cMELRADEX.cMELRADEXLog.InsertMsg(
                     "ImageControler.New" + "\r\n" +
                     ShowStyleItem.ToString(),
                     true,
@@ -1916,11 +1915,11 @@ namespace ICM
                 );
 
             // Whether critiques start visible comes from the show style's option bits.
-            ShowCritiques = (_ShowStyleItem.ShowStyle.Option1 & (int)ShowStyleBits.ShowCritiques) != 0;
+            ShowCritiques = (_ShowStyleItem.ShowStyle.Option1 & (int)ShowStyle_Option1.DisplayCritiques) != 0;
             foreach (var c in CompTreeItem.SortedSelectedCompetitions)
             {
-                if (cSPI.cSPILog.LogIsActive)
-                    cSPI.cSPILog.InsertMsg(
+                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                    cMELRADEX.cMELRADEXLog.InsertMsg(
                         $"Selected {nameof(CompetitionInfo.DBData.CompetitionId)}={c.DBData.CompetitionId}, {nameof(CompetitionInfo.DBData.CompDate)}={c.DBData.CompDate}, {nameof(c.DBData.CompetitionTitle)}={c.DBData.CompetitionTitle}",
                         true,
                         true
@@ -1979,7 +1978,7 @@ namespace ICM
 
             try
             {
-                ProcIdx = cSPI.SPIEnter($"{ModuleName}.{nameof(ViewFullScreen)}", EnterExitTraceLevels.Low);
+                ProcIdx = cMELRADEX.MELRADEXEnter($"{ModuleName}.{nameof(ViewFullScreen)}", EnterExitTraceLevels.Low);
 
                 if (this.ShowWindow == null)
                 {
@@ -2033,7 +2032,7 @@ namespace ICM
             }
             finally
             {
-                cSPI.SPIExit(ProcIdx);
+                cMELRADEX.MELRADEXExit(ProcIdx);
             }
         }
 
@@ -2043,7 +2042,7 @@ namespace ICM
 
             try
             {
-                ProcIdx = cSPI.SPIEnter($"{ModuleName}.{nameof(ExitFullScreenView)}", EnterExitTraceLevels.Low);
+                ProcIdx = cMELRADEX.MELRADEXEnter($"{ModuleName}.{nameof(ExitFullScreenView)}", EnterExitTraceLevels.Low);
 
                 this.ShowWindow.Close();
                 _ShowWindow = null;
@@ -2055,7 +2054,7 @@ namespace ICM
             }
             finally
             {
-                cSPI.SPIExit(ProcIdx);
+                cMELRADEX.MELRADEXExit(ProcIdx);
             }
         }
 

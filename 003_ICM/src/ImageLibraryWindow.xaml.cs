@@ -5,9 +5,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using ICM.ViewModels;
 
-using SPIBaseSource = GalbeTec.Startup;
 
 namespace ICM
 {
@@ -119,8 +117,8 @@ namespace ICM
             int TraceLevel = 0;
             try
             {
-                TraceLevel = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ImageLibraryWindow_Loaded",
-                    LandaRia.SPIBase.EnterExitTraceLevels.BusMajor
+                TraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ImageLibraryWindow_Loaded",
+                    LandaRia.MELRADEXBase.EnterExitTraceLevels.BusMajor
                         );
 
                 ICMGlobals.g_WPFThemes.SetWindowToTheme(this);
@@ -138,7 +136,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(TraceLevel);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceLevel);
             }
         }
 
@@ -147,8 +145,8 @@ namespace ICM
             int TraceLevel = 0;
             try
             {
-                TraceLevel = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".comboAuthorList_SelectionChanged",
-                LandaRia.SPIBase.EnterExitTraceLevels.BusMajor
+                TraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".comboAuthorList_SelectionChanged",
+                LandaRia.MELRADEXBase.EnterExitTraceLevels.BusMajor
                         );
 
                 // SelectedIndex drops to -1 when the user list is reloaded or cleared; the image
@@ -174,9 +172,97 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(TraceLevel);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceLevel);
             }
 
+        }
+
+        /// <summary>
+        /// Loads the members whose libraries may be opened: those of this club, of the clubs in its
+        /// region and of the competition's guest clubs; active members only unless inactive ones
+        /// are asked for.
+        /// </summary>
+        private void LoadUserList()
+        {
+            int TraceLevel = 0;
+            try
+            {
+                TraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".LoadUserList",
+                    LandaRia.MELRADEXBase.EnterExitTraceLevels.BusMajor
+                        );
+
+                using (LorsaVik.ICMContextWrapper cw = new LorsaVik.ICMContextWrapper(ICMGlobals.g_cICMDb))
+                {
+                    LorsaVik.Models.ICMContext Ctx = cw.ICMContext;
+                    List<int> ClubIds = Ctx.ClubsInRegions.Where(cir => cir.RegionId == ICMGlobals.g_ClubId).Select(cir => cir.ClubId).ToList();
+                    ClubIds.AddRange(Ctx.CompClubs.Where(cc => cc.ClubId == ICMGlobals.g_ClubId && cc.CompetitionId == m_CompetitionId).Select(cc => cc.GuestClubId));
+                    ClubIds.Add(ICMGlobals.g_ClubId);
+                    var ShortNames = Ctx.Clubs.Where(c => ClubIds.Contains(c.ClubId)).ToDictionary(c => c.ClubId, c => c.ShortName);
+                    var Members = Ctx.UsersInClubs.Where(uic => ClubIds.Contains(uic.ClubId) && (uic.Active || IncludeInactiveMembers))
+                        .OrderBy(uic => uic.User.LastName).ThenBy(uic => uic.User.FirstName)
+                        .Select(uic => new UserListItem { UserId = uic.UserId, FirstName = uic.User.FirstName, LastName = uic.User.LastName, OrigClubId = uic.ClubId }).ToList();
+
+                    _UserListItems.Clear();
+                    foreach (var Member in Members)
+                    {
+                        Member.OrgShortName = ShortNames.GetValueOrDefault(Member.OrigClubId);
+                        _UserListItems.Add(Member);
+                    }
+                }
+            }
+            catch (System.Exception ex)
+            {
+                ICMGlobals.g_WPFThemes.DebugNotify(ex, this);
+            }
+            finally
+            {
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceLevel);
+            }
+        }
+
+        /// <summary>
+        /// Lists the selected member's images, newest first. Sequence parents are left out, and
+        /// images already entered in the competition say so.
+        /// </summary>
+        private void LoadImageList()
+        {
+            int TraceLevel = 0;
+            try
+            {
+                TraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".LoadImageList",
+                    LandaRia.MELRADEXBase.EnterExitTraceLevels.BusMajor
+                        );
+
+                int AuthorId = ((UserListItem)this.comboAuthorList.SelectedItem).UserId;
+                using (LorsaVik.ICMContextWrapper cw = new LorsaVik.ICMContextWrapper(ICMGlobals.g_cICMDb))
+                {
+                    LorsaVik.Models.ICMContext Ctx = cw.ICMContext;
+                    var InCompetition = new HashSet<int>(Ctx.ImagesInCompetitions.Where(iic => iic.CompetitionId == m_CompetitionId).Select(iic => iic.ImageId));
+                    var Images = Ctx.Images.Where(i => i.AuthorId == AuthorId && !i.IsSequence).OrderByDescending(i => i.CatalogedDate).ToList();
+
+                    _ImageGridItems.Clear();
+                    foreach (var Img in Images)
+                    {
+                        _ImageGridItems.Add(new ImageGridItem
+                        {
+                            Title = Img.Title,
+                            ImageId = Img.ImageId,
+                            AuthorsImageId = Img.AuthorImageId,
+                            CatalogDate = Img.CatalogedDate,
+                            Message = InCompetition.Contains(Img.ImageId) ? "Already in this competition" : ""
+                        });
+                    }
+                }
+            }
+            catch (System.Exception ex)
+            {
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                throw;
+            }
+            finally
+            {
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceLevel);
+            }
         }
 
         public List<int> DisplayImageLibrary(Guid CompetitionId, ref int OrigClubId)
@@ -187,8 +273,8 @@ namespace ICM
             int TraceLevel = 0;
             try
             {
-                TraceLevel = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".DisplayImageLibrary",
-                    LandaRia.SPIBase.EnterExitTraceLevels.BusMajor
+                TraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".DisplayImageLibrary",
+                    LandaRia.MELRADEXBase.EnterExitTraceLevels.BusMajor
                         );
 
                 this.m_CompetitionId = CompetitionId;
@@ -216,7 +302,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(TraceLevel);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceLevel);
             }
 
             return SelectedImageIds;
@@ -227,8 +313,8 @@ namespace ICM
             int TraceLevel = 0;
             try
             {
-                TraceLevel = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".btnImport_Click",
-                    LandaRia.SPIBase.EnterExitTraceLevels.BusMajor
+                TraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".btnImport_Click",
+                    LandaRia.MELRADEXBase.EnterExitTraceLevels.BusMajor
                         );
 
 
@@ -252,7 +338,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(TraceLevel);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceLevel);
             }
         }
     }

@@ -23,9 +23,9 @@ namespace ICM
 
 			try
 			{
-				// SPIEnter's index is kept so the finally block can close the same trace entry
+				// MELRADEXEnter's index is kept so the finally block can close the same trace entry
 				// even when sorting throws.
-				TraceLogIndex = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name, LandaRia.SPIBase.EnterExitTraceLevels.TraceAllOps);
+				TraceLogIndex = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name, LandaRia.MELRADEXBase.EnterExitTraceLevels.TraceAllOps);
 
 				// Every branch below assigns this, so it is never null by the time it is copied
 				// back.
@@ -107,12 +107,12 @@ namespace ICM
 			{
 				// The exception is recorded and then rethrown, so callers still see the failure
 				// and the collection may be left cleared.
-				SPIBaseSource.SPI_AssertErrAttach(ex, "", "");
+				MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "", "");
 				throw;
 			}
 			finally
 			{
-				SPIBaseSource.cSPI.SPIExit(TraceLogIndex);
+				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceLogIndex);
 			}
 
 		}
@@ -126,7 +126,7 @@ namespace ICM
 
 			try
 			{
-				TraceLogIndex = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name, LandaRia.SPIBase.EnterExitTraceLevels.TraceAllOps);
+				TraceLogIndex = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name, LandaRia.MELRADEXBase.EnterExitTraceLevels.TraceAllOps);
 
 				List<ImageInfo> ImagesInSubgroupSorted = null;
 				if (m_ImageController.ShowStyleItem.SortByOrigOrg)
@@ -149,12 +149,12 @@ namespace ICM
 			}
 			catch (Exception ex)
 			{
-				SPIBaseSource.SPI_AssertErrAttach(ex, "", "");
+				MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "", "");
 				throw;
 			}
 			finally
 			{
-				SPIBaseSource.cSPI.SPIExit(TraceLogIndex);
+				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceLogIndex);
 			}
 
 		}
@@ -168,7 +168,7 @@ namespace ICM
 
 			try
 			{
-				TraceLogIndex = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name, LandaRia.SPIBase.EnterExitTraceLevels.TraceAllOps);
+				TraceLogIndex = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name, LandaRia.MELRADEXBase.EnterExitTraceLevels.TraceAllOps);
 
 				List<ImageInfo> ImagesInSubgroupSorted = null;
 				// With ShowWinners, award descending precedes the title, so winners head each type
@@ -209,12 +209,12 @@ namespace ICM
 			}
 			catch (Exception ex)
 			{
-				SPIBaseSource.SPI_AssertErrAttach(ex, "", "");
+				MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "", "");
 				throw;
 			}
 			finally
 			{
-				SPIBaseSource.cSPI.SPIExit(TraceLogIndex);
+				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceLogIndex);
 			}
 
 		}
@@ -228,7 +228,7 @@ namespace ICM
 
 			try
 			{
-				TraceLogIndex = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name, LandaRia.SPIBase.EnterExitTraceLevels.TraceAllOps);
+				TraceLogIndex = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name, LandaRia.MELRADEXBase.EnterExitTraceLevels.TraceAllOps);
 
 				List<ImageInfo> ImagesInSubgroupSorted = null;
 				// Showing winners puts award and ascending score ahead of author name, so names
@@ -271,12 +271,12 @@ namespace ICM
 			}
 			catch (Exception ex)
 			{
-				SPIBaseSource.SPI_AssertErrAttach(ex, "", "");
+				MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "", "");
 				throw;
 			}
 			finally
 			{
-				SPIBaseSource.cSPI.SPIExit(TraceLogIndex);
+				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceLogIndex);
 			}
 
 		}

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using VPEnumsLib;
-using LorsaVik.QLite;
 
 namespace ICM
 {
@@ -18,7 +17,7 @@ namespace ICM
             int iLog = 0;
             try
             {
-                iLog = SPIBaseSource.cSPI.SPIEnter(ModuleName + string.Format(".PopulateJudingThumbs KeepSelections={0}", KeepSelections));
+                iLog = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + string.Format(".PopulateJudingThumbs KeepSelections={0}", KeepSelections));
                 // Events stay suppressed while the thumb lists are rebuilt below; the finally
                 // block clears the flag again even when an exception is rethrown.
                 m_SkipEvents = true;
@@ -98,9 +97,9 @@ namespace ICM
                         {
                             if (iiPrev.IsInAwardsList && !iiPrev.IsSelected && !SelectedImagesWithAwards.Contains(iiPrev))
                             {
-                                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                                 {
-                                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Adding ImageId={0} to {1}, Title={2}", iiPrev.DBImage?.ImageId, "SelectedImagesWithAwards", iiPrev.Title));
+                                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Adding ImageId={0} to {1}, Title={2}", iiPrev.DBImage?.ImageId, "SelectedImagesWithAwards", iiPrev.Title));
                                 }
                                 IgnoreImagesIdsFromSelections.Add(iiPrev);
                                 SelectedImagesWithAwards.Add(iiPrev);
@@ -113,9 +112,9 @@ namespace ICM
                         {
                             if (!iiPrev.IsInAwardsList && !iiPrev.IsSelected && !SelectedImagesWithoutAwards.Contains(iiPrev))
                             {
-                                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                                 {
-                                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Adding ImageId={0} to {1}, Title={2}", iiPrev.DBImage?.ImageId, "SelectedImagesWithoutAwards", iiPrev.Title));
+                                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Adding ImageId={0} to {1}, Title={2}", iiPrev.DBImage?.ImageId, "SelectedImagesWithoutAwards", iiPrev.Title));
                                 }
                                 IgnoreImagesIdsFromSelections.Add(iiPrev);
                                 SelectedImagesWithoutAwards.Add(iiPrev);
@@ -135,7 +134,7 @@ namespace ICM
                 // them.
                 ComputeImageDisplayNumbers();
 
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
                     StringBuilder sbLog = new StringBuilder(4096);
                     sbLog.AppendFormat("ImagesWithAwards.Count={0:n0}", _ImagesWithAwards.Count);
@@ -173,19 +172,19 @@ namespace ICM
                     // spaces when the list is empty.
                     sbLog.Length -= 2;
 
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(sbLog.ToString());
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(sbLog.ToString());
                 }
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc, "", "");
                 // The error is attached to the log, then rethrown to the caller.
                 throw;
             }
             finally
             {
                 m_SkipEvents = false;
-                SPIBaseSource.cSPI.SPIExit(iLog);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iLog);
             }
         }
         /// <summary>
@@ -199,7 +198,7 @@ namespace ICM
 
             try
             {
-                iLog = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".OrderImagesFromThumbs");
+                iLog = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".OrderImagesFromThumbs");
                 List<ImageInfo> ImagesHiddenOrDQ = new List<ImageInfo>();
 
                 // Remove the Images; keep the titles
@@ -262,11 +261,11 @@ namespace ICM
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc, "", "");
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(iLog);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iLog);
             }
         }
 
@@ -281,7 +280,7 @@ namespace ICM
 
             try
             {
-                iLog = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodInfo.GetCurrentMethod().Name);
+                iLog = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodInfo.GetCurrentMethod().Name);
                 // Every key chain ends with Sequence then SeqImageNum, so ties get a stable order.
                 // ToList on an ordered PLINQ query keeps that order.
                 List<ImageInfo> imagesInSubgroupSorted = null;
@@ -381,12 +380,12 @@ namespace ICM
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc, "", "");
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(iLog);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iLog);
             }
         }
 
@@ -399,7 +398,7 @@ namespace ICM
             int iLog = 0;
             try
             {
-                iLog = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodInfo.GetCurrentMethod().Name);
+                iLog = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodInfo.GetCurrentMethod().Name);
                 List<ImageInfo> imagesInSubgroupSorted = null;
                 if ((m_ImageController.CurCompetitionInfo.DBData.Flags2 & 8) != 0)
                 {
@@ -454,12 +453,12 @@ namespace ICM
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc, "", "");
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(iLog);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iLog);
             }
         }
 
@@ -472,7 +471,7 @@ namespace ICM
             int iLog = 0;
             try
             {
-                iLog = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodInfo.GetCurrentMethod().Name);
+                iLog = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodInfo.GetCurrentMethod().Name);
                 List<ImageInfo> imagesInSubgroupSorted = null;
                 if ((m_ImageController.CurCompetitionInfo.DBData.Flags2 & 8) != 0)
                 {
@@ -527,12 +526,12 @@ namespace ICM
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc, "", "");
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(iLog);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iLog);
             }
         }
     }

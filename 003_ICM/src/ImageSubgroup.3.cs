@@ -20,7 +20,7 @@ namespace ICM
             int TraceIndex = 0;
             try
             {
-                TraceIndex = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
+                TraceIndex = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
 
                 List<ImageInfo> _imagesInSubgroup = null;
 
@@ -95,12 +95,12 @@ namespace ICM
             {
                 // The error is recorded and rethrown, so the caller decides how a failed sort is
                 // handled. The trace is still closed in finally.
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(TraceIndex);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceIndex);
             }
         }
 
@@ -113,7 +113,7 @@ namespace ICM
             int TraceIndex = 0;
             try
             {
-                TraceIndex = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
+                TraceIndex = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
 
                 List<ImageInfo> _imagesInSubgroup = null;
 
@@ -144,12 +144,12 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(TraceIndex);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceIndex);
             }
         }
 
@@ -161,7 +161,7 @@ namespace ICM
             int TraceIndex = 0;
             try
             {
-                TraceIndex = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
+                TraceIndex = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
 
                 List<ImageInfo> _imagesInSubgroup = null;
 
@@ -192,17 +192,17 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(TraceIndex);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceIndex);
             }
         }
 
         /// <summary>
-        /// Show order. With Random_CompLevelSequence, CompLevelSequence is the main key. Otherwise
+        /// Show order. With ByLevelAndRandom, CompLevelSequence is the main key. Otherwise
         /// the saved Sequence alone decides the order within each type.
         /// </summary>
         private void SortByRandomForShow()
@@ -210,11 +210,11 @@ namespace ICM
             int TraceIndex = 0;
             try
             {
-                TraceIndex = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
+                TraceIndex = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
 
                 List<ImageInfo> _imagesInSubgroup = null;
 
-                if (this.CurrentSortOption == VPEnums.ShowStyle_SortOptions.Random_CompLevelSequence)
+                if (this.CurrentSortOption == VPEnums.ShowStyle_SortOptions.ByLevelAndRandom)
                 {
                     if (m_ImageController.ShowStyleItem.SortByOrigOrg == true)
                     {
@@ -268,12 +268,12 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(TraceIndex);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceIndex);
             }
         }
 
@@ -286,7 +286,7 @@ namespace ICM
             int TraceIndex = 0;
             try
             {
-                TraceIndex = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
+                TraceIndex = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
 
                 List<ImageInfo> _imagesInSubgroup = null;
 
@@ -329,7 +329,7 @@ namespace ICM
                     }
 
                 }
-                else if (this.CurrentSortOption == VPEnums.ShowStyle_SortOptions.Random_CompLevelSequence)
+                else if (this.CurrentSortOption == VPEnums.ShowStyle_SortOptions.ByLevelAndRandom)
                 {
                     if (m_ImageController.ShowStyleItem.SortByOrigOrg == true)
                     {
@@ -386,12 +386,12 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(TraceIndex);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceIndex);
             }
         }
 
@@ -406,7 +406,7 @@ namespace ICM
             int TraceIndex = 0;
             try
             {
-                TraceIndex = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + "SaveCurrentSequence");
+                TraceIndex = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + "SaveCurrentSequence");
                 int currPosition = StartingNum;
                 LorsaVik.Models.ICMContext db = null;
 
@@ -445,7 +445,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(TraceIndex);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceIndex);
             }
         }
 
@@ -460,7 +460,7 @@ namespace ICM
             retbool = false;
             try
             {
-                fnIndex = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
+                fnIndex = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
 
                 // The count is checked first because index 0 does not exist in an empty subgroup.
                 if (NumImages > 0)
@@ -473,7 +473,7 @@ namespace ICM
             {
                 ICMGlobals.g_WPFThemes.DebugNotify(ex);
             }
-            finally { SPIBaseSource.cSPI.SPIExit(fnIndex); }
+            finally { MELRADEXBaseSource.cMELRADEX.MELRADEXExit(fnIndex); }
 
             return retbool;
         }

@@ -23,10 +23,10 @@ namespace ICM
             int ndx = 0;
             try
             {
-                // Keep ndx for the matching SPIExit in finally. It stays 0 if SPIEnter itself
+                // Keep ndx for the matching MELRADEXExit in finally. It stays 0 if MELRADEXEnter itself
                 // throws.
-                ndx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ImagesWithAwards_CollectionChanged");
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                ndx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ImagesWithAwards_CollectionChanged");
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
                     string NewList = "";
                     if (e.NewItems != null)
@@ -49,7 +49,7 @@ namespace ICM
 
                         }
                     }
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg($"OldItems={OldList}, NewItems={NewList}", true, true);
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"OldItems={OldList}, NewItems={NewList}", true, true);
                 }
                 bool NeedRefresh = false;
                 if (e.Action == NotifyCollectionChangedAction.Remove)
@@ -82,9 +82,9 @@ namespace ICM
                             for (int ndx2 = ImageForAwards.AwardsGranted.Count - 1; ndx2 >= 0; ndx2--)
                             {
                                 AwardsGranted GrantedAward = ImageForAwards.AwardsGranted[ndx2];
-                                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                                 {
-                                    SPIBaseSource.cSPI.cSPILog.InsertMsg($"Removing Award={GrantedAward.AwardName} from ImageId={ImageForAwards.DBImage.ImageId}, Title={ImageForAwards.DBImage.Title}", true, true);
+                                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Removing Award={GrantedAward.AwardName} from ImageId={ImageForAwards.DBImage.ImageId}, Title={ImageForAwards.DBImage.Title}", true, true);
                                 }
                                 // The row is deleted with direct SQL, so the context does not
                                 // track it. The in-memory list is then trimmed to match.
@@ -97,7 +97,7 @@ namespace ICM
                                 if (ImageForAwards.CompetitionInfo.ImageController.ShowStyleItem.ShowStyle.AwardId == Guid.Empty
                                     && !Awd.OnlyWildlife && !Awd.MultiComp)
                                 {
-                                    if (Awd.ByLevels || ((ImageForAwards.CompetitionInfo.CompetitionType.Flags & (int)CompetitionFlags.COMPFLAG_MultiLevel) != 0))
+                                    if (Awd.ByLevels || ((ImageForAwards.CompetitionInfo.CompetitionType.Flags & (int)VPEnums.CompetitionTypes_Flags.NoMemberLevels) != 0))
                                     {
                                         // A place at or below the award's numeric means this award
                                         // set the image's place. The places of the other images
@@ -212,14 +212,14 @@ namespace ICM
                                 // message, so the message is only logged.
                                 if (m_ImageController.ThumbsDispatcher != null)
                                 {
-                                    m_ImageController.ThumbsDispatcher.BeginInvoke(() => ICMMessageBox.Show
+                                    m_ImageController.ThumbsDispatcher.BeginInvoke(() => ICMGlobals.g_WPFThemes.DisplayAlert
                                     ($"Cannot set winner because no HM awards (Award Numeric = 200) have been defined."));
                                 }
                                 else
                                 {
-                                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                                     {
-                                        SPIBaseSource.cSPI.cSPILog.InsertMsg($"Cannot set winner because no HM awards (Award Numeric = 200) have been defined.", true, true);
+                                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Cannot set winner because no HM awards (Award Numeric = 200) have been defined.", true, true);
                                     }
 
                                 }
@@ -228,14 +228,14 @@ namespace ICM
                             {
                                 if (m_ImageController.ThumbsDispatcher != null)
                                 {
-                                    m_ImageController.ThumbsDispatcher.BeginInvoke(() => ICMMessageBox.Show
+                                    m_ImageController.ThumbsDispatcher.BeginInvoke(() => ICMGlobals.g_WPFThemes.DisplayAlert
                                     ($"Cannot set winner because multiple HM awards (Award Numeric = 200) have been defined."));
                                 }
                                 else
                                 {
-                                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                                     {
-                                        SPIBaseSource.cSPI.cSPILog.InsertMsg($"Cannot set winner because multiple HM awards (Award Numeric = 200) have been defined.", true, true);
+                                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Cannot set winner because multiple HM awards (Award Numeric = 200) have been defined.", true, true);
                                     }
 
                                 }
@@ -287,14 +287,14 @@ namespace ICM
 
                                 if (m_ImageController.ThumbsDispatcher != null)
                                 {
-                                    m_ImageController.ThumbsDispatcher.BeginInvoke(() => ICMMessageBox.Show
+                                    m_ImageController.ThumbsDispatcher.BeginInvoke(() => ICMGlobals.g_WPFThemes.DisplayAlert
                                         ($"Cannot set winner because max winners of {NumHMsToGrant} have already been set."));
                                 }
                                 else
                                 {
-                                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                                     {
-                                        SPIBaseSource.cSPI.cSPILog.InsertMsg($"Cannot set winner because max winners of {NumHMsToGrant:n0} have already been set.", true, true);
+                                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Cannot set winner because max winners of {NumHMsToGrant:n0} have already been set.", true, true);
                                     }
 
                                 }
@@ -332,17 +332,17 @@ namespace ICM
                             // Multi-competition awards are flagged as such. Awards that are
                             // neither by level nor in a multi-level competition are marked
                             // virtual.
-                            if (AwardToGrant.MultiComp) { G.Flags |= (int)AwardsGrantedFlags.AWDGRFLAG_MultiComp; }
-                            else if (!AwardToGrant.ByLevels && (m_ImageController.CurCompetitionInfo.CompetitionType.Flags & (int)CompetitionFlags.COMPFLAG_MultiLevel) == 0)
+                            if (AwardToGrant.MultiComp) { G.Flags |= (int)VPEnums.AwardGranted_Flags.MultiCompAward; }
+                            else if (!AwardToGrant.ByLevels && (m_ImageController.CurCompetitionInfo.CompetitionType.Flags & (int)VPEnums.CompetitionTypes_Flags.NoMemberLevels) == 0)
                             {
-                                G.Flags |= (int)AwardsGrantedFlags.AWDGRFLAG_Virtual;
+                                G.Flags |= (int)VPEnums.AwardGranted_Flags.MultiLevelAward;
                             }
                             NewAwardsAdded++;
                             HMsGranted++;
                             ImageForAwards.CompetitionInfo.CompEntitiesContext.AwardsGranteds.Add(G);
-                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                             {
-                                SPIBaseSource.cSPI.cSPILog.InsertMsg($"Adding Award={G.AwardName} to ImageId={ImageForAwards.DBImage.ImageId}, Title={ImageForAwards.DBImage.Title}", true, true);
+                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Adding Award={G.AwardName} to ImageId={ImageForAwards.DBImage.ImageId}, Title={ImageForAwards.DBImage.Title}", true, true);
                             }
                             // This edit of another collection happens while m_SkipEvents is set,
                             // so it does not come back into this handler.
@@ -357,7 +357,7 @@ namespace ICM
                             {
                                 // Places follow the award only when awards are by level or the
                                 // competition is multi-level.
-                                if (AwardToGrant.ByLevels || ((ImageForAwards.CompetitionInfo.CompetitionType.Flags & (int)CompetitionFlags.COMPFLAG_MultiLevel) != 0))
+                                if (AwardToGrant.ByLevels || ((ImageForAwards.CompetitionInfo.CompetitionType.Flags & (int)VPEnums.CompetitionTypes_Flags.NoMemberLevels) != 0))
                                 {
                                     // Places move only when the new award is better, that is,
                                     // lower than the current place.
@@ -377,7 +377,7 @@ namespace ICM
                     }
                     // The refresh runs as a tracked task after every Add, including one stopped by
                     // the limit.
-                    SPIBaseSource.cSPI.TrackNewTask(() => RefreshAfterMove(), "RefreshAfterMoveTask");
+                    MELRADEXBaseSource.cMELRADEX.TrackNewTask(() => RefreshAfterMoveTask(true), "RefreshAfterMoveTask");
                 }
             }
 
@@ -389,12 +389,12 @@ namespace ICM
             }
             finally 
             {
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg($"On exit, ImagesInSubgroup={ImagesInSubgroup.Count:n0}, ImagesWithAwards={ImagesWithAwards.Count:n0}, ImagesWithoutAwards={ImagesWithoutAwards.Count:n0}", true, true);
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"On exit, ImagesInSubgroup={ImagesInSubgroup.Count:n0}, ImagesWithAwards={ImagesWithAwards.Count:n0}, ImagesWithoutAwards={ImagesWithoutAwards.Count:n0}", true, true);
                 }
-                // The index from SPIEnter must be passed back to SPIExit to close the same entry.
-                m_SkipEvents = false; SPIBaseSource.cSPI.SPIExit(ndx);
+                // The index from MELRADEXEnter must be passed back to MELRADEXExit to close the same entry.
+                m_SkipEvents = false; MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ndx);
             }
         }
 

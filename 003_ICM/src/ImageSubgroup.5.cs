@@ -1,4 +1,3 @@
-using Functions;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -9,17 +8,15 @@ using System.Windows.Controls;
 using WelviRo;
 using SPIImagingLib;
 using LandaRia;
+using static MELRADEXBaseSource;
 using VallaDex;
 using GalbeTec;
-using GalbeTec.Interfaces;
-using GalbeTec.Extentions;
 using System.Threading;
 using System.ComponentModel;
-using VPEnums;
-using static LandaRia.SPIBase;
+using static VPEnumsLib.VPEnums;
+using static LandaRia.MELRADEXBase;
 using Telerik.Windows.Controls.GridView;
 using LorsaVik;
-using ICM.Models;
 using Telerik.Windows.Controls.SlideView;
 using System.Collections.Specialized;
 using Telerik.Windows.Controls;
@@ -27,9 +24,6 @@ using System.Drawing;
 using System.Security.Permissions;
 using System.Windows.Forms;
 using System.Xml.Linq;
-using GalbeTec.CommonControls;
-using ICM.Facility;
-using Functions.Models;
 
 namespace ICM
 {
@@ -50,9 +44,9 @@ namespace ICM
             int iSPIEnter = 0;
             try
             {
-                iSPIEnter = cSPI.SPIEnter(ModuleName + ".SelectedImages_CollectionChanged");
+                iSPIEnter = cMELRADEX.MELRADEXEnter(ModuleName + ".SelectedImages_CollectionChanged");
 
-                if (cSPI.cSPILog.LogIsActive)
+                if (cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
                     string NewItems = "";
                     if (e.NewItems != null)
@@ -85,17 +79,17 @@ namespace ICM
                     }
 
                     if (sender == _SelectedImagesWithAwards)
-                        cSPI.cSPILog.InsertMsg($"SelectedImagesWithAwards.CollectionChanged OldItems={OldItems}, NewItems={NewItems}, m_SkipEvents={m_SkipEvents}, Action={e.Action}, Count={_SelectedImagesWithAwards.Count:n0}", bTimestm: true, bUTC: true);
+                        cMELRADEX.cMELRADEXLog.InsertMsg($"SelectedImagesWithAwards.CollectionChanged OldItems={OldItems}, NewItems={NewItems}, m_SkipEvents={m_SkipEvents}, Action={e.Action}, Count={_SelectedImagesWithAwards.Count:n0}");
                     else
-                        cSPI.cSPILog.InsertMsg($"SelectedImagesWithoutAwards.CollectionChanged OldItems={OldItems}, NewItems={NewItems}, m_SkipEvents={m_SkipEvents}, Action={e.Action}, Count={_SelectedImagesWithoutAwards.Count:n0}", bTimestm: true, bUTC: true);
+                        cMELRADEX.cMELRADEXLog.InsertMsg($"SelectedImagesWithoutAwards.CollectionChanged OldItems={OldItems}, NewItems={NewItems}, m_SkipEvents={m_SkipEvents}, Action={e.Action}, Count={_SelectedImagesWithoutAwards.Count:n0}");
 
                     // This check sits inside the logging block, so it applies only while logging
                     // is active. With logging off, processing continues even if the image lists
                     // are null.
                     if (ImagesWithAwards is null || ImagesWithoutAwards is null)
                     {
-                        if (cSPI.cSPILog.LogIsActive)
-                            cSPI.cSPILog.InsertMsg("Not initialized. ", bTimestm: true, bUTC: true);
+                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                            cMELRADEX.cMELRADEXLog.InsertMsg("Not initialized. ");
                         return;
                     }
 
@@ -126,7 +120,7 @@ namespace ICM
                                 sb.AppendFormat("{0}, ", ii.ImageInfoType);
                         }
                         sb.Length -= 2;
-                        cSPI.cSPILog.InsertMsg(sb.ToString(), bTimestm: true, bUTC: true);
+                        cMELRADEX.cMELRADEXLog.InsertMsg(sb.ToString());
                     }
                 }
 
@@ -167,8 +161,8 @@ namespace ICM
                         ImageInfo NewActiveImage = SelectedImagesWithAwards[0];
                         if (NewActiveImage.ImageInCompetition.SeqId == SeqId)
                         {
-                            if (cSPI.cSPILog.LogIsActive)
-                                cSPI.cSPILog.InsertMsg($"Queuing {nameof(NewActiveImage.DelayForceActiveImage)} for ImageId={NewActiveImage.DBImage?.ImageId}, Title={NewActiveImage.Title}", bTimestm: true, bUTC: true);
+                            if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                cMELRADEX.cMELRADEXLog.InsertMsg($"Queuing {nameof(NewActiveImage.DelayForceActiveImage)} for ImageId={NewActiveImage.DBImage?.ImageId}, Title={NewActiveImage.Title}");
 
                             // The activation is queued on the show window's dispatcher when a show
                             // window exists, and otherwise on the thumbnail window's dispatcher.
@@ -194,8 +188,8 @@ namespace ICM
                         ImageInfo NewActiveImage = SelectedImagesWithoutAwards[0];
                         if (NewActiveImage.ImageInCompetition.SeqId == SeqId)
                         {
-                            if (cSPI.cSPILog.LogIsActive)
-                                cSPI.cSPILog.InsertMsg($"Queuing {nameof(NewActiveImage.DelayForceActiveImage)} for ImageId={NewActiveImage.DBImage?.ImageId}, Title={NewActiveImage.Title}", bTimestm: true, bUTC: true);
+                            if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                cMELRADEX.cMELRADEXLog.InsertMsg($"Queuing {nameof(NewActiveImage.DelayForceActiveImage)} for ImageId={NewActiveImage.DBImage?.ImageId}, Title={NewActiveImage.Title}");
 
                             if (m_ImageController.ShowWindow == null)
                             {
@@ -214,12 +208,12 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPI.AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                cSPI.SPIExit(iSPIEnter);
+                cMELRADEX.MELRADEXExit(iSPIEnter);
             }
         }
 
@@ -238,7 +232,7 @@ namespace ICM
             ImageInfo ImageToSelect = null;
             try
             {
-                iSPIEnter = cSPI.SPIEnter(ModuleName + ".ProcessAlteredSelections");
+                iSPIEnter = cMELRADEX.MELRADEXEnter(ModuleName + ".ProcessAlteredSelections");
                 ImageToSelect = ActiveImageInfo;
                 if (ImageToSelect == null && LastSelectedImage != null && LastSelectedImage.IsSelected)
                     ImageToSelect = LastSelectedImage;
@@ -250,14 +244,14 @@ namespace ICM
                         ImageToSelect = SelectedImagesWithoutAwards[0];
                     else
                     {
-                        if (cSPI.cSPILog.LogIsActive)
-                            cSPI.cSPILog.InsertMsg($"There are no selected images to process. ", bTimestm: true, bUTC: true);
+                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                            cMELRADEX.cMELRADEXLog.InsertMsg($"There are no selected images to process. ");
                         return;
                     }
                 }
 
-                if (cSPI.cSPILog.LogIsActive)
-                    cSPI.cSPILog.InsertMsg($"ActiveImageInfo.ImageId={ActiveImageInfo?.DBImage?.ImageId}, ImageToSelect.ImageId={ImageToSelect?.DBImage?.ImageId}", bTimestm: true, bUTC: true);
+                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                    cMELRADEX.cMELRADEXLog.InsertMsg($"ActiveImageInfo.ImageId={ActiveImageInfo?.DBImage?.ImageId}, ImageToSelect.ImageId={ImageToSelect?.DBImage?.ImageId}");
 
                 // The list that holds the chosen image wins. Selected images in the other list are
                 // removed from that list's selection.
@@ -270,8 +264,8 @@ namespace ICM
 
                 if (ImagesListToCheckSelectionsIn.Count == 0)
                 {
-                    if (cSPI.cSPILog.LogIsActive)
-                        cSPI.cSPILog.InsertMsg($"There are no selected images to process. ", bTimestm: true, bUTC: true);
+                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        cMELRADEX.cMELRADEXLog.InsertMsg($"There are no selected images to process. ");
                     return;
                 }
 
@@ -287,8 +281,8 @@ namespace ICM
                         {
                             if (!SelectImageInAwardsList)
                             {
-                                if (cSPI.cSPILog.LogIsActive)
-                                    cSPI.cSPILog.InsertMsg($"Removing ImageId={i.DBImage?.ImageId} from {nameof(SelectedImagesWithAwards)}, Title={i.Title}", bTimestm: true, bUTC: true);
+                                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                    cMELRADEX.cMELRADEXLog.InsertMsg($"Removing ImageId={i.DBImage?.ImageId} from {nameof(SelectedImagesWithAwards)}, Title={i.Title}");
                                 // Each image is registered in IgnoreImagesIdsFromSelections before
                                 // it is removed from or added to a selection list, so that the
                                 // resulting selection change can be recognised as coming from
@@ -301,8 +295,8 @@ namespace ICM
                         {
                             if (SelectImageInAwardsList)
                             {
-                                if (cSPI.cSPILog.LogIsActive)
-                                    cSPI.cSPILog.InsertMsg($"Removing ImageId={i.DBImage?.ImageId} from {nameof(SelectedImagesWithoutAwards)}, Title={i.Title}", bTimestm: true, bUTC: true);
+                                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                    cMELRADEX.cMELRADEXLog.InsertMsg($"Removing ImageId={i.DBImage?.ImageId} from {nameof(SelectedImagesWithoutAwards)}, Title={i.Title}");
                                 IgnoreImagesIdsFromSelections.Add(i);
                                 _SelectedImagesWithoutAwards.Remove(i);
                             }
@@ -322,8 +316,8 @@ namespace ICM
                                 {
                                     if (!_SelectedImagesWithAwards.Contains(i))
                                     {
-                                        if (cSPI.cSPILog.LogIsActive)
-                                            cSPI.cSPILog.InsertMsg($"Adding ImageId={i.DBImage?.ImageId} to {nameof(SelectedImagesWithAwards)}, Title={i.Title}", bTimestm: true, bUTC: true);
+                                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                            cMELRADEX.cMELRADEXLog.InsertMsg($"Adding ImageId={i.DBImage?.ImageId} to {nameof(SelectedImagesWithAwards)}, Title={i.Title}");
                                         IgnoreImagesIdsFromSelections.Add(i);
                                         _SelectedImagesWithAwards.Add(i);
                                     }
@@ -332,8 +326,8 @@ namespace ICM
                                 {
                                     if (!_SelectedImagesWithoutAwards.Contains(i))
                                     {
-                                        if (cSPI.cSPILog.LogIsActive)
-                                            cSPI.cSPILog.InsertMsg($"Adding ImageId={i.DBImage?.ImageId} to {nameof(SelectedImagesWithoutAwards)}, Title={i.Title}", bTimestm: true, bUTC: true);
+                                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                            cMELRADEX.cMELRADEXLog.InsertMsg($"Adding ImageId={i.DBImage?.ImageId} to {nameof(SelectedImagesWithoutAwards)}, Title={i.Title}");
                                         IgnoreImagesIdsFromSelections.Add(i);
                                         _SelectedImagesWithoutAwards.Add(i);
                                     }
@@ -348,8 +342,8 @@ namespace ICM
                                 {
                                     if (_SelectedImagesWithAwards.Contains(i))
                                     {
-                                        if (cSPI.cSPILog.LogIsActive)
-                                            cSPI.cSPILog.InsertMsg($"Removing ImageId={i.DBImage?.ImageId} from {nameof(SelectedImagesWithAwards)}, Title={i.Title}", bTimestm: true, bUTC: true);
+                                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                            cMELRADEX.cMELRADEXLog.InsertMsg($"Removing ImageId={i.DBImage?.ImageId} from {nameof(SelectedImagesWithAwards)}, Title={i.Title}");
                                         IgnoreImagesIdsFromSelections.Add(i);
                                         _SelectedImagesWithAwards.Remove(i);
                                     }
@@ -358,8 +352,8 @@ namespace ICM
                                 {
                                     if (_SelectedImagesWithoutAwards.Contains(i))
                                     {
-                                        if (cSPI.cSPILog.LogIsActive)
-                                            cSPI.cSPILog.InsertMsg($"Removing ImageId={i.DBImage?.ImageId} from {nameof(SelectedImagesWithoutAwards)}, Title={i.Title}", bTimestm: true, bUTC: true);
+                                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                            cMELRADEX.cMELRADEXLog.InsertMsg($"Removing ImageId={i.DBImage?.ImageId} from {nameof(SelectedImagesWithoutAwards)}, Title={i.Title}");
                                         IgnoreImagesIdsFromSelections.Add(i);
                                         _SelectedImagesWithoutAwards.Remove(i);
                                     }
@@ -374,7 +368,7 @@ namespace ICM
                 // Exceptions are logged and swallowed here, unlike in
                 // SelectedImages_CollectionChanged, which rethrows. The finally block still
                 // activates the chosen image.
-                SPI.AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
             }
             finally
             {
@@ -382,7 +376,7 @@ namespace ICM
                 // image. This also runs after an exception has been caught.
                 if (ImageToSelect is not null && ActiveImageInfo != ImageToSelect)
                     ActiveImageInfoSelect(ImageToSelect);
-                cSPI.SPIExit(iSPIEnter);
+                cMELRADEX.MELRADEXExit(iSPIEnter);
             }
         }
 
@@ -398,7 +392,7 @@ namespace ICM
             if (m_SkipEvents)
                 return;
 
-            if (cSPI.cSPILog.LogIsActive)
+            if (cMELRADEX.cMELRADEXLog.LogIsActive)
             {
                 string NewItems = "";
                 if (e.NewItems != null)
@@ -429,12 +423,12 @@ namespace ICM
                             OldItems = OldItems + SelectedImage.ImageInfoType;
                     }
                 }
-                cSPI.cSPILog.InsertMsg($"ImagesWithoutAwards.CollectionChanged OldItems={OldItems}, NewItems={NewItems}, m_SkipEvents={m_SkipEvents}", bTimestm: true, bUTC: true);
+                cMELRADEX.cMELRADEXLog.InsertMsg($"ImagesWithoutAwards.CollectionChanged OldItems={OldItems}, NewItems={NewItems}, m_SkipEvents={m_SkipEvents}");
             }
 
             bool NeedRefresh = e.NewItems != null && e.NewItems.Count > 0;
 
-            cSPI.TrackNewTask(() => RefreshAfterMoveTask(NeedRefresh), nameof(RefreshAfterMoveTask));
+            cMELRADEX.TrackNewTask(() => RefreshAfterMoveTask(NeedRefresh), nameof(RefreshAfterMoveTask));
         }
 
         /// <summary>
@@ -452,14 +446,14 @@ namespace ICM
                 // changes leads to a single reorder and refresh.
                 if (DateTime.UtcNow < RefreshAfterMoveTask_LastProcessTime)
                 {
-                    if (cSPI.cSPILog.LogIsActive)
-                        cSPI.cSPILog.InsertMsg($"RefreshAfterMoveTask ignoring duplicate event.", bTimestm: true, bUTC: true);
+                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        cMELRADEX.cMELRADEXLog.InsertMsg($"RefreshAfterMoveTask ignoring duplicate event.");
                     return;
                 }
                 RefreshAfterMoveTask_LastProcessTime = DateTime.UtcNow.AddMilliseconds(WaitBeforeProcessing_ms);
 
-                if (cSPI.cSPILog.LogIsActive)
-                    cSPI.cSPILog.InsertMsg($"RefreshAfterMoveTask scheduling for {RefreshAfterMoveTask_LastProcessTime:hh:mm:ss.fff}", bTimestm: true, bUTC: true);
+                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                    cMELRADEX.cMELRADEXLog.InsertMsg($"RefreshAfterMoveTask scheduling for {RefreshAfterMoveTask_LastProcessTime:hh:mm:ss.fff}");
 
                 // The saved flag is cleared here, and the dispatched work reads it after the wait.
                 // The NeedRefresh argument itself is never passed on, so whether a forced refresh
@@ -493,7 +487,7 @@ namespace ICM
             int iSPIEnter = 0;
             try
             {
-                iSPIEnter = cSPI.SPIEnter($"{ModuleName}.FixImageSequencePositions");
+                iSPIEnter = cMELRADEX.MELRADEXEnter($"{ModuleName}.FixImageSequencePositions");
 
                 // A sequence's primary image is the one with SeqImageNum 1. Sequences without a
                 // primary image in ImagesInSubgroup are never repositioned.
@@ -537,15 +531,15 @@ namespace ICM
                 // The thumbnails are rebuilt when positions changed or when the caller asks for a
                 // refresh.
                 if (NeedsDisplayPositionCorrection || NeedRefresh)
-                    PopulateJudingThumbs(bRefreshComplete: true);
+                    PopulateJudingThumbs(KeepSelections: true);
             }
             catch (Exception ex)
             {
-                SPI.AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
             }
             finally
             {
-                cSPI.SPIExit(iSPIEnter);
+                cMELRADEX.MELRADEXExit(iSPIEnter);
             }
         }
 

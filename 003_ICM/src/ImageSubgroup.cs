@@ -1,6 +1,7 @@
 using WelviRo;
 using SPIImagingLib;
 using LandaRia;
+using static MELRADEXBaseSource;
 using GalbeTec;
 using System;
 using System.Collections.Generic;
@@ -11,9 +12,7 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using VPEnumsLib;
 using LorsaVik;
-using static ICM.ImageGroupTabs;
-using static LandaRia.SPIBase;
-using static LorsaVik.ImageGroup;
+using static LandaRia.MELRADEXBase;
 
 #pragma warning disable CA2101
 namespace ICM
@@ -56,9 +55,9 @@ namespace ICM
             if (value != this._LastSelectedImage)
             {
                _LastSelectedImage = value;
-               if (SPIBase.cSPI.cSPILog.LogIsActive)
+               if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                {
-                  SPIBase.cSPI.cSPILog.InsertMsg($"{nameof(LastSelectedImage)}.ImageId={LastSelectedImage?.DBImage?.ImageId}, Title={LastSelectedImage?.Title}", true, true);
+                  MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"{nameof(LastSelectedImage)}.ImageId={LastSelectedImage?.DBImage?.ImageId}, Title={LastSelectedImage?.Title}", true, true);
                }
             }
          }
@@ -85,15 +84,15 @@ namespace ICM
                   this.ProposedImageInfo = value;
                }
                this._ActiveImageInfo = value;
-               if (SPIBase.cSPI.cSPILog.LogIsActive)
+               if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                {
                   if (_ActiveImageInfo.ImageInfoType == ImageInfo.ImageInfoTypes.Image)
                   {
-                     SPIBase.cSPI.cSPILog.InsertMsg($"{nameof(ActiveImageInfo)} IdxImageInfo={this._ActiveImageInfo.ImageIndex}, ImageId={this._ActiveImageInfo.DBImage.ImageId}, Title={this._ActiveImageInfo.DBImage.Title}", true, true);
+                     MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"{nameof(ActiveImageInfo)} IdxImageInfo={this._ActiveImageInfo.ImageIndex}, ImageId={this._ActiveImageInfo.DBImage.ImageId}, Title={this._ActiveImageInfo.DBImage.Title}", true, true);
                   }
                   else
                   {
-                     SPIBase.cSPI.cSPILog.InsertMsg($"{nameof(ActiveImageInfo)} IdxImageInfo={this._ActiveImageInfo.ImageIndex}, ImageInfoType={this._ActiveImageInfo.ImageInfoType}", true, true);
+                     MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"{nameof(ActiveImageInfo)} IdxImageInfo={this._ActiveImageInfo.ImageIndex}, ImageInfoType={this._ActiveImageInfo.ImageInfoType}", true, true);
                   }
                }
                OnPropertyChanged(nameof(ActiveImageInfo));
@@ -109,17 +108,17 @@ namespace ICM
                {
                   if (m_ImageController.ThumbsDispatcher.CheckAccess())
                   {
-                     if (SPIBase.cSPI.cSPILog.LogIsActive)
+                     if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                      {
-                        SPIBase.cSPI.cSPILog.InsertMsg($"{nameof(ActiveImageInfo)} calling ActiveImageInfoSelect for Title={_ActiveImageInfo.Title}", true, true);
+                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"{nameof(ActiveImageInfo)} calling ActiveImageInfoSelect for Title={_ActiveImageInfo.Title}", true, true);
                      }
                      ActiveImageInfoSelect(_ActiveImageInfo);
                   }
                   else
                   {
-                     if (SPIBase.cSPI.cSPILog.LogIsActive)
+                     if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                      {
-                        SPIBase.cSPI.cSPILog.InsertMsg($"{nameof(ActiveImageInfo)} calling ActiveImageInfoSelect via Dispatcher for Title={_ActiveImageInfo.Title}", true, true);
+                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"{nameof(ActiveImageInfo)} calling ActiveImageInfoSelect via Dispatcher for Title={_ActiveImageInfo.Title}", true, true);
                      }
                      // The queued call is asynchronous. Capturing the image now means it selects
                      // the image from this set, even if ActiveImageInfo changes again before the
@@ -131,7 +130,7 @@ namespace ICM
                      });
                   }
                }
-               m_ImageController.InitForNewImageEnd();
+               m_ImageController.InitForNewImageEnd(true);
             }
          }
       }
@@ -141,7 +140,7 @@ namespace ICM
       /// </summary>
       public void ActiveImageInfoSelect(ImageInfo NewImage, bool DeSelectOtherImages = false, bool NeedAnimationEvents = false)
       {
-         int idx = cSPI.SPIEnter(ModuleName + "." + nameof(ActiveImageInfoSelect) + $", ImageId={ NewImage?.DBImage?.ImageId}");
+         int idx = cMELRADEX.MELRADEXEnter(ModuleName + "." + nameof(ActiveImageInfoSelect) + $", ImageId={ NewImage?.DBImage?.ImageId}");
          try
          {
             // Picking an image that is already selected never clears other selections and never
@@ -151,15 +150,15 @@ namespace ICM
                DeSelectOtherImages = false;
                NeedAnimationEvents = false;
             }
-            if (SPIBase.cSPI.cSPILog.LogIsActive)
+            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
             {
                if (NewImage == null)
                {
-                  SPIBase.cSPI.cSPILog.InsertMsg($"{nameof(NewImage)}=null, {nameof(DeSelectOtherImages)}={DeSelectOtherImages}, {nameof(NeedAnimationEvents)}={NeedAnimationEvents}", true, true);
+                  MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"{nameof(NewImage)}=null, {nameof(DeSelectOtherImages)}={DeSelectOtherImages}, {nameof(NeedAnimationEvents)}={NeedAnimationEvents}", true, true);
                }
                else
                {
-                  SPIBase.cSPI.cSPILog.InsertMsg($"ImageId={(NewImage.ImageInfoType == ImageInfo.ImageInfoTypes.Image ? NewImage.DBImage.ImageId.ToString() : NewImage.ImageInfoType.ToString())}, {nameof(DeSelectOtherImages)}={DeSelectOtherImages}, {nameof(NeedAnimationEvents)}={NeedAnimationEvents}, Title={NewImage.Title}", true, true);
+                  MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"ImageId={(NewImage.ImageInfoType == ImageInfo.ImageInfoTypes.Image ? NewImage.DBImage.ImageId.ToString() : NewImage.ImageInfoType.ToString())}, {nameof(DeSelectOtherImages)}={DeSelectOtherImages}, {nameof(NeedAnimationEvents)}={NeedAnimationEvents}, Title={NewImage.Title}", true, true);
                }
             }
             // InitForNewImage here is paired with InitForNewImageEnd at the end of the method.
@@ -196,9 +195,9 @@ namespace ICM
                   // InvalidOperationException.
                   foreach (ImageInfo ThisImgInfo in new List<ImageInfo>(ImagesWithAwardsList))
                   {
-                     if (SPIBase.cSPI.cSPILog.LogIsActive)
+                     if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                      {
-                        SPIBase.cSPI.cSPILog.InsertMsg($"Removing ImageId={ThisImgInfo.DBImage?.ImageId} from {(ImagesWithAwardsList == SelectedImagesWithAwards ? nameof(SelectedImagesWithAwards) : nameof(SelectedImagesWithoutAwards))}, Title={ThisImgInfo.Title}", true, true);
+                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Removing ImageId={ThisImgInfo.DBImage?.ImageId} from {(ImagesWithAwardsList == SelectedImagesWithAwards ? nameof(SelectedImagesWithAwards) : nameof(SelectedImagesWithoutAwards))}, Title={ThisImgInfo.Title}", true, true);
                      }
                      // Each image is recorded in IgnoreImagesIdsFromSelections before its list
                      // changes. ObservableCollection raises CollectionChanged synchronously, so
@@ -229,18 +228,18 @@ namespace ICM
                   {
                      if (SelectedImagesWithoutAwards.Contains(ThisImgInfo))
                      {
-                        if (SPIBase.cSPI.cSPILog.LogIsActive)
+                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                         {
-                           SPIBase.cSPI.cSPILog.InsertMsg($"Removing ImageId={ThisImgInfo.DBImage?.ImageId} from {nameof(SelectedImagesWithoutAwards)}, Title={ThisImgInfo.Title}", true, true);
+                           MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Removing ImageId={ThisImgInfo.DBImage?.ImageId} from {nameof(SelectedImagesWithoutAwards)}, Title={ThisImgInfo.Title}", true, true);
                         }
                         IgnoreImagesIdsFromSelections.Add(ThisImgInfo);
                         SelectedImagesWithoutAwards.Remove(ThisImgInfo);
                      }
                      if (!SelectedImagesWithAwards.Contains(ThisImgInfo))
                      {
-                        if (SPIBase.cSPI.cSPILog.LogIsActive)
+                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                         {
-                           SPIBase.cSPI.cSPILog.InsertMsg($"Adding ImageId={ThisImgInfo.DBImage?.ImageId} to {nameof(SelectedImagesWithAwards)}, Title={ThisImgInfo.Title}", true, true);
+                           MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Adding ImageId={ThisImgInfo.DBImage?.ImageId} to {nameof(SelectedImagesWithAwards)}, Title={ThisImgInfo.Title}", true, true);
                         }
                         IgnoreImagesIdsFromSelections.Add(ThisImgInfo);
                         SelectedImagesWithAwards.Add(ThisImgInfo);
@@ -250,18 +249,18 @@ namespace ICM
                   {
                      if (SelectedImagesWithAwards.Contains(ThisImgInfo))
                      {
-                        if (SPIBase.cSPI.cSPILog.LogIsActive)
+                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                         {
-                           SPIBase.cSPI.cSPILog.InsertMsg($"Removing ImageId={ThisImgInfo.DBImage?.ImageId} from {nameof(SelectedImagesWithAwards)}, Title={ThisImgInfo.Title}", true, true);
+                           MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Removing ImageId={ThisImgInfo.DBImage?.ImageId} from {nameof(SelectedImagesWithAwards)}, Title={ThisImgInfo.Title}", true, true);
                         }
                         IgnoreImagesIdsFromSelections.Add(ThisImgInfo);
                         SelectedImagesWithAwards.Remove(ThisImgInfo);
                      }
                      if (!SelectedImagesWithoutAwards.Contains(ThisImgInfo))
                      {
-                        if (SPIBase.cSPI.cSPILog.LogIsActive)
+                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                         {
-                           SPIBase.cSPI.cSPILog.InsertMsg($"Adding ImageId={ThisImgInfo.DBImage?.ImageId} to {nameof(SelectedImagesWithoutAwards)}, Title={ThisImgInfo.Title}", true, true);
+                           MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Adding ImageId={ThisImgInfo.DBImage?.ImageId} to {nameof(SelectedImagesWithoutAwards)}, Title={ThisImgInfo.Title}", true, true);
                         }
                         IgnoreImagesIdsFromSelections.Add(ThisImgInfo);
                         SelectedImagesWithoutAwards.Add(ThisImgInfo);
@@ -276,18 +275,18 @@ namespace ICM
                   {
                      if (SelectedImagesWithAwards.Contains(ThisImgInfo))
                      {
-                        if (SPIBase.cSPI.cSPILog.LogIsActive)
+                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                         {
-                           SPIBase.cSPI.cSPILog.InsertMsg($"Removing ImageId={ThisImgInfo.DBImage?.ImageId} from {nameof(SelectedImagesWithAwards)}, Title={ThisImgInfo.Title}", true, true);
+                           MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Removing ImageId={ThisImgInfo.DBImage?.ImageId} from {nameof(SelectedImagesWithAwards)}, Title={ThisImgInfo.Title}", true, true);
                         }
                         IgnoreImagesIdsFromSelections.Add(ThisImgInfo);
                         SelectedImagesWithAwards.Remove(ThisImgInfo);
                      }
                      else if (SelectedImagesWithoutAwards.Contains(ThisImgInfo))
                      {
-                        if (SPIBase.cSPI.cSPILog.LogIsActive)
+                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                         {
-                           SPIBase.cSPI.cSPILog.InsertMsg($"Removing ImageId={ThisImgInfo.DBImage?.ImageId} from {nameof(SelectedImagesWithoutAwards)}, Title={ThisImgInfo.Title}", true, true);
+                           MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Removing ImageId={ThisImgInfo.DBImage?.ImageId} from {nameof(SelectedImagesWithoutAwards)}, Title={ThisImgInfo.Title}", true, true);
                         }
                         IgnoreImagesIdsFromSelections.Add(ThisImgInfo);
                         SelectedImagesWithoutAwards.Remove(ThisImgInfo);
@@ -295,7 +294,7 @@ namespace ICM
                   }
                } //else if (ThisImgInfo.IsSelected)
             }
-            if (SPIBase.cSPI.cSPILog.LogIsActive)
+            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
             {
                System.Text.StringBuilder SB = new System.Text.StringBuilder(4096);
                SB.AppendFormat("After updates, {0}.Count={1:n0}", nameof(this.ImagesWithAwards), this._ImagesWithAwards.Count);
@@ -319,7 +318,7 @@ namespace ICM
                   else { SB.AppendFormat("{0}, ", Img.ImageInfoType); }
                }
                SB.Length -= 2;
-               SPIBase.cSPI.cSPILog.InsertMsg(SB.ToString(), true, true);
+               MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(SB.ToString(), true, true);
             }
             m_SkipEvents = OrigSkipEvents;
 
@@ -327,17 +326,17 @@ namespace ICM
             OnPropertyChanged(nameof(ThumbsImageCounter));
             if (NeedAnimationEvents)
             {
-               m_ImageController.InitForNewImageEnd();
+               m_ImageController.InitForNewImageEnd(true);
             }
          }
          catch (Exception err)
          {
-            SPIBase.SPI_AssertErrAttach(err);
+            MELRADEXBaseSource.MELRADEX_AssertErrAttach(err);
             throw;
          }
          finally
          {
-            cSPI.SPIExit(idx);
+            cMELRADEX.MELRADEXExit(idx);
          }
       }
 
@@ -347,9 +346,9 @@ namespace ICM
       /// </summary>
       public void ClearOtherSelections(ImageInfo NewImage)
       {
-         if (SPIBase.cSPI.cSPILog.LogIsActive)
+         if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
          {
-            SPIBase.cSPI.cSPILog.InsertMsg($"ClearOtherSelections", true, true);
+            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"ClearOtherSelections", true, true);
          }
          foreach (ImageInfo ThisImgInfo in ImagesInSubgroup)
          {
@@ -372,9 +371,9 @@ namespace ICM
             if (this._ProposedImageInfo != value)
             {
                this._ProposedImageInfo = value;
-               if (SPIBase.cSPI.cSPILog.LogIsActive)
+               if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                {
-                  SPIBase.cSPI.cSPILog.InsertMsg($"{nameof(ProposedImageInfo)} ImageId={this._ProposedImageInfo?.DBImage?.ImageId}", true, true);
+                  MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"{nameof(ProposedImageInfo)} ImageId={this._ProposedImageInfo?.DBImage?.ImageId}", true, true);
                }
                OnPropertyChanged(nameof(ProposedImageInfo));
             }
@@ -596,7 +595,7 @@ namespace ICM
                // Single-picture competition types get no level suffix. Others get either " -
                // Combined Levels" or " - " plus the level title, for example "Landscapes -
                // Combined Levels".
-               if ((m_ImageController.CurCompetitionInfo.CompetitionType.Flags & VPEnums.ICMCompTypeFlags.XX_SinglePicture) == 0)
+               if ((m_ImageController.CurCompetitionInfo.CompetitionType.Flags & (int)VPEnums.CompetitionTypes_Flags.Obsolete) == 0)
                {
                   if (m_ImageController.ShowStyleItem.ShowStyle.CombineLevels)
                   {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
-using static ICM.SPIBaseSource;
+using static MELRADEXBaseSource;
 using System.Collections.ObjectModel;
 using LandaRia;
 using System.Windows;
@@ -13,14 +13,11 @@ using System.Windows.Media.Imaging;
 using Telerik.Windows.Controls;
 using VPEnumsLib;
 using LorsaVik;
-using LorsaVik.Models.CompetitionSetups;
-using ICM.Struct;
 using static SPIImagingLib.SPIImaging;
 using LandaRia;
 using LorsaVik.Models;
 using Microsoft.EntityFrameworkCore;
 using LorsaVik;
-using WPFThemeLib;
 using System.ComponentModel;
 using Image = LorsaVik.Models.Image;
 
@@ -104,7 +101,7 @@ namespace ICM
             int SPIProcIndex = 0;
             try
             {
-                SPIProcIndex = cSPI.SPIEnter("ImportImagesWindow.New", SPIBase.EnterExitTraceLevels.Relevant);
+                SPIProcIndex = cMELRADEX.MELRADEXEnter("ImportImagesWindow.New", MELRADEXBase.EnterExitTraceLevels.Relevant);
 
                 InitializeComponent();
                 // Opened with the window and passed to the edit control. The Closing handler
@@ -118,7 +115,7 @@ namespace ICM
             }
             finally
             {
-                cSPI.SPIExit(SPIProcIndex);
+                cMELRADEX.MELRADEXExit(SPIProcIndex);
             }
 
             // Runs outside the try block, so handlers are attached even if initialization fails.
@@ -150,7 +147,7 @@ namespace ICM
             int SPIProcIndex = 0;
             try
             {
-                SPIProcIndex = cSPI.SPIEnter("ImportImagesWindow.EditImageWindow_Closing", SPIBase.EnterExitTraceLevels.Relevant);
+                SPIProcIndex = cMELRADEX.MELRADEXEnter("ImportImagesWindow.EditImageWindow_Closing", MELRADEXBase.EnterExitTraceLevels.Relevant);
                 // Asks for the images tab to refresh, then refreshes each competition so new
                 // entries appear.
                 ICMGlobals.g_RefreshImagesTab = true;
@@ -170,7 +167,7 @@ namespace ICM
             }
             finally
             {
-                cSPI.SPIExit(SPIProcIndex);
+                cMELRADEX.MELRADEXExit(SPIProcIndex);
             }
         }
 
@@ -179,7 +176,7 @@ namespace ICM
             int SPIProcIndex = 0;
             try
             {
-                SPIProcIndex = cSPI.SPIEnter("ImportImagesWindow.EditImageWindow_Loaded", SPIBase.EnterExitTraceLevels.Relevant);
+                SPIProcIndex = cMELRADEX.MELRADEXEnter("ImportImagesWindow.EditImageWindow_Loaded", MELRADEXBase.EnterExitTraceLevels.Relevant);
                 ICMGlobals.g_WPFThemes.SetWindowToTheme(this);
                 ICMGlobals.g_WPFThemes.SetPanelToTheme(panelPage, null, null, null, true, true, false);
                 DataContext = this;
@@ -224,7 +221,7 @@ namespace ICM
             }
             finally
             {
-                cSPI.SPIExit(SPIProcIndex);
+                cMELRADEX.MELRADEXExit(SPIProcIndex);
             }
         }
 
@@ -233,7 +230,7 @@ namespace ICM
             int SPIProcIndex = 0;
             try
             {
-                SPIProcIndex = cSPI.SPIEnter("ImportImagesWindow.btnSelect_Click", SPIBase.EnterExitTraceLevels.Relevant);
+                SPIProcIndex = cMELRADEX.MELRADEXEnter("ImportImagesWindow.btnSelect_Click", MELRADEXBase.EnterExitTraceLevels.Relevant);
 
                 // The mode must be set before PrepareNextImage, which dispatches on it.
                 ctlImageEdit.ImportMode = ImageEditControl.ImportModes.NewImageFile;
@@ -265,7 +262,7 @@ namespace ICM
             }
             finally
             {
-                cSPI.SPIExit(SPIProcIndex);
+                cMELRADEX.MELRADEXExit(SPIProcIndex);
             }
         }
 
@@ -274,7 +271,7 @@ namespace ICM
             int SPIProcIndex = 0;
             try
             {
-                SPIProcIndex = cSPI.SPIEnter("ImportImagesWindow.PrepareNextImage", SPIBase.EnterExitTraceLevels.Relevant);
+                SPIProcIndex = cMELRADEX.MELRADEXEnter("ImportImagesWindow.PrepareNextImage", MELRADEXBase.EnterExitTraceLevels.Relevant);
 
                 // Library and print modes have their own preparation. Only file mode reads
                 // m_FileNames.
@@ -322,15 +319,15 @@ namespace ICM
                 OnPropChanged("CurrentFileName");
                 OnPropChanged("ImageCountDisplay");
 
-                if (cSPI.cSPILog.LogIsActive)
-                    cSPI.cSPILog.InsertMsg(string.Format("Importing FileName={0}", fi.Name), true, true);
+                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Importing FileName={0}", fi.Name), true, true);
                 bool fileError = false;
 
                 // Decodes the file once with a throw-away decoder, only to check that it is a
                 // readable image before any values are parsed.
                 try
                 {
-                    SPIImagingLib.SPIImaging ImagingLib = new SPIImagingLib.SPIImaging(cSPI);
+                    SPIImagingLib.SPIImaging ImagingLib = new SPIImagingLib.SPIImaging(cMELRADEX);
                     using (var fs = new System.IO.FileStream(fi.FullName, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                     {
                         System.Windows.Media.Imaging.BitmapDecoder bitmapDecoder = null;
@@ -339,9 +336,9 @@ namespace ICM
                 }
                 catch (Exception exFile)
                 {
-                    SPI_AssertErrAttach(exFile);
+                    MELRADEX_AssertErrAttach(exFile);
                     ICMGlobals.g_WPFThemes.DisplayAlert(string.Format("Your image file \"{0}\" does not appear to contain a valid image or the system was unable to read your file. ", fi.FullName)
-                                        + " Error message=" + SPIException.SPI_ExceptionMessage(exFile));
+                                        + " Error message=" + MELRADEXException.MELRADEX_ExceptionMessage(exFile));
                     fileError = true;
                 }
 
@@ -490,7 +487,7 @@ namespace ICM
             {
                 // Restores the idle button state before rethrowing. The calling event handler
                 // reports the error.
-                SPI_AssertErrAttach(ex);
+                MELRADEX_AssertErrAttach(ex);
                 ctlImageEdit.Visibility = Visibility.Collapsed;
                 m_SkipEvents = false;
                 btnSelect.IsEnabled = true;
@@ -501,7 +498,7 @@ namespace ICM
             }
             finally
             {
-                cSPI.SPIExit(SPIProcIndex);
+                cMELRADEX.MELRADEXExit(SPIProcIndex);
             }
         }
 
@@ -510,7 +507,7 @@ namespace ICM
             int SPIProcIndex = 0;
             try
             {
-                SPIProcIndex = cSPI.SPIEnter("ImportImagesWindow.btnDone_Click", SPIBase.EnterExitTraceLevels.Relevant);
+                SPIProcIndex = cMELRADEX.MELRADEXEnter("ImportImagesWindow.btnDone_Click", MELRADEXBase.EnterExitTraceLevels.Relevant);
 
                 Close();
             }
@@ -520,7 +517,7 @@ namespace ICM
             }
             finally
             {
-                cSPI.SPIExit(SPIProcIndex);
+                cMELRADEX.MELRADEXExit(SPIProcIndex);
             }
         }
 
@@ -529,7 +526,7 @@ namespace ICM
             int SPIProcIndex = 0;
             try
             {
-                SPIProcIndex = cSPI.SPIEnter("ImportImagesWindow.ctlImageEdit_NextImage", SPIBase.EnterExitTraceLevels.Relevant);
+                SPIProcIndex = cMELRADEX.MELRADEXEnter("ImportImagesWindow.ctlImageEdit_NextImage", MELRADEXBase.EnterExitTraceLevels.Relevant);
 
                 // Cancel ends the run. A print entry is added one at a time, so it also returns to
                 // the idle state instead of moving to a next image.
@@ -550,7 +547,7 @@ namespace ICM
             }
             finally
             {
-                cSPI.SPIExit(SPIProcIndex);
+                cMELRADEX.MELRADEXExit(SPIProcIndex);
             }
         }
 
@@ -685,7 +682,7 @@ namespace ICM
             int SPIProcIndex = 0;
             try
             {
-                SPIProcIndex = cSPI.SPIEnter("ImportImagesWindow.comboCompetitions_SelectionChanged", SPIBase.EnterExitTraceLevels.Relevant);
+                SPIProcIndex = cMELRADEX.MELRADEXEnter("ImportImagesWindow.comboCompetitions_SelectionChanged", MELRADEXBase.EnterExitTraceLevels.Relevant);
                 // Adding from the image library needs a selected competition.
                 btnAddExisting.IsEnabled = comboCompetitions.SelectedIndex >= 0;
                 // Re-targets the pending image at the newly chosen competition and shows the
@@ -707,7 +704,7 @@ namespace ICM
             }
             finally
             {
-                cSPI.SPIExit(SPIProcIndex);
+                cMELRADEX.MELRADEXExit(SPIProcIndex);
             }
         }
 
@@ -716,7 +713,7 @@ namespace ICM
             int SPIProcIndex = 0;
             try
             {
-                SPIProcIndex = cSPI.SPIEnter("ImportImagesWindow.lnkHelp_Click", SPIBase.EnterExitTraceLevels.Relevant);
+                SPIProcIndex = cMELRADEX.MELRADEXEnter("ImportImagesWindow.lnkHelp_Click", MELRADEXBase.EnterExitTraceLevels.Relevant);
 
                 HelpImportFormatsWindow w = new HelpImportFormatsWindow() { Owner = this };
                 w.ShowDialog();
@@ -727,7 +724,7 @@ namespace ICM
             }
             finally
             {
-                cSPI.SPIExit(SPIProcIndex);
+                cMELRADEX.MELRADEXExit(SPIProcIndex);
             }
         }
 
@@ -736,7 +733,7 @@ namespace ICM
             int SPIProcIndex = 0;
             try
             {
-                SPIProcIndex = cSPI.SPIEnter("ImportImagesWindow.btnAddPrint_Click", SPIBase.EnterExitTraceLevels.Relevant);
+                SPIProcIndex = cMELRADEX.MELRADEXEnter("ImportImagesWindow.btnAddPrint_Click", MELRADEXBase.EnterExitTraceLevels.Relevant);
 
                 ctlImageEdit.ImportMode = ImageEditControl.ImportModes.CatalogPrint;
                 ctlImageEdit.ImageData = null;
@@ -748,7 +745,7 @@ namespace ICM
             }
             finally
             {
-                cSPI.SPIExit(SPIProcIndex);
+                cMELRADEX.MELRADEXExit(SPIProcIndex);
             }
         }
 
@@ -758,7 +755,7 @@ namespace ICM
 
             try
             {
-                SPIProcIndex = cSPI.SPIEnter("ImportImagesWindow.btnAddExisting_Click", SPIBase.EnterExitTraceLevels.Relevant);
+                SPIProcIndex = cMELRADEX.MELRADEXEnter("ImportImagesWindow.btnAddExisting_Click", MELRADEXBase.EnterExitTraceLevels.Relevant);
 
                 if (comboCompetitions.SelectedIndex < 0)
                 {
@@ -791,7 +788,7 @@ namespace ICM
             }
             finally
             {
-                cSPI.SPIExit(SPIProcIndex);
+                cMELRADEX.MELRADEXExit(SPIProcIndex);
             }
         }
 
@@ -800,7 +797,7 @@ namespace ICM
             int SPIProcIndex = 0;
             try
             {
-                SPIProcIndex = cSPI.SPIEnter("ImportImagesWindow.PrepareImageFromLibrary", SPIBase.EnterExitTraceLevels.Relevant);
+                SPIProcIndex = cMELRADEX.MELRADEXEnter("ImportImagesWindow.PrepareImageFromLibrary", MELRADEXBase.EnterExitTraceLevels.Relevant);
 
                 if (m_ImageQueue.Count == 0)
                 {
@@ -866,12 +863,12 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPI_AssertErrAttach(ex);
+                MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                cSPI.SPIExit(SPIProcIndex);
+                cMELRADEX.MELRADEXExit(SPIProcIndex);
             }
         }
 
@@ -881,7 +878,7 @@ namespace ICM
 
             try
             {
-                SPIProcIndex = cSPI.SPIEnter("ImportImagesWindow.PrepareCatalogImage", SPIBase.EnterExitTraceLevels.Relevant);
+                SPIProcIndex = cMELRADEX.MELRADEXEnter("ImportImagesWindow.PrepareCatalogImage", MELRADEXBase.EnterExitTraceLevels.Relevant);
 
                 CompetitionInfo compInfo = null;
                 if (comboCompetitions.SelectedIndex >= 0)
@@ -927,12 +924,12 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPI_AssertErrAttach(ex);
+                MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                cSPI.SPIExit(SPIProcIndex);
+                cMELRADEX.MELRADEXExit(SPIProcIndex);
             }
         }
     }

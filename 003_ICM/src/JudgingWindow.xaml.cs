@@ -1,5 +1,4 @@
-using ICM.ExifToolLib;
-using SPIBaseSource;
+using static MELRADEXBaseSource;
 using LandaRia;
 using System;
 using System.Linq;
@@ -49,7 +48,7 @@ namespace ICM
 
             try
             {
-                PerfLoggingID = cSPI.SPIEnter(strModName);
+                PerfLoggingID = cMELRADEX.MELRADEXEnter(strModName);
 
                 // Save the judging window data before we lose it
                 if (ICMGlobals.g_IsJudging && m_ImageController != null)
@@ -66,7 +65,7 @@ namespace ICM
             }
             finally
             {
-                cSPI.SPIExit(PerfLoggingID);
+                cMELRADEX.MELRADEXExit(PerfLoggingID);
             }
         }
         private void JudgingWindow_Loaded(object sender, RoutedEventArgs e)
@@ -77,7 +76,7 @@ namespace ICM
 
             try
             {
-                PerfLoggingID = cSPI.SPIEnter(strModName);
+                PerfLoggingID = cMELRADEX.MELRADEXEnter(strModName);
 
                 // Outside judging the award list column is collapsed to zero width; a double-click
                 // on the splitter restores it.
@@ -105,7 +104,7 @@ namespace ICM
             }
             finally
             {
-                cSPI.SPIExit(PerfLoggingID);
+                cMELRADEX.MELRADEXExit(PerfLoggingID);
             }
         }
 
@@ -177,7 +176,7 @@ namespace ICM
         {
             // Vote sorting is offered only when the competition flags enable voting, either
             // without awards or with awards.
-            e.CanExecute = (m_ImageController != null && m_ImageController.CurCompetitionInfo != null && m_ImageController.CurCompetitionInfo.CurImageSubgroup != null && ((m_ImageController.CurCompetitionInfo.DBData.Flags & (int)VPEnumsLib.VPEnums.ShowStyle_MediaNavFlags.VotingWithoutAwards) != 0 || (m_ImageController.CurCompetitionInfo.DBData.Flags & (int)VPEnumsLib.VPEnums.ShowStyle_MediaNavFlags.VotingPlusAwards) != 0));
+            e.CanExecute = (m_ImageController != null && m_ImageController.CurCompetitionInfo != null && m_ImageController.CurCompetitionInfo.CurImageSubgroup != null && ((m_ImageController.CurCompetitionInfo.DBData.Flags & (int)VPEnumsLib.VPEnums.Competitions_Flags.AllowMemberVoting) != 0 || (m_ImageController.CurCompetitionInfo.DBData.Flags & (int)VPEnumsLib.VPEnums.Competitions_Flags.AllowPublicVoting) != 0));
         }
         private void CmdSortScores_Executed(object sender, ExecutedRoutedEventArgs e)
         {
@@ -190,7 +189,7 @@ namespace ICM
 
             // The sort option is set before sorting so the subgroup records which order is on
             // display.
-            m_ImageController.CurCompetitionInfo.CurImageSubgroup.CurrentSortOption = VPEnums.ShowStyle_SortOptions.ScoreDesc;
+            m_ImageController.CurCompetitionInfo.CurImageSubgroup.CurrentSortOption = VPEnums.ShowStyle_SortOptions.ByAscPlaceDescScore;
             m_ImageController.CurCompetitionInfo.CurImageSubgroup.SortByAscAwardNumericDescScore();
         }
         private void CmdSortVotesAsc_Executed(object sender, ExecutedRoutedEventArgs e)
@@ -202,7 +201,7 @@ namespace ICM
             }
             e.Handled = true;
 
-            m_ImageController.CurCompetitionInfo.CurImageSubgroup.CurrentSortOption = VPEnums.ShowStyle_SortOptions.VotesAsc;
+            m_ImageController.CurCompetitionInfo.CurImageSubgroup.CurrentSortOption = VPEnums.ShowStyle_SortOptions.ByVotingAsc;
             m_ImageController.CurCompetitionInfo.CurImageSubgroup.SortByVotesAsc();
         }
         private void CmdSortVotesDesc_Executed(object sender, ExecutedRoutedEventArgs e)
@@ -214,7 +213,7 @@ namespace ICM
             }
             e.Handled = true;
 
-            m_ImageController.CurCompetitionInfo.CurImageSubgroup.CurrentSortOption = VPEnums.ShowStyle_SortOptions.VotesDesc;
+            m_ImageController.CurCompetitionInfo.CurImageSubgroup.CurrentSortOption = VPEnums.ShowStyle_SortOptions.ByVotingDesc;
             m_ImageController.CurCompetitionInfo.CurImageSubgroup.SortByVotesDesc();
         }
         private void cmdSortRandom_CanExecute(object sender, CanExecuteRoutedEventArgs e)
@@ -298,7 +297,7 @@ namespace ICM
                 m_ImageController.CurCompetitionInfo == null ||
                 m_ImageController.CurCompetitionInfo.CurImageSubgroup == null ||
                 m_ImageController.CurCompetitionInfo.CurImageSubgroup.ActiveImageInfo == null ||
-                m_ImageController.CurCompetitionInfo.CurImageSubgroup.ActiveImageInfo.ImageInfoType != ImageInfo.ImageInfoTypes.Image)
+                m_ImageController.CurCompetitionInfo.CurImageSubgroup.ActiveImageInfo.ImageInfoType != ICM.ImageInfo.ImageInfoTypes.Image)
             {
                 return;
             }
@@ -364,7 +363,7 @@ namespace ICM
 
             try
             {
-                PerfLoggingID = cSPI.SPIEnter(strModName);
+                PerfLoggingID = cMELRADEX.MELRADEXEnter(strModName);
 
                 // Passing true rebuilds the thumbs with hidden images shown again;
                 // CurImageSubgroup is not checked here, so a null subgroup throws and is caught
@@ -377,7 +376,7 @@ namespace ICM
             }
             finally
             {
-                cSPI.SPIExit(PerfLoggingID);
+                cMELRADEX.MELRADEXExit(PerfLoggingID);
             }
         }
         #endregion Command Event Handlers

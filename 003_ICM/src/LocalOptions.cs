@@ -1,4 +1,5 @@
-using isolib = LandaRia.SPIBase;
+using isolib = LandaRia.MELRADEXBase;
+using static MELRADEXBaseSource;
 using System;
 using System.ComponentModel;
 using System.Linq;
@@ -16,6 +17,8 @@ namespace ICM
         #region private variables
         bool? _UseTCP = null;
         bool? _TraceDBChanges = null;
+        string? _BlobConnectionString = null;
+        string? _APIBaseAddress = null;
         int _LastAlterUserId = 0;
         string _LastLoginName = "";
         LocalClub? _LocalClubInfo = null;
@@ -60,12 +63,12 @@ namespace ICM
                         return true;
                     try
                     {
-                        _UseTCP = Convert.ToBoolean(cSPI.ExecuteAsyncFunction(() => ICMGlobals.g_cICMDb.ControlValueGetAsync("UseTCP", 1), "ControlValueGetAsync"));
+                        _UseTCP = Convert.ToBoolean(cMELRADEX.ExecuteAsyncFunction(() => ICMGlobals.g_cICMDb.ControlValueGetAsync("UseTCP", 1), "ControlValueGetAsync"));
                     }
                     catch (Exception Ex)
                     {
                         // A failed read is logged as information and falls back to TCP.
-                        cSPI.SPI_ErrAttach(0, "", false, -1, false, LandaRia.SPIBase.EventSeverity.esrInformation, LandaRia.SPIBase.EventCategory.CatError, Ex);
+                        cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, LandaRia.MELRADEXBase.EventSeverity.esrInformation, LandaRia.MELRADEXBase.EventCategory.CatError, Ex);
                         _UseTCP = true;
                     }
                 }
@@ -83,7 +86,7 @@ namespace ICM
                         int OptionNumeric = 0;
                         if (_UseTCP ?? true)
                             OptionNumeric = 1;
-                        cSPI.ExecuteAsyncFunction(() => ICMGlobals.g_cICMDb.ControlValueSetAsync("UseTCP", OptionNumeric), "ControlValueSetAsync");
+                        cMELRADEX.ExecuteAsyncFunction(() => ICMGlobals.g_cICMDb.ControlValueSetAsync("UseTCP", OptionNumeric), "ControlValueSetAsync");
                     }
                     OnPropertyChanged("UseTCP");
                 }
@@ -98,7 +101,7 @@ namespace ICM
                 {
                     if (!File.Exists(ICMdb.DatabaseFilePath))
                         return true;
-                    _TraceDBChanges = Convert.ToBoolean(cSPI.ExecuteAsyncFunction(() => ICMGlobals.g_cICMDb.ControlValueGetAsync("TraceDBChanges", 1), "ControlValueGetAsync"));
+                    _TraceDBChanges = Convert.ToBoolean(cMELRADEX.ExecuteAsyncFunction(() => ICMGlobals.g_cICMDb.ControlValueGetAsync("TraceDBChanges", 1), "ControlValueGetAsync"));
                 }
                 return Convert.ToBoolean(_TraceDBChanges);
             }
@@ -112,12 +115,40 @@ namespace ICM
                         int OptionNumeric = 0;
                         if (_TraceDBChanges ?? false)
                             OptionNumeric = 1;
-                        cSPI.ExecuteAsyncFunction(() => ICMGlobals.g_cICMDb.ControlValueSetAsync("TraceDBChanges", OptionNumeric), "ControlValueSetAsync");
+                        cMELRADEX.ExecuteAsyncFunction(() => ICMGlobals.g_cICMDb.ControlValueSetAsync("TraceDBChanges", OptionNumeric), "ControlValueSetAsync");
                     }
                     OnPropertyChanged("TraceDBChanges");
                 }
             }
         } //TraceDBChanges
+
+        public string BlobConnectionString //if set, image files and thumbnails go to this blob storage (e.g. the Azurite emulator) instead of the hosting region's
+        {
+            get
+            {
+                if (_BlobConnectionString == null)
+                {
+                    if (!File.Exists(ICMdb.DatabaseFilePath))
+                        return "";
+                    _BlobConnectionString = cMELRADEX.ExecuteAsyncFunction(() => ICMGlobals.g_cICMDb.ControlValueGetAsync("BlobConnectionString", ""), "ControlValueGetAsync");
+                }
+                return _BlobConnectionString;
+            }
+        } //BlobConnectionString
+
+        public string APIBaseAddress //if set, the address of the web API the sync talks to
+        {
+            get
+            {
+                if (_APIBaseAddress == null)
+                {
+                    if (!File.Exists(ICMdb.DatabaseFilePath))
+                        return "";
+                    _APIBaseAddress = cMELRADEX.ExecuteAsyncFunction(() => ICMGlobals.g_cICMDb.ControlValueGetAsync("APIBaseAddress", ""), "ControlValueGetAsync");
+                }
+                return _APIBaseAddress;
+            }
+        } //APIBaseAddress
 
         public int LastAlterUserId
         {
@@ -137,14 +168,14 @@ namespace ICM
                 // differs.
                 if ((LocalClubInfo() != null) && (value != LocalClubInfo().LastUserId))
                 {
-                    if (cSPI.cSPILog.LogIsActive)
-                        cSPI.cSPILog.InsertMsg(string.Format("{0} '{1}'", "LastAlterUserId changing from", LocalClubInfo().LastUserId)
+                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("{0} '{1}'", "LastAlterUserId changing from", LocalClubInfo().LastUserId)
                             + string.Format(" to '{0}'", value), true);
 
                     LocalClubInfo().LastUserId = value;
                     int recsSaved = ICMGlobals.g_cICMDb.SaveChanges(Local_ClubEntities);
-                    if ((recsSaved > 0) && cSPI.cSPILog.LogIsActive)
-                        cSPI.cSPILog.InsertMsg(string.Format("{0:n0} updates saved. ", recsSaved), true);
+                    if ((recsSaved > 0) && cMELRADEX.cMELRADEXLog.LogIsActive)
+                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("{0:n0} updates saved. ", recsSaved), true);
                     OnPropertyChanged("LastAlterUserId");
                 }
             }
@@ -164,8 +195,8 @@ namespace ICM
                 _LastLoginName = value;
                 if ((LocalClubInfo() != null) && (value != LocalClubInfo().LastLogin))
                 {
-                    if (cSPI.cSPILog.LogIsActive)
-                        cSPI.cSPILog.InsertMsg(string.Format("{0} '{1}'", "LastLoginName changing from", LocalClubInfo().LastLogin)
+                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("{0} '{1}'", "LastLoginName changing from", LocalClubInfo().LastLogin)
                             + string.Format(" to '{0}'", value), true);
 
                     LocalClubInfo().LastLogin = value;

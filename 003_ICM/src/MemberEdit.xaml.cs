@@ -30,7 +30,7 @@ namespace ICM
 
             try
             {
-                _func = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".MemberEdit_Closing");
+                _func = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".MemberEdit_Closing");
             }
             catch (Exception ex)
             {
@@ -38,7 +38,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(_func);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(_func);
             }
         }
 
@@ -48,7 +48,7 @@ namespace ICM
 
             try
             {
-                _func = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".MemberEdit_Loaded");
+                _func = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".MemberEdit_Loaded");
                 ICMGlobals.g_WPFThemes.SetWindowToTheme(this);
 
                 ICMGlobals.g_WPFThemes.SetPanelToTheme(panelMember);
@@ -66,7 +66,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(_func);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(_func);
             }
         }
 
@@ -76,7 +76,7 @@ namespace ICM
 
             try
             {
-                _func = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".EditMember");
+                _func = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".EditMember");
                 using (ICMContextWrapper itw = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
                     ICMContext ctxLocal = itw.ICMContext;
@@ -102,7 +102,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(_func);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(_func);
             }
 
         }
@@ -122,7 +122,7 @@ namespace ICM
 							t => t.CompTypeId == ct.CompTypeId && t.UserId == UserToEdit.UserId).DefaultIfEmpty()
 						where 
 							(ct.Flags & (Int64)VPEnums.CompetitionTypes_Flags.Team) == 0 &&
-							(ct.Flags & (Int64)VPEnums.CompetitionTypes_Flags.UnRated) == 0 &&
+							(ct.Flags & (Int64)VPEnums.CompetitionTypes_Flags.NoMemberLevels) == 0 &&
 							ct.ClubId == ICMGlobals.g_ClubId
 						orderby ct.TypeName
 						select new CompListItem
@@ -136,7 +136,7 @@ namespace ICM
 				{
 					// The query already filters out UnRated types, so this branch only matters if
 					// that filter changes.
-					if ((Item.CompTypeFlags & VPEnums.CompetitionTypes_Flags.UnRated) != 0)
+					if ((Item.CompTypeFlags & VPEnums.CompetitionTypes_Flags.NoMemberLevels) != 0)
 					{
 						Item.AssignedLevelName = "[This Type does not use Levels]";
 						continue;
@@ -168,19 +168,19 @@ namespace ICM
 
             try
             {
-                _func = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".btnCancel_Click");
+                _func = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".btnCancel_Click");
 
                 // Just close the window, the result will be from the calllers point of view
                 this.Close();
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(_func);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(_func);
             }
         }
 

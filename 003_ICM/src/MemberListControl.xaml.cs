@@ -4,24 +4,15 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using SP.Internal.Helpers;
 using ShowTimeType = System.Int32;
 
-using SPI;
-using SPIWPF;
-using SPIImaging;
-using SPIEntities;
 
-using VPEnums;
+using static VPEnumsLib.VPEnums;
 
-using SPIControls;
 using Telerik.Windows.Controls;
 using System.Net.NetworkInformation;
 using LorsaVik;
 using LorsaVik.Models;
-using static ICM.ClubInfo;
-using static LorsaVik.VPModelsDbEnums;
-using static LorsaVik.VirtualPhotoMarkingSystemModelExtensions;
 using Telerik.Windows.Controls.GridView;
 
 namespace ICM
@@ -93,8 +84,8 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("MemberListControl.MemberListControl_Loaded");
-                ICMGlobals.g_WPFThemes.SetControlToTheme(this);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("MemberListControl.MemberListControl_Loaded");
+                ICMGlobals.g_WPFThemes.SetControlToTheme(this, null, null, null);
                 ICMGlobals.g_WPFThemes.SetPanelToTheme(this.panelPage);
 
                 ICMGlobals.g_WPFThemes.SetRadGridviewTheme(this.gridMembers);
@@ -133,7 +124,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -146,7 +137,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("MemberListControl.btnMemberEdit_Click");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("MemberListControl.btnMemberEdit_Click");
                 // XAML button binding inside GridView not following MVVM. With too much fuss around button's from GridView. (we shall skip Commands).
                 if (this.gridMembers.SelectedItem == null)
                 {
@@ -171,7 +162,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -184,7 +175,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("MemberListControl.gridMembers_RowActivated");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("MemberListControl.gridMembers_RowActivated");
                 MemberSummaryItem memberInfo = (MemberSummaryItem)this.gridMembers.SelectedItem;
                 MemberEdit memberEdit = new MemberEdit();
                 memberEdit.Owner = Application.Current.MainWindow;
@@ -199,7 +190,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 

@@ -9,19 +9,11 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 
 
-using SPI;
-using SPIWPF;
-using SPIImaging;
-using SPIEntities;
 
-using VPEnums;
+using static VPEnumsLib.VPEnums;
 
 
-using SPIControls;
 using Telerik.Windows.Controls;
-using SPIWindows;
-using ICM.Views;
-using SPIStdBase;
 using Telerik.Windows.Controls.GridView;
 using LorsaVik.Models;
 
@@ -159,8 +151,8 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SelectedCompsControl.SelectedCompsControl_Loaded");
-                ICMGlobals.g_WPFThemes.SetControlToTheme(this);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SelectedCompsControl.SelectedCompsControl_Loaded");
+                ICMGlobals.g_WPFThemes.SetControlToTheme(this, null, null, null);
                 ICMGlobals.g_WPFThemes.SetPanelToTheme(this.panelPage);
                 ICMGlobals.g_WPFThemes.SetRadGridviewTheme(this.gridSelectedComps);
 
@@ -173,7 +165,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -207,7 +199,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SelectedCompsControl.m_SelectedComps_CollectionChanged");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SelectedCompsControl.m_SelectedComps_CollectionChanged");
                 if (e.OldItems != null)
                 {
                     foreach (CompetitionInfo removedItem in e.OldItems)
@@ -222,7 +214,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -235,7 +227,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SelectedCompsControl.gridSelectedComps_RowDetailsVisibilityChanged");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SelectedCompsControl.gridSelectedComps_RowDetailsVisibilityChanged");
                 if (e.DetailsElement != null)
                 {
                     // Let's fix theme for Details Grid.
@@ -269,7 +261,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
     }

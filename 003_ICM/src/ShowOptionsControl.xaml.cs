@@ -6,14 +6,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using SPIWPF;
-using SPIEntities;
 
-using SPIControls;
 using Telerik.Windows.Controls;
-using ICM.Views;
-using SPI;
-using SPIStdBase;
 
 namespace ICM
 {
@@ -96,8 +90,8 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("ShowOptionsControl.ShowOptionsControl_Loaded");
-                ICMGlobals.g_WPFThemes.SetControlToTheme(this);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("ShowOptionsControl.ShowOptionsControl_Loaded");
+                ICMGlobals.g_WPFThemes.SetControlToTheme(this, null, null, null);
                 ICMGlobals.g_WPFThemes.SetPanelToTheme(this.panelPage);
 
                 DataContext = this;
@@ -105,12 +99,12 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -123,7 +117,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("ShowOptionsControl.InitializeControlAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("ShowOptionsControl.InitializeControlAsync");
                 // The flag is set before ItemsSource is assigned, because replacing the items also
                 // raises SelectionChanged. The finally block clears it on every path, including
                 // the early return.
@@ -170,13 +164,13 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
                 m_SkipEvents = false;
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -210,7 +204,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("ShowOptionsControl.btnStyleEdit_Click");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("ShowOptionsControl.btnStyleEdit_Click");
                 // Index -1 means nothing is selected. SelectedShowStyle would then be null.
                 if (this.comboStyles.SelectedIndex == -1)
                 {
@@ -260,7 +254,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -282,7 +276,7 @@ namespace ICM
 
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("ShowOptionsControl.comboStyles_SelectionChanged");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("ShowOptionsControl.comboStyles_SelectionChanged");
                 string value = null;
                 // A cleared selection saves nothing, so the previously stored style stays in the
                 // database.
@@ -310,7 +304,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
         #endregion

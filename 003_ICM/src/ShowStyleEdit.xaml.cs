@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using WelviRo;
-using LorsaVik.Classes;
 
 namespace ICM
 {
@@ -338,7 +337,7 @@ namespace ICM
             int retval = 0;
             try
             {
-                retval = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ShowStyleEdit_Loaded", LandaRia.SPIBase.EnterExitTraceLevels.Low);
+                retval = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ShowStyleEdit_Loaded", LandaRia.MELRADEXBase.EnterExitTraceLevels.Low);
 
                 ICMGlobals.g_WPFThemes.SetWindowToTheme(this);
                 ICMGlobals.g_WPFThemes.SetPanelToTheme(panelPage);
@@ -364,7 +363,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(retval);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(retval);
             }
         }
 
@@ -398,7 +397,7 @@ namespace ICM
             int retval = 0;
             try
             {
-                retval = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".btnStyleSave_Click", LandaRia.SPIBase.EnterExitTraceLevels.Low);
+                retval = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".btnStyleSave_Click", LandaRia.MELRADEXBase.EnterExitTraceLevels.Low);
                 //Saving has to shift focus
                 btnStyleSave.Focus();
 
@@ -425,7 +424,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(retval);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(retval);
             }
         }
 
@@ -434,7 +433,7 @@ namespace ICM
             int retval = 0;
             try
             {
-                retval = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".btnStyleSaveAs_Click", LandaRia.SPIBase.EnterExitTraceLevels.Low);
+                retval = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".btnStyleSaveAs_Click", LandaRia.MELRADEXBase.EnterExitTraceLevels.Low);
 
                 // InputBox returns an empty string on Cancel, which the empty check below treats
                 // as abandoning the action.
@@ -507,7 +506,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(retval);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(retval);
             }
         }
 
@@ -516,7 +515,7 @@ namespace ICM
             int retval = 0;
             try
             {
-                retval = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".btnStyleDelete_Click", LandaRia.SPIBase.EnterExitTraceLevels.Low);
+                retval = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".btnStyleDelete_Click", LandaRia.MELRADEXBase.EnterExitTraceLevels.Low);
 
                 if (!ICMGlobals.g_WPFThemes.DisplayConfirm(string.Format("Are you sure you want to delete the style '{0}'? ", StyleItem.StyleName)))
                 {
@@ -548,7 +547,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(retval);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(retval);
             }
         }
 
@@ -558,7 +557,7 @@ namespace ICM
 
             try
             {
-                retval = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".btnRename_Click", LandaRia.SPIBase.EnterExitTraceLevels.Low);
+                retval = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".btnRename_Click", LandaRia.MELRADEXBase.EnterExitTraceLevels.Low);
 
                 string Reply = Microsoft.VisualBasic.Interaction.InputBox("Enter the new name for your Style. ", "", StyleItem.StyleName);
                 Reply = Reply.Trim(' ');
@@ -615,7 +614,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(retval);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(retval);
             }
         }
 

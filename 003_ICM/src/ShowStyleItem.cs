@@ -82,9 +82,9 @@ namespace ICM
 
             try
             {
-                // The slot from SPIEnter is passed to SPIExit in the finally block, so enter and
+                // The slot from MELRADEXEnter is passed to MELRADEXExit in the finally block, so enter and
                 // exit stay paired even when a query throws.
-                slot = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".LoadShowStyles", SPIBase.EnterExitTraceLevels.L1);
+                slot = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".LoadShowStyles", MELRADEXBase.EnterExitTraceLevels.L1);
 
                 // An existing collection is cleared rather than replaced. Controls already bound
                 // to it keep the same instance and see the reload.
@@ -156,7 +156,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(slot);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(slot);
             }
         }
 
@@ -194,16 +194,16 @@ namespace ICM
         /// </summary>
         public bool DisplayImageBorders
         {
-            get { return ((_ShowStyle.Option1 & (int)VPEnums.ShowStyle_Option1.ShowImageBorders) != 0); }
+            get { return ((_ShowStyle.Option1 & (int)VPEnums.ShowStyle_Option1.DisplayImageBorder) != 0); }
             set
             {
                 if (value)
                 {
-                    _ShowStyle.Option1 |= (int)VPEnums.ShowStyle_Option1.ShowImageBorders;
+                    _ShowStyle.Option1 |= (int)VPEnums.ShowStyle_Option1.DisplayImageBorder;
                 }
                 else
                 {
-                    _ShowStyle.Option1 &= ~(int)VPEnums.ShowStyle_Option1.ShowImageBorders;
+                    _ShowStyle.Option1 &= ~(int)VPEnums.ShowStyle_Option1.DisplayImageBorder;
                 }
                 this.OnPropertyChanged("DisplayImageBorders");
             }
@@ -262,16 +262,16 @@ namespace ICM
 
         public bool DisplayCritiques
         {
-            get { return ((_ShowStyle.Option1 & (int)VPEnums.ShowStyle_Option1.Critiques) != 0); }
+            get { return ((_ShowStyle.Option1 & (int)VPEnums.ShowStyle_Option1.DisplayCritiques) != 0); }
             set
             {
                 if (value)
                 {
-                    _ShowStyle.Option1 |= (int)VPEnums.ShowStyle_Option1.Critiques;
+                    _ShowStyle.Option1 |= (int)VPEnums.ShowStyle_Option1.DisplayCritiques;
                 }
                 else
                 {
-                    _ShowStyle.Option1 &= ~(int)VPEnums.ShowStyle_Option1.Critiques;
+                    _ShowStyle.Option1 &= ~(int)VPEnums.ShowStyle_Option1.DisplayCritiques;
                 }
                 this.OnPropertyChanged("DisplayCritiques");
             }
@@ -296,16 +296,16 @@ namespace ICM
 
         public bool CaptionsAtTop
         {
-            get { return ((_ShowStyle.Option1 & (int)VPEnums.ShowStyle_Option1.ShowCaptionsAtTop) != 0); }
+            get { return ((_ShowStyle.Option1 & (int)VPEnums.ShowStyle_Option1.CaptionsAtTop) != 0); }
             set
             {
                 if (value)
                 {
-                    _ShowStyle.Option1 |= (int)VPEnums.ShowStyle_Option1.ShowCaptionsAtTop;
+                    _ShowStyle.Option1 |= (int)VPEnums.ShowStyle_Option1.CaptionsAtTop;
                 }
                 else
                 {
-                    _ShowStyle.Option1 &= ~(int)VPEnums.ShowStyle_Option1.ShowCaptionsAtTop;
+                    _ShowStyle.Option1 &= ~(int)VPEnums.ShowStyle_Option1.CaptionsAtTop;
                 }
                 this.OnPropertyChanged("CaptionsAtTop");
             }
@@ -313,16 +313,16 @@ namespace ICM
 
         public bool MultiCompMode
         {
-            get { return ((_ShowStyle.Option1 & (int)VPEnums.ShowStyle_Option1.MultiCompMode) != 0); }
+            get { return ((_ShowStyle.Option1 & (int)VPEnums.ShowStyle_Option1.UseOnlyMultiCompAwards) != 0); }
             set
             {
                 if (value)
                 {
-                    _ShowStyle.Option1 |= (int)VPEnums.ShowStyle_Option1.MultiCompMode;
+                    _ShowStyle.Option1 |= (int)VPEnums.ShowStyle_Option1.UseOnlyMultiCompAwards;
                 }
                 else
                 {
-                    _ShowStyle.Option1 &= ~(int)VPEnums.ShowStyle_Option1.MultiCompMode;
+                    _ShowStyle.Option1 &= ~(int)VPEnums.ShowStyle_Option1.UseOnlyMultiCompAwards;
                 }
                 this.OnPropertyChanged("MultiCompMode");
             }
@@ -364,16 +364,16 @@ namespace ICM
 
         public bool OnlyWildlife
         {
-            get { return ((_ShowStyle.Option1 & (int)VPEnums.ShowStyle_Option1.OnlyWildlife) != 0); }
+            get { return ((_ShowStyle.Option1 & (int)VPEnums.ShowStyle_Option1.SelectOnlyWildlife) != 0); }
             set
             {
                 if (value)
                 {
-                    _ShowStyle.Option1 |= (int)VPEnums.ShowStyle_Option1.OnlyWildlife;
+                    _ShowStyle.Option1 |= (int)VPEnums.ShowStyle_Option1.SelectOnlyWildlife;
                 }
                 else
                 {
-                    _ShowStyle.Option1 &= ~(int)VPEnums.ShowStyle_Option1.OnlyWildlife;
+                    _ShowStyle.Option1 &= ~(int)VPEnums.ShowStyle_Option1.SelectOnlyWildlife;
                 }
                 this.OnPropertyChanged("OnlyWildlife");
             }
@@ -478,17 +478,17 @@ namespace ICM
                 if (_SortOptions == null)
                 {
                     _SortOptions = new List<SortOptionItem>();
-                    _SortOptions.Add(new SortOptionItem("Random Sequence", VPEnums.ShowStyle_SortOptions.RandomSequence));
-                    _SortOptions.Add(new SortOptionItem("Competition Level and Random Sequence", VPEnums.ShowStyle_SortOptions.ByCompLevel));
-                    _SortOptions.Add(new SortOptionItem("By Titles", VPEnums.ShowStyle_SortOptions.ByTitles));
-                    _SortOptions.Add(new SortOptionItem("By ascending Award Numeric, descending Scores", VPEnums.ShowStyle_SortOptions.ByAscAwardDescScore));
-                    _SortOptions.Add(new SortOptionItem("By descending Award Numeric, ascending Scores", VPEnums.ShowStyle_SortOptions.ByDescAwardAscScore));
-                    _SortOptions.Add(new SortOptionItem("By descending Award Numeric", VPEnums.ShowStyle_SortOptions.ByDescAwardAll));
+                    _SortOptions.Add(new SortOptionItem("Random Sequence", VPEnums.ShowStyle_SortOptions.Random));
+                    _SortOptions.Add(new SortOptionItem("Competition Level and Random Sequence", VPEnums.ShowStyle_SortOptions.ByLevelAndRandom));
+                    _SortOptions.Add(new SortOptionItem("By Titles", VPEnums.ShowStyle_SortOptions.ByTitle));
+                    _SortOptions.Add(new SortOptionItem("By ascending Award Numeric, descending Scores", VPEnums.ShowStyle_SortOptions.ByAscPlaceDescScore));
+                    _SortOptions.Add(new SortOptionItem("By descending Award Numeric, ascending Scores", VPEnums.ShowStyle_SortOptions.ByDescPlaceAscScore));
+                    _SortOptions.Add(new SortOptionItem("By descending Award Numeric", VPEnums.ShowStyle_SortOptions.ByDescAwardNumericRandom));
                     _SortOptions.Add(new SortOptionItem("By Author", VPEnums.ShowStyle_SortOptions.ByAuthor));
-                    _SortOptions.Add(new SortOptionItem("By Author, descending", VPEnums.ShowStyle_SortOptions.ByAuthorDescending));
+                    _SortOptions.Add(new SortOptionItem("By Author, descending", VPEnums.ShowStyle_SortOptions.ByAuthorDesc));
                     _SortOptions.Add(new SortOptionItem("By Rank (manual sort order set in judging)", VPEnums.ShowStyle_SortOptions.ByRank));
-                    _SortOptions.Add(new SortOptionItem("By ascending Votes", VPEnums.ShowStyle_SortOptions.ByAscVotes));
-                    _SortOptions.Add(new SortOptionItem("By descending Votes", VPEnums.ShowStyle_SortOptions.ByDescVotes));
+                    _SortOptions.Add(new SortOptionItem("By ascending Votes", VPEnums.ShowStyle_SortOptions.ByVotingAsc));
+                    _SortOptions.Add(new SortOptionItem("By descending Votes", VPEnums.ShowStyle_SortOptions.ByVotingDesc));
                 }
                 return _SortOptions;
             }
@@ -514,18 +514,18 @@ namespace ICM
         {
             get
             {
-                return (ShowStyle.UseTimer && ((ShowStyle.Option1 & (int)VPEnums.ShowStyle_Option1.SuppressTimer) == 0));
+                return (ShowStyle.UseTimer && ((ShowStyle.Option1 & (int)VPEnums.ShowStyle_Option1.HideTimer) == 0));
             }
             set
             {
                 int tmpOption1 = ShowStyle.Option1;
                 if (ShowStyle.UseTimer && value)
                 {
-                    tmpOption1 &= ~(int)VPEnums.ShowStyle_Option1.SuppressTimer;
+                    tmpOption1 &= ~(int)VPEnums.ShowStyle_Option1.HideTimer;
                 }
                 else
                 {
-                    tmpOption1 |= (int)VPEnums.ShowStyle_Option1.SuppressTimer;
+                    tmpOption1 |= (int)VPEnums.ShowStyle_Option1.HideTimer;
                 }
                 // Writes and notifies only when the bits actually change.
                 if (tmpOption1 != ShowStyle.Option1)
@@ -544,18 +544,18 @@ namespace ICM
         {
             get
             {
-                return ((ShowStyle.Option1 & (int)VPEnums.ShowStyle_Option1.DisableOverlayImageTitle) == 0);
+                return ((ShowStyle.Option1 & (int)VPEnums.ShowStyle_Option1.TitleBelowImage) == 0);
             }
             set
             {
                 int tmpOption1 = ShowStyle.Option1;
                 if (value)
                 {
-                    tmpOption1 &= ~(int)VPEnums.ShowStyle_Option1.DisableOverlayImageTitle;
+                    tmpOption1 &= ~(int)VPEnums.ShowStyle_Option1.TitleBelowImage;
                 }
                 else
                 {
-                    tmpOption1 |= (int)VPEnums.ShowStyle_Option1.DisableOverlayImageTitle;
+                    tmpOption1 |= (int)VPEnums.ShowStyle_Option1.TitleBelowImage;
                 }
                 if (tmpOption1 != ShowStyle.Option1)
                 {
@@ -632,7 +632,7 @@ namespace ICM
                     ShowStyle.UseTimer = value;
                     if (value)
                     {
-                        ShowStyle.Option1 &= ~(int)VPEnums.ShowStyle_Option1.SuppressTimer;
+                        ShowStyle.Option1 &= ~(int)VPEnums.ShowStyle_Option1.HideTimer;
                     }
                     this.OnPropertyChanged("DisplayTimer");
                     this.OnPropertyChanged("UseTimer");

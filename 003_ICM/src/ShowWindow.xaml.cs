@@ -69,7 +69,7 @@ public partial class ShowWindow
         if (m_ImageController.ShowStyleItem.AllowTitleToOverlayImage == false
             || m_ImageController.ShowStyleItem.DisplayCritiques == true)
         {
-            if ((m_ImageController.ShowStyleItem.ShowStyle.Option1 & (int)VPEnums.ShowStyle_Option1Flags.DisplayCaptionFooterOutsideImage) != 0)
+            if ((m_ImageController.ShowStyleItem.ShowStyle.Option1 & (int)VPEnums.ShowStyle_Option1.DisplayCaptionFooterOutsideImage) != 0)
             {
                 // Adjust layout to Fill main portion of X/Y Grid
                 gridWindow.RowDefinitions[0].Height = GridLength.Auto;
@@ -95,7 +95,7 @@ public partial class ShowWindow
         const string doing = "ShowWindow.ShowWindow_Closing";
         try
         {
-            procId     = SPIBaseSource.cSPI.SPIEnter(doing);
+            procId     = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(doing);
 
             // Give Image Controller a chance to persist any changes
             m_ImageController.SaveChanges();
@@ -115,7 +115,7 @@ public partial class ShowWindow
 
         finally
         {
-            SPIBaseSource.cSPI.SPIExit(procId);
+            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(procId);
         }
     }
 
@@ -125,7 +125,7 @@ public partial class ShowWindow
         const string doing = "ShowWindow.ShowWindow_Loaded";
         try
         {
-            procId     = SPIBaseSource.cSPI.SPIEnter(doing);
+            procId     = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(doing);
 
             ICMGlobals.g_WPFThemes.SetWindowToTheme(this);
 
@@ -149,16 +149,16 @@ public partial class ShowWindow
         }
         finally
         {
-            SPIBaseSource.cSPI.SPIExit(procId);
+            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(procId);
         }
     }
     private void StopCaptionAnimation()
     {
         if (m_CaptionAnimationStarted == true)
         {
-            if (SPIBaseSource.cSPI.cSPILog.LogIsActive == true)
+            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive == true)
             {
-                SPIBaseSource.cSPI.cSPILog.InsertMsg("ShowWindow.StopCaptionAnimation");
+                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("ShowWindow.StopCaptionAnimation");
             }
             m_CaptionOpacityStoryboard.Stop();
             // Removing the storyboard releases the animated Opacity on panelCaption. The caption
@@ -183,9 +183,9 @@ public partial class ShowWindow
             // Stop first so a restart never stacks a second clock on panelCaption. The fade then
             // always restarts from full opacity and its 5 second delay.
             StopCaptionAnimation();
-            if (SPIBaseSource.cSPI.cSPILog.LogIsActive == true)
+            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive == true)
             {
-                SPIBaseSource.cSPI.cSPILog.InsertMsg("ShowWindow.StartCaptionAnimation Starting caption/footer storyboard.");
+                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("ShowWindow.StartCaptionAnimation Starting caption/footer storyboard.");
             }
 
             // The second argument makes the storyboard controllable. Stop, Remove, Pause and
@@ -195,23 +195,23 @@ public partial class ShowWindow
         }
         else
         {
-            if (SPIBaseSource.cSPI.cSPILog.LogIsActive == true)
+            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive == true)
             {
                 if (m_ImageController.CurCompetitionInfo == null)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg("ShowWindow.StartCaptionAnimation m_ImageController.CurCompetitionInfo Is Nothing");
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("ShowWindow.StartCaptionAnimation m_ImageController.CurCompetitionInfo Is Nothing");
                 }
                 else if (m_ImageController.CurCompetitionInfo.CurImageSubgroup == null)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg("ShowWindow.StartCaptionAnimation CurImageSubgroup Is Nothing");
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("ShowWindow.StartCaptionAnimation CurImageSubgroup Is Nothing");
                 }
                 else if (m_ImageController.CurCompetitionInfo.CurImageSubgroup.ProposedImageInfo == null)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg("ShowWindow.StartCaptionAnimation ProposedImageInfo Is Nothing");
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("ShowWindow.StartCaptionAnimation ProposedImageInfo Is Nothing");
                 }
                 else
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg("ShowWindow.StartCaptionAnimation ImageInfoType=" + m_ImageController.CurCompetitionInfo.CurImageSubgroup.ProposedImageInfo.ImageInfoType.ToString());
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("ShowWindow.StartCaptionAnimation ImageInfoType=" + m_ImageController.CurCompetitionInfo.CurImageSubgroup.ProposedImageInfo.ImageInfoType.ToString());
                 }
             }
             StopCaptionAnimation();
@@ -221,11 +221,11 @@ public partial class ShowWindow
     #region "Image Transitions"
     private List<VPEnums.ShowStyle_TransitionTypes> NewImageLoaded_RandomTransList = null;
     private int NewImageLoaded_IdxRandomTrans = 0;
-    private VPEnums.ShowStyle_TransitionTypes NewImageLoaded_LastTransType = VPEnums.ShowStyle_TransitionTypes.UnknownValue;
+    private VPEnums.ShowStyle_TransitionTypes NewImageLoaded_LastTransType = VPEnums.ShowStyle_TransitionTypes.Random;
     private void NewImageLoaded(bool StartAnimationNow = true)
     {
         var TransType = (VPEnums.ShowStyle_TransitionTypes)m_ImageController.ShowStyleItem.ShowStyle.DefaultTransition;
-        if (TransType == VPEnums.ShowStyle_TransitionTypes.UnknownValue)
+        if (TransType == VPEnums.ShowStyle_TransitionTypes.Random)
         {
             // Random Transitions
             if (NewImageLoaded_RandomTransList == null)
@@ -261,9 +261,9 @@ public partial class ShowWindow
             }
         }
 
-        if (SPIBaseSource.cSPI.cSPILog.LogIsActive == true)
+        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive == true)
         {
-            SPIBaseSource.cSPI.cSPILog.InsertMsg($"ShowWindow.NewImageLoaded TransType={TransType}");
+            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"ShowWindow.NewImageLoaded TransType={TransType}");
         }
         // Duration is set before the switch so the default case can override it with zero.
         panelTransition.Duration = TimeSpan.FromSeconds(m_ImageController.ShowStyleItem.ShowStyle.DefaultTransTime);
@@ -275,7 +275,7 @@ public partial class ShowWindow
             NewImageLoaded_LastTransType = TransType;
             switch (TransType)
             {
-                case VPEnums.ShowStyle_TransitionTypes.Fade:
+                case VPEnums.ShowStyle_TransitionTypes.CrossFade:
                     panelTransition.Transition = new FadeTransition();
                     break;
                 case VPEnums.ShowStyle_TransitionTypes.FlipWarp:
@@ -357,9 +357,9 @@ public partial class ShowWindow
             }
 
             // Get rid of the numeric field terrible keyboard logic
-            if (SPIBaseSource.cSPI.cSPILog.LogIsActive == true)
+            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive == true)
             {
-                SPIBaseSource.cSPI.cSPILog.InsertMsg($"ShowWindow_KeyDown in numScore Key={e.Key}");
+                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"ShowWindow_KeyDown in numScore Key={e.Key}");
             }
 
             double numValue = 0;
@@ -433,9 +433,9 @@ public partial class ShowWindow
             case "ProposedImageInfo":
                 {
                     // Start it after all of the bindings pass
-                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive == true)
+                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive == true)
                     {
-                        SPIBaseSource.cSPI.cSPILog.InsertMsg($"m_ImageController_PropertyChanged PropertyName={e.PropertyName}");
+                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"m_ImageController_PropertyChanged PropertyName={e.PropertyName}");
                     }
                     if (m_CaptionAnimationStarted == true)
                     {
@@ -448,9 +448,9 @@ public partial class ShowWindow
             case "ActiveImageInfo":
                 {
                     // Start it after all of the bindings pass
-                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive == true)
+                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive == true)
                     {
-                        SPIBaseSource.cSPI.cSPILog.InsertMsg($"m_ImageController_PropertyChanged PropertyName={e.PropertyName}");
+                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"m_ImageController_PropertyChanged PropertyName={e.PropertyName}");
                     }
                     // Queued at Normal priority so the bindings for the new image update before
                     // the transition and caption fade start.
@@ -462,9 +462,9 @@ public partial class ShowWindow
             case "EndSlide":
                 {
                     // Start it after all of the bindings pass
-                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive == true)
+                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive == true)
                     {
-                        SPIBaseSource.cSPI.cSPILog.InsertMsg($"m_ImageController_PropertyChanged PropertyName={e.PropertyName}");
+                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"m_ImageController_PropertyChanged PropertyName={e.PropertyName}");
                     }
                     Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action (() => StartCaptionAnimation()));
 
@@ -473,15 +473,15 @@ public partial class ShowWindow
 
             case "JudgingButtonsVisibility":
                 {
-                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive == true)
+                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive == true)
                     {
-                        SPIBaseSource.cSPI.cSPILog.InsertMsg($"m_ImageController_PropertyChanged PropertyName={e.PropertyName}");
+                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"m_ImageController_PropertyChanged PropertyName={e.PropertyName}");
                     }
                     // Full single-screen judging moves the caption into its own row even when the
                     // title may overlay the image.
                     if (m_ImageController.IsFullSingleScreenJudging == true)
                     {
-                        if ((m_ImageController.ShowStyleItem.ShowStyle.Option1 & (int)VPEnums.ShowStyle_Option1Flags.DisplayCaptionFooterOutsideImage) != 0)
+                        if ((m_ImageController.ShowStyleItem.ShowStyle.Option1 & (int)VPEnums.ShowStyle_Option1.DisplayCaptionFooterOutsideImage) != 0)
                         {
                             // Adjust layout to Fill main portion of X/Y Grid
                             gridWindow.RowDefinitions[0].Height = GridLength.Auto;
@@ -509,7 +509,7 @@ public partial class ShowWindow
                     }
                     else if (m_ImageController.ShowStyleItem.AllowTitleToOverlayImage == false)
                     {
-                        if ((m_ImageController.ShowStyleItem.ShowStyle.Option1 & (int)VPEnums.ShowStyle_Option1Flags.DisplayCaptionFooterOutsideImage) != 0)
+                        if ((m_ImageController.ShowStyleItem.ShowStyle.Option1 & (int)VPEnums.ShowStyle_Option1.DisplayCaptionFooterOutsideImage) != 0)
                         {
                             // Adjust layout to Fill main portion of X/Y Grid
                             gridWindow.RowDefinitions[0].Height = GridLength.Auto;
@@ -537,7 +537,7 @@ public partial class ShowWindow
         const string doing = "ShowWindow.winShow_MouseDoubleClick";
         try
         {
-            procId     = SPIBaseSource.cSPI.SPIEnter(doing);
+            procId     = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(doing);
 
             if (e.Handled == false)
             {
@@ -565,7 +565,7 @@ public partial class ShowWindow
         }
         finally
         {
-            SPIBaseSource.cSPI.SPIExit(procId);
+            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(procId);
         }
     }
 
@@ -575,7 +575,7 @@ public partial class ShowWindow
         const string doing = "ShowWindow.btnAwards_Click";
         try
         {
-            procId     = SPIBaseSource.cSPI.SPIEnter(doing);
+            procId     = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(doing);
 
             // The active image is captured before the dialog opens. Later calls use it even if the
             // dialog changes the active image.
@@ -619,7 +619,7 @@ public partial class ShowWindow
         }
         finally
         {
-            SPIBaseSource.cSPI.SPIExit(procId);
+            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(procId);
         }
     }
 
@@ -637,7 +637,7 @@ public partial class ShowWindow
         const string doing = "ShowWindow.btnExit_Click";
         try
         {
-            procId     = SPIBaseSource.cSPI.SPIEnter(doing);
+            procId     = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(doing);
 
             m_ImageController.StopTimer();
             // Hide keeps the window and controller alive, and Closing does not run, so SaveChanges
@@ -651,7 +651,7 @@ public partial class ShowWindow
         }
         finally
         {
-            SPIBaseSource.cSPI.SPIExit(procId);
+            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(procId);
         }
     }
 

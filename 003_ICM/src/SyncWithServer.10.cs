@@ -19,7 +19,7 @@ namespace ICM
 
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.SendUpdatesToServerAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.SendUpdatesToServerAsync");
 
                 // TotalUpdateCount is captured before any list is drained. Every batch then
                 // reports the same total, and the server can relate UpdatesSentCount to it.
@@ -29,7 +29,7 @@ namespace ICM
                 // The first batch always carries ForceFullScan. It is cleared after the first
                 // successful upload, so later batches of the same sync do not ask for it again.
                 VPEnums.SyncActivity SyncActivity = VPEnums.SyncActivity.ForceFullScan | VPEnums.SyncActivity.LastMessage;
-                while (!SyncActivity.HasFlag(VPEnums.SyncActivity.LastUpdatePosted))
+                while (!SyncActivity.HasFlag(VPEnums.SyncActivity.UpdatesEnd))
                 {
                     // Lists left unassigned in a new ICMUpdates are not part of this batch. Only
                     // lists that are filled below get sent.
@@ -41,13 +41,13 @@ namespace ICM
                     // sync between uploads, never partway through one.
                     if (ICMGlobals.g_BusyCancelRequested)
                     {
-                        throw new LandaRia.SPIException(SPIBaseSource.cSPI, null, 0, "Synchronization cancelled by user. ", LandaRia.SPIBase.EventSeverity.Warning, LandaRia.SPIBase.EventCategory.General, "");
+                        throw new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, "Synchronization cancelled by user. ", LandaRia.MELRADEXBase.EventSeverity.Warning, LandaRia.MELRADEXBase.EventCategory.General, "");
                     }
 
                     // The byte budget for each batch is half the maximum message size less a 4 KiB
                     // margin. For example, a MaxMessageSize of 1,048,576 gives 524,288 - 4,096 =
                     // 520,192 bytes. The budget is reset for every batch.
-                    int BytesAvailable = (VPAPIMessagesLib.SyncHelper.MaxMessageSize / 2) - (4 * 1024);
+                    int BytesAvailable = (ClubContractsLib.SyncHelper.MaxMessageSize / 2) - (4 * 1024);
 
                     // The do/while(false) runs once. Each "break" inside it only stops filling the
                     // current batch and falls through to sending it. The outer while then builds
@@ -395,18 +395,18 @@ namespace ICM
                     UpdatesFromClient.UpdatesSentCount += AddSubsetToServerUpdate.NumUpdatesPresent;
                     AddSubsetToServerUpdate.UpdatesSentCount = UpdatesFromClient.UpdatesSentCount;
 
-                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                     {
                         if (ICMGlobals.g_LocalOptions.TraceDBChanges)
                         {
                             // With TraceDBChanges on, the full batch contents are logged.
                             // Otherwise only the counts are logged, which keeps the log small for
                             // large syncs.
-                            SPIBaseSource.cSPI.cSPILog.InsertMsg("UploadEntityChanges:\r\n" + AddSubsetToServerUpdate.ToString(), true, true);
+                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("UploadEntityChanges:\r\n" + AddSubsetToServerUpdate.ToString(), true, true);
                         }
                         else
                         {
-                            SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("UploadEntityChanges UpdatesSentCount={0:n0}, NumUpdatesPresent={1:n0}, TotalUpdateCount={2:n0}",
+                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("UploadEntityChanges UpdatesSentCount={0:n0}, NumUpdatesPresent={1:n0}, TotalUpdateCount={2:n0}",
                                     AddSubsetToServerUpdate.UpdatesSentCount,
                                     AddSubsetToServerUpdate.NumUpdatesPresent,
                                     AddSubsetToServerUpdate.TotalUpdateCount),
@@ -419,7 +419,7 @@ namespace ICM
                     // this upload.
                     if (UpdatesFromClient.NumUpdatesPresent == 0)
                     {
-                        SyncActivity |= VPEnums.SyncActivity.LastUpdatePosted;
+                        SyncActivity |= VPEnums.SyncActivity.UpdatesEnd;
                     }
 
                     // Every batch carries the same PriorServerCheckpoint, so the server sees all
@@ -431,7 +431,7 @@ namespace ICM
                     // UpdatesFromClient.
                     if (!string.IsNullOrEmpty(ErrMsg))
                     {
-                        throw new LandaRia.SPIException(SPIBaseSource.cSPI, null, 0, "Error uploading updates to server: " + ErrMsg, LandaRia.SPIBase.EventSeverity.Error, LandaRia.SPIBase.EventCategory.General, "");
+                        throw new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, "Error uploading updates to server: " + ErrMsg, LandaRia.MELRADEXBase.EventSeverity.Error, LandaRia.MELRADEXBase.EventCategory.General, "");
                     }
 
                     // This is cleared only after a successful upload, because a failed upload
@@ -451,15 +451,15 @@ namespace ICM
                 // still reported as a cancellation.
                 if (ICMGlobals.g_BusyCancelRequested)
                 {
-                    throw new LandaRia.SPIException(SPIBaseSource.cSPI, null, 0, "Synchronization cancelled by user. ", LandaRia.SPIBase.EventSeverity.Warning, LandaRia.SPIBase.EventCategory.General, "");
+                    throw new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, "Synchronization cancelled by user. ", LandaRia.MELRADEXBase.EventSeverity.Warning, LandaRia.MELRADEXBase.EventCategory.General, "");
                 }
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
-            finally { SPIBaseSource.cSPI.SPIExit(RoutineIdx); }
+            finally { MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx); }
 
             return;
         }
@@ -527,7 +527,7 @@ namespace ICM
 
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.PrepareClientCompetitionJudgesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.PrepareClientCompetitionJudgesAsync");
 
                 using (ICMContextWrapper EntityWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
@@ -555,7 +555,7 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
@@ -566,7 +566,7 @@ namespace ICM
                 {
                     UpdatesFromClient.CompetitionJudgeUpdates = null;
                 }
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -580,7 +580,7 @@ namespace ICM
 
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.PrepareClientCompetitionsAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.PrepareClientCompetitionsAsync");
 
                 using (ICMContextWrapper EntityWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
@@ -623,8 +623,8 @@ namespace ICM
                             MaxWidth = itm.MaxWidth,
                             OpenDate = itm.OpenDate,
                             UtccloseDate = itm.UtccloseDate,
-                            UtccompDate = itm.UtccloseDate,
-                            UtcvotingCloseDate = itm.UtccloseDate
+                            UtccompDate = itm.UtccompDate,
+                            UtcvotingCloseDate = itm.UtcvotingCloseDate
                         };
                         UpdatesFromClient.CompetitionUpdates.Add(NewInfo);
                     }
@@ -634,7 +634,7 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
@@ -645,16 +645,16 @@ namespace ICM
                 {
                     UpdatesFromClient.CompetitionUpdates = null;
                 }
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
         /// <summary>
         /// Reconciles cached local files with the server's dates in two passes: first thumbnails
         /// against Images, then image files against ImageFiles. A file whose write time differs
-        /// from the server's AlterDate by more than 4 seconds is dropped, and both its LocalImages
-        /// row and the file are removed. Otherwise the row's AlterDate is aligned to the server's
-        /// date.
+        /// from the server's ThumbFileDate or FileDate by more than 4 seconds is dropped, and both
+        /// its LocalImages row and the file are removed. Otherwise the row's AlterDate is aligned
+        /// to the server's date.
         /// </summary>
         private async Task<bool> MatchLocalImagesToServerAsync()
         {
@@ -662,12 +662,12 @@ namespace ICM
 
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.MatchLocalImagesToServerAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.MatchLocalImagesToServerAsync");
 
                 using (ICMContextWrapper EntitiesWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
                     foreach (var itm in await WelviRo.EntityHelper.ExecuteLinqQueryAsync(async () =>
-                                                                                        await (from p in EntitiesWrapper.ICMContext.LocalImages where !p.ThumbStatus.HasFlag(LorsaVik.Models.LocalImage.ThumbStatusFlags.FileIsCorrect) join q in EntitiesWrapper.ICMContext.Images on p.ImageId equals q.ImageId select new { li = p, ServerThumbDate = q.AlterDate }).ToListAsync(),
+                                                                                        await getLocalImages(EntitiesWrapper.ICMContext),
                                                                                         "LocalThumbs"))
                     {
                         // Thumbnails use Guid.Empty as the file id in the local path, which keeps
@@ -681,13 +681,13 @@ namespace ICM
                         // difference discards it.
                         if (DeltaSeconds > 4)
                         {
-                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                             {
-                                SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Discarding obsolete image={0}, local date={1}, ThumbFileDate={2}",
+                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Discarding obsolete image={0}, local date={1}, ThumbFileDate={2}",
                                                                 LocalThumbPath, itm.li.AlterDate, itm.ServerThumbDate), true);
                             }
                             EntitiesWrapper.ICMContext.LocalImages.Remove(itm.li);
-                            LandaRia.SPIBase.DeleteFileIfExists(LocalThumbPath);
+                            LandaRia.MELRADEXBase.DeleteFileIfExists(LocalThumbPath);
                         }
                         else if (itm.li.AlterDate != itm.ServerThumbDate)
                         {
@@ -702,20 +702,20 @@ namespace ICM
                     // This pass joins on both ImageId and FileId, so each cached file is compared
                     // only with its own server ImageFiles row.
                     foreach (var itm in await WelviRo.EntityHelper.ExecuteLinqQueryAsync(async () =>
-                                                                                        await (from p in EntitiesWrapper.ICMContext.LocalImages where !p.Flags.HasFlag(LorsaVik.Models.LocalImage.Flag.FileIsCurrent) join q in EntitiesWrapper.ICMContext.ImageFiles on new { p.ImageId, p.FileId } equals new { q.ImageId, q.FileId } select new { li = p, ServerFileDate = q.AlterDate }).ToListAsync(),
+                                                                                        await getImagesForLocalImages(EntitiesWrapper.ICMContext),
                                                                                         "LocalImages"))
                     {
                         string LocalImagePath = ICMGlobals.LocalImagePath(itm.li.ImageId, itm.li.FileId, "");
                         double DeltaSeconds = Math.Abs((System.IO.File.GetLastWriteTimeUtc(LocalImagePath) - itm.ServerFileDate).TotalSeconds);
                         if (DeltaSeconds > 4)
                         {
-                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                             {
-                                SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Discarding obsolete image={0}, local date={1}, ServerFileDate={2}",
+                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Discarding obsolete image={0}, local date={1}, ServerFileDate={2}",
                                                                 LocalImagePath, itm.li.AlterDate, itm.ServerFileDate), true);
                             }
                             EntitiesWrapper.ICMContext.LocalImages.Remove(itm.li);
-                            LandaRia.SPIBase.DeleteFileIfExists(LocalImagePath);
+                            LandaRia.MELRADEXBase.DeleteFileIfExists(LocalImagePath);
                         }
                         else if (itm.li.AlterDate != itm.ServerFileDate)
                         {
@@ -730,10 +730,10 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
-            finally { SPIBaseSource.cSPI.SPIExit(RoutineIdx); }
+            finally { MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx); }
         }
 
         /// <summary>
@@ -741,16 +741,16 @@ namespace ICM
         /// download it. All other cases return false, including errors, which are logged and not
         /// rethrown, so a version check never stops the sync.
         /// </summary>
-        private async Task<bool> CheckForNewerICMVersionAsync(ServiceVersion ServiceVersion)
+        private async Task<bool> CheckForNewerICMVersionAsync(ClubContractsLib.ServiceVersion ServiceVersion)
         {
             int RoutineIdx = 0;
 
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.CheckForNewerICMVersionAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.CheckForNewerICMVersionAsync");
 
                 byte[] ThisICMVersionBytes;
-                string ThisIcmVersionStr = SPIBaseSource.SPI_AssemblyFileVersion();
+                string ThisIcmVersionStr = MELRADEXBaseSource.MELRADEX_AssemblyFileVersion();
 
                 // A server that reports no version skips the check.
                 if (string.IsNullOrEmpty(ServiceVersion.CurrentICMVersion))
@@ -758,30 +758,30 @@ namespace ICM
                     return false;
                 }
 
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("CurrentICMVersion={0}, ThisICMVersion={1}", ServiceVersion.CurrentICMVersion, ThisIcmVersionStr), true);
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("CurrentICMVersion={0}, ThisICMVersion={1}", ServiceVersion.CurrentICMVersion, ThisIcmVersionStr), true);
                 }
 
-                ThisICMVersionBytes = LandaRia.SPIBase.ConvertVersionStringToBytes(ThisIcmVersionStr);
-                byte[] CurrentVersionBytes = LandaRia.SPIBase.ConvertVersionStringToBytes(ServiceVersion.CurrentICMVersion);
+                ThisICMVersionBytes = LandaRia.MELRADEXBase.ConvertVersionStringToBytes(ThisIcmVersionStr);
+                byte[] CurrentVersionBytes = LandaRia.MELRADEXBase.ConvertVersionStringToBytes(ServiceVersion.CurrentICMVersion);
 
                 // Both versions must convert to exactly 4 bytes. Any other length is logged and
                 // treated as "no newer version" instead of being compared.
                 if (ThisICMVersionBytes.Length != CurrentVersionBytes.Length ||
                     ThisICMVersionBytes.Length != 4)
                 {
-                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                     {
-                        SPIBaseSource.cSPI.cSPILog.InsertMsg("Versions strings have incorrect lengths.", true);
+                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Versions strings have incorrect lengths.", true);
                     }
                     return false;
                 }
 
                 // The 4-part versions are compared as single integers, so the comparison depends
                 // on both strings converting in the same part order.
-                int ThisICMVersionNum = LandaRia.SPIBase.ConvertBytesToInt(ThisICMVersionBytes);
-                if (LandaRia.SPIBase.ConvertBytesToInt(CurrentVersionBytes) > ThisICMVersionNum)
+                int ThisICMVersionNum = LandaRia.MELRADEXBase.ConvertBytesToInt(ThisICMVersionBytes);
+                if (LandaRia.MELRADEXBase.ConvertBytesToInt(CurrentVersionBytes) > ThisICMVersionNum)
                 {
                     //
                     // Current server version has higher revision.
@@ -791,7 +791,7 @@ namespace ICM
                         System.Environment.NewLine + System.Environment.NewLine +
                         string.Format("Would you like to download and install the ICM version {0} now? ", ServiceVersion.CurrentICMVersion), null))
                     {
-                        SPIBaseSource.cSPI.StartProcessForUrl("https://www.softwarevendor.example/d/2880fac2-0d35-4ff8-a31c-cadfe9efb63a");
+                        MELRADEXBaseSource.cMELRADEX.StartProcessForUrl("https://www.softwarevendor.example/d/2880fac2-0d35-4ff8-a31c-cadfe9efb63a");
                         return true;
                     }
                     else
@@ -806,12 +806,12 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 return false;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using LorsaVik.Models;
-using static ICM.ICMLogger;
 
 namespace ICM
 {

@@ -19,19 +19,19 @@ namespace ICM
 {
 	partial class SyncWithServer : IDisposable
 	{
-		public delegate void SyncDatabaseWithServerCompletedEventHandler(SPIException SPIEx);
-		public delegate void ProvisionClubCompletedEventHandler(SPIException SPIEx);
+		public delegate void SyncDatabaseWithServerCompletedEventHandler(MELRADEXException SPIEx);
+		public delegate void ProvisionClubCompletedEventHandler(MELRADEXException SPIEx);
 
 		public async Task<bool> DownloadImagesAsync(List<Guid> CompIdsToProcessForImages, string TempFolder)
 		{
-			// Set before the try so the finally block can always pass it to SPIExit, even if
-			// SPIEnter throws.
+			// Set before the try so the finally block can always pass it to MELRADEXExit, even if
+			// MELRADEXEnter throws.
 			int IdSCH = 0;
 			const string cFN = "SyncWithServer.DownloadImagesAsync";
 
 			try
 			{
-				IdSCH = SPIBaseSource.cSPI.SPIEnter(cFN, SPIBase.EnterExitTraceLevels.Info);
+				IdSCH = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(cFN, MELRADEXBase.EnterExitTraceLevels.Info);
 				List<FileToTransfer> FilesToDownload = null;
 				long TotalBytesRemainingToDownload = 0;
 
@@ -42,22 +42,14 @@ namespace ICM
 
 					// Find the files we have to download to get us up to date with the files on the server.
 					FilesToDownload = await WelviRo.EntityHelper.ExecuteLinqQueryAsync(() =>
-						(from sci in EntitiesContext0.SierraClubInstances
+						(from imf in EntitiesContext0.ImageFiles
 						join Img in EntitiesContext0.Images
-							on sci.SierraClubInstanceID equals Img.SierraClubInstanceID
-						join imf in EntitiesContext0.ImageFiles
-							on new { Img.ImageId }
-							equals new { imf.ImageId }
-						//Entry #(4) handling
-						where ((LandaRia.SPIBase.CIDCompare(Img.SierraClubInstanceID, Guid.Empty) != 0 ? CompIdsToProcessForImages.Contains(Img.SierraClubInstanceID) : true) &&
-							((Img.ImageCategoryID == 1) ||
-							((Img.ImageCategoryID == 2)) ||
-							((Img.ImageCategoryID == 3) && string.IsNullOrEmpty(Img.EntryId)) ||
-							((Img.ImageCategoryID == 3) && EntitiesContext0.Entries.Any(ent => ent.EntryId == Img.EntryId))) &&
-							!String.IsNullOrEmpty(imf.FileId.ToString()))
-						let li = EntitiesContext0.LocalImages.Where(li => li.ImageId == imf.ImageId && li.FileId == imf.FileId)
-							.FirstOrDefault()
-						where li == null || (imf.FileDate > li.AlterDate)
+							on imf.ImageId equals Img.ImageId
+						// Images in a competition to process, and images in no competition
+						where (EntitiesContext0.ImagesInCompetitions.Any(iic => iic.ImageId == Img.ImageId && CompIdsToProcessForImages.Contains(iic.CompetitionId))
+							|| !EntitiesContext0.ImagesInCompetitions.Any(iic => iic.ImageId == Img.ImageId))
+						// No local copy yet, or one older than the server's file
+						where !EntitiesContext0.LocalImages.Any(li => li.ImageId == imf.ImageId && li.FileId == imf.FileId && li.AlterDate >= imf.FileDate)
 						select new FileToTransfer
 						{
 							ImageId = imf.ImageId,
@@ -82,7 +74,7 @@ namespace ICM
 					for (int I = FilesToDownload.Count - 1; I >= 0; I--)
 					{
 						if ((FilesToDownload[I].ImageId == LastImageId && FilesToDownload[I].FileId == LastFileId)
-							|| (FilesToDownload[I].LocalFileModDate != LandaRia.SPIBase.DBDateZero
+							|| (FilesToDownload[I].LocalFileModDate != LandaRia.MELRADEXBase.DBDateZero
 							&& Math.Abs((FilesToDownload[I].FileDate - FilesToDownload[I].LocalFileModDate).TotalMinutes) < 2))
 						{
 							FilesToDownload.RemoveAt(I);
@@ -112,19 +104,19 @@ namespace ICM
 						// half-moved image.
 						if (ICMGlobals.g_BusyCancelRequested)
 						{
-							throw new LandaRia.SPIException(SPIBaseSource.cSPI, null, 0,
+							throw new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0,
 								"Synchronization cancelled by user. ",
-								SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Cancelled);
+								MELRADEXBase.EventSeverity.Warning, MELRADEXBase.EventCategory.Cancelled);
 						}
 
 						// The same temp path is reused for every file and cleared first so a
 						// leftover from an earlier failed download is never moved.
 						var TempImagePath = TempFolder + "Temp.jpg";
-						SPIBase.DeleteFileIfExists(TempImagePath);
+						MELRADEXBase.DeleteFileIfExists(TempImagePath);
 
-						if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+						if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
 						{
-							SPIBaseSource.cSPI.cSPILog.InsertMsg(
+							MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(
 								string.Format("Downloading file for ImageId={0}, FileId={1}, FileDate={2}, ImageSize={3:n0}K",
 									FileToDownload.ImageId, FileToDownload.FileId.ToString(), FileToDownload.FileDate, FileToDownload.ImageSizeK), true, true);
 						}
@@ -133,7 +125,7 @@ namespace ICM
 						// the progress totals.
 						long DownloadFileBytes = FileToDownload.ImageSizeK * 1024;
 						UpdateProgressMessage(
-							$"{SPIBase.FormatByteCount(TotalBytesRemainingToDownload * 1024)} image file bytes left to download" + "\r\n" + $"Downloading {SPIBase.FormatByteCount(DownloadFileBytes)} for ImageId={FileToDownload.ImageId}. ",
+							$"{MELRADEXBase.FormatByteCount(TotalBytesRemainingToDownload * 1024)} image file bytes left to download" + "\r\n" + $"Downloading {MELRADEXBase.FormatByteCount(DownloadFileBytes)} for ImageId={FileToDownload.ImageId}. ",
 							FileToDownload.Title);
 
 						if (await new BlobSupport(ICMGlobals.g_MainWindow.SelectedHostingRegion).DownloadBlobAsync(FileToDownload.ImageId, FileToDownload.FileId, TempImagePath))
@@ -141,19 +133,19 @@ namespace ICM
 							// Move the downloaded image from the download folder to the local site files folder.
 							string ImageNewLocPath =
 								ICMGlobals.LocalImagePath(FileToDownload.ImageId, FileToDownload.FileId);
-							string ImageNewLocFolder = SPIBaseSource.cSPI.SPI_GetDirFromPath(ImageNewLocPath);
+							string ImageNewLocFolder = MELRADEXBaseSource.cMELRADEX.MELRADEX_GetDirFromPath(ImageNewLocPath);
 							if (!Directory.Exists(ImageNewLocFolder))
 							{
 								Directory.CreateDirectory(ImageNewLocFolder);
 							}
 							// The old local copy is removed before the move so the move does not
 							// collide with an existing file.
-							SPIBase.DeleteFileIfExists(ImageNewLocPath);
+							MELRADEXBase.DeleteFileIfExists(ImageNewLocPath);
 
 							// Stamping the server date as the write time lets the closeness check
 							// on a later run see this file as current.
 							File.SetLastWriteTimeUtc(TempImagePath, FileToDownload.FileDate);
-							SPIBaseSource.cSPI.MoveFileWithRetry(TempImagePath, ImageNewLocPath);
+							MELRADEXBaseSource.cMELRADEX.MoveFileWithRetry(TempImagePath, ImageNewLocPath);
 
 							// Only decremented on a successful download, so files that fail to
 							// download stay counted in the remaining total.
@@ -210,12 +202,12 @@ namespace ICM
 			{
 			    // Attaches the error details and rethrows the original exception unchanged to the
 			    // caller.
-			    SPIBaseSource.SPI_AssertErrAttach(Exc);
+			    MELRADEXBaseSource.MELRADEX_AssertErrAttach(Exc);
 			    throw;
 			}
 			finally
 			{
-				SPIBaseSource.cSPI.SPIExit(IdSCH);
+				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(IdSCH);
 			}
 		}
 	}
@@ -234,7 +226,7 @@ namespace ICM
 		/// <summary>
 		/// Computed once on first read and cached; later changes to the name parts do not alter it.
 		/// </summary>
-		public string FormalName => _FormalName ?? (_FormalName = SPIBaseSource.cSPI.SPI_FormalName(FirstName, LastName, MiddleName, NameSuffix, Honors));
+		public string FormalName => _FormalName ?? (_FormalName = MELRADEXBaseSource.cMELRADEX.MELRADEX_FormalName(FirstName, LastName, MiddleName, NameSuffix, Honors));
 		public bool IsCompetingMember { set; get; }
 		public string DisplayName
 		{

@@ -7,7 +7,6 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Windows;
 using System.Threading.Tasks;
-using ICM_Cloud_API.Models;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
@@ -15,7 +14,7 @@ using Microsoft.EntityFrameworkCore.Storage;
 using WelviRo;
 using GalbeTec;
 using LandaRia;
-using static LandaRia.SPIBase;
+using static LandaRia.MELRADEXBase;
 using LorsaVik;
 using LorsaVik.Models;
 
@@ -44,8 +43,8 @@ namespace ICM
 
 			try
 			{
-				RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ResetDatabaseForOrganizationAsync"
-						, SPIBase.EnterExitTraceLevels.Medium);
+				RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ResetDatabaseForOrganizationAsync"
+						, MELRADEXBase.EnterExitTraceLevels.Medium);
 
 				UpdateProgressMessage("Deleting database records that will be replaced from the server... ", "");
 				using (ICMContextWrapper EntitiesWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
@@ -137,7 +136,7 @@ namespace ICM
 						}
 						catch (Exception Exc)
 						{
-							SPIBaseSource.SPI_AssertErrAttach(Exc);
+							MELRADEXBaseSource.MELRADEX_AssertErrAttach(Exc);
 
 							Trans.Rollback();
 							throw;
@@ -149,7 +148,7 @@ namespace ICM
 			}
 			catch (Exception Exc)
 			{
-				SPIBaseSource.SPI_AssertErrAttach(Exc);
+				MELRADEXBaseSource.MELRADEX_AssertErrAttach(Exc);
 				throw;
 			}
 			finally
@@ -175,11 +174,11 @@ namespace ICM
 				}
 				catch (Exception Exc)
 				{
-					SPIBaseSource.SPI_AssertErrAttach(Exc);
+					MELRADEXBaseSource.MELRADEX_AssertErrAttach(Exc);
 				}
 				finally
 				{
-					SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+					MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
 				}
 			}
 		}
@@ -190,8 +189,8 @@ namespace ICM
 
 			try
 			{
-				RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.DiscardTempFolder"
-						, SPIBase.EnterExitTraceLevels.Medium);
+				RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.DiscardTempFolder"
+						, MELRADEXBase.EnterExitTraceLevels.Medium);
 
 				// The folder is removed with its contents and recreated empty, so later steps can
 				// rely on it existing.
@@ -206,12 +205,12 @@ namespace ICM
 			}
 			catch (Exception Exc)
 			{
-				SPIBaseSource.SPI_AssertErrAttach(Exc);
+				MELRADEXBaseSource.MELRADEX_AssertErrAttach(Exc);
 				throw;
 			}
 			finally
 			{
-				SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
 			}
 		}
 
@@ -233,13 +232,13 @@ namespace ICM
 				// Bytes of the transfer in progress are added to the finished total, so the figure
 				// grows during a long transfer.
 				sb.AppendFormat("{0} uploaded to server"
-						, SPIBase.FormatByteCount(m_TotalBytesSent + m_CurBytesSent, false, false, false));
+						, MELRADEXBase.FormatByteCount(m_TotalBytesSent + m_CurBytesSent, false, false, false));
 			}
 			if (m_TotalBytesReceived > 0)
 			{
 				sb.Append("\r\n");
 				sb.AppendFormat("{0} downloaded from server"
-						, SPIBase.FormatByteCount(m_TotalBytesReceived + m_CurBytesReceived, false, false, false));
+						, MELRADEXBase.FormatByteCount(m_TotalBytesReceived + m_CurBytesReceived, false, false, false));
 			}
 			if (DownloadChangesApplied > 0)
 			{
@@ -332,24 +331,24 @@ namespace ICM
 
 			try
 			{
-				RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.CreateNewDatabase"
-						, SPIBase.EnterExitTraceLevels.Medium);
+				RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.CreateNewDatabase"
+						, MELRADEXBase.EnterExitTraceLevels.Medium);
 
 				ICMGlobals.g_MainWindow.BusyCancelVisibility = Visibility.Hidden;
 				ICMGlobals.g_MainWindow.BusyProgressMessage = "Creating a new database...";
 
-				SPIBaseSource.cSPI.ExecuteAsyncFunction(() => ICMGlobals.g_cICMDb.CreateDBAsync(), "CreateDBAsync");
+				MELRADEXBaseSource.cMELRADEX.ExecuteAsyncFunction(() => ICMGlobals.g_cICMDb.CreateDBAsync(), "CreateDBAsync");
 				return; //////////////////////////////////////////
 
 			}
 			catch (Exception Exc)
 			{
-				SPIBaseSource.SPI_AssertErrAttach(Exc);
+				MELRADEXBaseSource.MELRADEX_AssertErrAttach(Exc);
 				throw;
 			}
 			finally
 			{
-				SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
 			}
 		}
 
@@ -359,8 +358,8 @@ namespace ICM
 
 			try
 			{
-				RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.UpdateLocalTablesAsync"
-						, SPIBase.EnterExitTraceLevels.Medium);
+				RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.UpdateLocalTablesAsync"
+						, MELRADEXBase.EnterExitTraceLevels.Medium);
 
 				// Progress text is set only while the main window is shown.
 				if (ICMGlobals.g_MainWindow.IsVisible)
@@ -385,7 +384,7 @@ namespace ICM
 				///////////////////////////
 				// Compact the database once every 30 days
 
-				DateTime LastCompact = SPIBase.DBDateZero;
+				DateTime LastCompact = MELRADEXBase.DBDateZero;
 				LastCompact = await ICMGlobals.g_cICMDb.ControlValueGetAsync("LastCompact", LastCompact);
 				// LastCompact defaults to DBDateZero, so a database never compacted is vacuumed on
 				// the first run. After that it runs again once more than 30 days have passed: 31
@@ -411,7 +410,7 @@ namespace ICM
 					{
 						// A failed VACUUM is logged and does not fail the method. LastCompact is
 						// not updated, so the compaction is tried again on the next run.
-						SPIBaseSource.SPI_AssertErrAttach(Exc);
+						MELRADEXBaseSource.MELRADEX_AssertErrAttach(Exc);
 					}
 				}
 
@@ -419,12 +418,12 @@ namespace ICM
 			}
 			catch (Exception Exc)
 			{
-				SPIBaseSource.SPI_AssertErrAttach(Exc);
+				MELRADEXBaseSource.MELRADEX_AssertErrAttach(Exc);
 				throw;
 			}
 			finally
 			{
-				SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
 			}
 		}
 
@@ -434,8 +433,8 @@ namespace ICM
 
 			try
 			{
-				RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.CatalogLocalImages"
-						, SPIBase.EnterExitTraceLevels.Medium);
+				RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.CatalogLocalImages"
+						, MELRADEXBase.EnterExitTraceLevels.Medium);
 
 				using (ICMContextWrapper EntitiesWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
 				{
@@ -494,7 +493,7 @@ namespace ICM
 							// user-event category, so cancellation is reported as a user action.
 							if (ICMGlobals.g_BusyCancelRequested)
 							{
-								throw new LandaRia.SPIException(SPIBaseSource.cSPI, null, 0, "Synchronization cancelled by user. "
+								throw new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, "Synchronization cancelled by user. "
 										, EventSeverity.Info, EventCategory.UserEvent, "");
 							}
 
@@ -543,9 +542,9 @@ namespace ICM
 						if (Files.Count() > 0)
 						{
 							int records = ICMGlobals.g_cICMDb.SaveChanges(EntitiesContext);
-							if ((records > 0) && SPIBaseSource.cSPI.cSPILog.LogIsActive)
+							if ((records > 0) && MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
 							{
-								SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("{0:n0} updates saved. ", records), true, true);
+								MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("{0:n0} updates saved. ", records), true, true);
 							}
 						}
 					}
@@ -554,12 +553,12 @@ namespace ICM
 			}
 			catch (Exception Exc)
 			{
-				SPIBaseSource.SPI_AssertErrAttach(Exc);
+				MELRADEXBaseSource.MELRADEX_AssertErrAttach(Exc);
 				throw;
 			}
 			finally
 			{
-				SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
 			}
 
 		}  //CatalogLocalImages - File System
@@ -570,7 +569,7 @@ namespace ICM
 
 			try
 			{
-				RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ReplaceTempIdsAsync", SPIBase.EnterExitTraceLevels.Medium);
+				RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ReplaceTempIdsAsync", MELRADEXBase.EnterExitTraceLevels.Medium);
 
 				List<int> TempImageIds = new List<int>();
 
@@ -607,9 +606,9 @@ namespace ICM
 							int NewImageId = NewImageIds[Idx];
 
 							// Log the change
-							if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+							if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
 							{
-								SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Changing TempImageId={0} to {1}", TempImageId, NewImageId), true, true);
+								MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Changing TempImageId={0} to {1}", TempImageId, NewImageId), true, true);
 							}
 
 							// Replace the ImageIds
@@ -649,12 +648,12 @@ namespace ICM
 											"Update Local_Images Set ImageId={0} where ImageId={1}", NewImageId, TempImageId);
 
 									// Replace any existing file
-									string MainImageFullPath = ICMGlobals.LocalImagePath(TempImageId);
+									string MainImageFullPath = ICMGlobals.LocalImagePath(TempImageId, Guid.Empty);
 									string NewMainFullPath = "";
 									if (File.Exists(MainImageFullPath))
 									{
-										NewMainFullPath = ICMGlobals.LocalImagePath(NewImageId);
-										string NewDir = SPIBaseSource.cSPI.SPI_GetDirFromPath(NewMainFullPath, false);
+										NewMainFullPath = ICMGlobals.LocalImagePath(NewImageId, Guid.Empty);
+										string NewDir = MELRADEXBaseSource.cMELRADEX.MELRADEX_GetDirFromPath(NewMainFullPath, false);
 										if (!Directory.Exists(NewDir))
 										{
 											Directory.CreateDirectory(NewDir);
@@ -671,7 +670,7 @@ namespace ICM
 										{
 											try
 											{
-												SPIBaseSource.cSPI.MoveFileWithRetry(ImageFullPath
+												MELRADEXBaseSource.cMELRADEX.MoveFileWithRetry(ImageFullPath
 														, ICMGlobals.LocalImagePath(NewImageId, PrimaryFileId));
 											}
 											catch (Exception)
@@ -689,7 +688,7 @@ namespace ICM
 												}
 												catch (Exception Exc)
 												{
-													SPIBaseSource.SPI_AssertErrAttach(Exc);
+													MELRADEXBaseSource.MELRADEX_AssertErrAttach(Exc);
 												}
 												throw; //////////////////////////
 											}
@@ -709,7 +708,7 @@ namespace ICM
 									}
 									catch (Exception Exc)
 									{
-										SPIBaseSource.SPI_AssertErrAttach(Exc);
+										MELRADEXBaseSource.MELRADEX_AssertErrAttach(Exc);
 									}
 
 									// Commit comes after the file moves, so the id change is kept
@@ -726,12 +725,12 @@ namespace ICM
 			}
 			catch (Exception Exc)
 			{
-				SPIBaseSource.SPI_AssertErrAttach(Exc);
+				MELRADEXBaseSource.MELRADEX_AssertErrAttach(Exc);
 				throw;
 			}
 			finally
 			{
-				SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
 			}
 		}
 

@@ -16,8 +16,8 @@ using VPEnumsLib;
 using LorsaVik;
 using LorsaVik.Models;
 using static ICM.ICMGlobals;
-using static ICM.SPIBaseSource;
-using static LandaRia.SPIBase;
+using static MELRADEXBaseSource;
+using static LandaRia.MELRADEXBase;
 
 namespace ICM
 {
@@ -30,18 +30,18 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cSPI.SPIEnter("SyncWithServer.PurgeOldFiles");
+                RoutineIdx = cMELRADEX.MELRADEXEnter("SyncWithServer.PurgeOldFiles");
                 UpdateProgressMessage("Deleting obsolete files...");
 
                 // Log files are kept for 40 days and backup files for 90 days. Both are judged by
                 // their last write time in UTC.
                 DateTime ExpireDate = DateTime.UtcNow.AddDays(-40);
-                if(Directory.Exists(cSPI.cSPILog.LogFolder) == true)
+                if(Directory.Exists(cMELRADEX.cMELRADEXLog.LogFolder) == true)
                 {
-                    var LogDir = new DirectoryInfo(cSPI.cSPILog.LogFolder);
-                    foreach (var LogFileInfo in LogDir.GetFiles("*.SPI_Log", SearchOption.TopDirectoryOnly))
+                    var LogDir = new DirectoryInfo(cMELRADEX.cMELRADEXLog.LogFolder);
+                    foreach (var LogFileInfo in LogDir.GetFiles("*.MELRADEX_Log", SearchOption.TopDirectoryOnly))
                     {
-                        if (LogFileInfo.LastWriteTimeUtc < ExpireDate) SPIBase.DeleteFileIfExists(LogFileInfo.FullName);
+                        if (LogFileInfo.LastWriteTimeUtc < ExpireDate) MELRADEXBase.DeleteFileIfExists(LogFileInfo.FullName);
                     }
                 }
 
@@ -52,40 +52,40 @@ namespace ICM
                     // Only the top folder is searched, so files in subfolders are never removed.
                     foreach (var LogFileInfo in LogDir.GetFiles("*,*.bak", SearchOption.TopDirectoryOnly))
                     {
-                        if (LogFileInfo.LastWriteTimeUtc < ExpireDate) SPIBase.DeleteFileIfExists(LogFileInfo.FullName);
+                        if (LogFileInfo.LastWriteTimeUtc < ExpireDate) MELRADEXBase.DeleteFileIfExists(LogFileInfo.FullName);
                     }
                 }
             }
-            catch (Exception ex) { SPI_AssertErrAttach(ex); throw; }
-            finally { cSPI.SPIExit(RoutineIdx); }
+            catch (Exception ex) { MELRADEX_AssertErrAttach(ex); throw; }
+            finally { cMELRADEX.MELRADEXExit(RoutineIdx); }
         }
         internal void ProvisionClub()
         {
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cSPI.SPIEnter("SyncWithServer.ProvisionClub");
+                RoutineIdx = cMELRADEX.MELRADEXEnter("SyncWithServer.ProvisionClub");
 
                 // Provisioning runs as a long-running tracked task so this call returns
                 // immediately. Completion is reported only through ProvisionClubCompleted.
-                m_ActiveTask = cSPI.TrackNewTask(
+                m_ActiveTask = cMELRADEX.TrackNewTask(
                     () =>
                     {
-                        cSPI.ExecuteAsyncFunction(() => ProvisionScopeAsync(), "ProvisionScopeAsync");
+                        cMELRADEX.ExecuteAsyncFunction(() => ProvisionScopeAsync(), "ProvisionScopeAsync");
                     },
                     "ProvisionScopeAsync",
                     TaskCreationOptions.LongRunning);
             }
-            catch (Exception ex) { SPI_AssertErrAttach(ex); throw; }
-            finally { cSPI.SPIExit(RoutineIdx); }
+            catch (Exception ex) { MELRADEX_AssertErrAttach(ex); throw; }
+            finally { cMELRADEX.MELRADEXExit(RoutineIdx); }
         }
         private async Task<bool> ProvisionScopeAsync()
         {
             int RoutineIdx = 0;
-            SPIException? SPIEx = null;
+            MELRADEXException? SPIEx = null;
             try
             {
-                RoutineIdx = cSPI.SPIEnter("SyncWithServer.ProvisionScopeAsync");
+                RoutineIdx = cMELRADEX.MELRADEXEnter("SyncWithServer.ProvisionScopeAsync");
 
                 // A new database is created only when the file is missing. An existing database is
                 // reused and its tables are brought up to date.
@@ -110,13 +110,13 @@ namespace ICM
             {
                 // The exception is not rethrown. It is handed to ProvisionClubCompleted in the
                 // finally block, so listeners always hear once, with null on success.
-                SPIEx = new SPIException(cSPI, ex, 0,"", EventSeverity.Error, EventCategory.Code);
+                SPIEx = new MELRADEXException(cMELRADEX, ex, 0,"", EventSeverity.Error, EventCategory.Code);
                 return false;
             }
             finally
             {
                 ProvisionClubCompleted?.Invoke(SPIEx);
-                cSPI.SPIExit(RoutineIdx);
+                cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
         #endregion
@@ -128,12 +128,12 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cSPI.SPIEnter("SyncWithServer.DeleteObsoleteImagesAsync");
+                RoutineIdx = cMELRADEX.MELRADEXEnter("SyncWithServer.DeleteObsoleteImagesAsync");
                 DateTime ExpireDate;
                 // The purge runs at most once every 30 days. On the very first run only the date
                 // is stored and the purge then continues.
-                var LastPurgeDate = await ICMGlobals.g_cICMDb.ControlValueGetAsync("LastObsoletePurge", SPIBase.DBDateZero);
-                if (LastPurgeDate == SPIBase.DBDateZero)
+                var LastPurgeDate = await ICMGlobals.g_cICMDb.ControlValueGetAsync("LastObsoletePurge", MELRADEXBase.DBDateZero);
+                if (LastPurgeDate == MELRADEXBase.DBDateZero)
                 {
                     await ICMGlobals.g_cICMDb.ControlValueSetAsync("LastObsoletePurge", DateTime.UtcNow); ;
                 }
@@ -163,20 +163,18 @@ namespace ICM
                     }
 
                     //----- get orphaned local images
-                    var OrphanedFiles = await EntityHelper.ExecuteLinqQueryAsync(() => EntitiesContext.LocalImages
-                       .Where(li => li.ModDate < ExpireDate && EntitiesContext.ClientImageFiles.Any(cif => cif.ImageId == li.ImageId && ((cif.Active == 0) || (cif.DeletedFlag == 1))))
-                       .ToListAsync(), "OrphanedFiles");
+                    var OrphanedFiles = await EntityHelper.ExecuteLinqQueryAsync(() => GetOrphanedImages(EntitiesContext, ExpireDate), "OrphanedFiles");
                     foreach (var iFile in OrphanedFiles)
                     {
                         // Cancellation is checked before each file, so a cancel leaves the
                         // removals made so far unsaved for this group.
-                        if (ICMGlobals.g_BusyCancelRequested) throw new SPIException(cSPI, null, 0, "Synchronization cancelled by user. ", EventSeverity.Info, EventCategory.Busy);
+                        if (ICMGlobals.g_BusyCancelRequested) throw new MELRADEXException(cMELRADEX, null, 0, "Synchronization cancelled by user. ", EventSeverity.Info, EventCategory.Busy);
 
                         var LocalImageFilePath = LocalImagePath(iFile.ImageId, iFile.FileId);
-                        if (cSPI.cSPILog.LogIsActive)cSPI.cSPILog.InsertMsg($"Deleting orphaned local {nameof(iFile.ImageId)}={iFile.ImageId}, {nameof(iFile.FileId)}={iFile.FileId}", true);
+                        if (cMELRADEX.cMELRADEXLog.LogIsActive)cMELRADEX.cMELRADEXLog.InsertMsg($"Deleting orphaned local {nameof(iFile.ImageId)}={iFile.ImageId}, {nameof(iFile.FileId)}={iFile.FileId}", true);
                         if (File.Exists(LocalImageFilePath) == true)
                         {
-                            SPIBase.DeleteFileIfExists(LocalImageFilePath);
+                            MELRADEXBase.DeleteFileIfExists(LocalImageFilePath);
                         }
                         EntitiesContext.LocalImages.Remove(iFile);
                         NumDeleted++;
@@ -189,59 +187,20 @@ namespace ICM
                         await ICMGlobals.g_cICMDb.SaveChangesAsync(EntitiesContext);
                     }
 
-                    //----- delete Images with no image files
-                    var OrphanedImages = await EntityHelper.ExecuteLinqQueryAsync(() => EntitiesContext.LocalImages
-                       .Where(li =>
-                             li.ModDate < ExpireDate
-                             && EntitiesContext.ClientMedals.Any(m => m.ImageId == li.ImageId && m.Rank >= 8)
-                             && li.FileId == Guid.Empty
-                             && !EntitiesContext.ClientImageFiles.Any(cif => cif.ImageId == li.ImageId))
-                       .ToListAsync(), "OrphanedImages");
-                    foreach (var iFile in OrphanedImages)
-                    {
-                        if (ICMGlobals.g_BusyCancelRequested) throw new SPIException(cSPI, null, 0, "Synchronization cancelled by user. ", EventSeverity.Info, EventCategory.Busy);
-
-                        var LocalImageFilePath = LocalImagePath(iFile.ImageId, iFile.FileId);
-                        if (cSPI.cSPILog.LogIsActive)cSPI.cSPILog.InsertMsg($"Deleting orphaned local {nameof(iFile.ImageId)}={iFile.ImageId}, {nameof(iFile.FileId)}={iFile.FileId}", true);
-                        if (File.Exists(LocalImageFilePath) == true)
-                        {
-                            SPIBase.DeleteFileIfExists(LocalImageFilePath);
-                        }
-                        EntitiesContext.LocalImages.Remove(iFile);
-                        NumDeleted++;
-                        UpdateProgressMessage("Deleting obsolete local images...\r\n" + $"{NumDeleted:n0} obsolete files deleted");
-                    }
-
-                    if (OrphanedImages.Count > 0)
-                    {
-                        var NumUpdates = await ICMGlobals.g_cICMDb.SaveChangesAsync(EntitiesContext);
-                        if (NumUpdates > 0 && cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg($"{NumUpdates:n0} updates saved. ");
-                    }
-
                     //----- delete images with no links to competitions
-                    var CompIdsToKeep = await EntityHelper.ExecuteLinqQueryAsync(() => EntitiesContext.Competitions.Select(c => c.CompetitionId).Take(cMaxChunkSizeForImageIds).ToListAsync(), "CompIdsToKeep");
-                    // These are thumbnails not changed since ExpireDate whose competition matches
-                    // no stored competition, visible non-deleted competition link, or purchase
-                    // link.
-                    var OrphanedImageIds = await EntityHelper.ExecuteLinqQueryAsync(() => EntitiesContext.LocalImages
-                        .Where(li => li.FileId == Guid.Empty
-                            && li.ModDate < ExpireDate
-                            && !EntitiesContext.Competitions.Any(c => c.CompetitionId == li.CompetitionId 
-								|| EntitiesContext.CompetitionLinks.Any(cl => cl.CompetitionId == li.CompetitionId && cl.DeletedFlag == 0 && cl.Hidden == 0)
-                                || EntitiesContext.PurchaseLinks.Any(pl => pl.CompetitionId == li.CompetitionId )
-							)
-                            )
-                        .Select(li => li.ImageId)
-                        .ToListAsync(), "OrphanedImageIds");
+                    var CompIdsToKeep = await EntityHelper.ExecuteLinqQueryAsync(() => GetCompIdsToKeep(EntitiesContext), "CompIdsToKeep");
+                    // Images the server no longer has were handled above, so they are left out
+                    // here.
+                    var OrphanedImageIds = await EntityHelper.ExecuteLinqQueryAsync(() => GetOrphanedImageIds(EntitiesContext), "OrphanedImageIds");
 
-                    // Only thumbnail rows are released here. Full-size rows for the same ImageId
-                    // are left alone.
-                    var LocalImagesToRelease = await EntityHelper.ExecuteLinqQueryAsync(() => EntitiesContext.LocalImages
-                        .Where(li => li.FileId == Guid.Empty && OrphanedImageIds.Contains(li.ImageId))
-                        .ToListAsync(), "LocalImagesToRelease");
+                    // These are local images not changed since ExpireDate that are in no
+                    // competition kept locally. Only thumbnail rows are released here. Full-size
+                    // rows for the same ImageId are left alone.
+                    var LocalImagesToRelease = (await EntityHelper.ExecuteLinqQueryAsync(() => GetLocalImagesIfTooOld(EntitiesContext, ExpireDate, CompIdsToKeep, OrphanedImageIds), "LocalImagesToRelease"))
+                        .Where(li => li.FileId == Guid.Empty).ToList();
                     foreach (var iFile in LocalImagesToRelease)
                     {
-                        SPIBase.DeleteFileIfExists(ICMGlobals.LocalImagePath(iFile.ImageId,iFile.FileId));
+                        MELRADEXBase.DeleteFileIfExists(ICMGlobals.LocalImagePath(iFile.ImageId,iFile.FileId));
                         EntitiesContext.LocalImages.Remove(iFile);
                         NumDeleted++;
                         ICMGlobals.g_cICMDb.SaveChanges(EntitiesContext);
@@ -253,8 +212,8 @@ namespace ICM
                 await ICMGlobals.g_cICMDb.ControlValueSetAsync("LastObsoletePurge", DateTime.UtcNow); ;
                 return true;
             }
-            catch (Exception ex) { SPI_AssertErrAttach(ex); throw; }
-            finally { cSPI.SPIExit(RoutineIdx); }
+            catch (Exception ex) { MELRADEX_AssertErrAttach(ex); throw; }
+            finally { cMELRADEX.MELRADEXExit(RoutineIdx); }
         }
         //================================================================================
         private async Task<bool> UploadThumbnailsAsync()
@@ -262,28 +221,24 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cSPI.SPIEnter("SyncWithServer.UploadThumbnailsAsync");
+                RoutineIdx = cMELRADEX.MELRADEXEnter("SyncWithServer.UploadThumbnailsAsync");
 
                var cBlobSupport = new BlobSupport(ICMGlobals.g_MainWindow.SelectedHostingRegion);
                 //// Get the thumbnails needing upload
-                var ThumbUploads = new List<LorsaVik.Models.Image>();
+                var ThumbUploads = new List<ThumbInfo>();
                 using (var EntitiesWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
                     var EntitiesContext = EntitiesWrapper.ICMContext;
 
-                    // This uses the same candidate filter as the download check: thumbnail rows
-                    // (FileId Guid.Empty) that are unmarked or whose ModDate is more than 2
+                    // Thumbnail rows (FileId Guid.Empty) not marked with the image's
+                    // ThumbFileDate that are unmarked or whose local file was written more than 2
                     // minutes past AlterDate. The 2-minute slack absorbs small clock and file-time
                     // differences.
-                    var ThumbsNeedingUpload = await EntityHelper.ExecuteLinqQueryAsync(
-                                () => EntitiesContext.LocalImages.Where(li => li.FileId == Guid.Empty
-                                        && (li.AlterDate == DBDateZero || li.AlterDate < li.ModDate.AddMinutes(-2)))
-                                    .Join(EntitiesContext.Images, 
-                                           li => li.ImageId, 
-                                           i => i.ImageId, 
-                                           (li, i) => new { Image = i, LocalModDate = li.ModDate })
-                                    .ToListAsync(),
-                                "PossibleThumbUploads");
+                    var ThumbsNeedingUpload = (await EntityHelper.ExecuteLinqQueryAsync(() => getLocalImages(EntitiesContext), "PossibleThumbUploads"))
+                                    .Select(x => new { x.li, Image = new ThumbInfo { ImageId = x.li.ImageId, ThumbFileDate = x.ServerThumbDate },
+                                                       LocalModDate = File.GetLastWriteTimeUtc(LocalImagePath(x.li.ImageId, Guid.Empty)) })
+                                    .Where(x => x.li.AlterDate == DBDateZero || x.li.AlterDate < x.LocalModDate.AddMinutes(-2))
+                                    .ToList();
                     // Check ThumbFileDate
                     foreach (var ThumbNeedingUpload in ThumbsNeedingUpload)
                     {
@@ -306,14 +261,14 @@ namespace ICM
                 //// Upload the thumbnails
                 foreach (var ThumbUpload in ThumbUploads)
                 {
-                    if (ICMGlobals.g_BusyCancelRequested) throw new SPIException(cSPI, null, 0, "Synchronization cancelled by user. ", EventSeverity.Info, EventCategory.Busy);
+                    if (ICMGlobals.g_BusyCancelRequested) throw new MELRADEXException(cMELRADEX, null, 0, "Synchronization cancelled by user. ", EventSeverity.Info, EventCategory.Busy);
 
                     var FilePath = ICMGlobals.LocalImagePath(ThumbUpload.ImageId, Guid.Empty);
                     var fileLastWriteTimeUtc = File.GetLastWriteTimeUtc(FilePath);
                     var FileInfo = new FileInfo(FilePath);
 
                     UpdateProgressMessage(string.Format("Uploading thumbnail for {0}={1}", nameof(ThumbUpload.ImageId), ThumbUpload.ImageId));
-                    if (cSPI.cSPILog.LogIsActive)cSPI.cSPILog.InsertMsg(string.Format("Uploading thumbnail for {0}={1}, {2}={3}", nameof(ThumbUpload.ImageId), ThumbUpload.ImageId ,nameof(ThumbUpload.ThumbFileDate), ThumbUpload.ThumbFileDate));
+                    if (cMELRADEX.cMELRADEXLog.LogIsActive)cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Uploading thumbnail for {0}={1}, {2}={3}", nameof(ThumbUpload.ImageId), ThumbUpload.ImageId ,nameof(ThumbUpload.ThumbFileDate), ThumbUpload.ThumbFileDate));
 
                     await cBlobSupport.UploadBlobAsync(ThumbUpload.ImageId, Guid.Empty, FilePath);
 
@@ -343,8 +298,8 @@ namespace ICM
                 m_NumThumbnailsToUpload = 0;
                 return true;
             }
-            catch (Exception ex) { SPI_AssertErrAttach(ex); throw; }
-            finally { cSPI.SPIExit(RoutineIdx); }
+            catch (Exception ex) { MELRADEX_AssertErrAttach(ex); throw; }
+            finally { cMELRADEX.MELRADEXExit(RoutineIdx); }
         }
         #endregion
 
@@ -355,7 +310,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cSPI.SPIEnter("SyncWithServer.UploadFilesAsync");
+                RoutineIdx = cMELRADEX.MELRADEXEnter("SyncWithServer.UploadFilesAsync");
 
                 var cBlobSupport = new BlobSupport(ICMGlobals.g_MainWindow.SelectedHostingRegion);
 
@@ -364,17 +319,13 @@ namespace ICM
                     var EntitiesContext = EntitiesWrapper.ICMContext;
 
                     // Rows with a non-empty FileId are full-size files. Joining on FileId keeps
-                    // only rows that still have a ClientImageFiles record.
-                    var FileUploads = await EntityHelper.ExecuteLinqQueryAsync(
-                        () =>
-                            EntitiesContext.LocalImages
-                            .Where(li => li.FileId != Guid.Empty
-                                && (li.AlterDate == DBDateZero || li.AlterDate < li.ModDate.AddMinutes(-2))
-                                )
-                            .Join(EntitiesContext.ClientImageFiles, li => li.FileId, cif => cif.FileId, (li, cif) => new { Image = cif.Image, ImagFile = cif })
-                            .Include(a => a.Image)
-                            .ToListAsync(),
-                        "FileUploads");
+                    // only rows that still have an ImageFiles record; those that are unmarked or
+                    // whose local file was written more than 2 minutes past AlterDate are sent.
+                    var FileUploads = (await EntityHelper.ExecuteLinqQueryAsync(() => getImagesForLocalImages(EntitiesContext), "FileUploads"))
+                            .Where(x => x.li.AlterDate == DBDateZero || x.li.AlterDate < File.GetLastWriteTimeUtc(LocalImagePath(x.li.ImageId, x.li.FileId)).AddMinutes(-2))
+                            .Select(x => new { ImagFile = new FileToTransfer { ImageId = x.li.ImageId, FileId = x.li.FileId, FileDate = x.ServerFileDate,
+                                                                               ImageSizeK = (int)((new FileInfo(LocalImagePath(x.li.ImageId, x.li.FileId)).Length + 1023) / 1024) } })
+                            .ToList();
                     m_NumFilesToUpload = FileUploads.Count;
                     // Sizes are summed in kilobytes from ImageSizeK, while m_TotalBytesSent below
                     // counts real bytes read from the file on disk.
@@ -382,7 +333,7 @@ namespace ICM
 
                     foreach (var FileUpload in FileUploads)
                     {
-                        if (ICMGlobals.g_BusyCancelRequested) throw new SPIException(cSPI, null, 0, "Synchronization cancelled by user. ", EventSeverity.Info, EventCategory.Busy);
+                        if (ICMGlobals.g_BusyCancelRequested) throw new MELRADEXException(cMELRADEX, null, 0, "Synchronization cancelled by user. ", EventSeverity.Info, EventCategory.Busy);
 
                         var FilePath = ICMGlobals.LocalImagePath(FileUpload.ImagFile.ImageId, FileUpload.ImagFile.FileId);
                         var FileInfo = new FileInfo(FilePath);
@@ -406,8 +357,8 @@ namespace ICM
                 }
                 return true;
             }
-            catch (Exception ex) { SPI_AssertErrAttach(ex); throw; }
-            finally { cSPI.SPIExit(RoutineIdx); }
+            catch (Exception ex) { MELRADEX_AssertErrAttach(ex); throw; }
+            finally { cMELRADEX.MELRADEXExit(RoutineIdx); }
         }
         //================================================================================
         private async Task<ThumbsResponse> IdentifyThumbsToDownloadAsync()
@@ -416,7 +367,7 @@ namespace ICM
             var Response = new ThumbsResponse();
             try
             {
-                RoutineIdx = cSPI.SPIEnter("SyncWithServer.IdentifyThumbsToDownloadAsync");
+                RoutineIdx = cMELRADEX.MELRADEXEnter("SyncWithServer.IdentifyThumbsToDownloadAsync");
                 using (var EntitiesWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
                     var EntitiesContext = EntitiesWrapper.ICMContext;
@@ -426,28 +377,29 @@ namespace ICM
                     // These are competitions that fall within either the full-image date range or
                     // the thumbnail date range. Their ids drive the thumbnail work.
                     var CompsToProcess = await EntityHelper.ExecuteLinqQueryAsync(() => (from c in EntitiesContext.Competitions
+                                                                           join lc in EntitiesContext.LocalCompetitions on c.CompetitionId equals lc.CompetitionId
                                                                            where ( c.CompDate >= m_MinCompDateFull && c.CompDate <= m_MaxCompDateFull)
                                                                                  || (c.CompDate >= m_MinCompDateThumb && c.CompDate <= m_MaxCompDateThumb)
-                                                                           select new CompToProcess { CompetitionId = c.CompetitionId, CompetitionTitle = c.CompetitionTitle, CompDate = c.CompDate, LocalImagesOption = c.LocalImagesOption }).ToListAsync(), "CompsToProcess");
+                                                                           select new CompToProcess { CompetitionId = c.CompetitionId, CompetitionTitle = c.CompetitionTitle, CompDate = c.CompDate, CloseDate = c.CloseDate, LocalImagesOption = lc.LocalImagesOption }).ToListAsync(), "CompsToProcess");
                     CompIdsToProcessForThumbs = CompsToProcess.Select(c => c.CompetitionId).ToList();
 
-                    // Full images are wanted for every competition set to AllPurchasedOrWon.
-                    // Competitions set to WonOrHighestMedal qualify only when they fall inside the
+                    // Full images are wanted for every competition set to AlwaysFull.
+                    // Competitions set to AutoFull qualify only when they fall inside the
                     // full-image range.
                     Response.CompIdsToProcessForImages = CompsToProcess.Where(c =>  
-                                                                          c.LocalImagesOption == (byte)Comp_LocalImagesOption.AllPurchasedOrWon
+                                                                          c.LocalImagesOption == (byte)Comp_LocalImagesOption.AlwaysFull
                                                                           ||(c.CompDate >= m_MinCompDateFull && c.CloseDate <= m_MaxCompDateFull 
-                                                                            && c.LocalImagesOption == (byte)Comp_LocalImagesOption.WonOrHighestMedal)
+                                                                            && c.LocalImagesOption == (byte)Comp_LocalImagesOption.AutoFull)
                                                                        ).Select(c => c.CompetitionId).ToList();
 
-                    if (cSPI.cSPILog.LogIsActive)
+                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
                     {
-                        cSPI.cSPILog.InsertMsg("Selecting images for these competitions:\r\n"
+                        cMELRADEX.cMELRADEXLog.InsertMsg("Selecting images for these competitions:\r\n"
                             + string.Format("MinCompDateThumb={0}, MaxCompDateThumb={1}, MinCompDateFull={2}, MaxCompDateFull={3}"
                             , this.m_MinCompDateThumb, this.m_MaxCompDateThumb, this.m_MinCompDateFull, this.m_MaxCompDateFull));
                         foreach (var item in CompsToProcess)
                         {
-                            cSPI.cSPILog.InsertMsg(string.Format("CompDate={0}, CompetitionTitle={1}, CompetitionId={2}, LocalImagesOption={3}"
+                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("CompDate={0}, CompetitionTitle={1}, CompetitionId={2}, LocalImagesOption={3}"
                                 , item.CompDate, item.CompetitionTitle, item.CompetitionId.ToString(), ((Comp_LocalImagesOption)item.LocalImagesOption).ToString()));
                         }
                     }
@@ -455,17 +407,17 @@ namespace ICM
                     UpdateProgressMessage("Identifying thumbnails to download...");
                     Response.ThumbsToDownload = new List<ThumbInfo>();
                     // A thumbnail row is a LocalImages row whose FileId is Guid.Empty. A row is a
-                    // candidate when it was never marked (AlterDate is DBDateZero) or when it was
-                    // changed more than 2 minutes after its last mark.
-                    var PossibleThumbsToDownload = await EntityHelper.ExecuteLinqQueryAsync(
-                                () => EntitiesContext.LocalImages.Where(li => li.FileId == Guid.Empty
-                                        && (li.AlterDate == DBDateZero || li.AlterDate < li.ModDate.AddMinutes(-2)))
-                                    .Join(EntitiesContext.Images, 
-                                           li => li.ImageId, 
-                                           i => i.ImageId, 
-                                           (li, i) => new ThumbInfo {ImageId=i.ImageId, ThumbFileDate = i.ThumbFileDate, LocalModDate = li.ModDate })
-                                    .ToListAsync(),
-                                "PossibleThumbsToDownload");
+                    // candidate when it is not marked with the image's ThumbFileDate; the local
+                    // file's write time is then compared below.
+                    var PossibleThumbsToDownload = (await EntityHelper.ExecuteLinqQueryAsync(() => getLocalImages(EntitiesContext), "PossibleThumbsToDownload"))
+                                    .Select(x => new ThumbInfo { ImageId = x.li.ImageId, ThumbFileDate = x.ServerThumbDate, LocalModDate = File.GetLastWriteTimeUtc(LocalImagePath(x.li.ImageId, Guid.Empty)) })
+                                    .ToList();
+                    // Images of the competitions to process that have no local thumbnail yet.
+                    PossibleThumbsToDownload.AddRange(await EntityHelper.ExecuteLinqQueryAsync(() => EntitiesContext.Images
+                                    .Where(i => EntitiesContext.ImagesInCompetitions.Any(iic => iic.ImageId == i.ImageId && CompIdsToProcessForThumbs.Contains(iic.CompetitionId))
+                                             && !EntitiesContext.LocalImages.Any(li => li.ImageId == i.ImageId && li.FileId == Guid.Empty))
+                                    .Select(i => new ThumbInfo { ImageId = i.ImageId, ThumbFileDate = i.ThumbFileDate, ThumbSizeK = i.ThumbSizeK, LocalModDate = DBDateZero })
+                                    .ToListAsync(), "NewThumbsToDownload"));
                     // Check ThumbFileDate
                     foreach (var possibleThumbToDownload in PossibleThumbsToDownload)
                     {
@@ -484,8 +436,8 @@ namespace ICM
                 }
                 return Response;
             }
-            catch (Exception ex) { SPI_AssertErrAttach(ex); throw; }
-            finally { cSPI.SPIExit(RoutineIdx); }
+            catch (Exception ex) { MELRADEX_AssertErrAttach(ex); throw; }
+            finally { cMELRADEX.MELRADEXExit(RoutineIdx); }
         }
         #endregion
     }

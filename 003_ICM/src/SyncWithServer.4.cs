@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using VPEnumsLib;
 using LorsaVik;
 using LorsaVik.Models;
-using Telerik.Licensing;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
 using SPICryptoLib;
@@ -34,7 +33,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyAwardGrantedDeletesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyAwardGrantedDeletesAsync");
 
                 // Fifty ids per statement keeps the generated IN list short. With 120 ids the loop
                 // runs three times, deleting 50, 50 and then 20.
@@ -82,12 +81,12 @@ namespace ICM
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -103,7 +102,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyCompAwardSetDeletesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyCompAwardSetDeletesAsync");
 
                 using (ICMContextWrapper EntitiesWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
@@ -125,12 +124,12 @@ namespace ICM
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -145,7 +144,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyCompetitionGroupDeletesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyCompetitionGroupDeletesAsync");
 
                 using (ICMContextWrapper EntitiesWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
@@ -161,12 +160,12 @@ namespace ICM
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -181,7 +180,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyCompetitionJudgeDeletesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyCompetitionJudgeDeletesAsync");
 
                 int MaxInBatch = 50;
                 while (ICMUpdates.CompetitionJudgeDeletes.Count > 0)
@@ -214,12 +213,12 @@ namespace ICM
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -234,7 +233,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyCompetitionLevelDeletesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyCompetitionLevelDeletesAsync");
 
                 int MaxInBatch = 50;
                 while (ICMUpdates.CompetitionLevelDeletes.Count > 0)
@@ -275,12 +274,12 @@ namespace ICM
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -295,7 +294,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyCompetitionDeletesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyCompetitionDeletesAsync");
 
                 int MaxInBatch = 50;
                 while (ICMUpdates.CompetitionDeletes.Count > 0)
@@ -328,12 +327,12 @@ namespace ICM
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -348,7 +347,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyCompTypeAwardSetDeletesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyCompTypeAwardSetDeletesAsync");
 
                 using (ICMContextWrapper EntitiesWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
@@ -365,12 +364,12 @@ namespace ICM
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -385,7 +384,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyImageFileDeletesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyImageFileDeletesAsync");
 
                 int MaxInBatch = 50;
                 while (ICMUpdates.ImageFileDeletes.Count > 0)
@@ -417,12 +416,12 @@ namespace ICM
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -436,7 +435,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyImageJudgingDeletesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyImageJudgingDeletesAsync");
 
                 int MaxInBatch = 50;
                 while (ICMUpdates.ImageJudgingDeletes.Count > 0)
@@ -468,12 +467,12 @@ namespace ICM
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -487,7 +486,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyImageReviewDeletesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyImageReviewDeletesAsync");
 
                 int MaxInBatch = 50;
                 while (ICMUpdates.ImageReviewDeletes.Count > 0)
@@ -519,12 +518,12 @@ namespace ICM
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -539,7 +538,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyImageDeletesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyImageDeletesAsync");
 
                 int MaxInBatch = 50;
                 while (ICMUpdates.ImageDeletes.Count > 0)
@@ -573,12 +572,12 @@ namespace ICM
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -594,7 +593,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyImageSeqDeletesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyImageSeqDeletesAsync");
 
                 int MaxInBatch = 50;
                 while (ICMUpdates.ImageSeqDeletes.Count > 0)
@@ -628,12 +627,12 @@ namespace ICM
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -648,7 +647,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyImageInCompetitionDeletesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyImageInCompetitionDeletesAsync");
 
                 int MaxInBatch = 50;
                 while (ICMUpdates.ImageInCompetitionDeletes.Count > 0)
@@ -684,12 +683,12 @@ namespace ICM
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -704,7 +703,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyReviewStdCmt2DeletesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyReviewStdCmt2DeletesAsync");
 
                 using (ICMContextWrapper EntitiesWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
@@ -723,12 +722,12 @@ namespace ICM
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
     }

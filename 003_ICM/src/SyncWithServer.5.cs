@@ -27,9 +27,9 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                // Each routine is wrapped in SPIEnter/SPIExit. RoutineIdx starts at 0 so that the
-                // finally block can still call SPIExit if SPIEnter throws.
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyShowStyleDeletesAsync");
+                // Each routine is wrapped in MELRADEXEnter/MELRADEXExit. RoutineIdx starts at 0 so that the
+                // finally block can still call MELRADEXExit if MELRADEXEnter throws.
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyShowStyleDeletesAsync");
 
                 using (var EntitiesWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
@@ -53,12 +53,12 @@ namespace ICM
                 // The exception is attached for diagnostics and then rethrown, so the caller stops
                 // applying the remaining steps. Batches already saved by the batched routines stay
                 // committed, and their items have already been removed from the lists.
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -73,7 +73,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyExportDefnDeletesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyExportDefnDeletesAsync");
 
                 using (var EntitiesWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
@@ -92,12 +92,12 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -112,7 +112,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyUserCompetitionLevelDeletesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyUserCompetitionLevelDeletesAsync");
 
                 // Deletes are taken from the front of the list in chunks of 50, and each chunk
                 // gets its own context. The loop drains ICMUpdates.UserCompetitionLevelDeletes, so
@@ -155,12 +155,12 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -175,7 +175,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyUserDeletesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyUserDeletesAsync");
 
                 // Same chunking as the other batched routines. ICMUpdates.UserDeletes is consumed
                 // and left empty.
@@ -213,12 +213,12 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -233,7 +233,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyUserInClubDeletesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyUserInClubDeletesAsync");
 
                 // Chunks of 50 come off the front of ICMUpdates.UserInClubDeletes and the list is
                 // left empty. Membership rows are deleted one by one with parameters.
@@ -274,12 +274,12 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -294,7 +294,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyAwardUpdatesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyAwardUpdatesAsync");
 
                 using (var EntitiesWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
@@ -359,12 +359,12 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -379,7 +379,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyAwardSetUpdatesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyAwardSetUpdatesAsync");
 
                 using (var EntitiesWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
@@ -421,12 +421,12 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -441,7 +441,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyAwardGrantedUpdatesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyAwardGrantedUpdatesAsync");
 
                 // Batches of 50 are each saved in a fresh context, so tracked entities do not pile
                 // up. ICMUpdates.AwardGrantedUpdates is drained by this loop.
@@ -528,12 +528,12 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -548,7 +548,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyCompAwardSetUpdatesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyCompAwardSetUpdatesAsync");
 
                 using (var EntitiesWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
@@ -598,12 +598,12 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
     }

@@ -1,3 +1,7 @@
+using System;
+using System.Threading.Tasks;
+using System.Collections.Generic;
+using System.Linq;
 using VPAPIMessagesLib;
 using VPEnumsLib;
 using LorsaVik;
@@ -19,12 +23,12 @@ namespace ICM
                 return true;
             }
 
-            // RoutineIdx starts at 0 so the finally block has a value to pass to SPIExit, even if
-            // SPIEnter itself throws.
+            // RoutineIdx starts at 0 so the finally block has a value to pass to MELRADEXExit, even if
+            // MELRADEXEnter itself throws.
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyCompetitionGroupUpdatesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyCompetitionGroupUpdatesAsync");
                 using (ICMContextWrapper EntitiesWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
                     ICMContext EntitiesContext = EntitiesWrapper.ICMContext;
@@ -79,12 +83,12 @@ namespace ICM
             {
                 // The exception is attached to the error log and then rethrown unchanged. So true
                 // is returned only when every save has succeeded.
-                SPIBaseSource.SPI_AssertErrAttach(Ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(Ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
             return true;
 
@@ -100,7 +104,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyCompetitionJudgeUpdatesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyCompetitionJudgeUpdatesAsync");
                 using (ICMContextWrapper EntitiesWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
                     ICMContext EntitiesContext = EntitiesWrapper.ICMContext;
@@ -142,12 +146,12 @@ namespace ICM
             }
             catch (Exception Ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(Ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(Ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
             return true;
         }
@@ -162,7 +166,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyCompetitionLevelUpdatesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyCompetitionLevelUpdatesAsync");
                 using (ICMContextWrapper EntitiesWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
                     ICMContext EntitiesContext = EntitiesWrapper.ICMContext;
@@ -203,12 +207,12 @@ namespace ICM
             }
             catch (Exception Ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(Ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(Ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
             return true;
         }
@@ -223,7 +227,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyCompetitionUpdatesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyCompetitionUpdatesAsync");
                 int MaxInBatch = 50;
                 // The input list is consumed in place, so the caller's CompetitionUpdates is empty
                 // afterwards. Batches are taken from the front in order. For example, 120 items
@@ -319,12 +323,12 @@ namespace ICM
             }
             catch (Exception Ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(Ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(Ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
             return true;
         }
@@ -339,7 +343,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyCompTypeAwardSetUpdatesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyCompTypeAwardSetUpdatesAsync");
                 using (ICMContextWrapper EntitiesWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
                     ICMContext EntitiesContext = EntitiesWrapper.ICMContext;
@@ -396,12 +400,12 @@ namespace ICM
             }
             catch (Exception Ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(Ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(Ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
             return true;
         }
@@ -416,7 +420,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.ApplyImageFileUpdatesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.ApplyImageFileUpdatesAsync");
                 int MaxInBatch = 50;
                 // Same batching as competitions. The ImageFileUpdates list is emptied as it goes,
                 // in steps of at most 50 from the front.
@@ -489,12 +493,12 @@ namespace ICM
             }
             catch (Exception Ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(Ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(Ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
             return true;
         }

@@ -1,12 +1,9 @@
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using WelviRo;
-using SPIDataAccessLib;
 using SPIImagingLib;
-using SPIMessagesLib;
 using LandaRia;
 using VallaDex;
-using SPIStdLib;
 using GalbeTec;
 using System;
 using System.Collections.Generic;
@@ -32,9 +29,6 @@ namespace ICM;
 
 internal partial class SyncWithServer : IDisposable
 {
-  private bool ApplyImageJudgingUpdates_FirstPass;
-  private bool ApplyImageReviewUpdates_FirstPass;
-  internal int DownloadChangesApplied { get; set; }
 
   // <<<-CODE REVIEW DONE
   private async Task<bool> ApplyImageJudgingUpdatesAsync(ICMUpdates ICMUpdates)
@@ -45,7 +39,7 @@ internal partial class SyncWithServer : IDisposable
     // <><><> Process the updates in batches <><><>
     int RoutineIdx = 0;
     try {
-      RoutineIdx = SPIBaseSource.cSPI.SPIEnter ("SyncWithServer.ApplyImageJudgingUpdatesAsync");
+      RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter ("SyncWithServer.ApplyImageJudgingUpdatesAsync");
 
 
       // Process in batches
@@ -81,7 +75,7 @@ internal partial class SyncWithServer : IDisposable
           // from deleting rows that earlier batches just inserted. The field must be set back to
           // true before each sync, or a later full refresh skips the delete.
           if (ApplyImageJudgingUpdates_FirstPass == true
-            && (ICMUpdates.Flags & 1024) != 0) {
+            && (ICMUpdates.Flags & ICMUpdates.ICMUpdates_Flags.RefreshImageJudgings) != 0) {
             ApplyImageJudgingUpdates_FirstPass = false;
 
             // Delete all the data for the club before processing it
@@ -138,12 +132,12 @@ internal partial class SyncWithServer : IDisposable
 
       return true;
     } catch (Exception ex) {
-      SPIBaseSource.SPI_AssertErrAttach (ex);
+      MELRADEXBaseSource.MELRADEX_AssertErrAttach (ex);
       // The error is attached to the diagnostics trace and rethrown, so the caller sees the
       // failure; false is never returned.
       throw; } finally {
-      // Always pairs with the SPIEnter call, even when the method fails partway through.
-      SPIBaseSource.cSPI.SPIExit (RoutineIdx); }
+      // Always pairs with the MELRADEXEnter call, even when the method fails partway through.
+      MELRADEXBaseSource.cMELRADEX.MELRADEXExit (RoutineIdx); }
   } // End of ApplyImageJudgingUpdatesAsync
 
   // <<<-CODE REVIEW DONE
@@ -155,7 +149,7 @@ internal partial class SyncWithServer : IDisposable
     // <><><> Process the updates in batches <><><>
     int RoutineIdx = 0;
     try {
-      RoutineIdx = SPIBaseSource.cSPI.SPIEnter ("SyncWithServer.ApplyImageReviewUpdatesAsync");
+      RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter ("SyncWithServer.ApplyImageReviewUpdatesAsync");
 
 
       // Process in batches
@@ -184,7 +178,7 @@ internal partial class SyncWithServer : IDisposable
           // Same one-time rule as judgings, but keyed on flag bit 2048 and its own first-pass
           // field, so judgings and reviews can be fully refreshed independently of each other.
           if (ApplyImageReviewUpdates_FirstPass == true
-            && (ICMUpdates.Flags & 2048) != 0) {
+            && (ICMUpdates.Flags & ICMUpdates.ICMUpdates_Flags.RefreshImageReviews) != 0) {
             ApplyImageReviewUpdates_FirstPass = false;
 
             // Delete all the data for the club before processing it
@@ -255,9 +249,9 @@ internal partial class SyncWithServer : IDisposable
 
       return true;
     } catch (Exception ex) {
-      SPIBaseSource.SPI_AssertErrAttach (ex);
+      MELRADEXBaseSource.MELRADEX_AssertErrAttach (ex);
       throw; } finally {
-      SPIBaseSource.cSPI.SPIExit (RoutineIdx); }
+      MELRADEXBaseSource.cMELRADEX.MELRADEXExit (RoutineIdx); }
   } // End of ApplyImageReviewUpdatesAsync
 
   // <<<-CODE REVIEW DONE
@@ -269,7 +263,7 @@ internal partial class SyncWithServer : IDisposable
     // <><><> Process the updates in batches <><><>
     int RoutineIdx = 0;
     try {
-      RoutineIdx = SPIBaseSource.cSPI.SPIEnter ("SyncWithServer.ApplyImageUpdatesAsync");
+      RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter ("SyncWithServer.ApplyImageUpdatesAsync");
 
 
       // Process in batches
@@ -350,9 +344,9 @@ internal partial class SyncWithServer : IDisposable
 
       return true;
     } catch (Exception ex) {
-      SPIBaseSource.SPI_AssertErrAttach (ex);
+      MELRADEXBaseSource.MELRADEX_AssertErrAttach (ex);
       throw; } finally {
-      SPIBaseSource.cSPI.SPIExit (RoutineIdx); }
+      MELRADEXBaseSource.cMELRADEX.MELRADEXExit (RoutineIdx); }
   } // End of ApplyImageUpdatesAsync
 
   // <<<-CODE REVIEW DONE
@@ -364,7 +358,7 @@ internal partial class SyncWithServer : IDisposable
     // <><><> Process the updates in batches <><><>
     int RoutineIdx = 0;
     try {
-      RoutineIdx = SPIBaseSource.cSPI.SPIEnter ("SyncWithServer.ApplyImageSeqUpdatesAsync");
+      RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter ("SyncWithServer.ApplyImageSeqUpdatesAsync");
 
 
       // Process in batches
@@ -426,9 +420,9 @@ internal partial class SyncWithServer : IDisposable
 
       return true;
     } catch (Exception ex) {
-      SPIBaseSource.SPI_AssertErrAttach (ex);
+      MELRADEXBaseSource.MELRADEX_AssertErrAttach (ex);
       throw; } finally {
-      SPIBaseSource.cSPI.SPIExit (RoutineIdx); }
+      MELRADEXBaseSource.cMELRADEX.MELRADEXExit (RoutineIdx); }
   } // End of ApplyImageSeqUpdatesAsync
 
   // <<<-CODE REVIEW DONE
@@ -440,7 +434,7 @@ internal partial class SyncWithServer : IDisposable
     // <><><> Process the updates in batches <><><>
     int RoutineIdx = 0;
     try {
-      RoutineIdx = SPIBaseSource.cSPI.SPIEnter ("SyncWithServer.ApplyImageInCompetitionUpdatesAsync");
+      RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter ("SyncWithServer.ApplyImageInCompetitionUpdatesAsync");
 
 
       // Process in batches
@@ -515,8 +509,8 @@ internal partial class SyncWithServer : IDisposable
 
       return true;
     } catch (Exception ex) {
-      SPIBaseSource.SPI_AssertErrAttach (ex);
+      MELRADEXBaseSource.MELRADEX_AssertErrAttach (ex);
       throw; } finally {
-      SPIBaseSource.cSPI.SPIExit (RoutineIdx); }
+      MELRADEXBaseSource.cMELRADEX.MELRADEXExit (RoutineIdx); }
   } // End of ApplyImageInCompetitionUpdatesAsync
 } // End of class

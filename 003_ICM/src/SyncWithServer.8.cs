@@ -1,7 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
-using SPIBaseSource;
+using static MELRADEXBaseSource;
 using WelviRo;
 using System;
 using System.Collections.Generic;
@@ -30,26 +30,26 @@ namespace ICM
         {
             const string RoutineName = "SyncWithServer.ApplyReviewStdCmt2UpdatesAsync";
 
-            // A null or empty list returns before SPIEnter, so nothing is logged and no context is
+            // A null or empty list returns before MELRADEXEnter, so nothing is logged and no context is
             // opened.
             if (ICMUpdates.ReviewStdCmt2Updates is null || ICMUpdates.ReviewStdCmt2Updates.Count == 0)
             {
                 return true;
             }
 
-            // Starts at 0 so SPIExit in finally gets a defined value even if SPIEnter throws.
+            // Starts at 0 so MELRADEXExit in finally gets a defined value even if MELRADEXEnter throws.
             int RoutineIdx = 0;
 
             try
             {
-                RoutineIdx = cSPI.SPIEnter(RoutineName);
+                RoutineIdx = cMELRADEX.MELRADEXEnter(RoutineName);
 
                 using (var EntitiesWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
                     var EntitiesContext = EntitiesWrapper.ICMContext;
                     // The truncate deletes only this club's rows and runs before the existing-row
                     // query, so after it every incoming item is inserted as new.
-                    if ((ICMUpdates.Flags & Gen16UpdatesFlags.TruncateReviewStdCmt2s) != 0)
+                    if ((ICMUpdates.Flags & ICMUpdates.ICMUpdates_Flags.RefreshReviewStdCmts2) != 0)
                     {
                         // ExecuteSqlCommandAsync runs straight against the database, outside
                         // change tracking, so it has to come before the query and the adds in this
@@ -111,13 +111,13 @@ namespace ICM
             {
                 // Attaches the error to the log, then rethrows so the caller sees the original
                 // exception.
-                SPIBaseSource.SPI_AssertErrAttach(e, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e, "", "");
                 throw;
             }
             finally
             {
-                // Runs on every path after the try starts, pairing with SPIEnter for tracing.
-                cSPI.SPIExit(RoutineIdx);
+                // Runs on every path after the try starts, pairing with MELRADEXEnter for tracing.
+                cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
         private async Task<bool> ApplyShowStyleUpdatesAsync(ICMUpdates ICMUpdates)
@@ -133,14 +133,14 @@ namespace ICM
 
             try
             {
-                RoutineIdx = cSPI.SPIEnter(RoutineName);
+                RoutineIdx = cMELRADEX.MELRADEXEnter(RoutineName);
 
                 using (var EntitiesWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
                     var EntitiesContext = EntitiesWrapper.ICMContext;
                     // Same pattern as the review comments: clear this club's rows when the server
                     // asks, load existing rows by id, then insert or overwrite each field.
-                    if ((ICMUpdates.Flags & Gen16UpdatesFlags.TruncateShowStyles) != 0)
+                    if ((ICMUpdates.Flags & ICMUpdates.ICMUpdates_Flags.RefreshShowStyles) != 0)
                     {
                         await ICMGlobals.g_cICMDb.ExecuteSqlCommandAsync(EntitiesContext, "delete from ShowStyles as d where d.ClubId={0} ", ICMGlobals.g_ClubId);
                     }
@@ -209,12 +209,12 @@ namespace ICM
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e, "", "");
                 throw;
             }
             finally
             {
-                cSPI.SPIExit(RoutineIdx);
+                cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
         private async Task<bool> ApplyExportDefnUpdatesAsync(ICMUpdates ICMUpdates)
@@ -230,14 +230,14 @@ namespace ICM
 
             try
             {
-                RoutineIdx = cSPI.SPIEnter(RoutineName);
+                RoutineIdx = cMELRADEX.MELRADEXEnter(RoutineName);
 
                 using (var EntitiesWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
                     var EntitiesContext = EntitiesWrapper.ICMContext;
                     // Deletes only rows for ICMGlobals.g_ClubId. Export definitions sent for
                     // another club id are left in place by the delete and still upserted below.
-                    if ((ICMUpdates.Flags & Gen16UpdatesFlags.TruncateExportDefns) != 0)
+                    if ((ICMUpdates.Flags & ICMUpdates.ICMUpdates_Flags.RefreshExportDefns) != 0)
                     {
                         await ICMGlobals.g_cICMDb.ExecuteSqlCommandAsync(EntitiesContext, "delete from ExportDefns as d where d.ClubId={0} ", ICMGlobals.g_ClubId);
                     }
@@ -281,12 +281,12 @@ namespace ICM
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e, "", "");
                 throw;
             }
             finally
             {
-                cSPI.SPIExit(RoutineIdx);
+                cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
         private async Task<bool> ApplyUserCompetitionLevelUpdatesAsync(ICMUpdates ICMUpdates)
@@ -304,7 +304,7 @@ namespace ICM
 
             try
             {
-                RoutineIdx = cSPI.SPIEnter(RoutineName);
+                RoutineIdx = cMELRADEX.MELRADEXEnter(RoutineName);
 
                 int MaxInBatch = 50;
                 // Drains the update list in place in chunks of 50, so the caller's list is always
@@ -363,12 +363,12 @@ namespace ICM
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e, "", "");
                 throw;
             }
             finally
             {
-                cSPI.SPIExit(RoutineIdx);
+                cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -385,7 +385,7 @@ namespace ICM
 
             try
             {
-                RoutineIdx = cSPI.SPIEnter(RoutineName);
+                RoutineIdx = cMELRADEX.MELRADEXEnter(RoutineName);
 
                 int MaxInBatch = 50;
                 // Users are applied in chunks of 50 with a fresh context per chunk, so the tracked
@@ -448,12 +448,12 @@ namespace ICM
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e, "", "");
                 throw;
             }
             finally
             {
-                cSPI.SPIExit(RoutineIdx);
+                cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
         private async Task<bool> ApplyUserInClubUpdatesAsync(ICMUpdates ICMUpdates)
@@ -469,7 +469,7 @@ namespace ICM
 
             try
             {
-                RoutineIdx = cSPI.SPIEnter(RoutineName);
+                RoutineIdx = cMELRADEX.MELRADEXEnter(RoutineName);
 
                 int MaxInBatch = 50;
                 // Memberships are taken in chunks of 50, removed from the source list as they are
@@ -494,7 +494,7 @@ namespace ICM
                         // that runs; without it, every later batch would wipe the rows saved by
                         // the batches before it. The flag is cleared before the delete runs, so a
                         // failed delete is not retried by later batches.
-                        if (ApplyUserInClubUpdates_FirstPass && (ICMUpdates.Flags & Gen16UpdatesFlags.TruncateUserInClubs) != 0)
+                        if (ApplyUserInClubUpdates_FirstPass && (ICMUpdates.Flags & ICMUpdates.ICMUpdates_Flags.RefreshUsersInClubs) != 0)
                         {
                             ApplyUserInClubUpdates_FirstPass = false;
                             await ICMGlobals.g_cICMDb.ExecuteSqlCommandAsync(EntitiesContext, "delete from UsersInClubs as d where d.ClubId={0} ", ICMGlobals.g_ClubId);
@@ -534,12 +534,12 @@ namespace ICM
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e, "", "");
                 throw;
             }
             finally
             {
-                cSPI.SPIExit(RoutineIdx);
+                cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
     }

@@ -39,14 +39,14 @@ namespace ICM
         /// </summary>
         private async Task<ICMUpdates> PrepareUploadAsync()
         {
-            // RoutineIdx starts at 0 so that the finally block can always call SPIExit, even if
-            // SPIEnter throws before it assigns a value.
+            // RoutineIdx starts at 0 so that the finally block can always call MELRADEXExit, even if
+            // MELRADEXEnter throws before it assigns a value.
             int RoutineIdx = 0;
             ICMUpdates? Response = new ICMUpdates();
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.PrepareUploadAsync");
-                DateTime ClientCheckpoint = SPIBase.DBDateZero;
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.PrepareUploadAsync");
+                DateTime ClientCheckpoint = MELRADEXBase.DBDateZero;
 
                 // The control value key includes the club id, so each club keeps its own
                 // checkpoint. DBDateZero is the fallback when no value is stored.
@@ -55,7 +55,7 @@ namespace ICM
                 // With no stored checkpoint the method returns an empty ICMUpdates, so nothing is
                 // uploaded. Every Prepare method is skipped, and the caller gets a non-null object
                 // with no lists filled in.
-                if (ClientCheckpoint == SPIBase.DBDateZero) return Response;        // Special case if database does not even exist on the client yet.
+                if (ClientCheckpoint == MELRADEXBase.DBDateZero) return Response;        // Special case if database does not even exist on the client yet.
 
                     // Some of EF Performance is related to creating a real connection to the database. We can speed this up the first time dramatically,
                     // if we have a real connection already open and holding the connection.
@@ -79,7 +79,7 @@ namespace ICM
                     if (ICMGlobals.g_BusyCancelRequested)
                     {
                         // throw cancel exeption to come out the bottom gracefully.
-                        throw new SPIException(SPIBaseSource.cSPI, null, 0, "Synchronization cancelled by user. ");
+                        throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, "Synchronization cancelled by user. ");
                     }
 
 
@@ -93,7 +93,7 @@ namespace ICM
                         // sequences, competition entries, show styles and export definitions. This
                         // throws the same exception type as the first check, so the caller handles
                         // every cancel the same way.
-                        throw new SPIException(SPIBaseSource.cSPI, null, 0, "Synchronization cancelled by user. ");
+                        throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, "Synchronization cancelled by user. ");
                     }
 
                     await PrepareClientImageSequencesAsync(Response, ClientCheckpoint);
@@ -108,7 +108,7 @@ namespace ICM
                 if (ICMGlobals.g_BusyCancelRequested)
                 {
                     // throw cancel exeption to come out the bottom gracefully.
-                    throw new SPIException(SPIBaseSource.cSPI, null, 0, "Synchronization cancelled by user. ");
+                    throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, "Synchronization cancelled by user. ");
                 }
 
                 // The same Response instance is returned. Lists that came back empty from their
@@ -118,16 +118,16 @@ namespace ICM
             catch (Exception e)             // The caller should catch, report, and act on this.
             {
                 // The error details are attached and the same exception is rethrown. A user cancel
-                // arrives here as an SPIException and goes to the caller like any other failure,
+                // arrives here as an MELRADEXException and goes to the caller like any other failure,
                 // so no partial Response is ever returned.
-                SPIBaseSource.SPI_AssertErrAttach(e, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e, "", "");
                 throw;
             }
             finally
             {
-                // SPIExit runs on every path, including a cancel, with the index returned by
-                // SPIEnter.
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                // MELRADEXExit runs on every path, including a cancel, with the index returned by
+                // MELRADEXEnter.
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
 
         }
@@ -152,7 +152,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.PrepareClientAwardsGrantedAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.PrepareClientAwardsGrantedAsync");
                 using (ICMContextWrapper EntityWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
                     // This holds the ids of award rows deleted since the checkpoint. The list can
@@ -202,7 +202,7 @@ namespace ICM
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e, "", "");
                 throw;
             }
             finally
@@ -214,7 +214,7 @@ namespace ICM
                 if (UpdatesFromClient.AwardGrantedDeletes.Count == 0) UpdatesFromClient.AwardGrantedDeletes = null;
                 if (UpdatesFromClient.AwardGrantedUpdates.Count == 0) UpdatesFromClient.AwardGrantedUpdates = null;
 
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
 
         }
@@ -231,7 +231,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.PrepareClientImageFilesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.PrepareClientImageFilesAsync");
                 using (ICMContextWrapper EntityWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
                     // These are the ids of image files deleted since the checkpoint. The finally
@@ -270,7 +270,7 @@ namespace ICM
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e, "", "");
                 throw;
             }
             finally
@@ -280,7 +280,7 @@ namespace ICM
                 if (UpdatesFromClient.ImageFileDeletes.Count == 0) UpdatesFromClient.ImageFileDeletes = null;
                 if (UpdatesFromClient.ImageFileUpdates.Count == 0) UpdatesFromClient.ImageFileUpdates = null;
 
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -294,7 +294,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.PrepareClientImageJudgingsAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.PrepareClientImageJudgingsAsync");
                 // This empty list is replaced two lines below by the query result. It only keeps
                 // ImageJudgingDeletes non-null until that assignment runs.
                 UpdatesFromClient.ImageJudgingDeletes = new List<Guid>();
@@ -333,7 +333,7 @@ namespace ICM
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e, "", "");
                 throw;
             }
             finally
@@ -342,7 +342,7 @@ namespace ICM
                 if (UpdatesFromClient.ImageJudgingDeletes.Count == 0) UpdatesFromClient.ImageJudgingDeletes = null;
                 if (UpdatesFromClient.ImageJudgingUpdates.Count == 0) UpdatesFromClient.ImageJudgingUpdates = null;
 
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -354,7 +354,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.PrepareClientImagesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.PrepareClientImagesAsync");
 
                 using (ICMContextWrapper EntityWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
@@ -400,7 +400,7 @@ namespace ICM
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e, "", "");
                 throw;
             }
             finally
@@ -408,7 +408,7 @@ namespace ICM
                 // On a normal exit, an empty update list becomes null.
                 if (UpdatesFromClient.ImageUpdates.Count == 0) UpdatesFromClient.ImageUpdates = null;
 
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -420,7 +420,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.PrepareClientImageSequencesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.PrepareClientImageSequencesAsync");
 
                 using (ICMContextWrapper EntityWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
@@ -448,14 +448,14 @@ namespace ICM
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e, "", "");
                 throw;
             }
             finally
             {
                 // On a normal exit, an empty list becomes null.
                 if (UpdatesFromClient.ImageSeqUpdates.Count == 0) UpdatesFromClient.ImageSeqUpdates = null;
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -467,7 +467,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.PrepareClientImagesInCompetitionAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.PrepareClientImagesInCompetitionAsync");
 
                 using (ICMContextWrapper EntityWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
@@ -519,7 +519,7 @@ namespace ICM
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e, "", "");
                 throw;
             }
             finally
@@ -528,7 +528,7 @@ namespace ICM
                 if (UpdatesFromClient.ImageInCompetitionDeletes.Count == 0) UpdatesFromClient.ImageInCompetitionDeletes = null;
                 if (UpdatesFromClient.ImageInCompetitionUpdates.Count == 0) UpdatesFromClient.ImageInCompetitionUpdates = null;
 
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -540,7 +540,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.PrepareClientShowStylesAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.PrepareClientShowStylesAsync");
 
                 using (ICMContextWrapper EntityWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
@@ -599,7 +599,7 @@ namespace ICM
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e, "", "");
                 throw;
             }
             finally
@@ -607,7 +607,7 @@ namespace ICM
                 // On a normal exit, empty lists become null.
                 if (UpdatesFromClient.ShowStyleDeletes.Count == 0) UpdatesFromClient.ShowStyleDeletes = null;
                 if (UpdatesFromClient.ShowStyleUpdates.Count == 0) UpdatesFromClient.ShowStyleUpdates = null;
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -619,7 +619,7 @@ namespace ICM
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("SyncWithServer.PrepareClientExportDefnsAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.PrepareClientExportDefnsAsync");
 
                 using (ICMContextWrapper EntityWrapper = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                 {
@@ -654,7 +654,7 @@ namespace ICM
             }
             catch (Exception e)
             {
-                SPIBaseSource.SPI_AssertErrAttach(e, "", "");
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e, "", "");
                 throw;
             }
             finally
@@ -663,7 +663,7 @@ namespace ICM
                 if (UpdatesFromClient.ExportDefnDeletes.Count == 0) UpdatesFromClient.ExportDefnDeletes = null;
                 if (UpdatesFromClient.ExportDefnUpdates.Count == 0) UpdatesFromClient.ExportDefnUpdates = null;
 
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 

@@ -67,14 +67,14 @@ namespace ICM
         internal async Task<bool> GetClubListAsync()
         {
             int RoutineIdx = 0;
-            SPIException SPIEx = null;
+            MELRADEXException SPIEx = null;
             Dictionary<int, string> ClubList = null;
 
             bool NeedNewDB = false;
 
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".GetClubListAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".GetClubListAsync");
 
                 if (!NetworkInterface.GetIsNetworkAvailable())
                 {
@@ -117,19 +117,19 @@ namespace ICM
                 ICMGlobals.g_MainWindow.BusyProgressMessage = "The organization list has been retrieved.";
                 return true;
             }
-            catch (SPIException ex)
+            catch (MELRADEXException ex)
             {
                 SPIEx = ex;
                 return false;
             }
             catch (System.ServiceModel.FaultException ex)
             {
-                SPIEx = new SPIException(SPIBaseSource.cSPI, ex.Reason.ToString());
+                SPIEx = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, ex.Reason.ToString());
                 return false;
             }
             catch (System.Exception ex)
             {
-                SPIEx = new SPIException(SPIBaseSource.cSPI, ex);
+                SPIEx = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, ex);
                 return false;
             }
             finally
@@ -137,18 +137,18 @@ namespace ICM
                 // The main window is always notified, even on failure or an early return. ClubList
                 // is null and NeedNewDB is false unless they were set before the failure.
                 ICMGlobals.g_MainWindow.GetClubListCompleted(SPIEx, ClubList, NeedNewDB);
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
         internal async Task<bool> SyncDatabaseWithServerAsync(DateTime MinCompDateFull, DateTime MaxCompDateFull, DateTime MinCompDateThumb, DateTime MaxCompDateThumb, DateTime LocalImagePurgeDate, bool CloseComps)
         {
             int RoutineIdx = 0;
-            SPIException SPIEx = null;
+            MELRADEXException SPIEx = null;
 
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + $".{nameof(SyncDatabaseWithServerAsync)} ClubId={ICMGlobals.g_ClubId}");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + $".{nameof(SyncDatabaseWithServerAsync)} ClubId={ICMGlobals.g_ClubId}");
 
                 if (!NetworkInterface.GetIsNetworkAvailable())
                 {
@@ -218,7 +218,7 @@ namespace ICM
                         // and {1} is the club id, so the argument order must match.
                         await ICMGlobals.g_cICMDb.ExecuteSqlCommandAsync(EntitiesContext,
                             "delete from ImagesInCompetition as iic where iic.CompetitionId in (Select c.CompetitionId from Competitions as c where c.ClubId={1}) and iic.Place>={0}",
-                            Convert.ToInt32(VPEnums.CompetitionPlaces.NotPlaced), ICMGlobals.g_ClubId);
+                            Convert.ToInt32(VPEnums.CompetitionPlaces.None), ICMGlobals.g_ClubId);
                     }
 
                     // Temporary ids are replaced before anything is uploaded or sent. Uploads and
@@ -231,8 +231,8 @@ namespace ICM
                     // finished a sync for this club. In that case there are no earlier thumbnails
                     // or files to upload, and local images are matched to the server after the
                     // download instead.
-                    ClientCheckpoint = await ICMGlobals.g_cICMDb.ControlValueGetAsync($"ClientCheckpoint-{ICMGlobals.g_ClubId}", SPIBase.DBDateZero);
-                    if (ClientCheckpoint > SPIBase.DBDateZero)
+                    ClientCheckpoint = await ICMGlobals.g_cICMDb.ControlValueGetAsync($"ClientCheckpoint-{ICMGlobals.g_ClubId}", MELRADEXBase.DBDateZero);
+                    if (ClientCheckpoint > MELRADEXBase.DBDateZero)
                     {
                         await UploadThumbnailsAsync();
                         await UploadFilesAsync();
@@ -244,7 +244,7 @@ namespace ICM
                     await DeleteObsoleteImagesAsync();
 
                     // only match if this is the first sync (that client has performed)
-                    if (ClientCheckpoint == SPIBase.DBDateZero)
+                    if (ClientCheckpoint == MELRADEXBase.DBDateZero)
                     {
                         await MatchLocalImagesToServerAsync();
                     }
@@ -271,11 +271,11 @@ namespace ICM
             }
             catch (System.ServiceModel.FaultException ex)
             {
-                SPIEx = new SPIException(SPIBaseSource.cSPI, ex.Reason.ToString());
+                SPIEx = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, ex.Reason.ToString());
                 UpdateProgressMessage("Synchronization terminated. ");
                 return false;
             }
-            catch (SPIException ex)
+            catch (MELRADEXException ex)
             {
                 SPIEx = ex;
                 UpdateProgressMessage("Synchronization terminated. ");
@@ -283,14 +283,14 @@ namespace ICM
             }
             catch (System.Exception ex)
             {
-                SPIEx = new SPIException(SPIBaseSource.cSPI, ex);
+                SPIEx = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, ex);
                 UpdateProgressMessage("Synchronization terminated. ");
                 return false;
             }
             finally
             {
 #pragma warning disable CS8602 // Dereference of a possibly null reference.
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
 #pragma warning restore CS8602 // Dereference of a possibly null reference.
 
                 // Subscribers always hear the result. SPIEx is null on success and also when the
@@ -313,7 +313,7 @@ namespace ICM
 
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".SyncDatabaseAsync");
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".SyncDatabaseAsync");
 
                 string NewContextGuid;
 
@@ -356,9 +356,9 @@ namespace ICM
                 do
                 {
                     DownloadedChanges = await cAPIClient.DownloadUpdatesToClientAsync();
-                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                     {
-                        SPIBaseSource.cSPI.cSPILog.InsertMsg(DownloadedChanges.ToString());
+                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(DownloadedChanges.ToString());
                     }
 
                     // The local database is reset at most once per sync, on the first reply, when
@@ -368,7 +368,7 @@ namespace ICM
                     if (ProcessedFirstReply == false)
                     {
                         ProcessedFirstReply = true;
-                        if (DownloadedChanges.Flags.HasFlag(ICMUpdates.ICMUpdates_Flags.COLDSTART) ||
+                        if (DownloadedChanges.Flags.HasFlag(ICMUpdates.ICMUpdates_Flags.ServerCheckpointWasTooOld) ||
                             PriorServerCheckpoint == 0)
                         {
                             await ResetDatabaseForOrganizationAsync();
@@ -440,7 +440,7 @@ namespace ICM
                     await ApplyImageJudgingUpdatesAsync(DownloadedChanges);
                     await ApplyAwardGrantedUpdatesAsync(DownloadedChanges);
                 }
-                while (!DownloadedChanges.Flags.HasFlag(ICMUpdates.ICMUpdates_Flags.RESPONSEDONE));
+                while (!DownloadedChanges.Flags.HasFlag(ICMUpdates.ICMUpdates_Flags.DownloadComplete));
 
                 // The server checkpoint is saved only when the server returns a positive value.
                 // When it does, the client checkpoint is also set to the current UTC time. The
@@ -463,9 +463,9 @@ namespace ICM
                         }, "ClubsToRemove");
                     foreach (LocalClub LocalClub in LocalClubsToRemove)
                     {
-                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                         {
-                            SPIBaseSource.cSPI.cSPILog.InsertMsg($"Removing obsolete Local ClubId={LocalClub.ClubId}");
+                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Removing obsolete Local ClubId={LocalClub.ClubId}");
                         }
 
                         EntitiesContext.LocalClubs.Remove(LocalClub);
@@ -479,8 +479,8 @@ namespace ICM
                             // CompsToAdd query below uses the same two sets joined by Union.
                             return (from lc in EntitiesContext.LocalCompetitions.AsNoTracking()
                                     join c in EntitiesContext.Competitions.AsNoTracking() on lc.CompetitionId equals c.CompetitionId
-                                    join cic in EntitiesContext.ClubInRegions.AsNoTracking() on c.ClubId equals cic.ClubId
-                                    where cic.RegionClubId == ICMGlobals.g_ClubId
+                                    join cic in EntitiesContext.ClubsInRegions.AsNoTracking() on c.ClubId equals cic.ClubId
+                                    where cic.RegionId == ICMGlobals.g_ClubId
                                     select lc)
                                     .Except (
                                     from lc in EntitiesContext.LocalCompetitions.AsNoTracking()
@@ -490,9 +490,9 @@ namespace ICM
                         }, "CompsToRemove");
                     foreach (LocalCompetition LocalComp in LocalCompsToRemove)
                     {
-                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                         {
-                            SPIBaseSource.cSPI.cSPILog.InsertMsg($"Removing obsolete Local CompetitionId={LocalComp.CompetitionId}");
+                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Removing obsolete Local CompetitionId={LocalComp.CompetitionId}");
                         }
 
                         EntitiesContext.LocalCompetitions.Remove(LocalComp);
@@ -501,36 +501,37 @@ namespace ICM
                     // Removals are saved before the additions are queried. Otherwise the add query
                     // would see the rows that are about to be removed.
                     int LocalChangesSaved = await ICMGlobals.g_cICMDb.SaveChangesAsync(EntitiesContext);
-                    if (LocalChangesSaved > 0 && SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                    if (LocalChangesSaved > 0 && MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                     {
-                        SPIBaseSource.cSPI.cSPILog.InsertMsg($"{LocalChangesSaved:n0} updates saved. ");
+                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"{LocalChangesSaved:n0} updates saved. ");
                     }
 
                     var CompsToAdd = await EntityHelper.ExecuteLinqQueryAsync(async () =>
                         {
-                            return await (from lc in EntitiesContext.LocalCompetitions.AsNoTracking()
-                                          join c in EntitiesContext.Competitions.AsNoTracking() on lc.CompetitionId equals c.CompetitionId
-                                          join cic in EntitiesContext.ClubInRegions.AsNoTracking() on c.ClubId equals cic.ClubId
-                                          where cic.RegionClubId == ICMGlobals.g_ClubId
+                            // Only competitions that have no local competition row yet are added.
+                            return await (from c in EntitiesContext.Competitions.AsNoTracking()
+                                          join cic in EntitiesContext.ClubsInRegions.AsNoTracking() on c.ClubId equals cic.ClubId
+                                          where cic.RegionId == ICMGlobals.g_ClubId
+                                                && !EntitiesContext.LocalCompetitions.Any(lc => lc.CompetitionId == c.CompetitionId)
                                           select new { c.CompetitionId, c.AlterDate })
                                             .Union
-                                            (from lc in EntitiesContext.LocalCompetitions.AsNoTracking()
-                                                 join cc in EntitiesContext.CompClubs.AsNoTracking() on lc.CompetitionId equals cc.CompetitionId
+                                            (from cc in EntitiesContext.CompClubs.AsNoTracking()
                                              where cc.ClubId == ICMGlobals.g_ClubId
+                                                   && !EntitiesContext.LocalCompetitions.Any(lc => lc.CompetitionId == cc.CompetitionId)
                                              select new { cc.CompetitionId, cc.AlterDate }).ToListAsync();
                         }, "CompsToAdd");
                     foreach (var Comp in CompsToAdd)
                     {
                         // Each new local competition starts with no flags, no combined judge or
-                        // show levels, empty level lists, and the NEWIMAGES local image option.
+                        // show levels, empty level lists, and the AutoFull local image option.
                         LocalCompetition NewLocalComp = new LocalCompetition
                         {
                             AlterDate = Comp.AlterDate, 
                             CompetitionId = Comp.CompetitionId,
-                            Flags = (int)LocalCompetition.Table.MASK_None,
+                            Flags = 0,
                             JudgeCombineLevels = false,
                             JudgeLevelIds = "",
-                            LocalImagesOption = (int)LocalCompetition.Table.LocalImagesOptions.NEWIMAGES,
+                            LocalImagesOption = (int)ICMGlobals.Comp_LocalImagesOption.AutoFull,
                             ShowCombineLevels = false,
                             ShowLevelIds = "",
                         };
@@ -539,9 +540,9 @@ namespace ICM
                     }
 
                     int NewLocalCompsAdded = await ICMGlobals.g_cICMDb.SaveChangesAsync(EntitiesContext);
-                    if (NewLocalCompsAdded > 0 && SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                    if (NewLocalCompsAdded > 0 && MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                     {
-                        SPIBaseSource.cSPI.cSPILog.InsertMsg($"{NewLocalCompsAdded:n0} updates saved. ");
+                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"{NewLocalCompsAdded:n0} updates saved. ");
                     }
                 }
 
@@ -550,13 +551,13 @@ namespace ICM
             }
             catch (NullReferenceException ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
-                throw new SPIException(SPIBaseSource.cSPI, null, 0,
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0,
                     "Your connection to the server was lost, perhaps because an operation took longer than expected. Please try again. ");
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
@@ -564,7 +565,7 @@ namespace ICM
                 // The cancel control is shown again on every exit, including exceptions. Before
                 // this, several steps had hidden it.
                 ICMGlobals.g_MainWindow.BusyCancelVisibility = Visibility.Visible;
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 

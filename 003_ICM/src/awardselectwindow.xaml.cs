@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Windows;
 using LorsaVik.Models;
-using CompTreeItem = ICM.CompetitionTreeViewHelper.CompTreeItem;
 
 namespace ICM
 {
@@ -64,7 +63,7 @@ namespace ICM
             int enterCount = 0;
             try
             {
-                enterCount = SPIBaseSource.cSPI.SPIEnter($"{ModuleName}.New");
+                enterCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter($"{ModuleName}.New");
                 InitializeComponent();
 
                 _ImageInfo = ImageInfo;
@@ -134,7 +133,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(enterCount);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(enterCount);
             }
 
             // Subscription happens outside the try block, so handlers are attached even if setup
@@ -151,7 +150,7 @@ namespace ICM
             int enterCount = 0;
             try
             {
-                enterCount = SPIBaseSource.cSPI.SPIEnter($"{ModuleName}.AwardSelectWindow_Loaded");
+                enterCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter($"{ModuleName}.AwardSelectWindow_Loaded");
                 ICMGlobals.g_WPFThemes.SetWindowToTheme(this);
                 ICMGlobals.g_WPFThemes.SetPanelToTheme(panelPage);
                 LoadAvailableAwards();
@@ -163,8 +162,107 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(enterCount);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(enterCount);
             }
+        }
+
+        /// <summary>
+        /// Fills AvailableAwardItems with the awards that may be granted to the selected images,
+        /// in award order. Unless the limits are overridden, an award is offered only when the
+        /// score lies within its range, the competition has enough entries, a wildlife-only award
+        /// meets a wildlife image, and its cap leaves room for the selected images. Awards the
+        /// images already hold are always listed, including ones no longer in the competition's
+        /// award sets, so they can be taken away. A box is ticked when every selected image holds
+        /// the award and left in between when only some do.
+        /// </summary>
+        private void LoadAvailableAwards()
+        {
+            int enterCount = 0;
+            try
+            {
+                enterCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter($"{ModuleName}.LoadAvailableAwards");
+                var context = ImageInfo.EntitiesContext;
+                CompetitionInfo CompInfo = ImageInfo.CompetitionInfo;
+                List<Award> Awards = (CompInfo.ImageController != null) ? CompInfo.ImageController.AvailableAwards : CompInfo.AwardsToGrant;
+                var TrueImages = m_SelectedImages.Where(i => i.ImageInCompetition.SeqImageNum <= 1).ToList();
+                var ImageIds = TrueImages.Select(i => i.ImageIdForAwards).ToList();
+                var CompIds = CompTreeItem.SelectedCompetitions.Select(c => c.DBData.CompetitionId).ToList();
+                if (!CompIds.Contains(CompInfo.DBData.CompetitionId))
+                {
+                    CompIds.Add(CompInfo.DBData.CompetitionId);
+                }
+                // Grants of every competition in scope, so caps of multi-competition awards count
+                // them all.
+                var Granted = context.AwardsGranteds.Where(ag => CompIds.Contains(ag.CompetitionId)).ToList();
+                var ImagesGrants = Granted.Where(ag => ag.CompetitionId == CompInfo.DBData.CompetitionId && ImageIds.Contains(ag.ImageId)).ToList();
+                double Score = ImageInfo.RealScore;
+                int ImagesInCompCount = (ImageInfo.ImageSubgroup != null) ? ImageInfo.ImageSubgroup.NumImages : ImageInfo.ImagesInCompCount;
+                bool OverrideLimits = chkOverrideLimits.IsChecked == true;
+
+                AvailableAwardItems.Clear();
+                foreach (Award aw in Awards)
+                {
+                    int NumHolding = ImagesGrants.Where(ag => ag.AwardId == aw.AwardId).Select(ag => ag.ImageId).Distinct().Count();
+                    if (NumHolding == 0 && !OverrideLimits)
+                    {
+                        int MaxToGrant = aw.MaxToGrant;
+                        if (aw.PctToGrant > 0)
+                        {
+                            MaxToGrant = aw.MinToGrant + Convert.ToInt32(Math.Round(ImagesInCompCount * aw.PctToGrant / 100d, 0));
+                        }
+                        // Grants to other images, in this competition (or all for a
+                        // multi-competition award) and in this level for a by-level award.
+                        int NumGranted = Granted.Where(ag => ag.AwardId == aw.AwardId && !ImageIds.Contains(ag.ImageId) &&
+                                                             (aw.MultiComp || ag.CompetitionId == CompInfo.DBData.CompetitionId) &&
+                                                             (!aw.ByLevels || ag.CompLevelId == ImageInfo.ImageInCompetition.CompLevelId)).Count();
+                        if (Score < aw.MinScore || (aw.MaxScore != 0 && Score > aw.MaxScore) ||
+                            ImagesInCompCount < aw.MinEntriesToGrant ||
+                            (aw.OnlyWildlife && !ImageInfo.DBImage.Wildlife) ||
+                            (MaxToGrant > 0 && NumGranted + TrueImages.Count > MaxToGrant))
+                        {
+                            continue;
+                        }
+                    }
+                    AvailableAwardItems.Add(NewAwardItem(aw.AwardId, aw.AwardNumeric, aw.ByLevels, aw.MultiComp, aw.AwardName, NumHolding, TrueImages.Count));
+                }
+
+                // Grants of awards that are not in the list above.
+                var AwardIds = Awards.Select(a => a.AwardId).ToList();
+                m_OrphanedAwards = (from ag in ImagesGrants.Where(ag => !AwardIds.Contains(ag.AwardId))
+                                    join a in context.Awards on ag.AwardId equals a.AwardId
+                                    join s in context.AwardSets on a.AwardSetId equals s.AwardSetId
+                                    select new OrphanedAward() { AwardGrantedId = ag.AwardGrantedId, Award = a, AwardSetName = s.SetName }).ToList();
+                foreach (var Orphan in m_OrphanedAwards.GroupBy(o => o.Award.AwardId))
+                {
+                    Award aw = Orphan.First().Award;
+                    int NumHolding = ImagesGrants.Where(ag => ag.AwardId == aw.AwardId).Select(ag => ag.ImageId).Distinct().Count();
+                    AvailableAwardItems.Add(NewAwardItem(aw.AwardId, aw.AwardNumeric, aw.ByLevels, aw.MultiComp, $"{aw.AwardName} ({Orphan.First().AwardSetName})", NumHolding, TrueImages.Count));
+                }
+            }
+            catch (Exception ex)
+            {
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                throw;
+            }
+            finally
+            {
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(enterCount);
+            }
+        }
+
+        private static AvailableAwardItem NewAwardItem(Guid AwardId, int AwardNumeric, bool ByLevels, bool MultiComp, string AwardName, int NumHolding, int NumImages)
+        {
+            return new AvailableAwardItem()
+            {
+                AwardId = AwardId,
+                AwardNumeric = AwardNumeric,
+                ByLevels = ByLevels,
+                MultiComp = MultiComp,
+                AwardDisplayName = $"{AwardNumeric} - {AwardName}",
+                IsSelected = (NumHolding == 0) ? false : (NumHolding >= NumImages) ? true : (bool?)null,
+                // Only a mixed selection can stay in between, leaving each image as it is.
+                IsThreeState = NumHolding > 0 && NumHolding < NumImages
+            };
         }
 
         private void btnCancel_Click(object sender, RoutedEventArgs e)
@@ -177,7 +275,7 @@ namespace ICM
             int enterCount = 0;
             try
             {
-                enterCount = SPIBaseSource.cSPI.SPIEnter($"{ModuleName}.btnSave_Click");
+                enterCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter($"{ModuleName}.btnSave_Click");
                 var context = ImageInfo.EntitiesContext;
                 var AvailableAwardItemIds = AvailableAwardItems.Select(a => a.AwardId).ToList();
                 foreach (ImageInfo SelectedImage in m_SelectedImages)
@@ -277,9 +375,9 @@ namespace ICM
                                             awardGranted.Flags |= 2;
                                         }
                                         context.AwardsGranteds.Add(awardGranted);
-                                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                                         {
-                                            SPIBaseSource.cSPI.cSPILog.InsertMsg($"Assigning Award Name={databaseAward.AwardName}, ImageId={SelectedImage.ImageIdForAwards}, AuthorId={SelectedImage.DBImage.OwnerId}, AwardId={databaseAward.AwardId}", true, true);
+                                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Assigning Award Name={databaseAward.AwardName}, ImageId={SelectedImage.ImageIdForAwards}, AuthorId={SelectedImage.DBImage.OwnerId}, AwardId={databaseAward.AwardId}", true, true);
                                         }
                                         _AwardsChanged = true;
 
@@ -404,7 +502,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(enterCount);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(enterCount);
             }
         }
 
@@ -413,7 +511,7 @@ namespace ICM
             int enterCount = 0;
             try
             {
-                enterCount = SPIBaseSource.cSPI.SPIEnter($"{ModuleName}.chkOverrideLimits_Click");
+                enterCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter($"{ModuleName}.chkOverrideLimits_Click");
                 // The award list is rebuilt whenever Override limits is toggled, so its checked
                 // state decides which awards are offered.
                 LoadAvailableAwards();
@@ -424,7 +522,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(enterCount);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(enterCount);
             }
         }
 
@@ -433,7 +531,7 @@ namespace ICM
             int enterCount = 0;
             try
             {
-                enterCount = SPIBaseSource.cSPI.SPIEnter($"{ModuleName}.btnDisqualify_Click");
+                enterCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter($"{ModuleName}.btnDisqualify_Click");
                 if (ImageInfo.ImageSubgroup == null)
                 {
                     // Top level image has no group.
@@ -479,7 +577,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(enterCount);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(enterCount);
             }
         }
 
@@ -488,7 +586,7 @@ namespace ICM
             int enterCount = 0;
             try
             {
-                enterCount = SPIBaseSource.cSPI.SPIEnter($"{ModuleName}.{System.Reflection.MethodBase.GetCurrentMethod().Name}");
+                enterCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter($"{ModuleName}.{System.Reflection.MethodBase.GetCurrentMethod().Name}");
                 if (ImageInfo.ImageSubgroup == null)
                 {
                     // Exclusion is one-way in this dialog. It always sets IsExcluded to true.
@@ -524,7 +622,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(enterCount);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(enterCount);
             }
         }
 

@@ -324,7 +324,7 @@ namespace ICM
 
         private void ImageEditControl_Loaded(object sender, RoutedEventArgs e)
         {
-            var SPIProc = SPIBaseSource.cSPI.SPIEnter("ImageEditControl.ImageEditControl_Loaded", SPIBase.EnterExitTraceLevels.Small);
+            var SPIProc = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("ImageEditControl.ImageEditControl_Loaded", MELRADEXBase.EnterExitTraceLevels.Small);
             try
             {
                 ICMGlobals.g_WPFThemes.SetWindowToTheme(this);
@@ -337,13 +337,13 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(SPIProc);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProc);
             }
         }
 
         public void InitControl(LorsaVik.Models.ICMContext ImageContext, bool ForImport)
         {
-            var SPIProc = SPIBaseSource.cSPI.SPIEnter("ImageEditControl.InitControl", SPIBase.EnterExitTraceLevels.Small);
+            var SPIProc = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("ImageEditControl.InitControl", MELRADEXBase.EnterExitTraceLevels.Small);
             try
             {
                 m_ForImport = ForImport;
@@ -366,13 +366,300 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(SPIProc);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProc);
+            }
+        }
+
+        /// <summary>
+        /// Shows the entry for the competition. An entry that is already in the competition is
+        /// edited in place (outside an import); any other entry starts a new image from its
+        /// details. Then the levels of the competition's type, the author, the level, the image
+        /// sequences and the awards are filled in.
+        /// </summary>
+        public void InitCompetition(CompetitionInfo CompInfo, CompImageItem CompImageItem)
+        {
+            var SPIProc = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("ImageEditControl.InitCompetition", MELRADEXBase.EnterExitTraceLevels.Small);
+            try
+            {
+                // Files prepared for an entry that was never saved are dropped first.
+                if (ImageData != null)
+                {
+                    DiscardTempFiles();
+                }
+                m_CompInfo = CompInfo;
+                m_CompImageItem = CompImageItem;
+                // Types flagged 16 hold prints (see CompTreeItem.CompRemark).
+                m_ImageType = ((CompInfo.CompetitionType.Flags & 16) != 0) ? VPEnums.ImageTypes.Print : VPEnums.ImageTypes.Digital;
+
+                _CompLevels = ImageContext.CompetitionLevels.Where(cl => cl.CompTypeId == CompInfo.DBData.CompTypeId).OrderBy(cl => cl.LevelSequence)
+                    .Select(cl => new CompLevelItem() { CompLevelId = cl.CompLevelId, LevelName = cl.LevelName, LevelSequence = cl.LevelSequence }).ToList();
+                OnPropertyChanged2("CompLevels");
+                comboLevelsTag.Visibility = (_CompLevels.Count == 0) ? Visibility.Collapsed : Visibility.Visible;
+                comboLevels.Visibility = comboLevelsTag.Visibility;
+
+                var ExistingEntry = ImageContext.ImagesInCompetitions.Where(iic => (iic.CompetitionId == CompInfo.DBData.CompetitionId) && (iic.ImageId == CompImageItem.ImageId)).FirstOrDefault();
+                if (!m_ForImport && (ExistingEntry != null))
+                {
+                    ImportMode = ImportModes.EditImage;
+                    var ImgData = new ImageDisplayItem();
+                    ImgData.ImageInCompetition = ExistingEntry;
+                    ImgData.Image = ImageContext.Images.Where(i => (i.ImageId == ExistingEntry.ImageId)).First();
+                    ImgData.ImageFile = ImageContext.ImageFiles.Where(imf => (imf.FileId == ExistingEntry.FileId)).FirstOrDefault();
+                    ImgData.LocalImageExists = File.Exists(ICMGlobals.LocalImagePath(ExistingEntry.ImageId, ExistingEntry.FileId));
+                    ImgData.LocalThumbExists = File.Exists(ICMGlobals.LocalImagePath(ExistingEntry.ImageId, Guid.Empty));
+                    ImageData = ImgData;
+                    m_ImageType = (VPEnums.ImageTypes)ImgData.Image.ImageType;
+                    ThumbSource = null;
+                    if (ImgData.LocalThumbExists)
+                    {
+                        ThumbSource = new SPIImaging(MELRADEXBaseSource.cMELRADEX).BitmapFromUri(new Uri(ICMGlobals.LocalImagePath(ExistingEntry.ImageId, Guid.Empty)));
+                    }
+                }
+                else
+                {
+                    StartNewImage(CompImageItem.SourceImagePath);
+                }
+                ImageData.MaxCharsInTitle = CompInfo.MaxCharsInTitle;
+                ImageData.ScoreDecimals = CompInfo.CompetitionType.ScoreDecimals;
+                numScore.Value = ImageData.ImageInCompetition.RealScore;
+                UpdateAwardText();
+
+                // Selecting the author also sets the level and loads the image sequences.
+                LoadUserList();
+            }
+            catch (Exception ex)
+            {
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                throw;
+            }
+            finally
+            {
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProc);
+            }
+        }
+
+        /// <summary>
+        /// Loads the members who may be authors: those of this club, of the clubs in its region and
+        /// of the competition's guest clubs; active members only unless inactive ones are asked
+        /// for. The image's author is then selected again, since the reload clears the selection.
+        /// </summary>
+        private void LoadUserList()
+        {
+            var SPIProc = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("ImageEditControl.LoadUserList", MELRADEXBase.EnterExitTraceLevels.Small);
+            try
+            {
+                Guid CompId = (m_CompInfo == null) ? Guid.Empty : m_CompInfo.DBData.CompetitionId;
+                List<int> ClubIds = ImageContext.ClubsInRegions.Where(cir => cir.RegionId == ICMGlobals.g_ClubId).Select(cir => cir.ClubId).ToList();
+                ClubIds.AddRange(ImageContext.CompClubs.Where(cc => (cc.ClubId == ICMGlobals.g_ClubId) && (cc.CompetitionId == CompId)).Select(cc => cc.GuestClubId));
+                ClubIds.Add(ICMGlobals.g_ClubId);
+                var ShortNames = ImageContext.Clubs.Where(c => ClubIds.Contains(c.ClubId)).ToDictionary(c => c.ClubId, c => c.ShortName);
+                var Members = ImageContext.UsersInClubs.Where(uic => ClubIds.Contains(uic.ClubId) && (uic.Active || IncludeInactiveMembers))
+                    .OrderBy(uic => uic.User.LastName).ThenBy(uic => uic.User.FirstName)
+                    .Select(uic => new UserListItem() { UserId = uic.UserId, FirstName = uic.User.FirstName, LastName = uic.User.LastName, OrigClubId = uic.ClubId }).ToList();
+
+                // Clearing the list clears the selection, which would take the author off the image.
+                comboAuthorList.SelectionChanged -= comboAuthorList_SelectionChanged;
+                try
+                {
+                    _UserListItems.Clear();
+                    foreach (var Member in Members)
+                    {
+                        Member.OrgShortName = ShortNames.GetValueOrDefault(Member.OrigClubId);
+                        _UserListItems.Add(Member);
+                    }
+                }
+                finally
+                {
+                    comboAuthorList.SelectionChanged += comboAuthorList_SelectionChanged;
+                }
+
+                if ((ImageData == null) || (m_CompInfo == null))
+                {
+                    return;
+                }
+                // The membership in the entry's own club is preferred.
+                var Author = _UserListItems.Where(u => u.UserId == ImageData.Image.AuthorId).OrderBy(u => (u.OrigClubId == m_CompImageItem.OrigClubId) ? 0 : 1).FirstOrDefault();
+                if (Author != null)
+                {
+                    comboAuthorList.SelectedItem = Author;
+                }
+                else
+                {
+                    SetCompLevel();
+                    LoadImageSequences();
+                }
+            }
+            catch (Exception ex)
+            {
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                throw;
+            }
+            finally
+            {
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProc);
+            }
+        }
+
+        /// <summary>
+        /// Saves the image, its new file and thumbnail, and its entry in the competition, then
+        /// renumbers the image sequences it left or joined and moves on to the next image.
+        /// </summary>
+        private void btnSave_Click(object sender, RoutedEventArgs e)
+        {
+            var SPIProc = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("ImageEditControl.btnSave_Click", MELRADEXBase.EnterExitTraceLevels.Small);
+            try
+            {
+                // Moving the focus commits a title still being typed.
+                btnSave.Focus();
+                var Img = ImageData.Image;
+                var Entry = ImageData.ImageInCompetition;
+                if ((Img.AuthorId <= 0))
+                {
+                    ICMGlobals.g_WPFThemes.DisplayAlert("Please select the author of this image. ");
+                    comboAuthorList.Focus();
+                    return;
+                }
+                if (string.IsNullOrWhiteSpace(Img.Title))
+                {
+                    ICMGlobals.g_WPFThemes.DisplayAlert("Please enter the title of this image. ");
+                    return;
+                }
+                if ((m_ImageType == VPEnums.ImageTypes.Digital) && (ImageData.ImageFile == null) && (Entry.FileId == Guid.Empty))
+                {
+                    ICMGlobals.g_WPFThemes.DisplayAlert("Please upload the image file for this entry. ");
+                    return;
+                }
+                if ((ImageContext.Entry(Entry).State == EntityState.Detached) &&
+                    ImageContext.ImagesInCompetitions.Where(iic => (iic.CompetitionId == Entry.CompetitionId) && (iic.ImageId == Img.ImageId)).Select(iic => true).FirstOrDefault())
+                {
+                    ICMGlobals.g_WPFThemes.DisplayAlert(string.Format("Image Id={0}, '{1}', is already in this competition. ", Img.ImageId, Img.Title));
+                    return;
+                }
+
+                Img.Title = Img.Title.Trim();
+                if ((comboLevels.SelectedIndex >= 0))
+                {
+                    var Level = (CompLevelItem)comboLevels.SelectedItem;
+                    Entry.CompLevelId = Level.CompLevelId;
+                    Entry.CompLevelSequence = Level.LevelSequence;
+                }
+                Entry.RealScore = (float)(numScore.Value ?? 0);
+                Entry.Score = Convert.ToInt32(Entry.RealScore);
+                int OrigSeq = Entry.SeqId;
+                int NewSeq = (comboSeq.SelectedValue == null) ? 0 : (int)comboSeq.SelectedValue;
+                // A new sequence takes a temporary (negative) id, like a new image.
+                if ((NewSeq == int.MinValue))
+                {
+                    NewSeq = ICMGlobals.g_cICMDb.NextTempNum();
+                }
+                Entry.SeqId = NewSeq;
+                if ((NewSeq != 0))
+                {
+                    Entry.SeqImageNum = (short)(numNumWithinSeq.Value ?? 1);
+                }
+
+                // The thumbnail leaves its temporary name once the entry is kept.
+                if (!string.IsNullOrEmpty(ImageData.TempThumbPath))
+                {
+                    File.Move(ImageData.TempThumbPath, ICMGlobals.LocalImagePath(Img.ImageId, Guid.Empty), true);
+                    ImageData.TempThumbPath = "";
+                    if (!ImageContext.LocalImages.Where(li => (li.ImageId == Img.ImageId) && (li.FileId == Guid.Empty)).Select(li => true).FirstOrDefault())
+                    {
+                        ImageContext.LocalImages.Add(new LocalImage() { ImageId = Img.ImageId, FileId = Guid.Empty, AlterDate = Img.ThumbFileDate });
+                    }
+                    ImageData.LocalThumbExists = true;
+                }
+                if ((ImageData.ImageFile != null) && (ImageContext.Entry(ImageData.ImageFile).State == EntityState.Detached))
+                {
+                    // The new file replaces the image's primary file.
+                    foreach (var OldFile in ImageContext.ImageFiles.Where(imf => (imf.ImageId == Img.ImageId) && imf.IsPrimary).ToList())
+                    {
+                        OldFile.IsPrimary = false;
+                    }
+                    ImageData.ImageFile.ImageId = Img.ImageId;
+                    ImageContext.ImageFiles.Add(ImageData.ImageFile);
+                    ImageContext.LocalImages.Add(new LocalImage() { ImageId = Img.ImageId, FileId = ImageData.ImageFile.FileId, AlterDate = ImageData.ImageFile.FileDate });
+                    Entry.FileId = ImageData.ImageFile.FileId;
+                    ImageData.LocalImageExists = true;
+                }
+                if ((ImageContext.Entry(Img).State == EntityState.Detached))
+                {
+                    ImageContext.Images.Add(Img);
+                }
+                if ((ImageContext.Entry(Entry).State == EntityState.Detached))
+                {
+                    ImageContext.ImagesInCompetitions.Add(Entry);
+                }
+                Img.AlterDate = DateTime.UtcNow;
+                Img.AlterUser = ICMGlobals.g_LocalOptions.LastAlterUserId;
+                Entry.AlterDate = DateTime.UtcNow;
+                Entry.AlterUser = ICMGlobals.g_LocalOptions.LastAlterUserId;
+                ICMGlobals.g_cICMDb.SaveChanges(ImageContext);
+
+                RenumberImageSeq(OrigSeq);
+                ICMGlobals.g_RefreshImagesTab = true;
+
+                if (NextImage != null)
+                {
+                    NextImage(this, false, false);
+                }
+            }
+            catch (Exception ex)
+            {
+                ICMGlobals.g_WPFThemes.DebugNotify(ex, this);
+            }
+            finally
+            {
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProc);
+            }
+        }
+
+        /// <summary>
+        /// Turns the image a quarter turn clockwise. The turned image is prepared like an upload,
+        /// as a new file and thumbnail that replace the current ones when the entry is saved.
+        /// </summary>
+        private void btnRotate_Click(object sender, RoutedEventArgs e)
+        {
+            var SPIProc = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("ImageEditControl.btnRotate_Click", MELRADEXBase.EnterExitTraceLevels.Small);
+            try
+            {
+                Guid FileId = (ImageData.ImageFile != null) ? ImageData.ImageFile.FileId : ImageData.ImageInCompetition.FileId;
+                string SourcePath = ICMGlobals.LocalImagePath(ImageData.ImageInCompetition.ImageId, FileId);
+                if ((FileId == Guid.Empty) || !File.Exists(SourcePath))
+                {
+                    ICMGlobals.g_WPFThemes.DisplayAlert("There is no image file on this computer to rotate. ");
+                    return;
+                }
+                var ImageLib = new SPIImaging(MELRADEXBaseSource.cMELRADEX);
+                BitmapFrame Source;
+                using (FileStream FromStream = new System.IO.FileStream(SourcePath, System.IO.FileMode.Open, System.IO.FileAccess.Read))
+                {
+                    BitmapDecoder TestDecoder = null;
+                    Source = ImageLib.GetBitmapFrame(FromStream, BitmapCacheOption.OnLoad, BitmapCreateOptions.PreservePixelFormat | BitmapCreateOptions.IgnoreColorProfile, ref TestDecoder);
+                }
+                var Rotated = BitmapFrame.Create(new TransformedBitmap(Source, new RotateTransform(90)), null, Source.Metadata as BitmapMetadata, null);
+                string RotatedPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".jpg");
+                using (FileStream ToStream = new System.IO.FileStream(RotatedPath, System.IO.FileMode.Create))
+                {
+                    ImageLib.SaveBitmapFrame(Rotated, ToStream);
+                }
+                DiscardTempFiles();
+                PrepImageSource(RotatedPath);
+                MELRADEXBase.DeleteFileIfExists(RotatedPath);
+            }
+            catch (Exception ex)
+            {
+                ICMGlobals.g_WPFThemes.DebugNotify(ex, this);
+            }
+            finally
+            {
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProc);
             }
         }
 
         private void SetCompLevel()
         {
-            var SPIProc = SPIBaseSource.cSPI.SPIEnter("ImageEditControl.SetCompLevel", SPIBase.EnterExitTraceLevels.Small);
+            var SPIProc = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("ImageEditControl.SetCompLevel", MELRADEXBase.EnterExitTraceLevels.Small);
             try
             {
                 // The competition type's flag bits choose the rule. With bit 2, an existing level
@@ -414,9 +701,9 @@ namespace ICM
                         ImageData.ImageInCompetition.CompLevelId = m_CompImageItem.CompLevelId;
                     }
                 }
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Selecting CompLevelId={0} for AuthorId={1}, CompTypeId={2}", ImageData.ImageInCompetition.CompLevelId, ImageData.Image.AuthorId, m_CompInfo.CompetitionType.CompTypeId));
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Selecting CompLevelId={0} for AuthorId={1}, CompTypeId={2}", ImageData.ImageInCompetition.CompLevelId, ImageData.Image.AuthorId, m_CompInfo.CompetitionType.CompTypeId));
                 }
                 int LevelIndex = -1;
                 for (var i = 0; i <= (CompLevels.Count - 1); i++)
@@ -432,18 +719,18 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(SPIProc);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProc);
             }
         }
 
         private void LoadImageSequences()
         {
-            var SPIProc = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name, SPIBase.EnterExitTraceLevels.Small);
+            var SPIProc = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name, MELRADEXBase.EnterExitTraceLevels.Small);
             try
             {
                 // Get the seqid and number of images of each sequence in the selected comp for this author.
@@ -512,19 +799,19 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(SPIProc);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProc);
             }
         }
 
 
         private void btnCancel_Click(object sender, RoutedEventArgs e)
         {
-            var SPIProc = SPIBaseSource.cSPI.SPIEnter("ImageEditControl.btnCancel_Click", SPIBase.EnterExitTraceLevels.Small);
+            var SPIProc = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("ImageEditControl.btnCancel_Click", MELRADEXBase.EnterExitTraceLevels.Small);
             try
             {
                 DiscardTempFiles();
@@ -539,7 +826,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(SPIProc);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProc);
             }
         }
 
@@ -549,7 +836,7 @@ namespace ICM
         // This always refreshes CompLevelSequence, Place and RealScore, since those changed in the transfer process anyway.
         private void RenumberImageSeq(int OrigSeq)
         {
-            var SPIProc = SPIBaseSource.cSPI.SPIEnter("ImageEditControl.RenumberImageSeq", SPIBase.EnterExitTraceLevels.Small);
+            var SPIProc = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("ImageEditControl.RenumberImageSeq", MELRADEXBase.EnterExitTraceLevels.Small);
             try
             {
                 // This is raised before any database change, so the Images tab is flagged for
@@ -745,7 +1032,7 @@ namespace ICM
                         AuthorImageId = ImageData.Image.AuthorImageId,
                         CatalogedDate = DateTime.UtcNow,
                         Flags = 32,
-                        ImageCreationDate = SPIBase.DBDateZero,
+                        ImageCreationDate = MELRADEXBase.DBDateZero,
                         ImageHash = "",
                         ImageType = (short)m_ImageType,
                         IsSequence = true,
@@ -755,7 +1042,7 @@ namespace ICM
                         OwnerImageId = ImageData.Image.AuthorImageId,
                         PrimaryFileId = Guid.Empty,
                         SeqImageId = 0,
-                        ThumbFileDate = SPIBase.DBDateZero,
+                        ThumbFileDate = MELRADEXBase.DBDateZero,
                         ThumbSizeK = 0,
                         ThumbWidth = 0,
                         ThumbHeight = 0,
@@ -816,19 +1103,19 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(SPIProc);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProc);
             }
         }
 
 
         private void btnUploadImage_Click(object sender, RoutedEventArgs e)
         {
-            var SPIProc = SPIBaseSource.cSPI.SPIEnter("ImageEditControl.btnUploadImage_Click", SPIBase.EnterExitTraceLevels.Small);
+            var SPIProc = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("ImageEditControl.btnUploadImage_Click", MELRADEXBase.EnterExitTraceLevels.Small);
             try
             {
                 // Files from a previous upload are removed first, so choosing another image leaves
@@ -858,13 +1145,13 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(SPIProc);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProc);
             }
         }
 
         private void StartNewImage(String SourcePath)
         {
-            var SPIProc = SPIBaseSource.cSPI.SPIEnter("ImageEditControl.StartNewImage", SPIBase.EnterExitTraceLevels.Small);
+            var SPIProc = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("ImageEditControl.StartNewImage", MELRADEXBase.EnterExitTraceLevels.Small);
             try
             {
                 // Without a path and without an existing ImageId, the entry is taken as a print.
@@ -895,7 +1182,7 @@ namespace ICM
                         AuthorImageId = m_CompImageItem.AuthorImageId,
                         CatalogedDate = DateTime.UtcNow,
                         Flags = 32,
-                        ImageCreationDate = SPIBase.DBDateZero,
+                        ImageCreationDate = MELRADEXBase.DBDateZero,
                         ImageHash = "",
                         ImageType = (short)m_ImageType,
                         IsSequence = false,
@@ -905,7 +1192,7 @@ namespace ICM
                         OwnerImageId = m_CompImageItem.AuthorImageId,
                         PrimaryFileId = Guid.Empty,
                         SeqImageId = 0,
-                        ThumbFileDate = SPIBase.DBDateZero,
+                        ThumbFileDate = MELRADEXBase.DBDateZero,
                         ThumbSizeK = 0,
                         ThumbWidth = 0,
                         ThumbHeight = 0,
@@ -1011,7 +1298,7 @@ namespace ICM
                         {
                             if ((ImageData.LocalThumbExists))
                             {
-                                var ImageLib = new SPIImaging(SPIBaseSource.cSPI);
+                                var ImageLib = new SPIImaging(MELRADEXBaseSource.cMELRADEX);
                                 var ImgLocation = ICMGlobals.LocalImagePath(ImageData.ImageInCompetition.ImageId, Guid.Empty, "");
                                 ThumbSource = ImageLib.BitmapFromUri(new Uri(ImgLocation));
                             }
@@ -1031,21 +1318,21 @@ namespace ICM
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(SPIProc);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProc);
             }
         }
 
         private void PrepImageSource(String SourcePath)
         {
-            var SPIProc = SPIBaseSource.cSPI.SPIEnter("ImageEditControl.PrepImageSource", SPIBase.EnterExitTraceLevels.Small);
+            var SPIProc = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("ImageEditControl.PrepImageSource", MELRADEXBase.EnterExitTraceLevels.Small);
             try
             {
-                var ImageLib = new SPIImaging(SPIBaseSource.cSPI);
+                var ImageLib = new SPIImaging(MELRADEXBaseSource.cMELRADEX);
                 ImageData.SourceImage = null;
                 // Read and decode failures are reported to the user and end the method with
                 // SourceImage null. Only failures after this point are rethrown.
@@ -1061,8 +1348,8 @@ namespace ICM
                 }
                 catch (Exception ex)
                 {
-                    SPIBaseSource.SPI_AssertErrAttach(ex);
-                    ICMGlobals.g_WPFThemes.DisplayAlert(string.Format("Your image file \"{0}\" does not appear to contain a valid image or the system was unable to read your file. ", SourcePath) + " Error message=" + SPIException.SPI_ExceptionMessage(ex));
+                    MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                    ICMGlobals.g_WPFThemes.DisplayAlert(string.Format("Your image file \"{0}\" does not appear to contain a valid image or the system was unable to read your file. ", SourcePath) + " Error message=" + MELRADEXException.MELRADEX_ExceptionMessage(ex));
                     ImageData.SourceImage = null;
                 }
                 if ((ImageData.SourceImage == null))
@@ -1080,7 +1367,7 @@ namespace ICM
                     FileId = Guid.NewGuid(),
                     AlterDate = DateTime.UtcNow,
                     AlterUser = ICMGlobals.g_LocalOptions.LastAlterUserId,
-                    FileDate = SPIBase.DBDateZero,
+                    FileDate = MELRADEXBase.DBDateZero,
                     FileExists = true,
                     FileSuffix = "",
                     Flags = 1,
@@ -1093,7 +1380,7 @@ namespace ICM
                     PixelFormat = 0,
                     PixelHeight = ImageData.SourceImage.PixelHeight,
                     PixelWidth = ImageData.SourceImage.PixelWidth,
-                    PurgeDate = SPIBase.DBDateZero
+                    PurgeDate = MELRADEXBase.DBDateZero
                 };
                 // The same UTC time becomes the record's FileDate and the last-write time of both
                 // files, so the disk and the database agree.
@@ -1104,13 +1391,13 @@ namespace ICM
 
                 // Get the image creation date and meta data summary
                 var ImgMetaData = (BitmapMetadata)ImageData.SourceImage.Metadata;
-                DateTime? ImgCreationDate = SPIBase.DBDateZero;
+                DateTime? ImgCreationDate = MELRADEXBase.DBDateZero;
                 ImageLib.ImageCreationDate(ImgMetaData, ref ImgCreationDate);
                 // A creation date earlier than DBDateZero is raised to it. A null date is stored
                 // as null.
-                if (((ImgCreationDate != null) && (ImgCreationDate < SPIBase.DBDateZero)))
+                if (((ImgCreationDate != null) && (ImgCreationDate < MELRADEXBase.DBDateZero)))
                 {
-                    ImgCreationDate = SPIBase.DBDateZero;
+                    ImgCreationDate = MELRADEXBase.DBDateZero;
                 }
                 ImageData.Image.ImageCreationDate = ImgCreationDate;
                 ImageData.Image.MetadataSummary = VPEnums.ValidatePlainText(ImageLib.DisplayImageProperties(ImageData.SourceImage, SPIImaging.PropertiesToDisplay.DateTaken | SPIImaging.PropertiesToDisplay.Copyright | SPIImaging.PropertiesToDisplay.Wildlife));
@@ -1124,9 +1411,9 @@ namespace ICM
                 {
                     ImageLib.SaveBitmapFrame(ThumbImage, ToStream);
                 }
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg("Saved thumbnail to " + ImageData.TempThumbPath);
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Saved thumbnail to " + ImageData.TempThumbPath);
                 }
 
                 // Preserve the last write date, and use it for the thumbnail as the official 'loaded date'
@@ -1139,9 +1426,9 @@ namespace ICM
                 {
                     ImageLib.SaveBitmapFrame(ImageData.SourceImage, ToStream);
                 }
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg("Saved full size image to " + FullImageLocation);
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Saved full size image to " + FullImageLocation);
                 }
                 File.SetLastWriteTimeUtc(FullImageLocation, ImageData.ImageFile.FileDate);
                 var FullImageFileInfo = new FileInfo(FullImageLocation);
@@ -1168,25 +1455,25 @@ namespace ICM
                     SavedThumb = ImageLib.GetBitmapFrame(FromStream, BitmapCacheOption.OnLoad, BitmapCreateOptions.PreservePixelFormat | BitmapCreateOptions.IgnoreColorProfile, ref TestDecoder, false);
                 }
                 ImageData.Image.ImageHash = ICMGlobals.ComputeImageHash(SavedThumb, ImageLib);
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("{0} has been prepared for processing. ", SourcePath));
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("{0} has been prepared for processing. ", SourcePath));
                 }
             }
             catch (Exception ex)
             {
-                SPIBaseSource.SPI_AssertErrAttach(ex);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(SPIProc);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProc);
             }
         }
 
         private void comboAuthorList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var SPIProc = SPIBaseSource.cSPI.SPIEnter("ImageEditControl.comboAuthorList_SelectionChanged", SPIBase.EnterExitTraceLevels.Small);
+            var SPIProc = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("ImageEditControl.comboAuthorList_SelectionChanged", MELRADEXBase.EnterExitTraceLevels.Small);
             try
             {
                 // With no author selected, AuthorId becomes 0 but OrigClubId keeps its last value.
@@ -1205,9 +1492,9 @@ namespace ICM
                 {
                     ImageData.ImageFile.OwnerId = ImageData.Image.OwnerId;
                 }
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Selected AuthorId={0}, OrigClubId={1}", ImageData.Image.AuthorId, ImageData.ImageInCompetition.OrigClubId));
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Selected AuthorId={0}, OrigClubId={1}", ImageData.Image.AuthorId, ImageData.ImageInCompetition.OrigClubId));
                 }
                 // The level and the sequence list both depend on the AuthorId set above.
                 SetCompLevel();
@@ -1219,13 +1506,13 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(SPIProc);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProc);
             }
         }
 
         private void btnAwards_Click(object sender, RoutedEventArgs e)
         {
-            var SPIProc = SPIBaseSource.cSPI.SPIEnter("ImageEditControl.btnAwards_Click", SPIBase.EnterExitTraceLevels.Small);
+            var SPIProc = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("ImageEditControl.btnAwards_Click", MELRADEXBase.EnterExitTraceLevels.Small);
             try
             {
                 // Only entries with SeqImageNum 0 or 1 are counted, so a sequence counts once. For
@@ -1248,7 +1535,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(SPIProc);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProc);
             }
         }
 
@@ -1286,7 +1573,7 @@ namespace ICM
                     var ImageLoc = ICMGlobals.LocalImagePath(ImageData.ImageInCompetition.ImageId, ImageData.ImageFile.FileId);
                     if (File.Exists(ImageLoc))
                     {
-                        SPIBase.DeleteFileIfExists(ImageLoc);
+                        MELRADEXBase.DeleteFileIfExists(ImageLoc);
                     }
                     ImageData.ImageFile = null;
                 }
@@ -1298,7 +1585,7 @@ namespace ICM
                 // is recorded.
                 if (File.Exists(ImageData.TempThumbPath))
                 {
-                    SPIBase.DeleteFileIfExists(ImageData.TempThumbPath);
+                    MELRADEXBase.DeleteFileIfExists(ImageData.TempThumbPath);
                 }
                 ImageData.TempThumbPath = "";
             }
@@ -1310,7 +1597,7 @@ namespace ICM
 
         private void btnSkip_Click(object sender, RoutedEventArgs e)
         {
-            var SPIProc = SPIBaseSource.cSPI.SPIEnter("ImageEditControl.btnSkip_Click", SPIBase.EnterExitTraceLevels.Small);
+            var SPIProc = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("ImageEditControl.btnSkip_Click", MELRADEXBase.EnterExitTraceLevels.Small);
             try
             {
                 DiscardTempFiles();
@@ -1326,13 +1613,13 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(SPIProc);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProc);
             }
         }
 
         private void comboSeq_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var SPIProc = SPIBaseSource.cSPI.SPIEnter("ImageEditControl.comboSeq_SelectionChanged", SPIBase.EnterExitTraceLevels.Small);
+            var SPIProc = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("ImageEditControl.comboSeq_SelectionChanged", MELRADEXBase.EnterExitTraceLevels.Small);
             try
             {
                 // Index 0 is "[Not in an Image Sequence]". Both "[Create a new Image Sequence]"
@@ -1357,7 +1644,7 @@ namespace ICM
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(SPIProc);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(SPIProc);
             }
         }
 
@@ -1372,6 +1659,7 @@ namespace ICM
             btnCancel.Click += btnCancel_Click;
             btnSave.Click += btnSave_Click;
             btnUploadImage.Click += btnUploadImage_Click;
+            btnRotate.Click += btnRotate_Click;
             comboAuthorList.SelectionChanged += comboAuthorList_SelectionChanged;
             btnAwards.Click += btnAwards_Click;
             btnSkip.Click += btnSkip_Click;

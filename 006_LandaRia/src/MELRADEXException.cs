@@ -50,7 +50,7 @@ namespace LandaRia
         /// An inner exception that is itself a MELRADEXException lends its number, severity and
         /// category where none are given.
         /// </summary>
-        public MELRADEXException(MELRADEXBase cMELRADEX, bool LogIt, Exception Exception, int Number, string Desc, MELRADEXBase.EventSeverity EventSeverity, MELRADEXBase.EventCategory EventCategory, string Suffix)
+        public MELRADEXException(MELRADEXBase cMELRADEX, bool LogIt, Exception Exception, int Number, string Desc, MELRADEXBase.EventSeverity EventSeverity, MELRADEXBase.EventCategory EventCategory, string Suffix = "")
             : base(Desc, Exception)
         {
             m_StackTrace = Exception != null && Exception.StackTrace != null ? MELRADEXBase.StackTrace(Exception, true) : MELRADEXBase.StackTrace(true, 2);

@@ -395,7 +395,7 @@ namespace VPAPIMessagesLib
                 foreach (ICMUpdates.CompoundKey6 Delete in ClubsInRegionDeletes)
                 {
                     Result.Append(Environment.NewLine);
-                    Result.AppendFormat("ClubsInRegion Delete ClubId={0}", Delete);
+                    Result.AppendFormat("ClubsInRegion Delete ClubId={0}", Delete.IntKey2);
                 }
             }
 
@@ -986,11 +986,11 @@ namespace VPAPIMessagesLib
         }
 
 
-        public void TraceCounts(string MsgPrefix, LandaRia.SPIBase clsSPI)
+        public void TraceCounts(string MsgPrefix, LandaRia.MELRADEXBase clsSPI)
         {
             // Returning before any formatting keeps the cost of walking about fifty lists off the
             // path when logging is off.
-            if (!clsSPI.cSPILog.LogIsActive) { return; }
+            if (!clsSPI.cMELRADEXLog.LogIsActive) { return; }
 
             var sb = new StringBuilder(4096);
             // The prefix is only on the first log line. Lines flushed later by TraceCountLine
@@ -1055,12 +1055,12 @@ namespace VPAPIMessagesLib
                 // builder, so any non-empty remainder here ends with that separator. If
                 // TraceCountLine flushed the last entry, Length is 0 and nothing more is logged.
                 sb.Length -= 2;
-                clsSPI.cSPILog.InsertMsg(sb.ToString(), true, true);
+                clsSPI.cMELRADEXLog.InsertMsg(sb.ToString(), true, true);
             }
         }
 
 
-        private void TraceCountLine<T>(StringBuilder Msg, LandaRia.SPIBase clsSPI, String ListName, List<T> ListToCount)
+        private void TraceCountLine<T>(StringBuilder Msg, LandaRia.MELRADEXBase clsSPI, String ListName, List<T> ListToCount)
         {
             // Null and empty lists add nothing, so the trace only names lists that hold entries.
             if (ListToCount == null || ListToCount.Count == 0) { return; }
@@ -1074,7 +1074,7 @@ namespace VPAPIMessagesLib
             if (Msg.Length > 120)
             {
                 Msg.Length -= 2;
-                clsSPI.cSPILog.InsertMsg(Msg.ToString(), true, true);
+                clsSPI.cMELRADEXLog.InsertMsg(Msg.ToString(), true, true);
                 Msg.Clear();
             }
         }

@@ -488,8 +488,9 @@ namespace VPEnumsLib
         }
 
         /// <summary>
-        /// This joins the items with commas. Guids are wrapped in single quotes and all other items
-        /// use ToString. An empty list gives an empty string, and a null item throws.
+        /// This joins the items with commas. Guids are wrapped in single quotes, in upper case as
+        /// the local database stores them, and all other items use ToString. An empty list gives
+        /// an empty string, and a null item throws.
         /// </summary>
         public static string ListForSQLIn<T>(List<T> ItemList)
         {
@@ -972,7 +973,7 @@ namespace VPEnumsLib
         }
 
         /// <summary>
-        /// There is no None member; 0 means no flags are set. Some bit values (4, 8 and 64) are
+        /// There is no None member; 0 means no flags are set. Some bit values (8 and 64) are
         /// unused.
         /// </summary>
         [Flags]
@@ -980,6 +981,7 @@ namespace VPEnumsLib
         {
             NoMemberLevels = 1,
             Categories = 2,
+            Team = 4,
             Prints = 16,
             Obsolete = 32,
             DisplayScores = 128,
@@ -1543,6 +1545,8 @@ namespace VPEnumsLib
             HideThumbnailAuthors = 262144,
             WildlifeCaption = 524288,
             SortByOrigOrg = 1048576,
+            MigratedToV5 = 2097152,
+            DisplayCaptionFooterOutsideImage = 4194304,
         }
 
         /// <summary>
@@ -1642,7 +1646,9 @@ namespace VPEnumsLib
             DownloadFromServer = 8,
             ApplyingChanges = 16,
             ClubGroup = 32,
-            ImagesGroup = 64
+            ImagesGroup = 64,
+            ForceFullScan = 128,
+            LastMessage = 256
         }
 
         /// <summary>

@@ -30,14 +30,14 @@ namespace LorsaVik.Models
 
         /// <summary>
         /// The formal name is built from the name parts on each read; the text itself comes from
-        /// SPI_FormalName.
+        /// MELRADEX_FormalName.
         /// </summary>
         public string FormalName
         {
             get
             {
                 // The locals are typed as non-null string while the properties are nullable, so
-                // null values reach SPI_FormalName as is.
+                // null values reach MELRADEX_FormalName as is.
                 string sFirst = this.FirstName;
                 string sMiddle = this.MiddleName;
                 string sLast = this.LastName;
@@ -45,7 +45,7 @@ namespace LorsaVik.Models
                 string sHonors = this.Honors;
                 // The name parts are passed in the order first, last, middle, suffix, honors,
                 // which is not the order of the locals above.
-                return SPIBaseSource.cSPI.SPI_FormalName(sFirst, sLast, sMiddle, sSuffix, sHonors, "");
+                return MELRADEXBaseSource.cMELRADEX.MELRADEX_FormalName(sFirst, sLast, sMiddle, sSuffix, sHonors, "");
             }
         }
         /// <summary>

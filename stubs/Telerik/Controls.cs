@@ -12,7 +12,7 @@ namespace Telerik.Windows.Controls
 
     public class RadComboBox : ComboBox { }
 
-    public class RadListBox : ListBox { }
+    public partial class RadListBox : ListBox { }
 
     public class RadSlider : Slider { }
 

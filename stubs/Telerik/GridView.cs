@@ -4,8 +4,8 @@
 // Columns: each row is a GridViewRow, each cell a GridViewCell holding the column's CellTemplate
 // (or a TextBlock bound by DataMemberBinding). A row shows RowDetailsTemplate under its cells, and,
 // when the grid has a HierarchyChildTemplate, a toggle in its first cell opens that template under
-// it. A double click (or Enter) on a row raises RowActivated. RadTreeListView lists its root items
-// only, as the callers give it no child table definition.
+// it. A double click (or Enter) on a row raises RowActivated. RadTreeListView shows its items as a
+// tree (TreeListView.cs).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -55,7 +55,7 @@ namespace Telerik.Windows.Controls
         }
     }
 
-    public class RadTreeListView : GridViewDataControl { }
+    public partial class RadTreeListView : GridViewDataControl { }
 
     /// <summary>A grid column: a header and a cell template.</summary>
     public class GridViewColumn

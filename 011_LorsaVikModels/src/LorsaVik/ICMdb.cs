@@ -12,6 +12,8 @@ using System.Threading.Tasks;
 using System.Xml;
 using Microsoft.VisualBasic;
 using System.IO;
+using System.Linq.Expressions;
+using ICMUpdates = VPAPIMessagesLib.ICMUpdates;
 
 namespace LorsaVik
 { 
@@ -61,7 +63,7 @@ namespace LorsaVik
         {
             get
             {
-                string FolderPath = SPIBaseSource.cSPI.SharedDataFolderForProductVersion;
+                string FolderPath = MELRADEXBaseSource.cMELRADEX.SharedDataFolderForProductVersion;
                 if (!Directory.Exists(FolderPath))
                     Directory.CreateDirectory(FolderPath);
                 return FolderPath;
@@ -95,7 +97,7 @@ namespace LorsaVik
                         _DataRootFolder = configElement.GetAttribute("DataPath");
 
                         if ((_DataRootFolder ?? string.Empty).Length > 0)
-                            _DataRootFolder = SPIBaseSource.cSPI.SPI_BackslashAtEnd(_DataRootFolder, @"\");
+                            _DataRootFolder = MELRADEXBaseSource.cMELRADEX.MELRADEX_BackslashAtEnd(_DataRootFolder, @"\");
                     }
                 }
                 return _DataRootFolder;
@@ -107,7 +109,7 @@ namespace LorsaVik
             {
                 // The folder is normalized with a trailing backslash because DatabaseFilePath
                 // appends the file name directly.
-                _DataRootFolder = SPIBaseSource.cSPI.SPI_BackslashAtEnd(value, @"\");
+                _DataRootFolder = MELRADEXBaseSource.cMELRADEX.MELRADEX_BackslashAtEnd(value, @"\");
                 var xmlDoc = new XmlDocument();
                 XmlElement? configElement = null;
                 if (File.Exists(ConfigPath))
@@ -195,8 +197,8 @@ namespace LorsaVik
                     // triggers on the child tables.
                     sb.RecursiveTriggers = true;
                     _DBProviderConnectionString = sb.ConnectionString;
-                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                        SPIBaseSource.cSPI.cSPILog.InsertMsg("DBProviderConnectionString: " + _DBProviderConnectionString, LogPrefixPlus1: true);
+                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("DBProviderConnectionString: " + _DBProviderConnectionString, AutoIndent: true);
                 }
                 return _DBProviderConnectionString;
             }
@@ -258,24 +260,24 @@ namespace LorsaVik
 
         private Mutex ControlNumIncrement_LockDB = new Mutex();
 
-        public ICMdb(SPIBase clsSPI)
+        public ICMdb(MELRADEXBase clsSPI)
         {
             int RoutineIdx = 0;
             try
             {
-                SPIBaseSource.cSPI = clsSPI;
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ICMdb", SPIBase.EnterExitTraceLevels.Normal);
-                SPIBaseSource.cSPI.TraceDLLVersion();
-                EntityHelper.SetSPICommon(clsSPI); // give the entity helper a pointer to the SPI trace system
+                MELRADEXBaseSource.cMELRADEX = clsSPI;
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ICMdb", MELRADEXBase.EnterExitTraceLevels.Normal);
+                MELRADEXBaseSource.cMELRADEX.TraceDLLVersion();
+                EntityHelper.SetMELRADEXCommon(clsSPI); // give the entity helper a pointer to the SPI trace system
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
         public ICMContext CreateICMContext(bool SuspendExecutionStrategy = false)
@@ -305,7 +307,7 @@ namespace LorsaVik
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".CreateDBAsync", SPIBase.EnterExitTraceLevels.Normal);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".CreateDBAsync", MELRADEXBase.EnterExitTraceLevels.Normal);
 
                 DbContextOptionsBuilder<ICMContext> optionsBuilder = new DbContextOptionsBuilder<ICMContext>();
                 optionsBuilder.UseSqlite(DBProviderConnectionString, providerOptions => providerOptions.CommandTimeout(DefaultTimeout));
@@ -316,10 +318,10 @@ namespace LorsaVik
                     await db.Database.EnsureCreatedAsync();
                 }
 
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("DBProviderConnectionString={0}",
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("DBProviderConnectionString={0}",
                                                                        DBProviderConnectionString),
-                                                         LogPrefixPlus1: true);
+                                                         AutoIndent: true);
 
                 using (ICMContext EntitiesContext = CreateICMContext())
                 {
@@ -335,12 +337,12 @@ namespace LorsaVik
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -353,26 +355,26 @@ namespace LorsaVik
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".UpgradeDB_to_CurrentAsync", SPIBase.EnterExitTraceLevels.Normal);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".UpgradeDB_to_CurrentAsync", MELRADEXBase.EnterExitTraceLevels.Normal);
 
                 //nothing to do; will just carry the 2018 version forward as is
 
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("CurDBVersion={0}, ExpectedDBVersion={1}",
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("CurDBVersion={0}, ExpectedDBVersion={1}",
                                                          CurDBVersion,
                                                          ExpectedDBVersion),
-                                         LogPrefixPlus1: true);
+                                         AutoIndent: true);
 
                 return true;
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
         private async Task<bool> AddDBRelationshipsAndTriggersAsync(ICMContext EntitiesContext)
@@ -380,7 +382,7 @@ namespace LorsaVik
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".AddDBRelationshipsAndTriggersAsync", SPIBase.EnterExitTraceLevels.Normal);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".AddDBRelationshipsAndTriggersAsync", MELRADEXBase.EnterExitTraceLevels.Normal);
 
                 // Each of these tables is dropped right after EnsureCreatedAsync and built again
                 // by hand. This gives them cascading foreign keys and the extra indexes, at the
@@ -472,12 +474,12 @@ namespace LorsaVik
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -491,10 +493,10 @@ namespace LorsaVik
         public int SaveChanges(ICMContext EntitiesContext)
         {
             //Sends a long-running query to the back-end server of SQL
-            string CallingRoutine = SPIBase.StackFrame(true, 1);
+            string CallingRoutine = MELRADEXBase.StackFrame(true, 1);
             // This runs the async save through ExecuteAsyncFunction so that synchronous callers
             // can receive the count.
-            int iResponse = SPIBaseSource.cSPI.ExecuteAsyncFunction<int>(async delegate ()
+            int iResponse = MELRADEXBaseSource.cMELRADEX.ExecuteAsyncFunction<int>(async delegate ()
             {
                 return await EntityHelper.SaveChangesAsync(EntitiesContext, DBProviderConnectionString, CallingRoutine);
             });
@@ -505,7 +507,7 @@ namespace LorsaVik
         {
             // The stack frame is read before the await, so the name recorded is that of the real
             // caller.
-            string CallingRoutine = SPIBase.StackFrame(true, 1);
+            string CallingRoutine = MELRADEXBase.StackFrame(true, 1);
             return await EntityHelper.SaveChangesAsync(EntitiesContext, DBProviderConnectionString, CallingRoutine);
         }
 
@@ -515,7 +517,7 @@ namespace LorsaVik
             string Response = DefaultValue;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlValueGetAsync", SPIBase.EnterExitTraceLevels.Normal);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ControlValueGetAsync", MELRADEXBase.EnterExitTraceLevels.Normal);
                 using (ICMContext EntitiesContext = CreateICMContext())
                 {
                     Response = await EntitiesContext.ControlValues
@@ -531,17 +533,17 @@ namespace LorsaVik
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {                
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} returned as {1}",
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Item={0} returned as {1}",
                                                          ItemName,
                                                          Response),
-                                         LogPrefixPlus1: true);
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                                         AutoIndent: true);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
         public async Task<int> ControlValueSetAsync(string ItemName, string NewValue)
@@ -550,7 +552,7 @@ namespace LorsaVik
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlValueSetAsync", SPIBase.EnterExitTraceLevels.Normal);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ControlValueSetAsync", MELRADEXBase.EnterExitTraceLevels.Normal);
 
                 using (ICMContext EntitiesContext = CreateICMContext())
                 {
@@ -572,21 +574,21 @@ namespace LorsaVik
                     newControlValue.AlterUser = "";
                     iResponse = await SaveChangesAsync(EntitiesContext);
                 }
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} saved in the database as {1}",
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Item={0} saved in the database as {1}",
                                                                          ItemName,
                                                                          NewValue ?? ""),
-                                         LogPrefixPlus1: true);
+                                         AutoIndent: true);
                 return iResponse;
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -596,7 +598,7 @@ namespace LorsaVik
             int Response = DefaultValue;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlValueGetAsync", SPIBase.EnterExitTraceLevels.Normal);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ControlValueGetAsync", MELRADEXBase.EnterExitTraceLevels.Normal);
                 using (ICMContext EntitiesContext = CreateICMContext())
                 {
                     var ControlValue = await EntitiesContext.ControlValues
@@ -612,17 +614,17 @@ namespace LorsaVik
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {                
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} returned as {1:n0}",
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Item={0} returned as {1:n0}",
                                              ItemName,
                                              Response),
-                                         LogPrefixPlus1: true);
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                                         AutoIndent: true);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -632,7 +634,7 @@ namespace LorsaVik
             bool Response = DefaultValue;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlValueGetAsync", SPIBase.EnterExitTraceLevels.Normal);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ControlValueGetAsync", MELRADEXBase.EnterExitTraceLevels.Normal);
                 using (ICMContext EntitiesContext = CreateICMContext())
                 {
                     var ControlValue = await EntitiesContext.ControlValues
@@ -648,17 +650,17 @@ namespace LorsaVik
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} returned as {1}",
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Item={0} returned as {1}",
                                              ItemName,
                                              Response),
-                                         LogPrefixPlus1: true);
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                                         AutoIndent: true);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -668,7 +670,7 @@ namespace LorsaVik
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlValueSetAsync", SPIBase.EnterExitTraceLevels.Normal);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ControlValueSetAsync", MELRADEXBase.EnterExitTraceLevels.Normal);
                 using (ICMContext EntitiesContext = CreateICMContext())
                 {
                     ControlValue newControlValue = await EntitiesContext.ControlValues
@@ -687,21 +689,21 @@ namespace LorsaVik
                     newControlValue.AlterUser = "";
                     iResponse = await SaveChangesAsync(EntitiesContext);
                 }
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} saved in the database as {1:n0}",
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Item={0} saved in the database as {1:n0}",
                                                                          ItemName,
                                                                          NewValue),
-                                         LogPrefixPlus1: true);
+                                         AutoIndent: true);
                 return iResponse;
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -711,7 +713,7 @@ namespace LorsaVik
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlValueSetAsync", SPIBase.EnterExitTraceLevels.Normal);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ControlValueSetAsync", MELRADEXBase.EnterExitTraceLevels.Normal);
                 using (ICMContext EntitiesContext = CreateICMContext())
                 {
                     ControlValue newControlValue = await EntitiesContext.ControlValues
@@ -730,21 +732,21 @@ namespace LorsaVik
                     newControlValue.AlterUser = "";
                     iResponse = await SaveChangesAsync(EntitiesContext);
                 }
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} saved in the database as {1:n0}",
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Item={0} saved in the database as {1:n0}",
                                                                          ItemName,
                                                                          NewValue),
-                                         LogPrefixPlus1: true);
+                                         AutoIndent: true);
                 return iResponse;
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -754,7 +756,7 @@ namespace LorsaVik
             long Response = DefaultValue;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlValueGetAsync", SPIBase.EnterExitTraceLevels.Normal);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ControlValueGetAsync", MELRADEXBase.EnterExitTraceLevels.Normal);
                 using (ICMContext EntitiesContext = CreateICMContext())
                 {
                     var ControlValue = await EntitiesContext.ControlValues
@@ -770,17 +772,17 @@ namespace LorsaVik
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} returned as {1:n0}",
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Item={0} returned as {1:n0}",
                                              ItemName,
                                              Response),
-                                         LogPrefixPlus1: true);
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                                         AutoIndent: true);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -790,7 +792,7 @@ namespace LorsaVik
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlValueSetAsync", SPIBase.EnterExitTraceLevels.Normal);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ControlValueSetAsync", MELRADEXBase.EnterExitTraceLevels.Normal);
                 using (ICMContext EntitiesContext = CreateICMContext())
                 {
                     ControlValue newControlValue = await EntitiesContext.ControlValues
@@ -809,21 +811,21 @@ namespace LorsaVik
                     newControlValue.AlterUser = "";
                     iResponse = await SaveChangesAsync(EntitiesContext);
                 }
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} saved in the database as {1:n0}",
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Item={0} saved in the database as {1:n0}",
                                                                          ItemName,
                                                                          NewValue),
-                                         LogPrefixPlus1: true);
+                                         AutoIndent: true);
                 return iResponse;
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -833,7 +835,7 @@ namespace LorsaVik
             double Response = DefaultValue;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlValueGetAsync", SPIBase.EnterExitTraceLevels.Normal);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ControlValueGetAsync", MELRADEXBase.EnterExitTraceLevels.Normal);
                 using (ICMContext EntitiesContext = CreateICMContext())
                 {
                     double? ControlValue = await EntitiesContext.ControlValues
@@ -850,17 +852,17 @@ namespace LorsaVik
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} returned as {1}",
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Item={0} returned as {1}",
                                              ItemName,
                                              Response),
-                                         LogPrefixPlus1: true);
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                                         AutoIndent: true);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -870,7 +872,7 @@ namespace LorsaVik
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlValueSetAsync", SPIBase.EnterExitTraceLevels.Normal);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ControlValueSetAsync", MELRADEXBase.EnterExitTraceLevels.Normal);
                 using (ICMContext EntitiesContext = CreateICMContext())
                 {
                     ControlValue newControlValue = await EntitiesContext.ControlValues
@@ -889,21 +891,21 @@ namespace LorsaVik
                     newControlValue.AlterUser = "";
                     iResponse = await SaveChangesAsync(EntitiesContext);
                 }
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} saved in the database as {1}",
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Item={0} saved in the database as {1}",
                                                                          ItemName,
                                                                          NewValue),
-                                         LogPrefixPlus1: true);
+                                         AutoIndent: true);
                 return iResponse;
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -913,7 +915,7 @@ namespace LorsaVik
             DateTime Response = DefaultValue;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlValueGetAsync", SPIBase.EnterExitTraceLevels.Normal);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ControlValueGetAsync", MELRADEXBase.EnterExitTraceLevels.Normal);
                 using (ICMContext EntitiesContext = CreateICMContext())
                 {
                     DateTime? ControlValue = await EntitiesContext.ControlValues
@@ -929,17 +931,17 @@ namespace LorsaVik
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} returned as {1}",
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Item={0} returned as {1}",
                                              ItemName,
                                              Response),
-                                         LogPrefixPlus1: true);
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                                         AutoIndent: true);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
         public async Task<Guid> ControlValueGetAsync(string ItemName, Guid DefaultValue)
@@ -948,7 +950,7 @@ namespace LorsaVik
             Guid Response = DefaultValue;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlValueGetAsync", SPIBase.EnterExitTraceLevels.Normal);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ControlValueGetAsync", MELRADEXBase.EnterExitTraceLevels.Normal);
                 using (ICMContext EntitiesContext = CreateICMContext())
                 {
                     string x = await EntitiesContext.ControlValues
@@ -967,17 +969,17 @@ namespace LorsaVik
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} returned as {1}",
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Item={0} returned as {1}",
                                                                          ItemName,
                                                                          Response),
-                                         LogPrefixPlus1: true);
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                                         AutoIndent: true);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
         public async Task<int> ControlValueSetAsync(string ItemName, DateTime NewValue)
@@ -986,7 +988,7 @@ namespace LorsaVik
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlValueSetAsync", SPIBase.EnterExitTraceLevels.Normal);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ControlValueSetAsync", MELRADEXBase.EnterExitTraceLevels.Normal);
                 using (ICMContext EntitiesContext = CreateICMContext())
                 {
                     ControlValue newControlValue = await EntitiesContext.ControlValues
@@ -1005,21 +1007,21 @@ namespace LorsaVik
                     newControlValue.AlterUser = "";
                     iResponse = await SaveChangesAsync(EntitiesContext);
                 }
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} saved in the database as {1}",
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Item={0} saved in the database as {1}",
                                                                          ItemName,
                                                                          NewValue),
-                                         LogPrefixPlus1: true);
+                                         AutoIndent: true);
                 return iResponse;
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -1029,7 +1031,7 @@ namespace LorsaVik
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlValueSetAsync", SPIBase.EnterExitTraceLevels.Normal);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ControlValueSetAsync", MELRADEXBase.EnterExitTraceLevels.Normal);
                 using (ICMContext EntitiesContext = CreateICMContext())
                 {
                     ControlValue newControlValue = await EntitiesContext.ControlValues
@@ -1048,22 +1050,22 @@ namespace LorsaVik
                     newControlValue.AlterUser = "";
                     iResponse = await SaveChangesAsync(EntitiesContext);
                 }
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg
                             (String.Format("Item={0} saved in the database as {1}",
                                            ItemName,
                                            NewValue),
-                             LogPrefixPlus1: true);
+                             AutoIndent: true);
                 return iResponse;
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
             }
         }
 
@@ -1087,7 +1089,7 @@ namespace LorsaVik
                 //'this can be locked and unlocked at this point because the routine does not use async internally
                 ControlNumIncrement_LockDB.WaitOne();
 
-                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlNumIncrement", SPIBase.EnterExitTraceLevels.Normal);
+                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ControlNumIncrement", MELRADEXBase.EnterExitTraceLevels.Normal);
                 // The cached range is ignored until both bounds are non-zero, so the first call on
                 // each instance always goes to the database. A block of 1 leaves EndOfRange equal
                 // to the number returned, so 1 + 1 < 1 fails and every later call reads the
@@ -1154,7 +1156,7 @@ namespace LorsaVik
             }
             catch (Exception exc)
             {
-                SPIBaseSource.SPI_AssertErrAttach(exc);
+                MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
             finally
@@ -1163,13 +1165,13 @@ namespace LorsaVik
                 // that case. Together with the non-zero check above, that forces the next call
                 // back to the database.
                 LastNumAllocated = iResponse;
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Returning ItemName={0}, NextNum={1:n0}, EndOfRange={2:n0}",
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Returning ItemName={0}, NextNum={1:n0}, EndOfRange={2:n0}",
                                                                          ItemName,
                                                                          LastNumAllocated,
                                                                          EndOfRange),
-                                         LogPrefixPlus1: true);
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+                                         AutoIndent: true);
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
                 // The Mutex is owned by the thread that called WaitOne. The method stays
                 // synchronous throughout, so ReleaseMutex runs on that same thread.
                 ControlNumIncrement_LockDB.ReleaseMutex();
@@ -1252,7 +1254,7 @@ namespace LorsaVik
         {
             // Frame 2 skips this wrapper and the async state machine, so the actual caller is
             // recorded.
-            string FrameStackID = SPIBase.StackFrame(true, 2);
+            string FrameStackID = MELRADEXBase.StackFrame(true, 2);
             return await EntityHelper.ExecuteSqlCommandAsync(EntitiesContext,
                                                              sql,
                                                              DBProviderConnectionString,
@@ -1300,5 +1302,38 @@ namespace LorsaVik
             return ControlNumIncrement("NextSurveyId", 1, ref m_SurveyIdLastAllocated, ref m_SurveyIdEndOfRange);
         }
         #endregion 
+
+        #region Changes since a checkpoint, for the upload to the server
+
+        /// <summary>The rows of a table altered after the checkpoint.</summary>
+        private static Task<List<T>> UpdatesGetAsync<T>(IQueryable<T> Rows, DateTime Checkpoint) where T : class
+        {
+            return Rows.Where(r => EF.Property<DateTime>(r, "AlterDate") > Checkpoint).ToListAsync();
+        }
+
+        /// <summary>The keys that the delete triggers wrote to Tombstones for DeleteType after the checkpoint.</summary>
+        private static Task<List<TKey>> DeletesGetAsync<TKey>(ICMContext EntitiesContext, TombstoneDeleteTypes DeleteType, DateTime Checkpoint, Expression<Func<Tombstone, TKey>> Key)
+        {
+            return EntitiesContext.Tombstones.Where(t => t.DeleteType == (short)DeleteType && t.DeleteDate > Checkpoint).Select(Key).ToListAsync();
+        }
+
+        public Task<List<AwardsGranted>> AwardsGrantedUpdatesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => UpdatesGetAsync(EntitiesContext.AwardsGranteds, Checkpoint);
+        public Task<List<ImageFile>> ImageFilesUpdatesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => UpdatesGetAsync(EntitiesContext.ImageFiles, Checkpoint);
+        public Task<List<ImageJudging>> ImageJudgingUpdatesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => UpdatesGetAsync(EntitiesContext.ImageJudgings, Checkpoint);
+        public Task<List<Image>> ImagesUpdatesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => UpdatesGetAsync(EntitiesContext.Images, Checkpoint);
+        public Task<List<ImageSeq>> ImageSeqsUpdatesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => UpdatesGetAsync(EntitiesContext.ImageSeqs, Checkpoint);
+        public Task<List<ImagesInCompetition>> ImagesInCompetitionUpdatesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => UpdatesGetAsync(EntitiesContext.ImagesInCompetitions, Checkpoint);
+        public Task<List<ShowStyle>> ShowStylesUpdatesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => UpdatesGetAsync(EntitiesContext.ShowStyles, Checkpoint);
+        public Task<List<ExportDefn>> ExportDefnsUpdatesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => UpdatesGetAsync(EntitiesContext.ExportDefns, Checkpoint);
+
+        public Task<List<Guid>> AwardsGrantedDeletesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => DeletesGetAsync(EntitiesContext, TombstoneDeleteTypes.AwardsGranted, Checkpoint, t => t.GuidKey);
+        public Task<List<Guid>> ImageFilesDeletesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => DeletesGetAsync(EntitiesContext, TombstoneDeleteTypes.ImageFiles, Checkpoint, t => t.GuidKey);
+        public Task<List<Guid>> ImageJudgingDeletesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => DeletesGetAsync(EntitiesContext, TombstoneDeleteTypes.ImageJudgings, Checkpoint, t => t.GuidKey);
+        public Task<List<Guid>> ShowStylesDeletesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => DeletesGetAsync(EntitiesContext, TombstoneDeleteTypes.ShowStyles, Checkpoint, t => t.GuidKey);
+        public Task<List<Guid>> ExportDefnsDeletesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => DeletesGetAsync(EntitiesContext, TombstoneDeleteTypes.ExportDefns, Checkpoint, t => t.GuidKey);
+        // The ImagesInCompetition trigger puts the competition id in GuidKey and the image id in BigIntKey.
+        public Task<List<ICMUpdates.CompoundKey2>> ImagesInCompetitionDeletesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) =>
+            DeletesGetAsync(EntitiesContext, TombstoneDeleteTypes.ImagesInCompetition, Checkpoint, t => new ICMUpdates.CompoundKey2 { GuidKey = t.GuidKey, IntKey = (int)t.BigIntKey });
+        #endregion
     }
 }
