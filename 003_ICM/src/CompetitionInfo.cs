@@ -1161,7 +1161,7 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
                 break;
             case "NumImages":
             case "NumHiddenImages":
-            case "NumExcludedImages":
+            case "NumDisqualifiedImages":
                 OnPropertyChanged("ImageCounter");
                 break;
         } //End Switch

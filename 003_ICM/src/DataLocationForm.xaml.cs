@@ -162,7 +162,7 @@ namespace ICM
                     txtPath.Focus();
                     return;
                 }
-                // The trailing backslash is relied on below: "Images" and "ICMData.mdf" are
+                // The trailing backslash is relied on below: "Images" and the database file are
                 // appended directly to this text, and the length test treats "c:\" (3 characters)
                 // as a bare drive.
                 txtPath.Text = MELRADEXBaseSource.cMELRADEX.MELRADEX_BackslashAtEnd(txtPath.Text);
@@ -238,10 +238,10 @@ namespace ICM
                     else
                     {
                         //see if this is an empty folder, we will assume this is ok.
-                        if (!Directory.Exists(txtPath.Text + "Images") && !File.Exists(txtPath.Text + "ICMData.mdf") && Directory.GetDirectories(txtPath.Text, "*", SearchOption.TopDirectoryOnly).Length != 0)
+                        if (!Directory.Exists(txtPath.Text + "Images") && !File.Exists(txtPath.Text + $"ICMData{LorsaVik.ICMdb.ConfigSuffix}.db") && Directory.GetDirectories(txtPath.Text, "*", SearchOption.TopDirectoryOnly).Length != 0)
                         {
                             // On first use, the user is only warned when the folder has subfolders
-                            // but neither an Images folder nor ICMData.mdf. A folder that holds
+                            // but neither an Images folder nor the database file. A folder that holds
                             // only files is accepted without a prompt.
                             if (!ICMGlobals.g_WPFThemes.DisplayConfirm("The path you specified already exists and does not appear to have been used by this program. You must NOT use a folder used by other applications, including ICM 2. Click 'OK' to ignore this error and possibly destroy the data in this folder. Click 'Cancel' to revise your path specification. ", this))
                             {
@@ -267,9 +267,9 @@ namespace ICM
                         if (Directory.GetDirectories(txtPath.Text, "*", SearchOption.TopDirectoryOnly).Length != 0 || Directory.GetFiles(txtPath.Text, "*", SearchOption.TopDirectoryOnly).Length != 0)
                         {
                             // A non-empty folder is taken as already used by this program if it
-                            // has an Images subfolder or an ICMData.mdf file, and then no warning
+                            // has an Images subfolder or the database file, and then no warning
                             // is shown.
-                            if (!Directory.Exists(txtPath.Text + "Images") && !File.Exists(txtPath.Text + "ICMData.mdf"))
+                            if (!Directory.Exists(txtPath.Text + "Images") && !File.Exists(txtPath.Text + $"ICMData{LorsaVik.ICMdb.ConfigSuffix}.db"))
                             {
                                 //they went against our recommendation, warn them it might cause problems
                                 if (!ICMGlobals.g_WPFThemes.DisplayConfirm(@"The path you specified already exists and does not appear to have been used by this program. You must NOT use a folder used by other applications, including ICM 2. Click 'OK' to ignore this error and possibly destroy the data in this folder. Click 'Cancel' to revise your path specification. ", this))

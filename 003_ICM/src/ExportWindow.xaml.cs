@@ -277,7 +277,7 @@ namespace ICM
                 else
                 {
                     // Use the UI thread when calling the code that updates the UI.
-                    Dispatcher.Invoke(() => { PropertyChanged(this, new PropertyChangedEventArgs(nameof(BusyProgressMessage))); return; });
+                    Dispatcher.Invoke(() => { PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(BusyProgressMessage))); return; });
                 }
             } // end of set
         }

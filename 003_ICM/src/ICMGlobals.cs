@@ -243,10 +243,10 @@ namespace ICM {
 
     private static object _LockLists = new object();
     /// <summary>
-    /// Starts as an empty non-null dictionary, so StdCommentText loads nothing from the database
-    /// until ResetStdCommentText sets it to null.
+    /// Starts as null, so the first read of StdCommentText loads it from the database, and again
+    /// after ResetStdCommentText sets it to null.
     /// </summary>
-    private static Dictionary<int, string> _StdCommentText = new Dictionary<int, string>();
+    private static Dictionary<int, string> _StdCommentText = null;
     public static Dictionary<int, string> StdCommentText
     {
       get

@@ -252,9 +252,9 @@ namespace ICM
                             NewImageIds.Add(NewItem.DBImage.ImageId);
                         }
 
-                        // Counts images whose own awards image already holds a 200-numeric award.
+                        // Counts images whose own awards image already holds an HM award.
                         int HMsGranted = ImagesWithAwards
-                            .Where(iwa => iwa.AwardsGranted.Where(ag =>  ag.AwardNumeric == 200 && ag.ImageId==iwa.ImageIdForAwards).FirstOrDefault() != null)
+                            .Where(iwa => iwa.AwardsGranted.Where(ag =>  ag.AwardNumeric == (int)VPEnums.CompetitionPlaces.HM && ag.ImageId==iwa.ImageIdForAwards).FirstOrDefault() != null)
                             .Count();
 
                         foreach (var Q in e.NewItems)

@@ -385,7 +385,7 @@ namespace ICM
 
         /// <summary>
         /// This is ignored while m_SkipEvents is set. A refresh is requested only when items were
-        /// added, though the NeedRefresh value that is passed in never reaches the refresh.
+        /// added.
         /// </summary>
         private void _ImagesWithoutAwards_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
@@ -446,6 +446,7 @@ namespace ICM
                 // changes leads to a single reorder and refresh.
                 if (DateTime.UtcNow < RefreshAfterMoveTask_LastProcessTime)
                 {
+                    RefreshAfterMoveTask_SavedNeedRefresh |= NeedRefresh;
                     if (cMELRADEX.cMELRADEXLog.LogIsActive)
                         cMELRADEX.cMELRADEXLog.InsertMsg($"RefreshAfterMoveTask ignoring duplicate event.");
                     return;
@@ -455,10 +456,9 @@ namespace ICM
                 if (cMELRADEX.cMELRADEXLog.LogIsActive)
                     cMELRADEX.cMELRADEXLog.InsertMsg($"RefreshAfterMoveTask scheduling for {RefreshAfterMoveTask_LastProcessTime:hh:mm:ss.fff}");
 
-                // The saved flag is cleared here, and the dispatched work reads it after the wait.
-                // The NeedRefresh argument itself is never passed on, so whether a forced refresh
-                // happens depends only on this field at dispatch time.
-                RefreshAfterMoveTask_SavedNeedRefresh = false;
+                // The saved flag is set here, joined by the events dropped in the wait window, and
+                // the dispatched work reads it after the wait.
+                RefreshAfterMoveTask_SavedNeedRefresh = NeedRefresh;
             }
 
             // The sleep runs outside the lock so that duplicate events can take the lock, see the

@@ -445,8 +445,21 @@ namespace ICM
                     return;
                 }
 
-                // Name uniqueness is checked per ClubId against the untrimmed reply before any
-                // asterisk handling, so "Name" and "*Name" are treated as different names here.
+                // For club 1 style names always carry a leading asterisk; for any other club every
+                // leading asterisk is stripped, e.g. "**Gold" becomes "Gold".
+                if (ICMGlobals.g_ClubId == 1)
+                {
+                    if (!Reply.StartsWith("*"))
+                    {
+                        Reply = "*" + Reply;
+                    }
+                }
+                else
+                {
+                    Reply = Reply.TrimStart('*');
+                }
+
+                // Name uniqueness is checked per ClubId on the name as it is saved.
                 if (ShowStyleItem.ShowEntitiesContext.ShowStyles.Where(s => s.StyleName == Reply && s.ClubId == StyleItem.ShowStyle.ClubId).Select(s => s.ShowStyleId).Count() > 0)
                 {
                     ICMGlobals.g_WPFThemes.DisplayAlert("Your style name already exists. Please try again with a new name. ", null, null, WindowStartupLocation.CenterOwner, null, 400);
@@ -456,19 +469,8 @@ namespace ICM
                 ShowStyleItem newStyle = StyleItem.Clone();
                 newStyle.StyleName = Reply;
 
-                // For club 1 style names always carry a leading asterisk; for any other club every
-                // leading asterisk is stripped, e.g. "**Gold" becomes "Gold".
-                if (ICMGlobals.g_ClubId == 1)
+                if (ICMGlobals.g_ClubId != 1)
                 {
-                    if (!newStyle.StyleName.StartsWith("*"))
-                    {
-                        newStyle.StyleName = "*" + newStyle.StyleName;
-                    }
-                }
-                else
-                {
-                    newStyle.StyleName = newStyle.StyleName.TrimStart('*');
-
                     // If the description still matches the remembered original it follows the new
                     // name; a description the user edited is kept.
                     if (newStyle.ShowStyle.StyleDescription == m_OriginalDescription)
@@ -571,14 +573,6 @@ namespace ICM
                 // will write any other pending edits.
                 if (Reply != StyleItem.StyleName)
                 {
-                    // The current style's own id is excluded so it does not count as a duplicate
-                    // of itself.
-                    if (ShowStyleItem.ShowEntitiesContext.ShowStyles.Where(s => s.StyleName == Reply && s.ClubId == StyleItem.ShowStyle.ClubId && s.ShowStyleId != StyleItem.ShowStyle.ShowStyleId).Select(s => s.ShowStyleId).Count() > 0)
-                    {
-                        ICMGlobals.g_WPFThemes.DisplayAlert("Your style name already exists. Please try again with a new name. ", null, null, WindowStartupLocation.CenterOwner, null, 400);
-                        return;
-                    }
-
                     if (ICMGlobals.g_ClubId == 1)
                     {
                         if (!Reply.StartsWith("*"))
@@ -591,8 +585,14 @@ namespace ICM
                         Reply = Reply.TrimStart('*');
                     }
 
-                    // The name is set after the asterisk rule, so the uniqueness check above ran
-                    // on the name before that rule.
+                    // The current style's own id is excluded so it does not count as a duplicate
+                    // of itself.
+                    if (ShowStyleItem.ShowEntitiesContext.ShowStyles.Where(s => s.StyleName == Reply && s.ClubId == StyleItem.ShowStyle.ClubId && s.ShowStyleId != StyleItem.ShowStyle.ShowStyleId).Select(s => s.ShowStyleId).Count() > 0)
+                    {
+                        ICMGlobals.g_WPFThemes.DisplayAlert("Your style name already exists. Please try again with a new name. ", null, null, WindowStartupLocation.CenterOwner, null, 400);
+                        return;
+                    }
+
                     StyleItem.StyleName = Reply;
                     StyleItem.ShowStyle.AlterDate = DateTime.UtcNow;
                     StyleItem.ShowStyle.AlterUser = ICMGlobals.g_LocalOptions.LastAlterUserId;
