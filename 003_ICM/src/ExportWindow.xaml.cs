@@ -151,6 +151,8 @@ namespace ICM
 
                 // Held on ExportDefnItem, so it is shared rather than kept per window.
                 ExportDefnItem.DefaultFolder = DefaultFolder;
+                // The folder box shows the default folder for a definition without its own folder.
+                SelectedExportDefnItem.OnPropertyChanged(nameof(ExportDefnItem.OutputFolder));
 
 
                 // Select the export that was last used

@@ -244,7 +244,7 @@ namespace ICM
                     {
                         // A thumbnail is skipped only when both dates are set and the local copy
                         // is at most 2 minutes newer than the recorded thumbnail date. For
-                        // example, a local ModDate of 10:03 against a ThumbFileDate of 10:01 is
+                        // example, a local file time of 10:03 against a ThumbFileDate of 10:01 is
                         // skipped, while 10:04 against 10:01 is uploaded.
                         if (ThumbNeedingUpload.Image.ThumbFileDate != DBDateZero &&
                             ThumbNeedingUpload.LocalModDate != DBDateZero &&
@@ -287,8 +287,8 @@ namespace ICM
                         var LocalItem = await EntityHelper.ExecuteLinqQueryAsync(
                         () => EntitiesContext.LocalImages.FirstOrDefaultAsync(li => li.ImageId == ThumbUpload.ImageId && li.FileId == Guid.Empty), "LocalItem");
                         // Setting AlterDate to the server-side thumbnail date moves the row
-                        // outside the candidate filter, so the next pass skips it unless ModDate
-                        // later moves more than 2 minutes beyond it.
+                        // outside the candidate filter, so the next pass skips it unless the
+                        // image's ThumbFileDate changes.
                         LocalItem.AlterDate = ThumbUpload.ThumbFileDate;
                         await ICMGlobals.g_cICMDb.SaveChangesAsync(EntitiesContext);
                     }
@@ -423,7 +423,7 @@ namespace ICM
                     {
                         // The difference is taken as an absolute value here, so a local copy up to
                         // 2 minutes older or newer than ThumbFileDate counts as current. A local
-                        // ModDate of zero always queues the thumbnail.
+                        // date of zero (no local thumbnail yet) always queues the thumbnail.
                         if (possibleThumbToDownload.LocalModDate != DBDateZero &&
                             Math.Abs((possibleThumbToDownload.LocalModDate - possibleThumbToDownload.ThumbFileDate).TotalMinutes) <= 2)
                         {

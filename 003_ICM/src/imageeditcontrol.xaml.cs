@@ -420,6 +420,8 @@ namespace ICM
                     StartNewImage(CompImageItem.SourceImagePath);
                 }
                 ImageData.MaxCharsInTitle = CompInfo.MaxCharsInTitle;
+                // Lets the title boxes take the new limit.
+                OnPropertyChanged2("ImageData");
                 ImageData.ScoreDecimals = CompInfo.CompetitionType.ScoreDecimals;
                 numScore.Value = ImageData.ImageInCompetition.RealScore;
                 UpdateAwardText();
@@ -1155,7 +1157,8 @@ namespace ICM
             try
             {
                 // Without a path and without an existing ImageId, the entry is taken as a print.
-                // Otherwise m_ImageType keeps its previous value.
+                // Otherwise m_ImageType keeps the type InitCompetition set from the competition
+                // for this entry, so a print added before does not carry over.
                 if (string.IsNullOrEmpty(SourcePath) && (m_CompImageItem.ImageId == 0))
                 {
                     // Guess wildly. I'll say that if a given source path is given, it's a digital. If it's

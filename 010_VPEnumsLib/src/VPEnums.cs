@@ -503,7 +503,7 @@ namespace VPEnumsLib
                 }
                 if (aItem is Guid)
                 {
-                    Builder.AppendFormat("'{0}'", aItem);
+                    Builder.AppendFormat("'{0}'", aItem.ToString().ToUpperInvariant());
                 }
                 else
                 {
