@@ -33,6 +33,11 @@ namespace ICM
 		{
 			m_LoginName = LoginName;
 			m_Password = Password;
+			// The API client takes the server's address from ICM_API_URL; a local option sets it.
+			if (!string.IsNullOrEmpty(ICMGlobals.g_LocalOptions.APIBaseAddress))
+			{
+				Environment.SetEnvironmentVariable("ICM_API_URL", ICMGlobals.g_LocalOptions.APIBaseAddress);
+			}
 			// Clears the update-queue signal at the start of each sync.
 			ICMGlobals.g_ICMUpdateQueueHasItems.Reset();
 		}
@@ -74,7 +79,7 @@ namespace ICM
 							// deleted.
 							List<ImageFile> ImageFilesToDelete
 									= await EntityHelper.ExecuteLinqQueryAsync(
-											() => EntitiesContext.ImageFiles.Where(imgs => imgs.Image.ClubId == ICMGlobals.g_ClubId)
+											() => EntitiesContext.ImageFiles.Where(imgs => EntitiesContext.ImagesInCompetitions.Any(iic => iic.ImageId == imgs.ImageId && iic.OrigClubId == ICMGlobals.g_ClubId))
 											.ToListAsync(), "ImageFilesToDelete");
 							if (ImageFilesToDelete.Count > 0)
 							{
@@ -83,7 +88,7 @@ namespace ICM
 							}
 							List<ImageSeq> ImageSeqsToDelete
 									= await EntityHelper.ExecuteLinqQueryAsync(
-											() => EntitiesContext.ImageSeqs.Where(imgs => imgs.Image.ClubId == ICMGlobals.g_ClubId)
+											() => EntitiesContext.ImageSeqs.Where(imgs => EntitiesContext.ImagesInCompetitions.Any(iic => iic.ImageId == imgs.ImageId && iic.OrigClubId == ICMGlobals.g_ClubId))
 											.ToListAsync(), "ImageSeqsToDelete");
 							if (ImageSeqsToDelete.Count > 0)
 							{
@@ -92,7 +97,7 @@ namespace ICM
 							}
 							List<Image> ImagesToDelete
 									= await EntityHelper.ExecuteLinqQueryAsync(
-											() => EntitiesContext.Images.Where(imgs => imgs.ClubId == ICMGlobals.g_ClubId)
+											() => EntitiesContext.Images.Where(imgs => EntitiesContext.ImagesInCompetitions.Any(iic => iic.ImageId == imgs.ImageId && iic.OrigClubId == ICMGlobals.g_ClubId))
 											.ToListAsync(), "ImagesToDelete");
 							if (ImagesToDelete.Count > 0)
 							{
@@ -563,7 +568,7 @@ namespace ICM
 
 		}  //CatalogLocalImages - File System
 
-		private async Task ReplaceTempIdsAsync(APIClient cAPIClient)
+		private async Task ReplaceTempIdsAsync(VPAPIMessagesLib.APIClient cAPIClient)
 		{
 			int RoutineIdx = 0;
 

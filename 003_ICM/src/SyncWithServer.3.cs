@@ -230,9 +230,9 @@ namespace ICM
                 {
                     var EntitiesContext = EntitiesWrapper.ICMContext;
 
-                    // Thumbnail rows (FileId Guid.Empty) not marked with the image's
-                    // ThumbFileDate that are unmarked or whose local file was written more than 2
-                    // minutes past AlterDate. The 2-minute slack absorbs small clock and file-time
+                    // Thumbnail rows (FileId Guid.Empty) whose AlterDate is not the image's
+                    // ThumbFileDate, and that are unmarked or whose local file was written more
+                    // than 2 minutes past AlterDate. The 2-minute slack absorbs small clock and file-time
                     // differences.
                     var ThumbsNeedingUpload = (await EntityHelper.ExecuteLinqQueryAsync(() => getLocalImages(EntitiesContext), "PossibleThumbUploads"))
                                     .Select(x => new { x.li, Image = new ThumbInfo { ImageId = x.li.ImageId, ThumbFileDate = x.ServerThumbDate },
@@ -242,11 +242,13 @@ namespace ICM
                     // Check ThumbFileDate
                     foreach (var ThumbNeedingUpload in ThumbsNeedingUpload)
                     {
-                        // A thumbnail is skipped only when both dates are set and the local copy
-                        // is at most 2 minutes newer than the recorded thumbnail date. For
-                        // example, a local file time of 10:03 against a ThumbFileDate of 10:01 is
-                        // skipped, while 10:04 against 10:01 is uploaded.
-                        if (ThumbNeedingUpload.Image.ThumbFileDate != DBDateZero &&
+                        // A thumbnail sent before is skipped only when both dates are set and the
+                        // local copy is at most 2 minutes newer than the recorded thumbnail date.
+                        // For example, a local file time of 10:03 against a ThumbFileDate of 10:01
+                        // is skipped, while 10:04 against 10:01 is uploaded. An unmarked row was
+                        // never sent and is always uploaded.
+                        if (ThumbNeedingUpload.li.AlterDate != DBDateZero &&
+                            ThumbNeedingUpload.Image.ThumbFileDate != DBDateZero &&
                             ThumbNeedingUpload.LocalModDate != DBDateZero &&
                             (ThumbNeedingUpload.LocalModDate - ThumbNeedingUpload.Image.ThumbFileDate).TotalMinutes <= 2)
                         {

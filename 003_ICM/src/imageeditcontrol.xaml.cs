@@ -560,14 +560,15 @@ namespace ICM
                     Entry.SeqImageNum = (short)(numNumWithinSeq.Value ?? 1);
                 }
 
-                // The thumbnail leaves its temporary name once the entry is kept.
+                // The thumbnail leaves its temporary name once the entry is kept. New local rows
+                // are unmarked (DBDateZero), so the next sync uploads them.
                 if (!string.IsNullOrEmpty(ImageData.TempThumbPath))
                 {
                     File.Move(ImageData.TempThumbPath, ICMGlobals.LocalImagePath(Img.ImageId, Guid.Empty), true);
                     ImageData.TempThumbPath = "";
                     if (!ImageContext.LocalImages.Where(li => (li.ImageId == Img.ImageId) && (li.FileId == Guid.Empty)).Select(li => true).FirstOrDefault())
                     {
-                        ImageContext.LocalImages.Add(new LocalImage() { ImageId = Img.ImageId, FileId = Guid.Empty, AlterDate = Img.ThumbFileDate });
+                        ImageContext.LocalImages.Add(new LocalImage() { ImageId = Img.ImageId, FileId = Guid.Empty, AlterDate = MELRADEXBase.DBDateZero });
                     }
                     ImageData.LocalThumbExists = true;
                 }
@@ -580,7 +581,7 @@ namespace ICM
                     }
                     ImageData.ImageFile.ImageId = Img.ImageId;
                     ImageContext.ImageFiles.Add(ImageData.ImageFile);
-                    ImageContext.LocalImages.Add(new LocalImage() { ImageId = Img.ImageId, FileId = ImageData.ImageFile.FileId, AlterDate = ImageData.ImageFile.FileDate });
+                    ImageContext.LocalImages.Add(new LocalImage() { ImageId = Img.ImageId, FileId = ImageData.ImageFile.FileId, AlterDate = MELRADEXBase.DBDateZero });
                     Entry.FileId = ImageData.ImageFile.FileId;
                     ImageData.LocalImageExists = true;
                 }

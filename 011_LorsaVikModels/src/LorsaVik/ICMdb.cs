@@ -13,7 +13,6 @@ using System.Xml;
 using Microsoft.VisualBasic;
 using System.IO;
 using System.Linq.Expressions;
-using ICMUpdates = VPAPIMessagesLib.ICMUpdates;
 
 namespace LorsaVik
 { 
@@ -1331,9 +1330,6 @@ namespace LorsaVik
         public Task<List<Guid>> ImageJudgingDeletesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => DeletesGetAsync(EntitiesContext, TombstoneDeleteTypes.ImageJudgings, Checkpoint, t => t.GuidKey);
         public Task<List<Guid>> ShowStylesDeletesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => DeletesGetAsync(EntitiesContext, TombstoneDeleteTypes.ShowStyles, Checkpoint, t => t.GuidKey);
         public Task<List<Guid>> ExportDefnsDeletesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => DeletesGetAsync(EntitiesContext, TombstoneDeleteTypes.ExportDefns, Checkpoint, t => t.GuidKey);
-        // The ImagesInCompetition trigger puts the competition id in GuidKey and the image id in BigIntKey.
-        public Task<List<ICMUpdates.CompoundKey2>> ImagesInCompetitionDeletesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) =>
-            DeletesGetAsync(EntitiesContext, TombstoneDeleteTypes.ImagesInCompetition, Checkpoint, t => new ICMUpdates.CompoundKey2 { GuidKey = t.GuidKey, IntKey = (int)t.BigIntKey });
         #endregion
     }
 }
