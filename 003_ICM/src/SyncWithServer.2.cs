@@ -366,8 +366,9 @@ namespace ICM
 				RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SyncWithServer.UpdateLocalTablesAsync"
 						, MELRADEXBase.EnterExitTraceLevels.Medium);
 
-				// Progress text is set only while the main window is shown.
-				if (ICMGlobals.g_MainWindow.IsVisible)
+				// Progress text is set only while the main window is shown. IsVisible is read on the
+				// window's thread: provisioning runs this on a worker thread.
+				if (ICMGlobals.g_MainWindow.Dispatcher.Invoke(() => ICMGlobals.g_MainWindow.IsVisible))
 				{
 					ICMGlobals.g_MainWindow.BusyCancelVisibility = Visibility.Hidden;
 					ICMGlobals.g_MainWindow.BusyProgressMessage = "Verifying database schema...";
@@ -398,7 +399,7 @@ namespace ICM
 				{
 					try
 					{
-						if (ICMGlobals.g_MainWindow.IsVisible)
+						if (ICMGlobals.g_MainWindow.Dispatcher.Invoke(() => ICMGlobals.g_MainWindow.IsVisible))
 						{
 							ICMGlobals.g_MainWindow.BusyCancelVisibility = Visibility.Hidden;
 							ICMGlobals.g_MainWindow.BusyProgressMessage = "Performing database maintenance...";

@@ -91,6 +91,7 @@ namespace Telerik.Windows.Controls
             var root = new FrameworkElementFactory(typeof(Grid));
 
             var content = new FrameworkElementFactory(typeof(ContentPresenter));
+            content.Name = "PART_Content";
             content.SetValue(ContentPresenter.ContentProperty, new TemplateBindingExtension(ContentProperty));
             content.SetValue(ContentPresenter.ContentTemplateProperty, new TemplateBindingExtension(ContentTemplateProperty));
             root.AppendChild(content);
@@ -109,7 +110,8 @@ namespace Telerik.Windows.Controls
             var template = new ControlTemplate(typeof(RadBusyIndicator)) { VisualTree = root };
             var whileBusy = new Trigger { Property = IsBusyProperty, Value = true };
             whileBusy.Setters.Add(new Setter(UIElement.VisibilityProperty, Visibility.Visible, "PART_Busy"));
-            whileBusy.Setters.Add(new Setter(UIElement.IsEnabledProperty, false));
+            // Only the content is disabled: the busy content (a Cancel button) stays usable.
+            whileBusy.Setters.Add(new Setter(UIElement.IsEnabledProperty, false, "PART_Content"));
             template.Triggers.Add(whileBusy);
             return template;
         }
