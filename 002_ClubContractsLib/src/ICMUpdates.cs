@@ -468,8 +468,6 @@ namespace ClubContractsLib
                 foreach (var item in ClubsInRegionDeletes)
                 {
                     SB.Append(Environment.NewLine);
-                    // The whole CompoundKey6 is printed through its default ToString, not as its
-                    // ClubId and UserId fields.
                     SB.AppendFormat($"ClubsInRegion Delete ClubId={item.IntKey2}");
                 }
             }

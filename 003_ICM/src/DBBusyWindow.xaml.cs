@@ -34,7 +34,7 @@ namespace ICM
         /// </summary>
         Timer m_Timer { get; set; } = new Timer(2000); // timeout after 2 seconds
 
-        private Boolean DatabaseCanBeOpened()
+        internal static Boolean DatabaseCanBeOpened()
         {
             bool retValue = false;
             int LogID = 0;

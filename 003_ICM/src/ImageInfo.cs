@@ -331,12 +331,13 @@ namespace ICM
         }
 
         /// <summary>
-        /// A place from Disqualified (220) up to Exclude (230). Setting true gives place 220; false
+        /// A place of Disqualified (220) or above, so an excluded image counts too and the award
+        /// window's "Remove Disqualification" lifts either. Setting true gives place 220; false
         /// gives back place None (200), the place of an image without an award.
         /// </summary>
         public bool IsDisqualified
         {
-            get { return ImageInCompetition.Place >= (int)VPEnums.CompetitionPlaces.Disqualified && ImageInCompetition.Place < (int)VPEnums.CompetitionPlaces.Exclude; }
+            get { return ImageInCompetition.Place >= (int)VPEnums.CompetitionPlaces.Disqualified; }
             set
             {
                 if (value != IsDisqualified)

@@ -193,20 +193,10 @@ namespace ICM
 
                 using (LorsaVik.ICMContextWrapper cw = new LorsaVik.ICMContextWrapper(ICMGlobals.g_cICMDb))
                 {
-                    LorsaVik.Models.ICMContext Ctx = cw.ICMContext;
-                    List<int> ClubIds = Ctx.ClubsInRegions.Where(cir => cir.RegionId == ICMGlobals.g_ClubId).Select(cir => cir.ClubId).ToList();
-                    ClubIds.AddRange(Ctx.CompClubs.Where(cc => cc.ClubId == ICMGlobals.g_ClubId && cc.CompetitionId == m_CompetitionId).Select(cc => cc.GuestClubId));
-                    ClubIds.Add(ICMGlobals.g_ClubId);
-                    var ShortNames = Ctx.Clubs.Where(c => ClubIds.Contains(c.ClubId)).ToDictionary(c => c.ClubId, c => c.ShortName);
-                    var Members = Ctx.UsersInClubs.Where(uic => ClubIds.Contains(uic.ClubId) && (uic.Active || IncludeInactiveMembers))
-                        .OrderBy(uic => uic.User.LastName).ThenBy(uic => uic.User.FirstName)
-                        .Select(uic => new UserListItem { UserId = uic.UserId, FirstName = uic.User.FirstName, LastName = uic.User.LastName, OrigClubId = uic.ClubId }).ToList();
-
                     _UserListItems.Clear();
-                    foreach (var Member in Members)
+                    foreach (var Member in ClubMembers(cw.ICMContext, m_CompetitionId, IncludeInactiveMembers))
                     {
-                        Member.OrgShortName = ShortNames.GetValueOrDefault(Member.OrigClubId);
-                        _UserListItems.Add(Member);
+                        _UserListItems.Add(new UserListItem { UserId = Member.UserId, FirstName = Member.FirstName, LastName = Member.LastName, OrigClubId = Member.ClubId, OrgShortName = Member.ShortName });
                     }
                 }
             }
@@ -218,6 +208,24 @@ namespace ICM
             {
                 MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceLevel);
             }
+        }
+
+        /// <summary>
+        /// The members of this club, of the clubs in its region and of the competition's guest
+        /// clubs, by last and then first name, each with the short name of the club; active
+        /// members only unless inactive ones are asked for. The image editor lists its authors
+        /// from here too.
+        /// </summary>
+        internal static List<(int UserId, string FirstName, string LastName, int ClubId, string ShortName)> ClubMembers(LorsaVik.Models.ICMContext Ctx, Guid CompetitionId, bool IncludeInactive)
+        {
+            List<int> ClubIds = Ctx.ClubsInRegions.Where(cir => cir.RegionId == ICMGlobals.g_ClubId).Select(cir => cir.ClubId).ToList();
+            ClubIds.AddRange(Ctx.CompClubs.Where(cc => cc.ClubId == ICMGlobals.g_ClubId && cc.CompetitionId == CompetitionId).Select(cc => cc.GuestClubId));
+            ClubIds.Add(ICMGlobals.g_ClubId);
+            var ShortNames = Ctx.Clubs.Where(c => ClubIds.Contains(c.ClubId)).ToDictionary(c => c.ClubId, c => c.ShortName);
+            return Ctx.UsersInClubs.Where(uic => ClubIds.Contains(uic.ClubId) && (uic.Active || IncludeInactive))
+                .OrderBy(uic => uic.User.LastName).ThenBy(uic => uic.User.FirstName)
+                .Select(uic => new { uic.UserId, uic.User.FirstName, uic.User.LastName, uic.ClubId }).AsEnumerable()
+                .Select(m => (m.UserId, m.FirstName, m.LastName, m.ClubId, ShortNames.GetValueOrDefault(m.ClubId))).ToList();
         }
 
         /// <summary>

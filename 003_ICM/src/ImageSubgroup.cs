@@ -130,7 +130,7 @@ namespace ICM
                      });
                   }
                }
-               m_ImageController.InitForNewImageEnd(true);
+               m_ImageController.InitForNewImageEnd();
             }
          }
       }
@@ -326,7 +326,7 @@ namespace ICM
             OnPropertyChanged(nameof(ThumbsImageCounter));
             if (NeedAnimationEvents)
             {
-               m_ImageController.InitForNewImageEnd(true);
+               m_ImageController.InitForNewImageEnd();
             }
          }
          catch (Exception err)

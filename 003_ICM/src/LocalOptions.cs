@@ -17,8 +17,8 @@ namespace ICM
         #region private variables
         bool? _UseTCP = null;
         bool? _TraceDBChanges = null;
-        string? _BlobConnectionString = null;
-        string? _APIBaseAddress = null;
+        string _BlobConnectionString = null;
+        string _APIBaseAddress = null;
         int _LastAlterUserId = 0;
         string _LastLoginName = "";
         LocalClub? _LocalClubInfo = null;

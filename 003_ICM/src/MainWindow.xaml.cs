@@ -366,22 +366,14 @@ namespace ICM
                         return;
                     }
                 }
-                if (File.Exists(ICMdb.DatabaseFilePath))
+                if (File.Exists(ICMdb.DatabaseFilePath) && !DBBusyWindow.DatabaseCanBeOpened())
                 {
-                    bool CanOpenDatabase;
-                    using (ICMContextWrapper Db = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
+                    DBBusyWindow BusyWindow = new DBBusyWindow { Owner = this };
+                    BusyWindow.ShowDialog();
+                    if (!BusyWindow.CanOpenDatabase)
                     {
-                        CanOpenDatabase = Db.ICMContext.Database.CanConnect();
-                    }
-                    if (!CanOpenDatabase)
-                    {
-                        DBBusyWindow BusyWindow = new DBBusyWindow { Owner = this };
-                        BusyWindow.ShowDialog();
-                        if (!BusyWindow.CanOpenDatabase)
-                        {
-                            Close();
-                            return;
-                        }
+                        Close();
+                        return;
                     }
                 }
                 await SignInAndSyncAsync();

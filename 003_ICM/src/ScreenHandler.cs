@@ -20,13 +20,6 @@ namespace ICM
 
         public string DeviceName => Screen.DeviceName;
 
-        public bool IsPrimary => Screen.IsPrimary;
-
-        public override string ToString()
-        {
-            return IsPrimary ? $"{DeviceName} (primary)" : DeviceName;
-        }
-
         public override bool Equals(object obj)
         {
             return obj is ScreenInfoData Other && string.Equals(DeviceName, Other.DeviceName, StringComparison.OrdinalIgnoreCase);

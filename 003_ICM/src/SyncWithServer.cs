@@ -214,7 +214,7 @@ namespace ICM
                     {
                         ICMContext EntitiesContext = EntitiesWrapper.ICMContext;
                         // Before uploading, this removes image entries for this club's
-                        // competitions whose place is NotPlaced or higher. {0} is the place limit
+                        // competitions whose place is None (not placed) or higher. {0} is the place limit
                         // and {1} is the club id, so the argument order must match.
                         await ICMGlobals.g_cICMDb.ExecuteSqlCommandAsync(EntitiesContext,
                             "delete from ImagesInCompetition as iic where iic.CompetitionId in (Select c.CompetitionId from Competitions as c where c.ClubId={1}) and iic.Place>={0}",
@@ -352,7 +352,7 @@ namespace ICM
                 ICMUpdates DownloadedChanges;
                 // The server can send its changes over several replies. Each reply goes through
                 // the full delete-then-update pass, and the loop stops only when a reply has
-                // RESPONSEDONE set.
+                // DownloadComplete set.
                 do
                 {
                     DownloadedChanges = await cAPIClient.DownloadUpdatesToClientAsync();
@@ -362,7 +362,7 @@ namespace ICM
                     }
 
                     // The local database is reset at most once per sync, on the first reply, when
-                    // the server reports COLDSTART or no server checkpoint has been stored yet. A
+                    // the server reports ServerCheckpointWasTooOld or no server checkpoint has been stored yet. A
                     // reset on a later reply would throw away rows that earlier replies already
                     // applied.
                     if (ProcessedFirstReply == false)

@@ -451,13 +451,7 @@ namespace ICM
             try
             {
                 Guid CompId = (m_CompInfo == null) ? Guid.Empty : m_CompInfo.DBData.CompetitionId;
-                List<int> ClubIds = ImageContext.ClubsInRegions.Where(cir => cir.RegionId == ICMGlobals.g_ClubId).Select(cir => cir.ClubId).ToList();
-                ClubIds.AddRange(ImageContext.CompClubs.Where(cc => (cc.ClubId == ICMGlobals.g_ClubId) && (cc.CompetitionId == CompId)).Select(cc => cc.GuestClubId));
-                ClubIds.Add(ICMGlobals.g_ClubId);
-                var ShortNames = ImageContext.Clubs.Where(c => ClubIds.Contains(c.ClubId)).ToDictionary(c => c.ClubId, c => c.ShortName);
-                var Members = ImageContext.UsersInClubs.Where(uic => ClubIds.Contains(uic.ClubId) && (uic.Active || IncludeInactiveMembers))
-                    .OrderBy(uic => uic.User.LastName).ThenBy(uic => uic.User.FirstName)
-                    .Select(uic => new UserListItem() { UserId = uic.UserId, FirstName = uic.User.FirstName, LastName = uic.User.LastName, OrigClubId = uic.ClubId }).ToList();
+                var Members = ImageLibraryWindow.ClubMembers(ImageContext, CompId, IncludeInactiveMembers);
 
                 // Clearing the list clears the selection, which would take the author off the image.
                 comboAuthorList.SelectionChanged -= comboAuthorList_SelectionChanged;
@@ -466,8 +460,7 @@ namespace ICM
                     _UserListItems.Clear();
                     foreach (var Member in Members)
                     {
-                        Member.OrgShortName = ShortNames.GetValueOrDefault(Member.OrigClubId);
-                        _UserListItems.Add(Member);
+                        _UserListItems.Add(new UserListItem() { UserId = Member.UserId, FirstName = Member.FirstName, LastName = Member.LastName, OrigClubId = Member.ClubId, OrgShortName = Member.ShortName });
                     }
                 }
                 finally

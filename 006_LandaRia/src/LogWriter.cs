@@ -17,7 +17,6 @@ namespace LandaRia
         private static readonly ManualResetEvent s_QueueOpen = new ManualResetEvent(true);
         public static WaitHandle s_MsgsCanBeQueued => s_QueueOpen;
 
-        private readonly MELRADEXLog m_Log;
         private readonly BlockingCollection<string> m_Queue = new BlockingCollection<string>();
         private readonly Thread m_WriterThread;
         private StreamWriter m_Writer;
@@ -25,7 +24,6 @@ namespace LandaRia
 
         public LogWriter(string Path, MELRADEXLog Log)
         {
-            m_Log = Log;
             m_Writer = OpenFile(Path);
             m_WriterThread = new Thread(WriteQueuedLines) { IsBackground = true, Name = "LogWriter" };
             m_WriterThread.Start();
@@ -53,7 +51,6 @@ namespace LandaRia
         /// </summary>
         public void SplitTrace(string NewPath)
         {
-            m_Queue.Add(null);
             m_Queue.Add("\0" + NewPath);
         }
 
@@ -64,9 +61,7 @@ namespace LandaRia
                 Volatile.Write(ref m_Busy, 1);
                 try
                 {
-                    if (Line == null)
-                        m_Writer.Flush();
-                    else if (Line.Length > 0 && Line[0] == '\0')
+                    if (Line?.Length > 0 && Line[0] == '\0')
                     {
                         m_Writer.Dispose();
                         m_Writer = OpenFile(Line.Substring(1));

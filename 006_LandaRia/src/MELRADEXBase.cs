@@ -5529,14 +5529,6 @@ namespace LandaRia
         }
 
         /// <summary>
-        /// Compares two ids: 0 when they are the same, otherwise below or above 0 by Guid order.
-        /// </summary>
-        public static int CIDCompare(Guid Id1, Guid Id2)
-        {
-            return Id1.CompareTo(Id2);
-        }
-
-        /// <summary>
         /// A Length of 0, or null or empty input, gives "". A length at least the string's length
         /// returns the whole string.
         /// </summary>

@@ -76,11 +76,6 @@ namespace LandaRia
 
         public override string StackTrace => m_StackTrace ?? base.StackTrace;
 
-        public void SetStackTrace(string StackTrace)
-        {
-            m_StackTrace = StackTrace;
-        }
-
         public void SetMessage(string Message)
         {
             m_Message = Message ?? "";

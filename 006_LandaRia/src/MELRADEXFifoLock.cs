@@ -53,9 +53,12 @@ namespace LandaRia
             {
                 Waiter Me = new Waiter { Mode = Mode };
                 LinkedListNode<Waiter> Node = m_Waiters.AddLast(Me);
-                while (m_Waiters.First != Node || !CanEnter(Mode))
+                // The upgradeable holder's write request does not queue behind waiters that wait
+                // for it to leave.
+                bool Upgrade = Mode == Mode.Write && m_Upgradeable && Thread.CurrentThread.ManagedThreadId == m_UpgradeableThreadId;
+                while ((!Upgrade && m_Waiters.First != Node) || !CanEnter(Mode))
                     Monitor.Wait(m_Sync);
-                m_Waiters.RemoveFirst();
+                m_Waiters.Remove(Node);
                 switch (Mode)
                 {
                     case Mode.Read:

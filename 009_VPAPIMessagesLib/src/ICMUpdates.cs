@@ -390,8 +390,6 @@ namespace VPAPIMessagesLib
 
             if (ClubsInRegionDeletes != null)
             {
-                // The whole CompoundKey6 is passed to the format, so the line shows that object's
-                // ToString and not its IntKey1 or IntKey2 values.
                 foreach (ICMUpdates.CompoundKey6 Delete in ClubsInRegionDeletes)
                 {
                     Result.Append(Environment.NewLine);

@@ -10,11 +10,8 @@ namespace SPICryptoLib
 {
     public class SPICrypto
     {
-        private readonly MELRADEXBase m_Core;
-
         public SPICrypto(MELRADEXBase Core)
         {
-            m_Core = Core;
         }
 
         /// <summary>Bytes produced by a crypto call.</summary>

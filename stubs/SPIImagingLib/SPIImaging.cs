@@ -14,8 +14,6 @@ namespace SPIImagingLib
 {
     public class SPIImaging
     {
-        private readonly MELRADEXBase m_Core;
-
         /// <summary>Which properties DisplayImageProperties lists.</summary>
         [Flags]
         public enum PropertiesToDisplay
@@ -28,7 +26,6 @@ namespace SPIImagingLib
 
         public SPIImaging(MELRADEXBase Core)
         {
-            m_Core = Core;
         }
 
         /// <summary>

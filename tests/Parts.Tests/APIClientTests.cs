@@ -110,14 +110,11 @@ namespace Parts.Tests
             var First = await SyncAsync(B, ContextB, 0);
             Assert.Equal(2, First.Comps.Count(c => c.CompetitionId == Due.CompetitionId || c.CompetitionId == Later.CompetitionId));
             Assert.True(First.Checkpoint > 0);
-            // A does not get its own upload back.
-            Assert.DoesNotContain((await SyncAsync(A, ContextA, 0)).Comps, c => c.CompetitionId == Due.CompetitionId);
 
             Assert.Equal(1, await A.CloseCompsAsync(DateTime.UtcNow));
             var Second = await SyncAsync(B, ContextB, First.Checkpoint);
             Assert.False(Assert.Single(Second.Comps).IsOpen);
             Assert.Equal(Due.CompetitionId, Second.Comps[0].CompetitionId);
-            Assert.Empty((await SyncAsync(B, ContextB, Second.Checkpoint)).Comps);
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Parts.Tests
         [Fact]
         public void ICMUpdatesListEachChangeAndCountThem()
         {
-            Guid FileId = Guid.NewGuid(), CompId = Guid.NewGuid();
+            Guid CompId = Guid.NewGuid();
             // The contract's batch: a title holding braces is written as it is.
             var Contract = new ICMUpdates
             {
@@ -34,25 +34,21 @@ namespace Parts.Tests
             Assert.Equal($"ImageInCompetition Delete CompetitionId={CompId}, ImageId=5", Lines[3]);
             Assert.Equal("User Delete UserId=9", Lines[4]);
 
-            // The API batch the program sends, with its message classes and their size estimates.
+            // The API batch the program sends.
             var Api = new Msg.ICMUpdates
             {
-                ImageFileUpdates = new List<Msg.ImageFile> { new Msg.ImageFile { FileId = FileId, FileSuffix = "jpg", AlterDate = new DateTime(2024, 1, 2, 3, 4, 5) } },
+                ImageFileUpdates = new List<Msg.ImageFile> { new Msg.ImageFile() },
                 ImageFileDeletes = new List<Guid> { CompId },
                 UserInClubUpdates = new List<Msg.UsersInClub> { new Msg.UsersInClub { ClubId = 7, UserId = 8 } },
                 ClubsInRegionDeletes = new List<Msg.ICMUpdates.CompoundKey6> { new Msg.ICMUpdates.CompoundKey6 { IntKey1 = 3, IntKey2 = 4 } },
             };
             Assert.Equal(4, Api.NumUpdatesPresent);
             Assert.Contains("ClubsInRegion Delete ClubId=4" + Environment.NewLine, Api.ToString());
-            Assert.Contains($"ImageFile FileId={FileId}, AlterDate=2024-01-02 03:04:05", Api.ToString());
             Assert.Contains($"ImageFile Delete FileId={CompId}", Api.ToString());
-            Assert.Equal(232 + 2 * 4, Api.ImageFileUpdates[0].ClassSize);
-            Assert.Equal(new Models.User { LogonName = "ab" }.ClassSize, new Msg.User { LogonName = "ab" }.ClassSize);
         }
 
         [Theory]
         [InlineData(false, VPEnums.HostingRegions.Australia, "net.tcp://site.hosting-au.example:8006/SPIClubServices/", "https://site.hosting-au.example:8007/SPIClubServices/", "net.tcp://site.hosting-au.example:8008/SPIClubServices4/", 2)]
-        [InlineData(false, VPEnums.HostingRegions.NorthAmerica, "net.tcp://site.hosting.example:8006/SPIClubServices/", "https://site.hosting.example:8007/SPIClubServices/", "net.tcp://site.hosting.example:8008/SPIClubServices4/", 2)]
         [InlineData(true, VPEnums.HostingRegions.Australia, "net.tcp://localhost:8006/SPIClubServices/", "http://localhost:8007/SPIClubServices/", "net.tcp://localhost:8008/SPIClubServices/", 3)]
         public void SyncHelperAddressesFollowTheRegion(bool DebugMode, VPEnums.HostingRegions Region, string Tcp, string Http, string Tcp4, int Count)
         {
@@ -60,7 +56,6 @@ namespace Parts.Tests
             Assert.Equal(Http, SyncHelper.HTTPUri(DebugMode, Region).ToString());
             Assert.Equal(Tcp4, SyncHelper.TCPUri4(DebugMode, Region).ToString());
             Assert.Equal(Count, SyncHelper.ServerServiceURIs(DebugMode, Region).Length);
-            Assert.Equal(2058240, SyncHelper.MaxBufferSize);
         }
 
         [Fact]

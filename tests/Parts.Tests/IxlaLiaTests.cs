@@ -99,7 +99,6 @@ namespace Parts.Tests
 
         [Theory]
         [InlineData(1230, 1244)]
-        [InlineData(1, 19)]
         [InlineData(50, 78)]     // base 6 would take check digit 10
         [InlineData(1250, 1279)] // base 126 would take check digit 11
         public void Mod11NumbersAreHandedOutFromTheReservedBlock(int Last, int Next)

@@ -73,6 +73,7 @@ namespace Parts.Tests
         [Fact]
         public void LocksKeepASecondHolderOutUntilRelease()
         {
+            _ = Core.Instance;
             MELRADEXMutexTraced Traced = new MELRADEXMutexTraced("test");
             AssertSecondHolderWaits(() => Traced.WaitOne(), () => Traced.ReleaseMutex());
 
@@ -92,6 +93,16 @@ namespace Parts.Tests
                 Assert.True(Task.Run(() => MELRADEXFifoLockWait.CreateReadLock(Fifo).Dispose()).Wait(5000));
                 Assert.False(Task.Run(() => MELRADEXFifoLockWait.CreateWriteLock(Fifo).Dispose()).Wait(200));
             }
+            // The upgradeable holder takes the write lock ahead of a writer that waits for it.
+            Assert.True(Task.Run(() =>
+            {
+                using (MELRADEXFifoLockWait.CreateUpgradeableReadLock(Fifo))
+                {
+                    Task Writer = Task.Run(() => MELRADEXFifoLockWait.CreateWriteLock(Fifo).Dispose());
+                    Thread.Sleep(200);
+                    MELRADEXFifoLockWait.CreateWriteLock(Fifo).Dispose();
+                }
+            }).Wait(5000));
         }
 
         [Fact]

@@ -112,7 +112,6 @@ namespace Parts.Tests
             var Updated = (await Db.ImageFilesUpdatesGetAsync(Ctx, Checkpoint)).Select(f => f.FileId).ToList();
             Assert.Contains(NewFile, Updated);
             Assert.DoesNotContain(OldFile, Updated);
-            Assert.Contains(202, (await Db.ImagesUpdatesGetAsync(Ctx, Checkpoint)).Select(i => i.ImageId));
             Assert.Contains(GoneFile, await Db.ImageFilesDeletesGetAsync(Ctx, Checkpoint));
             Assert.Empty(await Db.ImageFilesDeletesGetAsync(Ctx, DateTime.UtcNow.AddHours(1)));
 

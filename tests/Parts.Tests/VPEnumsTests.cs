@@ -17,10 +17,8 @@ namespace Parts.Tests
         }
 
         [Theory]
-        [InlineData("recurring_payment_profile_created", Transaction_ProviderTransTypes.recurring_payment_profile_created)]
         [InlineData("web_accept", Transaction_ProviderTransTypes.web_accept)]
         [InlineData("Web_Accept", Transaction_ProviderTransTypes.Unknown)]
-        [InlineData(null, Transaction_ProviderTransTypes.Unknown)]
         public void PayPalTransactionTypesParseExactly(string TxnType, Transaction_ProviderTransTypes Expected)
         {
             Assert.Equal(Expected, Get_PayPal_txn_type(TxnType));

@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using System.Xml;
 using Microsoft.VisualBasic;
 using System.IO;
-using System.Linq.Expressions;
 
 namespace LorsaVik
 { 
@@ -1311,9 +1310,9 @@ namespace LorsaVik
         }
 
         /// <summary>The keys that the delete triggers wrote to Tombstones for DeleteType after the checkpoint.</summary>
-        private static Task<List<TKey>> DeletesGetAsync<TKey>(ICMContext EntitiesContext, TombstoneDeleteTypes DeleteType, DateTime Checkpoint, Expression<Func<Tombstone, TKey>> Key)
+        private static Task<List<Guid>> DeletesGetAsync(ICMContext EntitiesContext, TombstoneDeleteTypes DeleteType, DateTime Checkpoint)
         {
-            return EntitiesContext.Tombstones.Where(t => t.DeleteType == (short)DeleteType && t.DeleteDate > Checkpoint).Select(Key).ToListAsync();
+            return EntitiesContext.Tombstones.Where(t => t.DeleteType == (short)DeleteType && t.DeleteDate > Checkpoint).Select(t => t.GuidKey).ToListAsync();
         }
 
         public Task<List<AwardsGranted>> AwardsGrantedUpdatesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => UpdatesGetAsync(EntitiesContext.AwardsGranteds, Checkpoint);
@@ -1325,11 +1324,11 @@ namespace LorsaVik
         public Task<List<ShowStyle>> ShowStylesUpdatesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => UpdatesGetAsync(EntitiesContext.ShowStyles, Checkpoint);
         public Task<List<ExportDefn>> ExportDefnsUpdatesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => UpdatesGetAsync(EntitiesContext.ExportDefns, Checkpoint);
 
-        public Task<List<Guid>> AwardsGrantedDeletesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => DeletesGetAsync(EntitiesContext, TombstoneDeleteTypes.AwardsGranted, Checkpoint, t => t.GuidKey);
-        public Task<List<Guid>> ImageFilesDeletesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => DeletesGetAsync(EntitiesContext, TombstoneDeleteTypes.ImageFiles, Checkpoint, t => t.GuidKey);
-        public Task<List<Guid>> ImageJudgingDeletesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => DeletesGetAsync(EntitiesContext, TombstoneDeleteTypes.ImageJudgings, Checkpoint, t => t.GuidKey);
-        public Task<List<Guid>> ShowStylesDeletesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => DeletesGetAsync(EntitiesContext, TombstoneDeleteTypes.ShowStyles, Checkpoint, t => t.GuidKey);
-        public Task<List<Guid>> ExportDefnsDeletesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => DeletesGetAsync(EntitiesContext, TombstoneDeleteTypes.ExportDefns, Checkpoint, t => t.GuidKey);
+        public Task<List<Guid>> AwardsGrantedDeletesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => DeletesGetAsync(EntitiesContext, TombstoneDeleteTypes.AwardsGranted, Checkpoint);
+        public Task<List<Guid>> ImageFilesDeletesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => DeletesGetAsync(EntitiesContext, TombstoneDeleteTypes.ImageFiles, Checkpoint);
+        public Task<List<Guid>> ImageJudgingDeletesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => DeletesGetAsync(EntitiesContext, TombstoneDeleteTypes.ImageJudgings, Checkpoint);
+        public Task<List<Guid>> ShowStylesDeletesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => DeletesGetAsync(EntitiesContext, TombstoneDeleteTypes.ShowStyles, Checkpoint);
+        public Task<List<Guid>> ExportDefnsDeletesGetAsync(ICMContext EntitiesContext, DateTime Checkpoint) => DeletesGetAsync(EntitiesContext, TombstoneDeleteTypes.ExportDefns, Checkpoint);
         #endregion
     }
 }
