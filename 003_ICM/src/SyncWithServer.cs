@@ -214,11 +214,11 @@ namespace ICM
                     {
                         ICMContext EntitiesContext = EntitiesWrapper.ICMContext;
                         // Before uploading, this removes image entries for this club's
-                        // competitions whose place is None (not placed) or higher. {0} is the place limit
+                        // competitions whose place is NotPlaced or higher. {0} is the place limit
                         // and {1} is the club id, so the argument order must match.
                         await ICMGlobals.g_cICMDb.ExecuteSqlCommandAsync(EntitiesContext,
                             "delete from ImagesInCompetition as iic where iic.CompetitionId in (Select c.CompetitionId from Competitions as c where c.ClubId={1}) and iic.Place>={0}",
-                            Convert.ToInt32(VPEnums.CompetitionPlaces.None), ICMGlobals.g_ClubId);
+                            Convert.ToInt32(VPEnums.CompetitionPlaces.NotPlaced), ICMGlobals.g_ClubId);
                     }
 
                     // Temporary ids are replaced before anything is uploaded or sent. Uploads and

@@ -969,7 +969,8 @@ namespace VPEnumsLib
             AllNotDisqualified = 219, //Ü  'All but Disqualified(for callaout only)
             Disqualified = 220,     // 'Ü Disqualified or DQ
             AllNotExcluded = 229,   //é 'All but Exclude(for callaout only)            
-            Exclude = 230           // 'é Exclude
+            Exclude = 230,          // 'é Exclude
+            NotPlaced = 255         // above every place that is written
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
-// Stand-in for the central server's store: users (from appsettings.json), sessions, the image id
-// counter and the uploaded ICMUpdates batches, each with its rising server checkpoint. In memory.
+// Stand-in for the central server's store: users and their organization's rows (from
+// appsettings.json), sessions, the image id counter and the uploaded ICMUpdates batches, each with
+// its rising server checkpoint. In memory.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,13 +24,14 @@ namespace ICM_Cloud_API
 
         /// <summary>
         /// Checkpoint is the server checkpoint the client holds; ChangeContext names the client, so
-        /// its own uploads are not sent back to it.
+        /// its own uploads are not sent back to it, unless it downloads from zero (FromZero).
         /// </summary>
         public class Session
         {
             public CloudUser User;
             public long Checkpoint;
             public string ChangeContext;
+            public bool FromZero;
         }
 
         private class Batch
@@ -53,6 +55,14 @@ namespace ICM_Cloud_API
             m_Settings = Settings;
             m_Users = Settings.GetSection("Users").Get<List<CloudUser>>() ?? new List<CloudUser>();
             m_LastImageId = Settings.GetValue<int>("FirstImageId") - 1;
+            // The organization's rows (clubs, users, memberships, an open competition with its
+            // type, level and awards) are the server's first batch.
+            ICMUpdates Organization = Settings.GetSection("Organization").Get<ICMUpdates>();
+            if (Organization != null)
+            {
+                Organization.TotalUpdateCount = Organization.NumUpdatesPresent;
+                AddBatch(ServerChangeContext, Organization);
+            }
         }
 
         public LoginResponse Login(string LoginName, string Password)
@@ -115,6 +125,7 @@ namespace ICM_Cloud_API
                 // counts as none, so everything is sent again.
                 S.Checkpoint = PriorServerCheckpoint > m_ServerCheckpoint ? 0 : PriorServerCheckpoint;
                 S.ChangeContext = ChangeContext;
+                S.FromZero = S.Checkpoint == 0;
                 if (Updates != null && Updates.NumUpdatesPresent > 0)
                 {
                     AddBatch(ChangeContext, Updates);
@@ -125,14 +136,14 @@ namespace ICM_Cloud_API
 
         /// <summary>
         /// One reply per call: the oldest batch that another client (or the server) stored after the
-        /// session's checkpoint. The last reply has DownloadComplete set and carries the server's
+        /// session's checkpoint; from zero, the session's own batches too. The last reply has DownloadComplete set and carries the server's
         /// latest checkpoint, past the session's own uploads too.
         /// </summary>
         public ICMUpdates Download(Session S)
         {
             lock (m_Lock)
             {
-                List<Batch> Pending = m_Batches.Where(b => b.Checkpoint > S.Checkpoint && b.ChangeContext != S.ChangeContext).ToList();
+                List<Batch> Pending = m_Batches.Where(b => b.Checkpoint > S.Checkpoint && (S.FromZero || b.ChangeContext != S.ChangeContext)).ToList();
                 ICMUpdates Reply = Pending.Count == 0 ? new ICMUpdates() : JsonSerializer.Deserialize<ICMUpdates>(Pending[0].Json);
                 if (Pending.Count <= 1)
                 {
