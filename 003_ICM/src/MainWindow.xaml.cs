@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using Telerik.Windows.Controls;
 using Microsoft.Data.Sqlite;
 using GalbeTec;
 using LandaRia;
@@ -331,7 +332,7 @@ namespace ICM
             Loaded += MainWindow_Loaded;
             btnStartJudging.Click += Command_Click;
             btnStartShow.Click += Command_Click;
-            foreach (MenuItem Command in new MenuItem[] { menuSync, menuImportImages, menuExport, menuDataLocation, menuExit, menuHelp })
+            foreach (RadMenuItem Command in new RadMenuItem[] { menuSync, menuImportImages, menuExport, menuDataLocation, menuExit, menuHelp })
             {
                 Command.Click += Command_Click;
             }
