@@ -450,7 +450,7 @@ namespace ICM
         }
 
         /// <summary>
-        /// Returns true only if there was a first image to select.
+        /// Returns true only if there was a first shown entry to select.
         /// </summary>
         public bool MoveToFirstImage()
         {
@@ -465,8 +465,12 @@ namespace ICM
                 // The count is checked first because index 0 does not exist in an empty subgroup.
                 if (NumImages > 0)
                 {
-                    ActiveImageInfoSelect(ImagesInSubgroup[0], true, true);
-                    retbool = true;
+                    int First = FindShown(0, 1);
+                    if (First >= 0)
+                    {
+                        ActiveImageInfoSelect(ImagesInSubgroup[First], true, true);
+                        retbool = true;
+                    }
                 }
             }
             catch (Exception ex)

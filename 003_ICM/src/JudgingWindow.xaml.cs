@@ -94,8 +94,8 @@ namespace ICM
                 }
                 else
                 {
-                    // Advance the image by reloading the current active image
-                    m_ImageController.AdvanceImage(1);
+                    // Reload the current active image; a step of 0 stays on it
+                    m_ImageController.AdvanceImage(0);
                 }
             }
             catch (Exception ex)
@@ -133,8 +133,9 @@ namespace ICM
 
         private void splitterVertical_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            // Expand the judging images panel
-            this.gridMain.ColumnDefinitions[0].Width = new GridLength(172);
+            // Expand the judging images panel to the width of the thumbnails plus 22, as
+            // ThumbWinnersWidth gives it while judging
+            this.gridMain.ColumnDefinitions[0].Width = new GridLength(m_ImageController.ThumbDisplaySize + 22);
         }
 
         #region Command Event Handlers
@@ -365,9 +366,11 @@ namespace ICM
             {
                 PerfLoggingID = cMELRADEX.MELRADEXEnter(strModName);
 
-                // Passing true rebuilds the thumbs with hidden images shown again;
+                // Hidden, disqualified and excluded images are shown from now on, so they can be
+                // unhidden or restored; passing true rebuilds the thumbs keeping the selections.
                 // CurImageSubgroup is not checked here, so a null subgroup throws and is caught
                 // below.
+                m_ImageController.ShowHiddenAndDisqualified = true;
                 m_ImageController.CurCompetitionInfo.CurImageSubgroup.PopulateJudingThumbs(true);
             }
             catch (Exception ex)

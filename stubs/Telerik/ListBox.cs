@@ -289,6 +289,9 @@ namespace Telerik.Windows.DragDrop.Behaviors
     /// <summary>Moves dropped items out of the list they came from and into the target list at the drop position.</summary>
     public class ListBoxDragDropBehavior
     {
+        /// <summary>Whether items dropped on the list box they came from are reordered within it (off by default); the stand-in always moves them.</summary>
+        public bool AllowReorder { get; set; }
+
         internal void MoveItems(ItemsControl source, ItemsControl target, IList<object> items, int index)
         {
             IList from = source.ItemsSource as IList ?? source.Items;
