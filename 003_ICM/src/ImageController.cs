@@ -87,8 +87,8 @@ namespace ICM
                             true
                         );
                     OnPropertyChanged(nameof(ImageCaptionVisibility));
-                    // The caption timing key times depend on this state, so the storyboard
-                    // bindings are told to re-read them.
+                    // The caption timing key times depend on this state; the show window reads
+                    // them each time it starts the caption storyboard.
                     OnPropertyChanged(nameof(CaptionOpacityDuration));
                     OnPropertyChanged(nameof(CaptionOpacityEnd));
                 }
@@ -355,10 +355,11 @@ namespace ICM
         {
             get
             {
-                // The timed state shows the caption unless its duration is 0, which collapses it
-                // entirely. Any other state is passed through unchanged.
+                // The timed state shows the caption unless the style's titles are off or their
+                // duration is 0, which collapses it entirely. Any other state is passed through
+                // unchanged.
                 if(ImageCaptionState == Visibility.Hidden)
-                    if(ShowStyleItem.ShowStyle.ImageTitleDuration == 0)
+                    if(!ShowStyleItem.DisplayTitles || ShowStyleItem.ShowStyle.ImageTitleDuration == 0)
                         return Visibility.Collapsed;
                     else
                         return Visibility.Visible;

@@ -451,8 +451,8 @@ namespace ICM
         }
 
         /// <summary>
-        /// The entry's full-size file when it is on this computer, else the thumbnail. Read on each
-        /// use, as full-size images are not kept.
+        /// The entry's full-size file (its own file, else the image's primary file) when it is on
+        /// this computer, else the thumbnail. Read on each use, as full-size images are not kept.
         /// </summary>
         public System.Windows.Media.ImageSource ImageSource
         {
@@ -462,7 +462,86 @@ namespace ICM
                 {
                     return null;
                 }
-                return LoadLocalImage(ICMGlobals.LocalImagePath(DBImage.ImageId, ImageInCompetition.FileId)) ?? ThumbSource;
+                Guid FileId = ImageInCompetition.FileId != Guid.Empty ? ImageInCompetition.FileId : DBImage.PrimaryFileId;
+                return LoadLocalImage(ICMGlobals.LocalImagePath(DBImage.ImageId, FileId)) ?? ThumbSource;
+            }
+        }
+
+        /// <summary>
+        /// The show style's "Fill the screen" fills the screen with the image; otherwise the whole
+        /// image is shown.
+        /// </summary>
+        public System.Windows.Media.Stretch ImageStretch
+        {
+            get
+            {
+                ImageController Controller = CompetitionInfo?.ImageController;
+                return Controller != null && Controller.ShowStyleItem.ShowStyle.FillScreen ? System.Windows.Media.Stretch.UniformToFill : System.Windows.Media.Stretch.Uniform;
+            }
+        }
+
+        /// <summary>
+        /// A thin border round the image when the show style asks for image borders.
+        /// </summary>
+        public Thickness ImageBorderThickness
+        {
+            get
+            {
+                ImageController Controller = CompetitionInfo?.ImageController;
+                return new Thickness(Controller != null && Controller.ShowStyleItem.DisplayImageBorders ? 2 : 0);
+            }
+        }
+
+        /// <summary>
+        /// The caption of the show: the title, then what the show style asks for (wildlife, the
+        /// author of an awarded image with ShowAuthors and of any other with ShowNonWinningAuthors,
+        /// user and member ids, score, votes), the author also while forced with the A key, and the
+        /// metadata while the M key shows it. Read again after ResetAwardsGranted.
+        /// </summary>
+        public string Caption
+        {
+            get
+            {
+                ImageController Controller = CompetitionInfo?.ImageController;
+                if (DBImage == null || Controller == null)
+                {
+                    return Title;
+                }
+                ShowStyleItem Style = Controller.ShowStyleItem;
+                List<string> Parts = new List<string> { Title };
+                if (Style.WildlifeCaption && DBImage.Wildlife)
+                {
+                    Parts.Add("Wildlife");
+                }
+                if (Controller.ShowAuthorForce || (AwardsGranted.Count > 0 ? Style.ShowStyle.ShowAuthors : Style.ShowStyle.ShowNonWinningAuthors))
+                {
+                    Parts.Add(Author?.FormalName ?? "");
+                }
+                if (Style.DisplayUserId)
+                {
+                    Parts.Add("User Id " + DBImage.AuthorId);
+                }
+                if (Style.DisplayMemberId)
+                {
+                    int AuthorId = DBImage.AuthorId;
+                    int ClubId = ImageInCompetition.OrigClubId;
+                    Parts.Add("Member Id " + EntitiesContext.UsersInClubs
+                        .Where(uic => uic.UserId == AuthorId && uic.ClubId == ClubId)
+                        .Select(uic => uic.ClubMemberId).FirstOrDefault());
+                }
+                if (Style.ShowStyle.ShowScores)
+                {
+                    Parts.Add("Score " + RealScore.ToString("F" + CompetitionInfo.CompetitionType.ScoreDecimals));
+                }
+                if (Style.DisplayVoting)
+                {
+                    Parts.Add("Votes " + ImageInCompetition.VoteCount);
+                }
+                if (Controller.ShowMetadata)
+                {
+                    Parts.Add(DBImage.MetadataSummary ?? "");
+                }
+                return string.Join(" - ", Parts.Where(p => p.Length > 0));
             }
         }
 
@@ -488,13 +567,15 @@ namespace ICM
         }
 
         /// <summary>
-        /// Drops the cached awards, so they are read again after grants were added or removed.
+        /// Drops the cached awards, so they are read again after grants were added or removed, and
+        /// tells the caption, which shows them and the controller's forced parts, to read again.
         /// </summary>
         public void ResetAwardsGranted()
         {
             _AwardsGranted = null;
             OnPropertyChanged(nameof(AwardsGranted));
             OnPropertyChanged(nameof(MinAwardNumeric));
+            OnPropertyChanged(nameof(Caption));
         }
 
         /// <summary>

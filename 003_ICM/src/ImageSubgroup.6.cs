@@ -27,8 +27,9 @@ namespace ICM
         /// acceptances group the images without an award; the special awards group the images
         /// holding an across-level award; the multi-competition group the images holding a
         /// multi-competition award, or every image while judging. A show leaves out disqualified
-        /// and excluded images, opens the group with a title slide when the style gives titles a
-        /// duration, and ends the last group with a blank trailer when the style gives one.
+        /// and excluded images and those the style's award, score and wildlife filters leave out,
+        /// opens the group with a title slide when the style gives titles a duration, and ends the
+        /// last group with a blank trailer when the style gives one.
         /// </summary>
         public ImageSubgroup(CompetitionInfo CompInfo, List<Guid> CompLevelIdList, bool IsLast)
         {
@@ -127,6 +128,10 @@ namespace ICM
             HashSet<int> MultiCompWinners = Grants.Where(g => g.MultiComp).Select(g => g.ImageId).ToHashSet();
             // With acceptances grouped first, the level groups show only the winners.
             bool WinnersOnly = !ICMGlobals.g_IsJudging && Style.ShowWinners && Style.GroupAcceptances;
+            // The award filter holds an award numeric, or stands for all images or the award set's
+            // own definitions, which filter nothing here.
+            bool AwardFiltered = Style.AwardFilter > 0 && Style.AwardFilter < ShowStyleItem.AwardFilter_AutoNumeric;
+            bool OnlyWildlife = (Style.Option1 & (int)VPEnums.ShowStyle_Option1.SelectOnlyWildlife) != 0;
 
             foreach (ImageInfo CompImage in m_CompetitionInfo.ImagesInComp)
             {
@@ -148,6 +153,13 @@ namespace ICM
                 else
                 {
                     InSubgroup = _CompLevelIdList.Contains(iic.CompLevelId) && (!WinnersOnly || Winners.Contains(IdForAwards));
+                }
+                // A show takes only the images the style's filters let in: a place up to the award
+                // numeric chosen, a score of at least MinScore, and wildlife when asked for only.
+                if (!ICMGlobals.g_IsJudging)
+                {
+                    InSubgroup = InSubgroup && (!AwardFiltered || iic.Place <= Style.AwardFilter) && iic.RealScore >= Style.MinScore
+                        && (!OnlyWildlife || CompImage.DBImage.Wildlife);
                 }
                 // Judging keeps disqualified and excluded images, so the judge can see and restore them.
                 if (InSubgroup && (ICMGlobals.g_IsJudging || iic.Place < (int)VPEnums.CompetitionPlaces.Disqualified))

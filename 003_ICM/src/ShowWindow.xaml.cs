@@ -181,8 +181,15 @@ public partial class ShowWindow
             && m_ImageController.CurCompetitionInfo.CurImageSubgroup.ProposedImageInfo != null && m_ImageController.CurCompetitionInfo.CurImageSubgroup.ProposedImageInfo.ImageInfoType == ImageInfo.ImageInfoTypes.Image)
         {
             // Stop first so a restart never stacks a second clock on panelCaption. The fade then
-            // always restarts from full opacity and its 5 second delay.
+            // always restarts from the start, with the key times the controller gives now: the
+            // fade-in ends with the slide transition, the caption stays for the style's
+            // ImageTitleDuration (a pinned caption for a day) and then fades out.
             StopCaptionAnimation();
+            var KeyFrames = ((DoubleAnimationUsingKeyFrames)m_CaptionOpacityStoryboard.Children[0]).KeyFrames;
+            KeyFrames[1].KeyTime = m_ImageController.CaptionOpacityStart;
+            KeyFrames[2].KeyTime = m_ImageController.CaptionOpacityStartEnd;
+            KeyFrames[3].KeyTime = m_ImageController.CaptionOpacityDuration;
+            KeyFrames[4].KeyTime = m_ImageController.CaptionOpacityEnd;
             if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive == true)
             {
                 MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("ShowWindow.StartCaptionAnimation Starting caption/footer storyboard.");
@@ -546,9 +553,10 @@ public partial class ShowWindow
                 {
                     if (m_ImageController.CurCompetitionInfo != null && m_ImageController.CurCompetitionInfo.CurImageSubgroup != null && m_ImageController.CurCompetitionInfo.CurImageSubgroup.ActiveImageInfo != null && m_ImageController.CurCompetitionInfo.CurImageSubgroup.ActiveImageInfo.ImageInfoType == ImageInfo.ImageInfoTypes.Image)
                     {
-                        // A negative Y means the click lies above panelCaptionDock. Double-clicks
-                        // on the caption bar itself do not toggle full screen.
-                        if (panelCaptionDock.Visibility == Visibility.Hidden || e.GetPosition(panelCaptionDock).Y < 0)
+                        // A negative Y means the click lies above panelCaptionDock, a Y past its
+                        // height below it (captions at top). Double-clicks on the caption bar
+                        // itself do not toggle full screen.
+                        if (panelCaptionDock.Visibility == Visibility.Hidden || e.GetPosition(panelCaptionDock).Y < 0 || e.GetPosition(panelCaptionDock).Y > panelCaptionDock.ActualHeight)
                         {
                             // Not over the caption bar
                             m_ImageController.ToggleFullScreen();
