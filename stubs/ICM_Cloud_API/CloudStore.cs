@@ -136,8 +136,9 @@ namespace ICM_Cloud_API
 
         /// <summary>
         /// One reply per call: the oldest batch that another client (or the server) stored after the
-        /// session's checkpoint; from zero, the session's own batches too. The last reply has DownloadComplete set and carries the server's
-        /// latest checkpoint, past the session's own uploads too.
+        /// session's checkpoint; from zero, the session's own batches too. The last reply has
+        /// DownloadComplete set and carries the server's latest checkpoint, past the session's own
+        /// uploads too.
         /// </summary>
         public ICMUpdates Download(Session S)
         {
