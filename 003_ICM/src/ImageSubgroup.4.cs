@@ -152,11 +152,11 @@ namespace ICM
                         // first new item.
                         ImageInfo NewItem1 = (ImageInfo)e.NewItems[0];
                         List<Award> pAwardsToGrant = null;
-                        // A show style with its own award limits grants to that award. Otherwise
+                        // A show style with its own award set grants from that set. Otherwise
                         // every award to grant is a candidate.
                         if (m_ImageController.ShowStyleItem.ShowStyle.AwardId != Guid.Empty)
                         {
-                            pAwardsToGrant = NewItem1.CompetitionInfo.AwardsToGrant.Where(aw => aw.AwardId == m_ImageController.ShowStyleItem.ShowStyle.AwardId).ToList();
+                            pAwardsToGrant = NewItem1.CompetitionInfo.AwardsToGrant.Where(aw => aw.AwardSetId == m_ImageController.ShowStyleItem.ShowStyle.AwardId).ToList();
                         }
                         else
                         {
