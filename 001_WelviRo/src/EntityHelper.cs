@@ -327,8 +327,8 @@ namespace WelviRo
       }
       if (Obj1 is System.Guid)
       {
-        // This cast throws InvalidCastException if Obj2 is null or not a Guid.
-        return (System.Guid)Obj1 == (System.Guid)Obj2;
+        // A null Obj2, or one that is not a Guid, counts as not equal.
+        return Obj2 is System.Guid && (System.Guid)Obj1 == (System.Guid)Obj2;
       }
       //Why can't you compare apples to oranges?
       if (Obj1 is DateTime)
@@ -579,7 +579,9 @@ namespace WelviRo
               EntityHelper.DisplayEntityItem(En, sb);
             }
           }
-          MELRADEXEx = new MELRADEXException(sb.ToString(), DBEx);
+          bool IgnoreError = false;
+          MELRADEXEx = ProcessEntityException(DBEx, ref IgnoreError, ref RetryCommand, RetryTimeout, DBProviderConnectionString);
+          MELRADEXEx.AddMessage(Environment.NewLine + sb.ToString());
         }
         catch (Exception ex)
         {
