@@ -197,9 +197,11 @@ namespace ICM
                     m_TreeInfo.SaveChangesToComp();
                 }
 
-                // Judges and comments go to the database row and to the in-memory copy in one
-                // pass; each field updates the alter stamp only when it changed.
-                if (NewJudges != m_TreeInfo.CompetitionInfo.DBData.Judges || NewComments != m_TreeInfo.CompetitionInfo.DBData.Comments)
+                // Judges and comments go to the database row, and to the in-memory copy once the
+                // row is saved; each field updates the alter stamp only when it changed.
+                bool JudgesChanged = NewJudges != m_TreeInfo.CompetitionInfo.DBData.Judges;
+                bool CommentsChanged = NewComments != m_TreeInfo.CompetitionInfo.DBData.Comments;
+                if (JudgesChanged || CommentsChanged)
                 {
                     using (ICMContextWrapper cICMCtxW = ICMGlobals.g_cICMDb.CreateICMContextWrapper())
                     {
@@ -210,20 +212,14 @@ namespace ICM
                         // open.
                         var qc = _ICMCtx.Competitions.Where(c => c.CompetitionId == m_TreeInfo.CompetitionInfo.DBData.CompetitionId).FirstOrDefault();
 
-                        if (NewJudges != m_TreeInfo.CompetitionInfo.DBData.Judges)
+                        if (JudgesChanged)
                         {
-                            m_TreeInfo.CompetitionInfo.DBData.Judges = NewJudges;
-                            m_TreeInfo.CompetitionInfo.DBData.AlterDate = DateTime.UtcNow;
-                            m_TreeInfo.CompetitionInfo.DBData.AlterUser = ICMGlobals.g_LocalOptions.LastAlterUserId;
                             qc.Judges = NewJudges;
                             qc.AlterDate = DateTime.UtcNow;
                             qc.AlterUser = ICMGlobals.g_LocalOptions.LastAlterUserId;
                         }
-                        if (NewComments != m_TreeInfo.CompetitionInfo.DBData.Comments)
+                        if (CommentsChanged)
                         {
-                            m_TreeInfo.CompetitionInfo.DBData.Comments = NewComments;
-                            m_TreeInfo.CompetitionInfo.DBData.AlterDate = DateTime.UtcNow;
-                            m_TreeInfo.CompetitionInfo.DBData.AlterUser = ICMGlobals.g_LocalOptions.LastAlterUserId;
                             qc.Comments = NewComments;
                             qc.AlterDate = DateTime.UtcNow;
                             qc.AlterUser = ICMGlobals.g_LocalOptions.LastAlterUserId;
@@ -231,6 +227,18 @@ namespace ICM
                         // The database save runs before SaveChangesToComp so the in-memory copy is
                         // persisted only after the row has been written.
                         ICMGlobals.g_cICMDb.SaveChanges(_ICMCtx);
+                    }
+                    if (JudgesChanged)
+                    {
+                        m_TreeInfo.CompetitionInfo.DBData.Judges = NewJudges;
+                        m_TreeInfo.CompetitionInfo.DBData.AlterDate = DateTime.UtcNow;
+                        m_TreeInfo.CompetitionInfo.DBData.AlterUser = ICMGlobals.g_LocalOptions.LastAlterUserId;
+                    }
+                    if (CommentsChanged)
+                    {
+                        m_TreeInfo.CompetitionInfo.DBData.Comments = NewComments;
+                        m_TreeInfo.CompetitionInfo.DBData.AlterDate = DateTime.UtcNow;
+                        m_TreeInfo.CompetitionInfo.DBData.AlterUser = ICMGlobals.g_LocalOptions.LastAlterUserId;
                     }
                     m_TreeInfo.SaveChangesToComp();
                 }
