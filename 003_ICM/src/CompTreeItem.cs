@@ -179,8 +179,9 @@ namespace ICM
             }
             set
             {
-                // The change test uses this node's own field, not the shared CompetitionInfo flag.
-                if (_ItemSelected != value)
+                // The change test uses the value the getter reports, so competition nodes compare
+                // against the shared CompetitionInfo flag.
+                if (ItemSelected != value)
                 {
                     _ItemSelected = value;
                     if (this.CompetitionInfo == null)
@@ -411,7 +412,8 @@ namespace ICM
                     _Items.Add(treeItem);
                 }
 
-                foreach (Competition Comp in ent.Competitions.Where(g => g.CompGroupId == _CompGroupInfo.DBData.CompGroupId).
+                foreach (Competition Comp in ent.Competitions.Where(g => g.CompGroupId == _CompGroupInfo.DBData.CompGroupId &&
+                                                                    g.ClubId == ICMGlobals.g_ClubId).
                                                                                         OrderBy(g => g.CompDate).ThenBy(g => g.CompetitionTitle).ToList())
                 {
                     CompetitionInfo compInfo = null;
