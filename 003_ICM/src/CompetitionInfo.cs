@@ -1112,7 +1112,7 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
             {
                 m_ImageSubGroups.Add(new ImageSubgroup(this, MultiLevelSpecialAwardLevelIds, (LastCompetition && MultiCompSpecialAwardLevelIds == null)));
             } //End if
-            if (MultiCompSpecialAwardLevelIds != null)
+            if (MultiCompSpecialAwardLevelIds != null && !(ICMGlobals.g_IsJudging && ActiveShowStyle.MultiCompMode))
             {
                 m_ImageSubGroups.Add(new ImageSubgroup(this, MultiCompSpecialAwardLevelIds, true));
             } //End if
