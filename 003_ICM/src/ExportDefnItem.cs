@@ -142,7 +142,7 @@ namespace ICM
             get 
             {
                 // Falls back to the first entry, which is the blank one after a load.
-                if (_SelectedExportDefnItem == null && ExportDefnsList.Count > 0)
+                if (_SelectedExportDefnItem == null && ExportDefnsList?.Count > 0)
                     _SelectedExportDefnItem = ExportDefnsList[0];
 
                 return _SelectedExportDefnItem; 
