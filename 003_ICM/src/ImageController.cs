@@ -615,6 +615,7 @@ namespace ICM
                 m_ImageTimeLeft = TimeSpan.MaxValue;
 
                 m_FullScreenConfig = FullScreenConfig;
+                ScreenHandler.UpdateMainWindowMonitor();
                 // Two screens are assumed whenever the show screen is not the main window's
                 // screen, or when dual screens are simulated.
                 _IsDualMonitor = m_FullScreenConfig != ScreenHandler.MainWindowScreen || g_SimulateDualScreen;
