@@ -301,6 +301,7 @@ namespace ICM
                 _CurrentFileName = "";
                 if (m_FileNameIdx >= m_FileNames.Count())
                 {
+                    m_CompImageItem = null;
                     ctlImageEdit.Visibility = Visibility.Collapsed;
                     btnSelect.IsEnabled = true;
                     btnAddPrint.IsEnabled = btnSelect.IsEnabled;
@@ -532,6 +533,7 @@ namespace ICM
                 // the idle state instead of moving to a next image.
                 if (IsCancel || ctlImageEdit.ImportMode == ImageEditControl.ImportModes.CatalogPrint)
                 {
+                    m_CompImageItem = null;
                     ctlImageEdit.Visibility = Visibility.Collapsed;
                     btnSelect.IsEnabled = true;
                     btnAddPrint.IsEnabled = btnSelect.IsEnabled;
@@ -801,6 +803,7 @@ namespace ICM
 
                 if (m_ImageQueue.Count == 0)
                 {
+                    m_CompImageItem = null;
                     ctlImageEdit.Visibility = Visibility.Collapsed;
                     btnSelect.IsEnabled = true;
                     btnAddPrint.IsEnabled = btnSelect.IsEnabled;
