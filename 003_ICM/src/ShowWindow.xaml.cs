@@ -231,6 +231,12 @@ public partial class ShowWindow
     private VPEnums.ShowStyle_TransitionTypes NewImageLoaded_LastTransType = VPEnums.ShowStyle_TransitionTypes.Random;
     private void NewImageLoaded(bool StartAnimationNow = true)
     {
+        // Closing sets m_ImageController to null, and a call queued by the dispatcher can still
+        // arrive after that.
+        if (m_ImageController == null)
+        {
+            return;
+        }
         var TransType = (VPEnums.ShowStyle_TransitionTypes)m_ImageController.ShowStyleItem.ShowStyle.DefaultTransition;
         if (TransType == VPEnums.ShowStyle_TransitionTypes.Random)
         {
