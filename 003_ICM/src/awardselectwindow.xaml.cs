@@ -297,7 +297,7 @@ namespace ICM
                                 // image are never touched here.
                                 var awardsGranted = context.AwardsGranteds
                                     .Where(ag => ag.CompetitionId == SelectedImage.ImageInCompetition.CompetitionId &&
-                                                 ag.ImageId == SelectedImage.DBImage.ImageId &&
+                                                 ag.ImageId == SelectedImage.ImageIdForAwards &&
                                                  AvailableAwardItemIds.Contains(ag.AwardId)).ToList();
                                 var originalAward = awardsGranted.Where(a => a.AwardId == AvailableAwardItem.AwardId).FirstOrDefault();
                                 // When checked, a grant is added only if the image lacks it, so
