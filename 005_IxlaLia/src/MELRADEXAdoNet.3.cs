@@ -29,7 +29,7 @@ public partial class SPIAdoNet : IDisposable
         int ProcIndex = 0;
         try
         {
-            // LockAdoNet is taken here and released only by CommitTransaction or
+            // LockAdoNet is taken here and released by CommitTransaction or
             // RollbackTransaction, so the lock is held for the whole transaction. As a Mutex it
             // can be re-entered by the owning thread. Each BeginTransaction therefore needs
             // exactly one matching Commit or Rollback on the same thread before other threads can
@@ -48,6 +48,7 @@ public partial class SPIAdoNet : IDisposable
             if (m_UseTransactionScope == true)
             {
                 // Open a new transaction using the TransactionScope object for SQL Server 2005
+                var ScopePushed = false;
                 try
                 {
                     var TransOpts = new TransactionOptions();
@@ -69,6 +70,7 @@ public partial class SPIAdoNet : IDisposable
                     // transaction. Only the outermost scope's Dispose after Complete actually
                     // commits.
                     m_TransactionScope.Push(new TransactionScope(TransactionScopeOption.Required, TransOpts));
+                    ScopePushed = true;
                     EnlistTransaction();
                     OpenDatabase();
 
@@ -85,6 +87,8 @@ public partial class SPIAdoNet : IDisposable
                 {
                     // If an exception occurs here, do not use a TransactionScope.
                     MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex1, "Aborting use of TransactionScope. ");
+                    if (ScopePushed)
+                        m_TransactionScope.Pop().Dispose();
                     // Once cleared, this flag stays false for later calls, and this call falls
                     // through to the SqlTransaction/OleDbTransaction path below. m_TransNestIndex
                     // has already been incremented and is used as is.
@@ -147,12 +151,13 @@ public partial class SPIAdoNet : IDisposable
         }
         catch (Exception ex)
         {
-            // Undoes the increment made above. If it drops back to -1, the thread id is cleared so
-            // TransactionActive reports false.
+            // Undoes the increment and the lock taken above. If it drops back to -1, the thread id
+            // is cleared so TransactionActive reports false.
             m_TransNestIndex--;
             if (m_TransNestIndex < 0)
                 m_TransactionThreadId = 0;
             MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+            LockAdoNet.ReleaseMutex();
             throw;
         }
         finally
@@ -175,6 +180,7 @@ public partial class SPIAdoNet : IDisposable
         if (m_TransactionThreadId != Thread.CurrentThread.ManagedThreadId)
             return;
         int ProcIndex = 0;
+        var StartIndex = m_TransNestIndex;
         try
         {
             ProcIndex = MELRADEXBaseSource.cMELRADEX!.MELRADEXEnter("MELRADEXAdoNet.CommitTransaction");
@@ -195,13 +201,14 @@ public partial class SPIAdoNet : IDisposable
                     // nested Commit call is executed. The Dispose call should not be necessary, but
                     // is done to ensure the object is fully released in case there is an exception
                     // in the application before the Finalizer is executed.
-                    m_TransNestIndex -= 1;
-                    var TransScope = m_TransactionScope.Pop();
+                    var TransScope = m_TransactionScope.Peek();
                     // Complete only votes to commit. Disposing the outermost scope after Complete
                     // is what commits, and disposing any scope without Complete aborts the whole
                     // transaction.
                     TransScope.Complete();
                     TransScope.Dispose();
+                    m_TransactionScope.Pop();
+                    m_TransNestIndex -= 1;
                 }
                 else
                 {
@@ -275,6 +282,8 @@ public partial class SPIAdoNet : IDisposable
                 m_TransactionThreadId = 0;
             MELRADEXBaseSource.cMELRADEX!.MELRADEXExit(ProcIndex);
             LockAdoNet.ReleaseMutex();
+            for (var Level = Math.Max(m_TransNestIndex, -1) + 1; Level < StartIndex; Level++)
+                LockAdoNet.ReleaseMutex();
         }
     }
 
@@ -290,6 +299,7 @@ public partial class SPIAdoNet : IDisposable
         if (m_TransactionThreadId != Thread.CurrentThread.ManagedThreadId)
             return;
         int ProcIndex = 0;
+        var StartIndex = m_TransNestIndex;
         try
         {
             ProcIndex = MELRADEXBaseSource.cMELRADEX!.MELRADEXEnter("MELRADEXAdoNet.RollbackTransaction");
@@ -371,6 +381,9 @@ public partial class SPIAdoNet : IDisposable
             // The exception is recorded but not rethrown, so callers of RollbackTransaction never
             // see it.
             m_TransNestIndex -= 1;
+            if (m_UseTransactionScope == false && m_SQLServer == true)
+                while (m_SQLTransaction.Count > Math.Max(m_TransNestIndex + 1, 0))
+                    m_SQLTransaction.RemoveAt(m_SQLTransaction.Count - 1);
         }
         finally
         {
@@ -381,6 +394,8 @@ public partial class SPIAdoNet : IDisposable
                 m_TransactionThreadId = 0;
             MELRADEXBaseSource.cMELRADEX!.MELRADEXExit(ProcIndex);
             LockAdoNet.ReleaseMutex();
+            for (var Level = Math.Max(m_TransNestIndex, -1) + 1; Level < StartIndex; Level++)
+                LockAdoNet.ReleaseMutex();
         }
     }
 
