@@ -346,8 +346,8 @@ namespace IxlaLia
                                         }
                                         if (Exists == false)
                                         {
-                                            SQLAdapter.UpdateCommand.CommandText.Replace(p.ParameterName + ",", "");
-                                            SQLAdapter.UpdateCommand.CommandText.Replace("," + p.ParameterName, "");
+                                            SQLAdapter.UpdateCommand.CommandText = SQLAdapter.UpdateCommand.CommandText.Replace(p.ParameterName + ",", "");
+                                            SQLAdapter.UpdateCommand.CommandText = SQLAdapter.UpdateCommand.CommandText.Replace("," + p.ParameterName, "");
                                             SQLAdapter.UpdateCommand.Parameters.RemoveAt(i);
                                         }
                                     }
@@ -368,8 +368,8 @@ namespace IxlaLia
                                         }
                                         if (Exists == false)
                                         {
-                                            SQLAdapter.DeleteCommand.CommandText.Replace(p.ParameterName + ",", "");
-                                            SQLAdapter.DeleteCommand.CommandText.Replace("," + p.ParameterName, "");
+                                            SQLAdapter.DeleteCommand.CommandText = SQLAdapter.DeleteCommand.CommandText.Replace(p.ParameterName + ",", "");
+                                            SQLAdapter.DeleteCommand.CommandText = SQLAdapter.DeleteCommand.CommandText.Replace("," + p.ParameterName, "");
                                             SQLAdapter.DeleteCommand.Parameters.RemoveAt(i);
                                         }
                                     }
