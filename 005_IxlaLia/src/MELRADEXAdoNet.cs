@@ -860,7 +860,7 @@ public partial class SPIAdoNet : IDisposable
                         }
                         else if (Hardware && IsSqlServer)
                         {
-                            SQLCommand.Dispose(); // This was a communications issue - recreate the command next pass
+                            SQLCommand?.Dispose(); // This was a communications issue - recreate the command next pass
                             SQLCommand = null;
                         }
                     }
