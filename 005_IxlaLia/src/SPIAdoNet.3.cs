@@ -772,7 +772,8 @@ public partial class SPIAdoNet : IDisposable
                 {
                     m_SQLServer = true;
                     m_SQLDBName = ExtractOperand(ref m_DBConnString, "initial catalog");
-                    m_SQLServerName = ExtractOperand(ref m_DBConnString, "Server");
+                    m_SQLServerName = ExtractOperand(ref m_DBConnString, "Data Source");
+                    if (string.IsNullOrEmpty(m_SQLServerName)) { m_SQLServerName = ExtractOperand(ref m_DBConnString, "Server"); }
                 }
 
                 // The failover partner is read from whatever form of string was given.

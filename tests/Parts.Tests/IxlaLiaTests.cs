@@ -39,6 +39,10 @@ namespace Parts.Tests
             string Machine = Core.Instance.MELRADEX_GetComputerName();
             Assert.True(Ado.IsSqlServer);
             Assert.Equal($@"Data Source={Machine}\sqlexpress;Failover Partner={Machine};Initial Catalog=ICM;Integrated Security=True;Multiple Active Result Sets=True", Ado.DBConnString);
+
+            // A given string in the form built above is read back into its server and database.
+            Ado.DBConnString = "Data Source=server;Initial Catalog=ICM;Integrated Security=True";
+            Assert.Equal(("server", "ICM"), (Ado.SQLServerName, Ado.SQLDBName));
         }
 
         [Fact]
