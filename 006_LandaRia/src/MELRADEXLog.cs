@@ -897,7 +897,7 @@ namespace LandaRia
     }
     public void FlushBufferedLinesAllThreads()
     {
-      FlushBufferedLinesSince(double.MaxValue);
+      FlushBufferedLinesSince(0);
     }
     /// <summary>
     /// Flushes only tasks whose last line is at least OldestWrite seconds old; double.MaxValue

@@ -27,6 +27,13 @@ namespace Parts.Tests
             Assert.True(Log.LogStart());
             Log.InsertMsg("first message of the test");
             Log.InsertMsg("second message of the test");
+            // Another task's buffered lines are written when the log stops.
+            Thread Other = new Thread(() => { Log.BufferedLinesMax = 100; Log.InsertMsg("buffered message of another task"); });
+            using (ExecutionContext.SuppressFlow())
+            {
+                Other.Start();
+            }
+            Other.Join();
             Log.LogStop();
             string LogFile = Assert.Single(Directory.GetFiles(".", "*" + Folder.Substring(3) + "*"));
             string Text = File.ReadAllText(LogFile);
@@ -34,6 +41,7 @@ namespace Parts.Tests
             Directory.Delete(Folder);
             Assert.Contains("first message of the test", Text);
             Assert.Contains("second message of the test", Text);
+            Assert.Contains("buffered message of another task", Text);
         }
 
         [Fact]
