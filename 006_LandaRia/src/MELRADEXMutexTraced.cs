@@ -43,6 +43,13 @@ public class MELRADEXMutexTraced : IDisposable
     {
         m_MutexName = MutexName;
         m_Mutex = new Mutex(initiallyOwned);
+        if (initiallyOwned)
+        {
+            m_MutexThreadId = Thread.CurrentThread.ManagedThreadId;
+            m_NestLevel = 1;
+            m_LockId = 1L;
+            m_LockStopwatch = Stopwatch.StartNew();
+        }
     }
 
     public MELRADEXMutexTraced(string MutexName, bool initiallyOwned, string name)
@@ -222,13 +229,15 @@ public class MELRADEXMutexTraced : IDisposable
             }
         }
 
-        // A zero timeout makes one non-blocking attempt on the OS mutex and returns its result
-        // without logging.
-        if (millisecondsTimeout == 0)
-            return m_Mutex.WaitOne(0);
+        // A zero timeout makes one non-blocking attempt on the OS mutex and returns false
+        // without logging when it fails.
+        if (millisecondsTimeout == 0 && !m_Mutex.WaitOne(0))
+            return false;
 
         Stopwatch stopwatchWait = null;
-        if (!m_Mutex.WaitOne(0))
+        if (millisecondsTimeout == 0)
+            waitResult = true;
+        else if (!m_Mutex.WaitOne(0))
         {
             if (cMELRADEX.cMELRADEXLog.LogIsActive)
                 cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Waiting for Mutex {0}, LockId={1:n0}", m_MutexName, m_LockId) + AddCaller(), true, true);
@@ -290,11 +299,13 @@ public class MELRADEXMutexTraced : IDisposable
             }
         }
 
-        if (millisecondsTimeout == 0)
-            return m_Mutex.WaitOne(0);
+        if (millisecondsTimeout == 0 && !m_Mutex.WaitOne(0))
+            return false;
 
         Stopwatch stopwatchWait = null;
-        if (!m_Mutex.WaitOne(0))
+        if (millisecondsTimeout == 0)
+            waitResult = true;
+        else if (!m_Mutex.WaitOne(0))
         {
             if (cMELRADEX.cMELRADEXLog.LogIsActive)
                 cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Waiting for Mutex {0}, LockId={1:n0}", m_MutexName, m_LockId) + AddCaller(), true, true);
@@ -350,11 +361,13 @@ public class MELRADEXMutexTraced : IDisposable
             }
         }
 
-        if (timeout == TimeSpan.Zero)
-            return m_Mutex.WaitOne(0);
+        if (timeout == TimeSpan.Zero && !m_Mutex.WaitOne(0))
+            return false;
 
         Stopwatch stopwatchWait = null;
-        if (!m_Mutex.WaitOne(0))
+        if (timeout == TimeSpan.Zero)
+            waitResult = true;
+        else if (!m_Mutex.WaitOne(0))
         {
             if (cMELRADEX.cMELRADEXLog.LogIsActive)
                 cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Waiting for Mutex {0}, LockId={1:n0}", m_MutexName, m_LockId) + AddCaller(), true, true);
@@ -412,11 +425,13 @@ public class MELRADEXMutexTraced : IDisposable
             }
         }
 
-        if (timeout == TimeSpan.Zero)
-            return m_Mutex.WaitOne(0);
+        if (timeout == TimeSpan.Zero && !m_Mutex.WaitOne(0))
+            return false;
 
         Stopwatch stopwatchWait = null;
-        if (!m_Mutex.WaitOne(0))
+        if (timeout == TimeSpan.Zero)
+            waitResult = true;
+        else if (!m_Mutex.WaitOne(0))
         {
             if (cMELRADEX.cMELRADEXLog.LogIsActive)
                 cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Waiting for Mutex {0}, LockId={1:n0}", m_MutexName, m_LockId) + AddCaller(), true, true);
