@@ -330,6 +330,11 @@ namespace LandaRia
                                 // Not exactly match but child of it - note root is '\' and we need to match first part of '\filepart\' too
                                 if (String.Compare(KeyString, FilePartRoot,StringComparison.Ordinal) < 0)
                                 {
+                                    var RootIndex = sortedList.IndexOfKey((TKey)(object)"\\");
+                                    if (RootIndex >= 0 && RootIndex < i && MatchValueChild.StartsWith("\\", StringComparison.Ordinal))
+                                    {
+                                        ReturnList.Add(sortedList.Values[RootIndex]);
+                                    }
                                     break; // <- Need to do this as we may have reached the end of our search
                                 }
                                 continue; 
@@ -413,6 +418,11 @@ namespace LandaRia
                                 // Not exactly match but child of it - note root is '\' and we need to match first part of '\filepart\' too
                                 if (String.Compare(KeyString, FilePartRoot, StringComparison.Ordinal) < 0)
                                 {
+                                    var RootIndex = sortedList.IndexOfKey((TKey)(object)"\\");
+                                    if (RootIndex >= 0 && RootIndex < i && MatchValueChild.StartsWith("\\", StringComparison.Ordinal))
+                                    {
+                                        ReturnList.Add(sortedList.Keys[RootIndex], sortedList.Values[RootIndex]);
+                                    }
                                     break; // <- Need to do this as we may have reached the end of our search
                                 }
                                 continue;
