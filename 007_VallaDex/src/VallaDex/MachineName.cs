@@ -298,13 +298,8 @@ namespace VallaDex
 
         public int GetHashCode(MachineName obj)
         {
-            // The domain is included whenever this object has one, while Equals ignores a domain
-            // that only one side has. So "D\PC1" and "PC1" are equal but can hash differently.
-            if (string.IsNullOrWhiteSpace(obj.DomainName) == false)
-            {
-                return (obj.DomainNameUpper + @"\" + obj.ComputerNameUpper).GetHashCode();
-            }
-
+            // The domain is left out of the hash, because Equals ignores a domain that only one
+            // side has. So "D\PC1" and "PC1" are equal and hash alike.
             return obj.ComputerNameUpper.GetHashCode();
         }
 
