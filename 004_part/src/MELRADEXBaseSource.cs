@@ -75,7 +75,7 @@ static class MELRADEXBaseSource
             {
                 foreach (var Resource in Assembly.GetCallingAssembly().GetManifestResourceNames())
                 {
-                    if (Resource.ToLower().EndsWith(".spitext.resources"))
+                    if (Resource.EndsWith(".spitext.resources", StringComparison.OrdinalIgnoreCase))
                     {
                         // ResourceManager wants the base name without ".resources" (10
                         // characters), so "App.MelradexText.resources" becomes "App.MelradexText".

@@ -105,7 +105,7 @@ internal static class MELRADEXBaseSource
                 // calling project is the one that embeds the text resources.
                 foreach (string AssemblyName in Assembly.GetCallingAssembly().GetManifestResourceNames())
                 {
-                    if (AssemblyName.ToLower().EndsWith(".spitext.resources"))
+                    if (AssemblyName.EndsWith(".spitext.resources", StringComparison.OrdinalIgnoreCase))
                     {
                         // The MELRADEX_Msg assembly is detected. FullyQualifiedName appearance from manifest resource list is:
                         // FENLAVIA.MELRADEXSuite5.MELRADEXSetup.melradexText.en-US.resources          // For released MELRADEXSetup620 using MELRADEXSuite5.MELRADEXSetupEmbedMELRADEXMsg5Build.vbproj.

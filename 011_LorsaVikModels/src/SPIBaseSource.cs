@@ -71,7 +71,7 @@ internal static class SPIBaseSource
             {
                 foreach (string res in Assembly.GetCallingAssembly().GetManifestResourceNames())
                 {
-                    if (res.ToLower().EndsWith(".spitext.resources"))
+                    if (res.EndsWith(".spitext.resources", StringComparison.OrdinalIgnoreCase))
                     {
                         // Drops the 10-character ".resources" suffix, since ResourceManager takes
                         // a base name: "X.SPIText.resources" becomes "X.SPIText".

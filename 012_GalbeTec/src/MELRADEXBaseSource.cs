@@ -381,7 +381,7 @@ internal static class MELRADEXBaseSource
                 string[] resources = Assembly.GetCallingAssembly().GetManifestResourceNames();
                 foreach (string lcRes in resources)
                 {
-                    if (lcRes.ToLower().EndsWith(".spitext.resources"))
+                    if (lcRes.EndsWith(".spitext.resources", StringComparison.OrdinalIgnoreCase))
                     {
                         // Dropping the 10-character ".resources" suffix gives the base name, e.g.
                         // "Lib.Resource.Strings.spitext.resources" becomes
