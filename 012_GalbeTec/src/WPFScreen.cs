@@ -344,6 +344,7 @@ namespace GalbeTec
                     win.MinHeight = workingArea.Height;
                 }
                 win.Height = workingArea.Height;
+                Height = workingArea.Height;
                 win.Top = workingArea.Top;
             }
 
@@ -354,6 +355,7 @@ namespace GalbeTec
                     win.MinWidth = workingArea.Width;
                 }
                 win.Width = workingArea.Width;
+                Width = workingArea.Width;
                 win.Left = workingArea.Left;
             }
 
