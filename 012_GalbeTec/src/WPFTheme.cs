@@ -1467,14 +1467,17 @@ namespace GalbeTec
                 {
                     functionReturnValue = defaultResult;
                 }
-                else if (Owner == null)
+                else if (Owner == null && button == MessageBoxButton.OK)
                 {
                     DisplayAlert(messageBoxText);
                     functionReturnValue = defaultResult;
                 }
                 else
                 {
-                    functionReturnValue = MessageBox.Show(Owner, messageBoxText, caption, button, icon, defaultResult, options);
+                    if (Owner == null)
+                        functionReturnValue = MessageBox.Show(messageBoxText, caption, button, icon, defaultResult, options);
+                    else
+                        functionReturnValue = MessageBox.Show(Owner, messageBoxText, caption, button, icon, defaultResult, options);
                 }
 
                 if (icon == MessageBoxImage.Error)
