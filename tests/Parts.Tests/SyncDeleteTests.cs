@@ -15,7 +15,7 @@ namespace Parts.Tests
         [Fact]
         public async Task GuidInDeleteRemovesTheNamedRows()
         {
-            // The sync applies the server's deletes as "... in (ListForSQLIn(ids))" (SyncWithServer.4).
+            // The sync applies the server's deletes as "... in (ListForSQLIn(ids))" (SyncWithServer.ApplyDeletes).
             ICMdb Db = await LorsaVikTests.s_Db.Value;
             Guid[] Ids = { Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid() };
             using ICMContext Ctx = Db.CreateICMContext();

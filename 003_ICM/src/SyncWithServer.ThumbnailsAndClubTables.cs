@@ -12,8 +12,8 @@ namespace ICM
     using LorsaVik.Models;
 
     // Apply routines for awards, award sets, competition types, clubs, clubs in region and
-    // competition clubs, written like those in SyncWithServer.4 and SyncWithServer.5, and the
-    // thumbnail download, written like DownloadImagesAsync.
+    // competition clubs, written like the other Apply routines, and the thumbnail download,
+    // written like DownloadImagesAsync.
     internal partial class SyncWithServer : IDisposable
     {
         private async Task<bool> DownloadThumbnailsAsync(List<ThumbInfo> ThumbsToDownload, string TempFolder)
