@@ -246,9 +246,9 @@ public partial class ShowWindow
                 var tempList = new List<VPEnums.ShowStyle_TransitionTypes>(10);
                 // Candidates are enum values 1 to 10, each added once. The shuffled list therefore
                 // holds those ten types once each, in random order.
-                for (int i18 = 1; i18 <= 10; i18++)
+                for (int TransitionNum = 1; TransitionNum <= 10; TransitionNum++)
                 {
-                    tempList.Add((VPEnums.ShowStyle_TransitionTypes)(short)i18);
+                    tempList.Add((VPEnums.ShowStyle_TransitionTypes)TransitionNum);
                 }
                 NewImageLoaded_RandomTransList = new List<VPEnums.ShowStyle_TransitionTypes>(tempList.Count);
                 var rand = new Random();
@@ -257,9 +257,9 @@ public partial class ShowWindow
                     // Next excludes its upper bound, so each pass picks from the first Count-1
                     // entries. When one entry remains, Next(0, 0) returns 0, so the loop always
                     // drains tempList and ends.
-                    int i19 = rand.Next(0, tempList.Count - 1);
-                    NewImageLoaded_RandomTransList.Add(tempList[i19]);
-                    tempList.RemoveAt(i19);
+                    int Pick = rand.Next(0, tempList.Count - 1);
+                    NewImageLoaded_RandomTransList.Add(tempList[Pick]);
+                    tempList.RemoveAt(Pick);
                 }
                 while (tempList.Count > 0);
             }
