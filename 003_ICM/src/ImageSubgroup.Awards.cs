@@ -185,14 +185,14 @@ namespace ICM
                             else if (iA.MaxToGrant == 0)
                             {
                                 // No percentage and no maximum means the award is unlimited. The
-                                // loop stops at this point, so a 101 award later in the list never
+                                // loop stops at this point, so an HM award later in the list never
                                 // sets NumHMsToGrant.
                                 MaxWinningPlace = int.MaxValue;
                                 break;
                             }
                             MaxWinningPlace += NumACanWin;
-                            /** Save the greatest number of 101 awards that can be granted **/
-                            if (iA.AwardNumeric == 101) { NumHMsToGrant = (int)NumACanWin; }
+                            /** Save the greatest number of HM awards that can be granted **/
+                            if (iA.AwardNumeric == (int)VPEnums.CompetitionPlaces.HM) { NumHMsToGrant = NumACanWin; }
                         }
 
                         // Wildlife-only awards are dropped only when there is a choice, so a
