@@ -615,6 +615,8 @@ namespace ICM
                 m_ImageTimeLeft = TimeSpan.MaxValue;
 
                 m_FullScreenConfig = FullScreenConfig;
+                // The main window's monitor is refreshed first, so the dual-screen test and the
+                // screen bounds below are taken from where the main window currently is.
                 ScreenHandler.UpdateMainWindowMonitor();
                 // Two screens are assumed whenever the show screen is not the main window's
                 // screen, or when dual screens are simulated.
@@ -627,9 +629,6 @@ namespace ICM
                     return;
                 }
 
-                // The main window's monitor is refreshed first, so the screen bounds below are
-                // taken from where the main window currently is.
-                ScreenHandler.UpdateMainWindowMonitor();
                 // Judging and dual-screen shows open the thumbnail window as the main view; a
                 // plain show opens only the show window. ShowDialog blocks until that window
                 // closes, and the finally then releases the timer.
