@@ -268,8 +268,7 @@ namespace VallaDex
                     {
                         localMachineName = MachineName.LocalMachineClusterName;
                     }
-                    var temp = localMachineName;
-                    _LocalMachine = new MachineName(MachineName.GetComputerDomainName(), temp);
+                    _LocalMachine = new MachineName(MachineName.GetComputerDomainName(), localMachineName);
                 }
 
                 return _LocalMachine;
