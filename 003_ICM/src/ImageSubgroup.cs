@@ -86,25 +86,25 @@ namespace ICM
                this._ActiveImageInfo = value;
                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
                {
-                  if (_ActiveImageInfo.ImageInfoType == ImageInfo.ImageInfoTypes.Image)
+                  if (_ActiveImageInfo?.ImageInfoType == ImageInfo.ImageInfoTypes.Image)
                   {
                      MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"{nameof(ActiveImageInfo)} IdxImageInfo={this._ActiveImageInfo.ImageIndex}, ImageId={this._ActiveImageInfo.DBImage.ImageId}, Title={this._ActiveImageInfo.DBImage.Title}", true, true);
                   }
                   else
                   {
-                     MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"{nameof(ActiveImageInfo)} IdxImageInfo={this._ActiveImageInfo.ImageIndex}, ImageInfoType={this._ActiveImageInfo.ImageInfoType}", true, true);
+                     MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"{nameof(ActiveImageInfo)} IdxImageInfo={this._ActiveImageInfo?.ImageIndex}, ImageInfoType={this._ActiveImageInfo?.ImageInfoType}", true, true);
                   }
                }
                OnPropertyChanged(nameof(ActiveImageInfo));
                OnPropertyChanged(nameof(ThumbsImageCounter));
                // Without a thumbnails dispatcher only the IsSelected flag is set and the award
                // lists are left untouched. With one, ActiveImageInfoSelect must run on that
-               // dispatcher's thread.
-               if (m_ImageController.ThumbsDispatcher == null)
+               // dispatcher's thread. A null image selects nothing.
+               if (_ActiveImageInfo != null && m_ImageController.ThumbsDispatcher == null)
                {
                   _ActiveImageInfo.IsSelected = true;
                }
-               else if (!_ActiveImageInfo.IsSelected)
+               else if (_ActiveImageInfo != null && !_ActiveImageInfo.IsSelected)
                {
                   if (m_ImageController.ThumbsDispatcher.CheckAccess())
                   {
@@ -218,9 +218,9 @@ namespace ICM
             foreach (ImageInfo ThisImgInfo in ImagesInSubgroup)
             {
                // Images sharing a nonzero SeqId with NewImage are treated as one entry and move
-               // together. SeqId 0 groups nothing. Past this point NewImage and its
-               // ImageInCompetition must be non-null.
-               if ((ThisImgInfo == NewImage) || ((NewImage.ImageInCompetition.SeqId != 0) && (ThisImgInfo.ImageInCompetition.SeqId == NewImage.ImageInCompetition.SeqId)))
+               // together. SeqId 0 groups nothing. A null NewImage (reached only with
+               // DeSelectOtherImages) matches no image, so every selected image is deselected.
+               if ((ThisImgInfo == NewImage) || (((NewImage?.ImageInCompetition?.SeqId ?? 0) != 0) && (ThisImgInfo.ImageInCompetition?.SeqId == NewImage.ImageInCompetition.SeqId)))
                {
                   // IsInAwardsList decides the target list. The image is removed from the opposite
                   // selected list before being added, so it sits in at most one of the two.
@@ -353,7 +353,7 @@ namespace ICM
          foreach (ImageInfo ThisImgInfo in ImagesInSubgroup)
          {
             if ((NewImage == null) || 
-               ((ThisImgInfo != NewImage) && ((NewImage.ImageInCompetition.SeqId == 0) || (ThisImgInfo.ImageInCompetition.SeqId != NewImage.ImageInCompetition.SeqId))))
+               ((ThisImgInfo != NewImage) && (((NewImage.ImageInCompetition?.SeqId ?? 0) == 0) || (ThisImgInfo.ImageInCompetition?.SeqId != NewImage.ImageInCompetition.SeqId))))
             {
                ThisImgInfo.IsSelected = false;
             }
