@@ -170,8 +170,9 @@ namespace ICM
                                 int ClassSize = CurrentUpdate.ClassSize;
                                 // A record that does not fit ends this batch. It stays in the
                                 // source list and is retried first in the next batch, where the
-                                // full budget is available again.
-                                if (ClassSize > BytesAvailable)
+                                // full budget is available again. A record larger than the whole
+                                // budget goes out alone in a batch of its own.
+                                if (ClassSize > BytesAvailable && AddSubsetToServerUpdate.NumUpdatesPresent > 0)
                                 {
                                     SubsetIsFull = true;
                                     break;
@@ -194,7 +195,7 @@ namespace ICM
                                 int NextIdx = UpdatesFromClient.CompetitionJudgeUpdates.Count - 1;
                                 CompetitionJudge CurrentUpdate = UpdatesFromClient.CompetitionJudgeUpdates[NextIdx];
                                 int ClassSize = CurrentUpdate.ClassSize;
-                                if (ClassSize > BytesAvailable)
+                                if (ClassSize > BytesAvailable && AddSubsetToServerUpdate.NumUpdatesPresent > 0)
                                 {
                                     SubsetIsFull = true;
                                     break;
@@ -217,7 +218,7 @@ namespace ICM
                                 int NextIdx = UpdatesFromClient.ImageUpdates.Count - 1;
                                 Image CurrentUpdate = UpdatesFromClient.ImageUpdates[NextIdx];
                                 int ClassSize = CurrentUpdate.ClassSize;
-                                if (ClassSize > BytesAvailable)
+                                if (ClassSize > BytesAvailable && AddSubsetToServerUpdate.NumUpdatesPresent > 0)
                                 {
                                     SubsetIsFull = true;
                                     break;
@@ -240,7 +241,7 @@ namespace ICM
                                 int NextIdx = UpdatesFromClient.ImageSeqUpdates.Count - 1;
                                 ImageSeq CurrentUpdate = UpdatesFromClient.ImageSeqUpdates[NextIdx];
                                 int ClassSize = CurrentUpdate.ClassSize;
-                                if (ClassSize > BytesAvailable)
+                                if (ClassSize > BytesAvailable && AddSubsetToServerUpdate.NumUpdatesPresent > 0)
                                 {
                                     SubsetIsFull = true;
                                     break;
@@ -263,7 +264,7 @@ namespace ICM
                                 int NextIdx = UpdatesFromClient.ImageFileUpdates.Count - 1;
                                 ImageFile CurrentUpdate = UpdatesFromClient.ImageFileUpdates[NextIdx];
                                 int ClassSize = CurrentUpdate.ClassSize;
-                                if (ClassSize > BytesAvailable)
+                                if (ClassSize > BytesAvailable && AddSubsetToServerUpdate.NumUpdatesPresent > 0)
                                 {
                                     SubsetIsFull = true;
                                     break;
@@ -286,7 +287,7 @@ namespace ICM
                                 int NextIdx = UpdatesFromClient.ImageInCompetitionUpdates.Count - 1;
                                 ImagesInCompetition CurrentUpdate = UpdatesFromClient.ImageInCompetitionUpdates[NextIdx];
                                 int ClassSize = CurrentUpdate.ClassSize;
-                                if (ClassSize > BytesAvailable)
+                                if (ClassSize > BytesAvailable && AddSubsetToServerUpdate.NumUpdatesPresent > 0)
                                 {
                                     SubsetIsFull = true;
                                     break;
@@ -309,7 +310,7 @@ namespace ICM
                                 int NextIdx = UpdatesFromClient.ImageJudgingUpdates.Count - 1;
                                 ImageJudging CurrentUpdate = UpdatesFromClient.ImageJudgingUpdates[NextIdx];
                                 int ClassSize = CurrentUpdate.ClassSize;
-                                if (ClassSize > BytesAvailable)
+                                if (ClassSize > BytesAvailable && AddSubsetToServerUpdate.NumUpdatesPresent > 0)
                                 {
                                     SubsetIsFull = true;
                                     break;
@@ -332,7 +333,7 @@ namespace ICM
                                 int NextIdx = UpdatesFromClient.AwardGrantedUpdates.Count - 1;
                                 AwardsGranted CurrentUpdate = UpdatesFromClient.AwardGrantedUpdates[NextIdx];
                                 int ClassSize = CurrentUpdate.ClassSize;
-                                if (ClassSize > BytesAvailable)
+                                if (ClassSize > BytesAvailable && AddSubsetToServerUpdate.NumUpdatesPresent > 0)
                                 {
                                     SubsetIsFull = true;
                                     break;
@@ -355,7 +356,7 @@ namespace ICM
                                 int NextIdx = UpdatesFromClient.ShowStyleUpdates.Count - 1;
                                 ShowStyle CurrentUpdate = UpdatesFromClient.ShowStyleUpdates[NextIdx];
                                 int ClassSize = CurrentUpdate.ClassSize;
-                                if (ClassSize > BytesAvailable)
+                                if (ClassSize > BytesAvailable && AddSubsetToServerUpdate.NumUpdatesPresent > 0)
                                 {
                                     SubsetIsFull = true;
                                     break;
@@ -378,7 +379,7 @@ namespace ICM
                                 int NextIdx = UpdatesFromClient.ExportDefnUpdates.Count - 1;
                                 ExportDefn CurrentUpdate = UpdatesFromClient.ExportDefnUpdates[NextIdx];
                                 int ClassSize = CurrentUpdate.ClassSize;
-                                if (ClassSize > BytesAvailable)
+                                if (ClassSize > BytesAvailable && AddSubsetToServerUpdate.NumUpdatesPresent > 0)
                                 {
                                     break;
                                 }
