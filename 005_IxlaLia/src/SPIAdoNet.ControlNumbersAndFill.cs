@@ -311,7 +311,8 @@ namespace IxlaLia
                         // The sequence restarts near the top of the int range so that rv +
                         // Increment - 1 cannot overflow. After a restart the next number given out
                         // is 2, or the Mod11 number following 1.
-                        if (Convert.ToInt32(value) >= (decimal)int.MaxValue - Increment)
+                        int StoredValue = Convert.ToInt32(value);
+                        if (StoredValue >= (decimal)int.MaxValue - Increment)
                         {
                             value = 1;
                         }
@@ -328,12 +329,10 @@ namespace IxlaLia
                         if (EndOfRange < rv) EndOfRange = rv;
                         // EndOfRange is stored so that the whole block belongs to this caller. The
                         // WHERE clause on the value first read makes a concurrent taker force a
-                        // retry. When the sequence restarts, Original_IntegerValue is 1 rather
-                        // than the stored value, so the update matches no row and the loop
-                        // repeats.
-                        cmdResult = ExecutePreparedCmd(m_SQLIncrCtl, ref m_CmdSQLIncrCtl, ref m_CmdOleIncrCtl, 60, new object[] { EndOfRange, System.DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), ItemName, Convert.ToInt32(value) }, new string[] { "@IntegerValue", "@LastAltered", "@LastUser", "@ItemName", "@Original_IntegerValue" });
+                        // retry. It is the stored value, also when the sequence restarts.
+                        cmdResult = ExecutePreparedCmd(m_SQLIncrCtl, ref m_CmdSQLIncrCtl, ref m_CmdOleIncrCtl, 60, new object[] { EndOfRange, System.DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), ItemName, StoredValue }, new string[] { "@IntegerValue", "@LastAltered", "@LastUser", "@ItemName", "@Original_IntegerValue" });
                     }
-                } while (cmdResult != 1); // Loop Until cmdResult = 1
+                } while (cmdResult < 1); // Loop Until cmdResult >= 1
                 return rv;
             }
             catch (Exception ex)
@@ -437,7 +436,7 @@ namespace IxlaLia
                             new object[] { Convert.ToDecimal(rv + Increment - decimal.One), System.DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), ItemName, Convert.ToDecimal(value) }, 
                             new string[] { "@CurrencyValue", "@LastAltered", "@LastUser", "@ItemName", "@Original_CurrencyValue" });
                     }
-                } while (cmdResult != 1); // Loop Until cmdResult = 1
+                } while (cmdResult < 1); // Loop Until cmdResult >= 1
             }
             catch (Exception ex)
             {

@@ -95,10 +95,10 @@ namespace IxlaLia
       private const        string                m_SQLUpdateCtl        = "UPDATE SPI_Control SET CurrencyValue = @CurrencyValue, DateValue = @DateValue, FloatValue = @FloatValue, IntegerValue = @IntegerValue, ItemDescription = @ItemDescription, LastAltered = @LastAltered, LastUser = @LastUser, StringValue = @StringValue WHERE (ItemName = @ItemName)";
       private              SqlCommand            m_CmdSQLUpdateCtl     = null;
       private              OleDbCommand          m_CmdOleUpdateCtl     = null;
-      private const        string                m_SQLIncrCtl          = "UPDATE SPI_Control SET IntegerValue = @IntegerValue, LastAltered = @LastAltered, LastUser = @LastUser WHERE ItemName = @ItemName and IntegerValue = @Original_IntegerValue";
+      private const        string                m_SQLIncrCtl          = "UPDATE SPI_Control SET IntegerValue = @IntegerValue, LastAltered = @LastAltered, LastUser = @LastUser WHERE ItemName = @ItemName and (IntegerValue = @Original_IntegerValue or IntegerValue is null)";
       private              SqlCommand            m_CmdSQLIncrCtl       = null;
       private              OleDbCommand          m_CmdOleIncrCtl       = null;
-      private const        string                m_SQLIncrDecCtl          = "UPDATE SPI_Control SET CurrencyValue = @CurrencyValue, LastAltered = @LastAltered, LastUser = @LastUser WHERE ItemName = @ItemName and CurrencyValue = @Original_CurrencyValue";
+      private const        string                m_SQLIncrDecCtl          = "UPDATE SPI_Control SET CurrencyValue = @CurrencyValue, LastAltered = @LastAltered, LastUser = @LastUser WHERE ItemName = @ItemName and (CurrencyValue = @Original_CurrencyValue or CurrencyValue is null)";
       private              SqlCommand            m_CmdSQLIncrDecCtl       = null;
       private              OleDbCommand          m_CmdOleIncrDecCtl       = null;
 
@@ -591,9 +591,9 @@ namespace IxlaLia
                }
                else
                {
-                  // A NULL StringValue is treated as an empty string, both for the OriginalValue
-                  // comparison and as @Original_StringValue. SQL equality never matches NULL, so a
-                  // row that really holds NULL is never updated by this statement.
+                  // A NULL StringValue is treated as an empty string for the OriginalValue
+                  // comparison and sent as @Original_StringValue; the update's "is null" test
+                  // matches the row that really holds NULL.
                   if (Convert.IsDBNull(Result))
                      Result = "";
 
@@ -609,15 +609,15 @@ namespace IxlaLia
 
                   // The WHERE clause also matches on the value just read, so if another writer
                   // changed the row in between, no row is updated and Rc stays 0. The loop then
-                  // reads the row again and retries.
+                  // reads the row again and retries. An item name held by two rows updates both.
                   Rc = ExecuteCmd(
-                     "UPDATE SPI_Control SET StringValue = @StringValue, LastAltered = @LastAltered, LastUser = @LastUser WHERE ItemName = @ItemName and StringValue = @Original_StringValue", 
+                     "UPDATE SPI_Control SET StringValue = @StringValue, LastAltered = @LastAltered, LastUser = @LastUser WHERE ItemName = @ItemName and (StringValue = @Original_StringValue or StringValue is null)", 
                      CommandType.Text, 60,
                      [NewValue, DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), ItemName, cMELRADEX.MELRADEX_StringFromObj(Result)],
                      ["@StringValue", "@LastAltered", "@LastUser", "@ItemName", "@Original_StringValue"]);
                }
 
-               if (Rc == 1)        // Update/insert successful. Done.
+               if (Rc > 0)        // Update/insert successful. Done.
                {
                   RetVal = true;
                   break;
@@ -688,9 +688,8 @@ namespace IxlaLia
                }
                else
                {
-                  // A NULL IntegerValue is compared as 0 and sent as @Original_IntegerValue 0.
-                  // That never matches a stored NULL, so the loop can keep going round for such a
-                  // row.
+                  // A NULL IntegerValue is compared as 0 and sent as @Original_IntegerValue 0;
+                  // m_SQLIncrCtl's "is null" test matches the stored NULL.
                   if (Convert.IsDBNull(Result))
                      Result = 0;
 
@@ -883,7 +882,7 @@ namespace IxlaLia
                else
                {
                   // A NULL DateValue is compared as DBDateZero and sent as @Original_DateValue. A
-                  // row that really holds NULL will not match the UPDATE.
+                  // row that really holds NULL is matched by the UPDATE's "is null" test.
                   if (Convert.IsDBNull(Result))
                      Result = DBDateZero;
 
@@ -903,7 +902,7 @@ namespace IxlaLia
                   else
                   {
                      Rc = ExecuteCmd(
-                        "UPDATE SPI_Control SET DateValue = @DateValue, LastAltered = @LastAltered, LastUser = @LastUser WHERE ItemName = @ItemName and DateValue = @Original_DateValue", 
+                        "UPDATE SPI_Control SET DateValue = @DateValue, LastAltered = @LastAltered, LastUser = @LastUser WHERE ItemName = @ItemName and (DateValue = @Original_DateValue or DateValue is null)", 
                         CommandType.Text, 60,
                         [NewValue, DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), ItemName, Convert.ToDateTime(Result)],
                         ["@DateValue", "@LastAltered", "@LastUser", "@ItemName", "@Original_DateValue"]);
@@ -994,7 +993,7 @@ namespace IxlaLia
                      // It succeeds only if that value comes back from the database unchanged on
                      // the round trip.
                      Rc = ExecuteCmd(
-                        "UPDATE SPI_Control SET FloatValue = @FloatValue, LastAltered = @LastAltered, LastUser = @LastUser WHERE ItemName = @ItemName and FloatValue = @Original_FloatValue",
+                        "UPDATE SPI_Control SET FloatValue = @FloatValue, LastAltered = @LastAltered, LastUser = @LastUser WHERE ItemName = @ItemName and (FloatValue = @Original_FloatValue or FloatValue is null)",
                         CommandType.Text, 60,
                         [NewValue, DateTime.UtcNow, cMELRADEX.MELRADEX_GetLogonId(), ItemName, Convert.ToDouble(Result)],
                         ["@FloatValue", "@LastAltered", "@LastUser", "@ItemName", "@Original_FloatValue"]);
