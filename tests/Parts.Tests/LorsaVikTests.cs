@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using LorsaVik;
 using LorsaVik.Models;
+using Microsoft.EntityFrameworkCore;
 using WelviRo;
 using Xunit;
 
@@ -52,6 +53,16 @@ namespace Parts.Tests
             var Stones = Ctx.Tombstones.Where(t => t.GuidKey == FileId || t.GuidKey == CompId).ToList();
             Assert.Contains(Stones, t => t.DeleteType == (short)ICMdb.TombstoneDeleteTypes.ImageFiles && t.GuidKey == FileId);
             Assert.Contains(Stones, t => t.DeleteType == (short)ICMdb.TombstoneDeleteTypes.ImagesInCompetition && t.BigIntKey == 101);
+
+            // Deleting a sequence row returns its image to standalone, as one of one.
+            await AddImageAsync(Db, Ctx, 102, DateTime.UtcNow);
+            await AddImageAsync(Db, Ctx, 103, DateTime.UtcNow);
+            Ctx.ImagesInCompetitions.Add(new ImagesInCompetition { CompetitionId = CompId, ImageId = 102, SeqId = 103, SeqImageNum = 2, SeqNumImages = 2, AlterDate = DateTime.UtcNow });
+            Ctx.ImageSeqs.Add(new ImageSeq { ImageSeqId = Guid.NewGuid(), ImageId = 103, SubImageId = 102, SeqImageNum = 2, AlterDate = DateTime.UtcNow });
+            await Db.SaveChangesAsync(Ctx);
+            await Db.ExecuteSqlCommandAsync(Ctx, "DELETE FROM ImageSeqs WHERE SubImageId = {0}", 102);
+            ImagesInCompetition Standalone = Ctx.ImagesInCompetitions.AsNoTracking().Single(i => i.ImageId == 102);
+            Assert.Equal((0, 1, 1), (Standalone.SeqId, (int)Standalone.SeqImageNum, (int)Standalone.SeqNumImages));
         }
 
         [Fact]
@@ -94,6 +105,17 @@ namespace Parts.Tests
             long Last = 0, End = 0;
             Assert.Equal(new[] { 19L, 27L, 35L, 43L, 51L, 78L },
                 Enumerable.Range(0, 6).Select(_ => Db.ControlNumIncrement("Mod11Num", 1, ref Last, ref End, true)).ToArray());
+
+            // A block whose save failed is not served: the next call reserves one in the database.
+            long FailLast = 0, FailEnd = 0;
+            using (ICMContext Ctx = Db.CreateICMContext())
+            {
+                await Db.ExecuteSqlCommandAsync(Ctx, "CREATE TRIGGER FailNum_Busy BEFORE INSERT ON ControlValues WHEN NEW.ItemName = 'FailNum' BEGIN SELECT RAISE(ABORT, 'database is busy'); END");
+                Assert.ThrowsAny<Exception>(() => Db.ControlNumIncrement("FailNum", 10, ref FailLast, ref FailEnd));
+                await Db.ExecuteSqlCommandAsync(Ctx, "DROP TRIGGER FailNum_Busy");
+            }
+            Assert.Equal(1L, Db.ControlNumIncrement("FailNum", 10, ref FailLast, ref FailEnd));
+            Assert.Equal(10L, await Db.ControlValueGetAsync("FailNum", 0L));
         }
 
         [Fact]

@@ -423,7 +423,7 @@ namespace LorsaVik
                 // When a sequence row is deleted, its sub-image is returned to standalone: SeqId
                 // becomes 0, the image counts as one of one, and Sequence drops by one.
                 await ExecuteSqlCommandAsync(EntitiesContext,
-@"CREATE TRIGGER [ImageSeqs_DeleteTrigger] AFTER DELETE ON [ImageSeqs] BEGIN update ImagesInCompetition Set SeqId=0, [Sequence]=[Sequence] - 1, [SeqImageNum]=1, [SeqNumImages]=0, [AlterDate]=CURRENT_TIMESTAMP where ImageId=Old.SubImageId and SeqId=Old.ImageId; END ");
+@"CREATE TRIGGER [ImageSeqs_DeleteTrigger] AFTER DELETE ON [ImageSeqs] BEGIN update ImagesInCompetition Set SeqId=0, [Sequence]=[Sequence] - 1, [SeqImageNum]=1, [SeqNumImages]=1, [AlterDate]=CURRENT_TIMESTAMP where ImageId=Old.SubImageId and SeqId=Old.ImageId; END ");
 
                 // The delete triggers write a Tombstone row for each removed record, tagged with
                 // the TombstoneDeleteTypes number. Those numbers are written into stored triggers
@@ -1154,6 +1154,8 @@ namespace LorsaVik
             }
             catch (Exception exc)
             {
+                // A block whose save failed is not reserved, so none of it is served.
+                iResponse = 0;
                 MELRADEXBaseSource.MELRADEX_AssertErrAttach(exc);
                 throw;
             }
