@@ -341,6 +341,11 @@ public class CompetitionInfo : INotifyPropertyChanged, IDisposable
     internal List<Guid> OrphanedAwardIds { get => _OrphanedAwardIds; }
     private List<ImageSubgroup> m_ImageSubGroups;
     private Int32 m_IdxSubgroup;
+    /// <summary>
+    /// The images counted in the subgroups before the current one, which deadline timing takes as
+    /// shown.
+    /// </summary>
+    internal int ImagesBeforeCurSubgroup => m_ImageSubGroups.Take(m_IdxSubgroup).Sum(s => s.NumImages);
     private ImageSubgroup m_CurImageSubgroup;
     /// <summary>
     /// The old group's handler is detached before the new one is attached, so only the current

@@ -585,8 +585,8 @@ namespace ICM
         {
             get
             {
-                // The total is summed once over the selected competitions and then kept. It is the
-                // divisor for deadline timing.
+                // The total is summed once over the selected competitions and then kept. Deadline
+                // timing splits the time left over what remains of it.
                 if (_TotalImageCount == null)
                 {
                     _TotalImageCount = 0;
@@ -1827,13 +1827,17 @@ namespace ICM
                             {
                                 // The deadline is compared only as a time of day against the UTC
                                 // clock. A result below zero means the deadline falls after
-                                // midnight, so one day is added. For example, a deadline of 21:00
-                                // with the clock at 20:00 gives 3600 s; over 120 images that is 30
-                                // s each.
+                                // midnight, so one day is added. The time left is split over the
+                                // images still to come, this one included: the images of earlier
+                                // competitions and subgroups and those numbered before it count as
+                                // shown. For example, a deadline of 21:00 with the clock at 20:00
+                                // gives 3600 s; with 120 images still to come that is 30 s each.
                                 var TotalSecondsLeft = (ShowStyleItem.ShowStyle.DeadlineTime.TimeOfDay - DateTime.UtcNow.TimeOfDay).TotalSeconds;
                                 if (TotalSecondsLeft < 0)
                                     TotalSecondsLeft = TotalSecondsLeft + 86400;
-                                m_ImageTimeLeft = TimeSpan.FromSeconds(TotalSecondsLeft / TotalImageCount);
+                                int ImagesShown = CompTreeItem.SortedSelectedCompetitions.Take(m_IdxCompInfo).Sum(c => c.TotalImages)
+                                    + CurCompetitionInfo.ImagesBeforeCurSubgroup + CurCompetitionInfo.CurImageSubgroup.ActiveImageInfo.ImageDisplayNum - 1;
+                                m_ImageTimeLeft = TimeSpan.FromSeconds(TotalSecondsLeft / Math.Max(1, TotalImageCount - ImagesShown));
                             }
                             break;
                         case ImageInfo.ImageInfoTypes.BlankTrailer:
