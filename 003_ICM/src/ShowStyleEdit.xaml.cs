@@ -313,7 +313,7 @@ namespace ICM
         /// <summary>
         /// Closing without a kept change puts every modified ShowStyle entry back to Unchanged, so
         /// the shared context's later SaveChanges will not write edits abandoned here. Setting the
-        /// state does not restore the edited property values on the in-memory entity.
+        /// state also puts the edited property values back to their original values.
         /// </summary>
         private void ShowStyleEdit_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
