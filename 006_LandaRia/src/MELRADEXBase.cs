@@ -816,7 +816,7 @@ namespace LandaRia
             }
             else
             {
-                tempMELRADEX_Round = (decimal)((double)Convert.ToInt32((double)Value / Math.Pow(10.0, (double)Decimals)) * Math.Pow(10.0, (double)Decimals));
+                tempMELRADEX_Round = (decimal)((double)Convert.ToInt32((double)Value / Math.Pow(10.0, -(double)Decimals)) * Math.Pow(10.0, -(double)Decimals));
             }
             return tempMELRADEX_Round;
         }
@@ -1861,7 +1861,7 @@ namespace LandaRia
         /// </summary>
         public string[] MELRADEX_MarshalMultiString(IntPtr ptrBuffer, int BufferSize)
         {
-            string StrBuffer = Marshal.PtrToStringUni(ptrBuffer, BufferSize);
+            string StrBuffer = Marshal.PtrToStringUni(ptrBuffer, BufferSize / 2);
             string[] SaveElements = new string[0];
             int CurPos1 = 1;
             while (CurPos1 < BufferSize / 2)
@@ -3213,9 +3213,13 @@ namespace LandaRia
                             this.m_TaskLogs.Add(taskStatus.LogTaskId, TaskLogStatus);
                         }
                         // The id becomes the file name prefix of the shared log, so each LogTaskId
-                        // writes its own file.
-                        TaskLogStatus.LogForLogTaskId = new MELRADEXLog(this, "", "AppLog", ".MELRADEX_Log");
-                        TaskLogStatus.LogForLogTaskId.LogFileNamePrefix = taskStatus.LogTaskId;
+                        // writes its own file. A task joining an id that already has its log
+                        // shares that log.
+                        if (TaskLogStatus.LogForLogTaskId is null)
+                        {
+                            TaskLogStatus.LogForLogTaskId = new MELRADEXLog(this, "", "AppLog", ".MELRADEX_Log");
+                            TaskLogStatus.LogForLogTaskId.LogFileNamePrefix = taskStatus.LogTaskId;
+                        }
                         TaskLogStatus.LogTaskId_LastAccess = DateTime.UtcNow;
                         // Adding the key to TaskKeysUsingLog keeps the cleanup passes from
                         // treating the log as unused while this task holds it.
@@ -5167,6 +5171,7 @@ namespace LandaRia
         {
             if (BitConverter.IsLittleEndian)
             {
+                bytes = (byte[])bytes.Clone();
                 Array.Reverse(bytes);
             }
             return BitConverter.ToInt32(bytes, 0);

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using LandaRia;
@@ -42,6 +44,29 @@ namespace Parts.Tests
             Assert.Contains("first message of the test", Text);
             Assert.Contains("second message of the test", Text);
             Assert.Contains("buffered message of another task", Text);
+        }
+
+        [Fact]
+        public void TasksWithOneLogTaskIdShareItsLog()
+        {
+            MELRADEXBase cMELRADEX = Core.Instance;
+            string Id = "Shared" + Guid.NewGuid().ToString("N");
+            // Both tasks take the id before either of them logs.
+            Barrier BothSet = new Barrier(2);
+            MELRADEXLog[] Logs = new MELRADEXLog[2];
+            Thread[] Tasks = Enumerable.Range(0, 2).Select(i => new Thread(() => { cMELRADEX.LogTaskId = Id; BothSet.SignalAndWait(); Logs[i] = cMELRADEX.cMELRADEXLog; })).ToArray();
+            using (ExecutionContext.SuppressFlow())
+            {
+                foreach (Thread Task in Tasks)
+                {
+                    Task.Start();
+                }
+            }
+            foreach (Thread Task in Tasks)
+            {
+                Task.Join();
+            }
+            Assert.Same(Logs[0], Logs[1]);
         }
 
         [Fact]
@@ -167,6 +192,16 @@ namespace Parts.Tests
             Assert.Equal("ab", MELRADEXBase.Left("abcdef", 2));
             Assert.Equal("ef", MELRADEXBase.Right("abcdef", 2));
             Assert.Equal("f() g()", MELRADEXBase.MELRADEX_RemoveStringsInParens("f(int x) g(y)"));
+
+            Assert.Equal(1230m, cMELRADEX.MELRADEX_Round(1234m, -1));
+            // A multi-string buffer's size is in bytes: a string running past it is not read.
+            IntPtr Native = Marshal.StringToHGlobalUni("a\0bc\0\0\0\0");
+            Assert.Equal(new[] { "a" }, cMELRADEX.MELRADEX_MarshalMultiString(Native, 8));
+            Marshal.FreeHGlobal(Native);
+            // The version bytes are read as one big-endian number, and the caller's array stays as it was.
+            byte[] Version = { 0, 0, 1, 2 };
+            Assert.Equal(258, MELRADEXBase.ConvertBytesToInt(Version));
+            Assert.Equal(258, MELRADEXBase.ConvertBytesToInt(Version));
         }
     }
 }
